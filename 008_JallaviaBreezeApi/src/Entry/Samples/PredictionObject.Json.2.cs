@@ -1,0 +1,13 @@
+namespace Jallavia.Breeze.Api.Entry.Samples;
+
+using Jallavia.Breeze.Api.Entry.Measurements;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+[JsonSerializable(typeof(PredictionObject.Dto))]
+[JsonSerializable(typeof(CommentList.Comment), TypeInfoPropertyName = "Measurements_Comment")]
+[JsonSerializable(typeof(CommentList), TypeInfoPropertyName = "Measurements_CommentList")]
+[JsonSerializable(typeof(List<CommentList.Comment>), TypeInfoPropertyName = "List_Measurements_Comment")]
+public partial class PredictionObjectJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,14 @@
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Jallavia.Breeze.Api.Entry.Samples
+{
+    [JsonSerializable(typeof(PredictionObject.Dto))]
+    [JsonSerializable(typeof(Measurements.CommentList.Comment), TypeInfoPropertyName = "Measurements_Comment")]
+    [JsonSerializable(typeof(Measurements.CommentList), TypeInfoPropertyName = "Measurements_CommentList")]
+    [JsonSerializable(typeof(List<Measurements.CommentList.Comment>), TypeInfoPropertyName = "List_Measurements_Comment")]
+    public partial class PredictionObjectJsonContext : JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Jallavia.Breeze.Api.Entry.Samples
+{
+	// Json Serialize/Deserialize use Reflection so add the JsonSerializableAttribute
+	// here so R2R Aot will include the classes in generated code
+	[JsonSerializable(typeof(PredictionObject.Dto))]
+	[JsonSerializable(typeof(Measurements.CommentList.Comment), TypeInfoPropertyName = "Measurements_Comment")]
+	[JsonSerializable(typeof(Measurements.CommentList), TypeInfoPropertyName = "Measurements_CommentList")]
+	[JsonSerializable(typeof(List<Measurements.CommentList.Comment>), TypeInfoPropertyName = "List_Measurements_Comment")]
+	public partial class PredictionObjectJsonContext : JsonSerializerContext 
+    {
+
+    }
+}

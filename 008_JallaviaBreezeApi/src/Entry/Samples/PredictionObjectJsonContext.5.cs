@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace Jallavia.Breeze.Api.Entry.Samples;
+
+[JsonSerializable(typeof(PredictionObject.Dto))]
+[JsonSerializable(typeof(Measurements.CommentList.Comment), TypeInfoPropertyName = "Measurements_Comment")]
+[JsonSerializable(typeof(Measurements.CommentList), TypeInfoPropertyName = "Measurements_CommentList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Measurements.CommentList.Comment>), TypeInfoPropertyName = "List_Measurements_Comment")]
+public partial class PredictionObjectJsonContext : JsonSerializerContext
+{
+}

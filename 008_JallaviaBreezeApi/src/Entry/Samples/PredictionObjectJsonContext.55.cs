@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using Jallavia.Breeze.Api.Entry.Measurements;
+
+#nullable disable annotations
+#nullable disable warnings
+
+namespace Jallavia.Breeze.Api.Entry.Samples
+{
+[JsonSerializable(typeof(PredictionObject.Dto))]
+[JsonSerializable(typeof(CommentList.Comment), TypeInfoPropertyName = "Measurements_Comment")]
+[JsonSerializable(typeof(CommentList), TypeInfoPropertyName = "Measurements_CommentList")]
+[JsonSerializable(typeof(List<CommentList.Comment>), TypeInfoPropertyName = "List_Measurements_Comment")]
+public partial class PredictionObjectJsonContext : JsonSerializerContext, IJsonTypeInfoResolver
+{
+}
+}

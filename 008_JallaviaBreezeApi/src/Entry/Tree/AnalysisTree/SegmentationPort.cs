@@ -1,0 +1,12 @@
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
+
+namespace Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
+
+public class SegmentationPort : FunctionTreeNode
+{
+    /// <summary>
+    /// The cast requires the parent to be a SegmentationNode and throws for any other parent type.
+    /// </summary>
+    public virtual SegmentationNode SegmentationNode => (SegmentationNode)Parent;
+    public virtual bool CalculateAverages => SegmentationNode.CalculateAverages;
+}

@@ -1,0 +1,5 @@
+namespace Jallavia.Breeze.Api.RealTime.Worker;
+
+public partial class AverageWork : IWork
+{
+}

@@ -1,0 +1,39 @@
+using Jallavia.Breeze.Api.Entry.Factors.Category;
+using Jallavia.Breeze.Api.RealTime;
+using Jallavia.Breeze.Api.RealTime.Worker;
+using MathNet.Numerics.LinearAlgebra;
+
+namespace Jallavia.Breeze.Api.Util.Variable
+{
+    public class RtCategoryVariable : RtBasicVariable
+    {
+        private readonly double offset;
+        private readonly byte[][][] classColorIndex;
+        
+        private readonly CategoryFactor ve;
+        private readonly bool useblending = true;
+        private readonly byte[] noColor = new byte[4]; 
+        
+        public RtCategoryVariable(RtModuleHolder holder, CategoryFactor factor) : base(holder, factor.Name, new [] { 0.0f, 1.0f })
+        {
+            ve = factor;
+            // offset is never assigned, so it is always 0 here.
+            classColorIndex = factor.CreateClassColorIndexFromClassTypes(useblending, offset);
+        }
+
+        public override byte[]? GetValue(Matrix<float> matrix, int i, byte[][] colorIndex, byte intensity, BlockInfo blockInfo)
+        {
+            // The category index is truncated from the float. Negative values fail the bounds
+            // check and throw.
+            short categoryIndex = (short) matrix[0, i];
+            if (categoryIndex < classColorIndex[intensity].Length)
+                return classColorIndex[intensity][categoryIndex];
+            // Out-of-range categories get a four-byte all-zero colour.
+            return noColor;
+        }
+
+        public override CategoryFactor Factor => ve;
+
+        public override bool Model => true;
+    }
+}

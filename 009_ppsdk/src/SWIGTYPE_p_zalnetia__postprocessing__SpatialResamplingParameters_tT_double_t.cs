@@ -1,0 +1,28 @@
+namespace ppsdk {
+
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Non-owning opaque handle. There is no finalizer, so nothing is freed when it is collected.
+/// </summary>
+public class SWIGTYPE_p_zalnetia__postprocessing__SpatialResamplingParameters_tT_double_t {
+  private HandleRef swigCPtr;
+
+  /// <summary>
+  /// Stores the pointer without ownership. futureUse is ignored.
+  /// </summary>
+  internal SWIGTYPE_p_zalnetia__postprocessing__SpatialResamplingParameters_tT_double_t(IntPtr cPtr, bool futureUse) {
+    swigCPtr = new HandleRef(this, cPtr);
+  }
+
+  protected SWIGTYPE_p_zalnetia__postprocessing__SpatialResamplingParameters_tT_double_t() {
+    swigCPtr = new HandleRef(null, IntPtr.Zero);
+  }
+
+  internal static HandleRef getCPtr(SWIGTYPE_p_zalnetia__postprocessing__SpatialResamplingParameters_tT_double_t obj) {
+    return (obj == null) ? new HandleRef(null, IntPtr.Zero) : obj.swigCPtr;
+  }
+}
+
+}

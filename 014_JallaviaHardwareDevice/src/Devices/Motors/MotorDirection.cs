@@ -1,0 +1,12 @@
+namespace Jallavia.Hardware.Device.Devices.Motors
+{
+    public enum MotorDirection
+    {
+        /// <summary>
+        /// Default before a direction is chosen.
+        /// </summary>
+        NotSet,
+        Forward,
+        Reverse
+    }
+}
