@@ -11,9 +11,6 @@ using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.BreezeDevice.Util;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Params;
-using Jallavia.Breeze.Api.Util.Scan;
-using Jallavia.Breeze.Api.Util.Sensor; 
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {

@@ -1,7 +1,5 @@
 using System;
 using Jallavia.BreezeDevice.Util;
-using Jallavia.Breeze.Api.Util.Scan;
-using Jallavia.Breeze.Api.Util.Sensor;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Time;
+using static Jallavia.Hardware.Device.Util.Time;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {

@@ -1,7 +1,7 @@
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Time;
+using static Jallavia.Hardware.Device.Util.Time;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {

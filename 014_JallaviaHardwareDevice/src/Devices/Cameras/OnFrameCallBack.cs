@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Time;
+using static Jallavia.Hardware.Device.Util.Time;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {

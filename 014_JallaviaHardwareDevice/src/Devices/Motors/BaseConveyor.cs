@@ -1,9 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using NLog;
-using Jallavia.Hardware.Device.Messages;
-using Jallavia.Hardware.Device.Server;
-using Jallavia.Hardware.Device.Settings;
 using Jallavia.Hardware.Device.Util;
 using ThreadState = System.Threading.ThreadState;
 
