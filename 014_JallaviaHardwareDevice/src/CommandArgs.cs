@@ -382,7 +382,7 @@ public class CommandArgs
     /// <param name="key">The key identifying the value to retrieve. Cannot be null or empty.</param>
     /// <param name="fallbackValue">The value to return if the specified key does not exist in the internal arguments collection.</param>
     /// <returns>The floating-point value associated with the specified key, or the fallback value if the key is not found.</returns>
-    public float GetValueFloat(string key, float fallbackValue)
+    public float GetValueFloat(string key, float fallbackValue = 0f)
     {
         // Uses the same key rule as GetValueInt. The number is narrowed to float without
         // truncation, and unparsable text yields NaN.
@@ -421,7 +421,7 @@ public class CommandArgs
     /// <param name="key">The key identifying the value to retrieve.</param>
     /// <param name="fallbackValue">The value to return if the key is not found.</param>
     /// <returns>The parsed Boolean value if the key is found; otherwise, <paramref name="fallbackValue"/>.</returns>
-    public bool GetValueBool(string key, bool fallbackValue)
+    public bool GetValueBool(string key, bool fallbackValue = false)
     {
         // The fallback applies only to a missing key. bool.Parse accepts "true" and "false" in any
         // letter case, and a JSON true arrives as "True". Text such as "1" or "yes" throws

@@ -48,7 +48,7 @@ namespace Jallavia.Hardware.Device
         /// <returns>A non-zero value that can be used to remove the directory from the search path with RemoveDllDirectory if the
         /// operation succeeds; otherwise, zero.</returns>
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto, EntryPoint = "AddDllDirectory")]
-        public static extern int AddDllDirectory(string NewDirectory);
+        public static extern nint AddDllDirectory(string NewDirectory);
 
         /// <summary>
         /// Attempts to remove a previously added DLL directory from the DLL search path.
@@ -60,6 +60,6 @@ namespace Jallavia.Hardware.Device
         /// valid value obtained from AddDllDirectory.</param>
         /// <returns>true if the directory was successfully removed from the DLL search path; otherwise, false.</returns>
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto, EntryPoint = "RemoveDllDirectory")]
-        public static extern bool RemoveDllDirectory(int cookie);
+        public static extern bool RemoveDllDirectory(nint cookie);
     }
 }

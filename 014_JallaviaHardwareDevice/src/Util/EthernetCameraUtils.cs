@@ -21,7 +21,7 @@ namespace Jallavia.Hardware.Device.Util
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        public enum Driver { Photonfocus, IDS, Vimba, Basler, None }
+        public enum Driver { Photonfocus, IDS, Vimba, Basler, None, VimbaX = Vimba, BaslerPylon = Basler }
 
         private static IPAddress LongToIpAddress(long? ipAddressLong)
         {

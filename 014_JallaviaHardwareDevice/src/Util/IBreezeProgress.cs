@@ -25,7 +25,7 @@ namespace Jallavia.Hardware.Device.Util
 
         bool IsAborted();
 
-        void SetIndeterminate(bool indeterminate);
+        void SetIndeterminate(bool indeterminate = true);
 
         /// <summary>
         /// Cancellation token used to abort long operations.

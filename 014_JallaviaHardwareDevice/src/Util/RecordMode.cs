@@ -6,5 +6,6 @@ namespace Jallavia.Hardware.Device.Util;
 public enum RecordMode
 {
     Continuous = 0,
-    FixedLength = 1
+    FixedLength = 1,
+    Timelapse = 2
 }

@@ -63,39 +63,39 @@ namespace Jallavia.Hardware.Device.Util
         /// <summary>
         /// Waits on the callback until desired return or timeout
         /// </summary>
-        /// <param name="callback">Predicate that should return true when desired condition is reached</param>
-        /// <param name="sleepInterval">How often to wait between callback () executions</param>
-        /// <param name="timeout">Timeout: Max time that is allowed to elapse</param>
-        /// <param name="token"></param>
+        /// <param name="predicate">Predicate that should return true when desired condition is reached</param>
+        /// <param name="checkInterval">How often to wait between predicate () executions</param>
+        /// <param name="timeOut">Timeout: Max time that is allowed to elapse</param>
+        /// <param name="cancellationToken"></param>
         /// <returns>
-        /// <c>true</c> If callback () returned true before timeout, </br>
+        /// <c>true</c> If predicate () returned true before timeOut, </br>
         /// <c>false</c> otherwise
         /// </returns>
-        public static bool AwaitAndReturn(Func<bool> callback, Time sleepInterval, Time timeout, CancellationToken token)
+        public static bool AwaitAndReturn(Func<bool> predicate, Time checkInterval, Time timeOut, CancellationToken cancellationToken)
         {
-            // The callback is checked once before any wait, so a condition that is already true
-            // returns at once even when the timeout is zero.
-            if (callback()) { return true; }
+            // The predicate is checked once before any wait, so a condition that is already true
+            // returns at once even when the timeOut is zero.
+            if (predicate()) { return true; }
 
-            WaitHandle waitHandle = token.WaitHandle;
-            TimeSpan sleepSpan = sleepInterval.TimeSpan;
+            WaitHandle waitHandle = cancellationToken.WaitHandle;
+            TimeSpan sleepSpan = checkInterval.TimeSpan;
 
             var stopwatch = Stopwatch.StartNew();
-            // Time spent inside the callback counts toward the timeout. The last wait can overrun
-            // the timeout by up to one interval.
-            while (stopwatch.ElapsedMilliseconds < timeout.Ms)
+            // Time spent inside the predicate counts toward the timeOut. The last wait can overrun
+            // the timeOut by up to one interval.
+            while (stopwatch.ElapsedMilliseconds < timeOut.Ms)
             {
                 // Non-blocking wait
                 waitHandle.WaitOne(sleepSpan);
 
                 // If the token is cancelled, exit the loop
-                if (token.IsCancellationRequested)
+                if (cancellationToken.IsCancellationRequested)
                 {
                     return false;
                 }
 
                 // Return value if successful
-                if (callback())
+                if (predicate())
                 {
                     return true;
                 }

@@ -49,7 +49,7 @@ namespace Jallavia.Hardware.Device.Util
         if (delimiter == null) {
             //This is VTF-file
             var numberOfBands = int.Parse(firstLineOfData);
-            for (var i = 1; i <= numberOfBands; i++) {
+            for (var i = firstLine + 1; i <= firstLine + numberOfBands; i++) {
                 // i = first line with band number, j = first line with value 
                 var j = i + numberOfBands;
                 list.Add(BandIntensity.FromZalneTia(lines[i], lines[j]));

@@ -42,6 +42,12 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         protected IRuntime Runtime;
         protected OnFrameCallback? OnFrameCallback;
 
+        protected Camera(IRuntime runtime)
+        {
+            Runtime = runtime;
+            Uid = Guid.NewGuid().ToString();
+        }
+
         public static string IniFilePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.ini");
         public string MeasurementName { get; set; } = null!;
         public bool ShouldStopCapture { get; set; }

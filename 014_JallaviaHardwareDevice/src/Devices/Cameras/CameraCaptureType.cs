@@ -7,5 +7,12 @@ public enum CameraCaptureType
 {
 	Snapshot,
 	Linescan,
-	LineScanBurst
+	LineScanBurst,
+	Line = Linescan,
+	LineScanner = Linescan,
+	Area = Snapshot,
+	TopView = Snapshot,
+	SensorCapture = Snapshot,
+	TelopsS = Snapshot,
+	Conventional = Snapshot
 }

@@ -3,7 +3,7 @@ using Jallavia.BreezeDevice.Util;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {
-    public class CameraHelper
+    public static class CameraHelper
     {
         /// <summary>
         /// Maps a byte width per sample to DataSize; any other width throws.
@@ -20,7 +20,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         /// <summary>
         /// Returns the numeric data type code written into the header, matching the per-line notes.
         /// </summary>
-        public static int ToHdrDataType(DataSize dataSize) => dataSize switch
+        public static int ToHdrDataType(this DataSize dataSize) => dataSize switch
         {
             DataSize.Byte => 1, //1-byte unsigned integers
             DataSize.Short => 12, //16-bit unsigned int

@@ -5,5 +5,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras;
 /// </summary>
 public enum CameraRuntimeEvent {
 	CameraTemperature,
-	TelopsCameraCalibrationStatus
+	TelopsCameraCalibrationStatus,
+	MeasurementEnds,
+	CalibrationCompleted
 }

@@ -8,6 +8,16 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         Bil = 1,
         Bip = 2,
         Bsq = 3,
-        BsqCol = 4
+        BsqCol = 4,
+        BIL = Bil,
+        LINE = Bil,
+        BIP = Bip,
+        BSQ = Bsq,
+        Line = Bsq,
+        BandInterleaveByLine = Bsq,
+        Picture = Bsq,
+        Band = Bsq,
+        Hyperspectral = Bsq,
+        BSQ_WHOLE = BsqCol
     }
 }

@@ -67,7 +67,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             return true;
         }
 
-        public bool OnFrame(DataBuffer data, long inTime, long frameNumber, int bufferSize, float temperature)
+        public bool OnFrame(DataBuffer data, long inTime, long frameNumber, int bufferSize = 0, float temperature = 0f)
         {
             _pixelLine.PixelData = data;
             _pixelLine.InTime = inTime;

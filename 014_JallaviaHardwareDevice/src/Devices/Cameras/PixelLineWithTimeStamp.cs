@@ -47,7 +47,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         
         public override string ToString()
         {
-            return $"{InTime:O}: {PixelData.DataSize} pixels";
+            return $"{new DateTime(InTime, DateTimeKind.Utc):O}: {PixelData.DataSize} pixels";
         }
 
         /// <summary>

@@ -8,5 +8,15 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         Normal = 0,
         DarkReference = 1,
         WhiteReference = 2,
+        ShutterOpen = Normal,
+        OpenShutter = Normal,
+        Capturing = Normal,
+        ShutterClosed = DarkReference,
+        Shutter = DarkReference,
+        BlackReference = DarkReference,
+        Closed = DarkReference,
+        White = WhiteReference,
+        TakingWhiteReference = WhiteReference,
+        Reference = WhiteReference,
     }
 }

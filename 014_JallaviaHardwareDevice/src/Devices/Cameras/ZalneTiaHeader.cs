@@ -632,12 +632,23 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             writer.Write(backgroundPOINTER);
             writer.Write(badPixelsPOINTER);
             writer.Write(imageFormat);
-            PutDoubleArray(writer, spectralCalib, spectralSize);
-            PutDoubleArray(writer, QE, spectralSize);
-            PutDoubleArray(writer, RE, spectralSize * spatialSize);
-            PutDoubleArray(writer, background, spectralSize * spatialSize);
-            PutIntArray(writer, badPixels, nobp);
-            PutDoubleArray(writer, backgroundLast, spectralSize * spatialSize);
+            // Parse reads a classic matrix only where availableMatrices flags it, and a header
+            // without the extension block always holds all six.
+            if (extensionVersion == 0)
+            {
+                Array.Fill(availableMatrices, (byte)1, 0, 6);
+            }
+
+            PutDoubleArray(writer, spectralCalib, spectralSize, 0);
+            PutDoubleArray(writer, QE, spectralSize, 1);
+            PutDoubleArray(writer, RE, spectralSize * spatialSize, 2);
+            PutDoubleArray(writer, background, spectralSize * spatialSize, 3);
+            if (availableMatrices[4] > 0)
+            {
+                PutIntArray(writer, badPixels, nobp);
+            }
+
+            PutDoubleArray(writer, backgroundLast, spectralSize * spatialSize, 5);
 
             // write extensions here
             if (extensionVersion >= 2)

@@ -7,6 +7,11 @@ namespace Jallavia.Hardware.Device.Devices.Motors
         /// </summary>
         NotSet,
         Forward,
-        Reverse
+        Reverse,
+        Positive = Forward,
+        Right = Forward,
+        Up = Forward,
+        Negative = Reverse,
+        Left = Reverse
     }
 }

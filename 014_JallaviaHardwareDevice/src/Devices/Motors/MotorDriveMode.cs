@@ -8,6 +8,11 @@ namespace Jallavia.Hardware.Device.Devices.Motors
             Relative = 0,
             Absolute = 1,
             Homing = 2,
-            Continuous = 3
+            Continuous = 3,
+            AbsoluteMove = Absolute,
+            AbsolutePosition = Absolute,
+            Home = Homing,
+            Zeroing = Homing,
+            PositionAsReferencePoint = Homing
         }
 }

@@ -23,7 +23,10 @@ public abstract class MotorDriver : IDisposable
         Idle,
         Scanning,
         Stopped,
-        Finished
+        Finished,
+        Error,
+        Cancelled,
+        Scan = Scanning
     }
 
     /// <summary>

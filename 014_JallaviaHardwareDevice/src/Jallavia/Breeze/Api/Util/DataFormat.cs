@@ -4,7 +4,7 @@ namespace Jallavia.Breeze.Api.Util
     using System.Globalization;
     using System.Text;
 
-    public class DataFormat
+    public static class DataFormat
     {
         /// <summary>
         /// A comma is always read as a decimal point, so "2,5" parses as 2.5, and a comma cannot
@@ -119,7 +119,7 @@ namespace Jallavia.Breeze.Api.Util
             return res;
         }
 
-        public static string InitialLetter(string str)
+        public static string InitialLetter(this string str)
         {
             // str must be non-empty. Only the first character is upper-cased, using the current
             // culture.
@@ -131,7 +131,7 @@ namespace Jallavia.Breeze.Api.Util
             return !double.IsNaN(ToNumber(text));
         }
 
-        public static int ToNumberInt(string text)
+        public static int ToNumberInt(this string text)
         {
             double value = ToNumber(text);
             if (double.IsNaN(value))
@@ -146,7 +146,7 @@ namespace Jallavia.Breeze.Api.Util
             }
         }
 
-        public static float ToNumberFloat(string text)
+        public static float ToNumberFloat(this string text)
         {
             if (text is null) return float.NaN;
 
@@ -160,7 +160,7 @@ namespace Jallavia.Breeze.Api.Util
             }
         }
 
-        public static double ToNumber(string text)
+        public static double ToNumber(this string text)
         {
             if (text is null) return double.NaN;
 
