@@ -43,12 +43,14 @@ namespace Jallavia.Breeze.Service
             // WriteAllText overwrites any existing file, so each start leaves only this marker.
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "file.log"), "Starting\n");
 
-            // The flag is appended after the caller's arguments, so both the configuration and the
-            // engine see it.
+            // The flag is appended after the caller's arguments for the engine. The command-line
+            // provider would drop a last switch without a value, or take it as the value of a
+            // caller's last switch, so the configuration gets it as its own key.
             string[] argsToPass = [.. args, "/SERVICE"];
 
             var cmdLineConf = new ConfigurationBuilder()
-                .AddCommandLine(argsToPass)
+                .AddCommandLine(args)
+                .AddInMemoryCollection(new Dictionary<string, string> { ["SERVICE"] = "true" })
                 .SetBasePath(AppContext.BaseDirectory);
 
             var conf = cmdLineConf.Build();

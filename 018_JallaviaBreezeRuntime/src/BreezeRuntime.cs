@@ -1,0 +1,285 @@
+using System.Globalization;
+using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.ML.Train;
+using Jallavia.Breeze.Api.RealTime;
+using Jallavia.Breeze.Api.RealTime.Evaluate;
+using Jallavia.Breeze.Api.Settings;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.License;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Client.Core.Commands;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
+using Newtonsoft.Json;
+using NLog;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+
+namespace Jallavia.Breeze.Runtime;
+
+/// <summary>
+/// The runtime: creates the workspace's cameras and motors, takes commands on the command port
+/// and sends events on the event port.
+/// </summary>
+public sealed class BreezeRuntime : IRuntime, IDisposable
+{
+    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+    private readonly WorkspacePath _workspace;
+    private readonly List<ICamera> _cameras = [];
+    private readonly InitializedMotors _motors = new();
+    private readonly Dictionary<int, BreezeApi> _apis = new();
+    private readonly CameraReader _reader = new();
+    private readonly MeasurementSettings _measurementSettings;
+    private LineServer _commandServer;
+    private LineServer _eventServer;
+    private int _predictingCameraId = -1;
+
+    public BreezeRuntime(WorkspacePath workspace)
+    {
+        _workspace = workspace;
+        Settings = new RuntimeSettings(workspace.PropertiesFilePath);
+        _measurementSettings = new MeasurementSettings(workspace.PropertiesFilePath);
+
+        var cameraSettings = new MultiCameraSettings(workspace.PropertiesFilePath, workspace.WsPath);
+        foreach (var setting in cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera))
+        {
+            var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
+            camera.Initialize(new CommandArgs(setting.Arguments));
+            _cameras.Add(camera);
+            Logger.Info($"Camera {camera.CameraId}: {setting.DeviceName} ({camera.GetName})");
+        }
+
+        var moverSettings = new SampleMoverSettings(workspace.PropertiesFilePath, workspace.WsPath);
+        var mover = moverSettings.Settings.SelectedMover;
+        mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
+    }
+
+    public RuntimeSettings Settings { get; }
+
+    public IMeasurementSettings MeasurementSettings => _measurementSettings;
+
+    public string WorkspacePath => _workspace.WsPath;
+
+    public RecordMode RecordMode => RecordMode.Continuous;
+
+    public int CommandPort => _commandServer.Port;
+
+    public int EventPort => _eventServer.Port;
+
+    public void Start()
+    {
+        _eventServer = new LineServer(Settings.EventPort);
+        _commandServer = new LineServer(Settings.CommandPort, (line, client) => HandleLine(line, client));
+        SendEvent(CodedMessage.BreezeRuntimeStarted, "Runtime started");
+    }
+
+    public ICamera GetCamera(int? cameraId) =>
+        _cameras.FirstOrDefault(camera => camera.CameraId == (cameraId ?? 0))
+        ?? throw new CodedException(CodedMessage.GeneralCommandError, $"No camera with id {cameraId}");
+
+    public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress)
+    {
+        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera), progress, ReferenceHandler.ReferenceAction.Take);
+        GetApi(camera.CameraId).ReferenceHandler.SetDarkReference(new DarkReference(frames), camera.CameraId);
+    }
+
+    public void SendEvent(string message, string eventName = "InitializationEvent", int eventCode = 6001, bool shouldLog = true)
+    {
+        if (shouldLog)
+        {
+            Logger.Info($"{eventName} ({eventCode}): {message}");
+        }
+
+        _eventServer?.Send(JsonConvert.SerializeObject(new { Name = eventName, Code = eventCode, Message = message }));
+    }
+
+    private void SendEvent(CodedMessage codedMessage, string message, bool shouldLog = true) =>
+        SendEvent(message ?? codedMessage.Message, codedMessage.Name, codedMessage.Code, shouldLog);
+
+    private void InitializeMotor(CommandArgs args, string deviceName)
+    {
+        if (_motors.FindExistingInstance(deviceName) != null)
+        {
+            return;
+        }
+
+        var motor = DeviceTable.CreateMotor(deviceName);
+        motor.Initialize(args);
+        motor.EventBus = (type, json) => SendEvent(json, type, CodedMessage.MotorRuntimeEvent.Code, false);
+        motor.StartEventPublication();
+        _motors[deviceName] = motor;
+    }
+
+    private void HandleLine(string line, LineClient client)
+    {
+        object id = null;
+        try
+        {
+            var args = new CommandArgs(line, client, e => SendError(client, id, e), BreezeProgressImpl.CreateEmpty());
+            id = args.GetValueOrNull("Id");
+            var result = Execute(args.GetValueOrThrowException("Command"), args);
+            client.Send(JsonConvert.SerializeObject(new { Id = id, Success = true, Result = result }));
+        }
+        catch (Exception e)
+        {
+            SendError(client, id, e);
+        }
+    }
+
+    private void SendError(LineClient client, object id, Exception exception)
+    {
+        Logger.Error(exception);
+        var message = exception switch
+        {
+            CodedException coded => coded.CodedMessage,
+            BreezeLicense.LicenseException => new CodedMessage(CodedMessage.InvalidLicense, exception.Message),
+            _ => new CodedMessage(CodedMessage.GeneralCommandError, exception.Message)
+        };
+        client.Send(JsonConvert.SerializeObject(new { Id = id, Success = false, Error = new { message.Name, message.Code, message.Message } }));
+    }
+
+    private object Execute(string command, CommandArgs args)
+    {
+        var camera = GetCamera(args.GetValueInt("CameraId", 0));
+        switch (command)
+        {
+            case "LoadWorkflow":
+                return LoadWorkflow(camera, args);
+            case "TakeDarkReference":
+                TakeAndSetDarkReference(camera, args.ProgressManager);
+                return null;
+            case "TakeWhiteReference":
+                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera), args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
+                GetApi(camera.CameraId).ReferenceHandler.SetWhiteReference(new WhiteReference(frames), camera.CameraId);
+                return null;
+            case "StartPrediction":
+                StartPrediction(camera, args);
+                return null;
+            case "StopPrediction":
+                StopPrediction();
+                return null;
+            case "GetProperty":
+                return GetProperties(camera, args.GetValueOrNull("Name"));
+            case "SetProperty":
+                var (property, value) = args.GetPropertyValue(camera);
+                var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                property.SetValue(camera, type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
+                return property.GetValue(camera);
+            case "GetAvailableDevices":
+                return DeviceTable.GetAvailableDevices(args.GetValueOrThrowException("DeviceName"), args);
+            case "Train":
+                return new TrainHandler(JsonConvert.DeserializeObject<TrainCommand>(args.JsonLine)).Perform(args.ProgressManager, BreezeRuntimeUtil.GetVersionStr());
+            case "MoveMotor":
+                var motor = _motors.TryGetValue(args.GetValueOrThrowException("DeviceName"), out var found) ? found : throw new MotorNotFoundException(args.GetValue("DeviceName"));
+                motor.Move(args.GetValueFloat("Destination"), args.GetValue("DriveMode", "Absolute").ToEnum(MotorDriveMode.Absolute),
+                    args.GetValue("Direction", "Forward").ToEnum(MotorDirection.Forward), args.GetValueFloat("Speed", 10f), new Time.Seconds(args.GetValueInt("TimeOut", 30)));
+                return motor.Position;
+            default:
+                throw new CodedException(CodedMessage.GeneralCommandError, $"Unknown command: {command}");
+        }
+    }
+
+    private BreezeApi GetApi(int cameraId)
+    {
+        lock (_apis)
+        {
+            if (!_apis.TryGetValue(cameraId, out var api))
+            {
+                api = new BreezeApi(new BreezeLicense(), e => SendEvent(CodedMessage.GeneralError, e.Message), evaluation => OnObjectFound(cameraId, evaluation))
+                {
+                    ReferenceHandler = new ReferenceHandler(_measurementSettings)
+                };
+                _apis[cameraId] = api;
+            }
+
+            return api;
+        }
+    }
+
+    private string LoadWorkflow(ICamera camera, CommandArgs args)
+    {
+        var filePath = Path.Combine(_workspace.WsPath, args.GetValueOrThrowException("FilePath"));
+        var command = JsonConvert.DeserializeObject<LoadWorkflowCommand>(args.JsonLine);
+        var info = new WorkflowInfo(camera, command, _motors);
+        var workflow = GetApi(camera.CameraId).LoadWorkflow(filePath, info, info.FieldOfView.Value, info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
+        return workflow.Name;
+    }
+
+    private void StartPrediction(ICamera camera, CommandArgs args)
+    {
+        var api = GetApi(camera.CameraId);
+        if (Interlocked.CompareExchange(ref _predictingCameraId, camera.CameraId, -1) != -1)
+        {
+            throw new CodedException(CodedMessage.GeneralCommandError, "Prediction is already running");
+        }
+
+        _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => api.PredictFrame(frame),
+            () => api.StopAndWaitUntilFinished(true), e => SendEvent(CodedMessage.GeneralError, e.Message));
+    }
+
+    private void StopPrediction()
+    {
+        var cameraId = Interlocked.Exchange(ref _predictingCameraId, -1);
+        if (cameraId >= 0)
+        {
+            _reader.StopReadFrames();
+        }
+    }
+
+    private void OnObjectFound(int cameraId, WorkflowEvaluation evaluation)
+    {
+        var api = _apis[cameraId];
+        evaluation.RootSample.ForEachSample(evaluation.Workflow.SegmentationLevel, api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
+            SendEvent(CodedMessage.PredictionObject, new PredictionObject(cameraId, sample, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, isChild).ToJson(), false));
+    }
+
+    private static object GetProperties(ICamera camera, string name)
+    {
+        if (name != null)
+        {
+            return PropertyFinder.FindProperty(camera, property => property.Name == name, name).GetValue(camera);
+        }
+
+        var properties = new SortedDictionary<string, object>();
+        foreach (var property in camera.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
+        {
+            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            if (type.IsPrimitive || type.IsEnum || type == typeof(string))
+            {
+                try
+                {
+                    properties[property.Name] = property.GetValue(camera);
+                }
+                catch (Exception e) when (e.InnerException is NotSupportedException or NotImplementedException)
+                {
+                    // The camera does not offer this property.
+                }
+            }
+        }
+
+        return properties;
+    }
+
+    public void Dispose()
+    {
+        StopPrediction();
+        _commandServer?.Dispose();
+        _eventServer?.Dispose();
+        foreach (var api in _apis.Values)
+        {
+            api.Dispose();
+        }
+
+        foreach (var camera in _cameras.OfType<IDisposable>())
+        {
+            camera.Dispose();
+        }
+
+        _motors.Dispose();
+    }
+}
