@@ -7,7 +7,7 @@ using zalnetia;
 
 public class FTIRCameraManagerHolder
 {
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
     private static readonly Lock Lock = new();
     private static FTIRCameraManagerHolder _instance = null;
     

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Channels;
 using zalnetia;
 using Jallavia.Breeze.Api.ErrorHandling;
-using Jallavia.Breeze.Api.Execution.Commands.Progress;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;

@@ -1,18 +1,17 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using zalnetia;
-using zalnetia.ZalneTiaCalibration;
-using zalnetia.ZalneTiaPostProcessing.Images;
 using NLog;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util.Extensions;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
-using Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
+using static Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Hardware.ZalneTia;
 using Time = Jallavia.Hardware.Device.Util.Time;
+using Camera = Jallavia.Hardware.Device.Devices.Cameras.Camera;
 
 namespace Jallavia.Hardware.ZalneTia;
 
@@ -545,6 +544,23 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
     /// Only Reflectivity1 to Reflectivity4 map to a target. Any other mode returns null, which
     /// means a normal capture.
     /// </summary>
+    /// <summary>
+    /// A sensor takes part when it is active, connected and its camera is among the scan's
+    /// cameras. A reference-target mode captures only with the Telops sensors. Cancellation is
+    /// checked before each decision.
+    /// </summary>
+    private bool ShouldActiveSensor(Sensor sensor, string mode, IReadOnlyList<int> cameraIds, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (GetReferenceTarget(mode) != null && sensor is not (Sensor.LWIR or Sensor.MWIR))
+        {
+            return false;
+        }
+
+        return _activeSensors.Contains(sensor) && _sensorToId.TryGetValue(sensor, out var id) && id >= 0 &&
+               cameraIds.Contains(id);
+    }
+
     private static ZalneTiaTelopsCamera.ReferenceTarget? GetReferenceTarget(ReadOnlySpan<char> mode)
     {
         return mode switch

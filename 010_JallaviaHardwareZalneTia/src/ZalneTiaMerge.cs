@@ -20,7 +20,7 @@ namespace Jallavia.Hardware.ZalneTia;
 
 public static class ZalneTiaMerge
 {
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
     private sealed class MergeRequest
     {
         public required string VnirFile { get; init; }
@@ -71,7 +71,7 @@ public static class ZalneTiaMerge
         pp.setConfigFile(processingConfigFile, out errorCode);
         // setConfigFile, addProcessingInputs and initializeAll report success with a positive
         // code, so zero counts as failure here. startProcessImages is checked for negative values
-        // and wait is checked against ZALNETIA_RET_OK instead.
+        // and wait is checked against ZALNETIA_PPSDK_OK instead.
         if (errorCode <= 0)
         {
             throw new CodedException(CodedMessage.ZalneTiaPpSdkError,
@@ -144,8 +144,8 @@ public static class ZalneTiaMerge
             LineProfilerFile = lineProfilerFile,
             SwirFile = swir.RawFile.File,
             SwirReflectanceTargetFile = swir.WhiteReference.File,
-            VnirFile = vnir.RawFile.File,
-            VnirReflectanceTargetFile = vnir.WhiteReference.File,
+            VnirFile = vnir?.RawFile.File,
+            VnirReflectanceTargetFile = vnir?.WhiteReference.File,
             LwirFiles = CreateAndGetTelopsReflectionFilesFromRadiance(lwir),
             MwirFiles = CreateAndGetTelopsReflectionFilesFromRadiance(mwir),
             ProcessingConfigFile = processingConfigFile,
@@ -153,7 +153,7 @@ public static class ZalneTiaMerge
             OutputFile = outputFile,
             ReferenceReflectanceFile = refReflectanceFile,
             VnirStartFrameReflectanceTarget = 0,
-            VnirEndFrameReflectanceTarget = (uint)(vnir.WhiteReference.Frames.Count - 1),
+            VnirEndFrameReflectanceTarget = vnir == null ? 0 : (uint)(vnir.WhiteReference.Frames.Count - 1),
             SwirStartFrameReflectanceTarget = 0,
             SwirEndFrameReflectanceTarget = (uint)(swir.WhiteReference.Frames.Count - 1),
             PrintDebugInfo = true
@@ -166,7 +166,7 @@ public static class ZalneTiaMerge
             using (input)
             {
                 PrintProcessingInput(imageId, input);
-                pp.addProcessingInputs(imageId, input, ref errorCode);
+                pp.addProcessingInputs(imageId, input, out errorCode);
                 if (errorCode <= 0)
                 {
                     throw new CodedException(CodedMessage.ZalneTiaPpSdkError,
@@ -177,7 +177,7 @@ public static class ZalneTiaMerge
 
         progress.InfoText = "Initializing processing...";
         Logger.Debug("Initializing processing...");
-        using var info = pp.initializeAll(ref errorCode);
+        using var info = pp.initializeAll(out errorCode);
         if (errorCode <= 0)
         {
             throw new CodedException(CodedMessage.ZalneTiaPpSdkError,
@@ -208,7 +208,7 @@ public static class ZalneTiaMerge
         // wait gives the final result. A successful start does not mean the batch succeeded.
         returnCode = pp.wait();
 
-        if (returnCode != ReturnCode_e.ZALNETIA_RET_OK)
+        if (returnCode != ReturnCode_e.ZALNETIA_PPSDK_OK)
         {
             throw new CodedException(CodedMessage.ZalneTiaPpSdkError,
                 $"Batch processing failed: {pp.getMessage(returnCode)}. Refer to the Runtime console output for details.");
@@ -228,7 +228,7 @@ public static class ZalneTiaMerge
 
         outputMeasurement.MetaDataProperties.Add("Frames", info.number_of_frames);
         outputMeasurement.MetaDataProperties.Add("PixelsPerLine", info.spatial_size);
-        outputMeasurement.MetaDataProperties.Add("Wavelength", info.spatial_size);
+        outputMeasurement.MetaDataProperties.Add("Wavelength", info.spectral_size);
 
         float fieldOfView = swir.MetaDataProperties.GetNumberFloat("FieldOfView");
         outputMeasurement.MetaDataProperties.Add("FieldOfView", fieldOfView);
@@ -428,19 +428,23 @@ public static class ZalneTiaMerge
 
     /// <summary>
     /// This is evaluated lazily, so each input is built only as the caller asks for it. Image ids
-    /// are VNIR, SWIR, then MWIR_1..n and LWIR_1..n in list order. Telops inputs carry only an
-    /// image file because they are already converted to reflectance.
+    /// are VNIR (when there is a VNIR measurement), SWIR, then MWIR_1..n and LWIR_1..n in list
+    /// order. Telops inputs carry only an image file because they are already converted to
+    /// reflectance.
     /// </summary>
     private static IEnumerable<NamedProcessingInput> CreateProcessingInputs(MergeRequest request)
     {
-        yield return new NamedProcessingInput(
-            "VNIR",
-            CreateReflectanceInput(
-                request.VnirFile,
-                request.VnirReflectanceTargetFile,
-                request.ReferenceReflectanceFile,
-                request.VnirStartFrameReflectanceTarget,
-                request.VnirEndFrameReflectanceTarget));
+        if (request.VnirFile != null)
+        {
+            yield return new NamedProcessingInput(
+                "VNIR",
+                CreateReflectanceInput(
+                    request.VnirFile,
+                    request.VnirReflectanceTargetFile,
+                    request.ReferenceReflectanceFile,
+                    request.VnirStartFrameReflectanceTarget,
+                    request.VnirEndFrameReflectanceTarget));
+        }
 
         yield return new NamedProcessingInput(
             "SWIR",

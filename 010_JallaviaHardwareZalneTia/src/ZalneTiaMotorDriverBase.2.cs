@@ -1,4 +1,3 @@
-using ZalneTiaCSharpLibrary;
 using NLog;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Motors;
@@ -137,7 +136,7 @@ namespace Jallavia.Hardware.ZalneTia
 
         public int Instances => _activeInstanceCount;
 
-        public override (float upToMaxSpeedMilliMeter, float upToStopMilliMeter) CalcDistance(float scanningSpeed)
+        public override (float decellerate, float accelerate) CalcDistance(float scanningSpeed)
         {
             return StageWrapper.CalcDistance(scanningSpeed);
         }

@@ -34,7 +34,7 @@ namespace Jallavia.Hardware.ZalneTia
 
             // Position reads reach the hardware at most once per 25 interval and reuse the cached
             // value in between.
-            _throttledPosition = new ThrottledValue<float>(ReadHardwarePosition, interval: 25);
+            _throttledPosition = new ThrottledValue<float>(ReadHardwarePosition, expiryMs: 25);
 
             // Turns on the periodic checker that IsSpeedReached reads from.
             _stage.setPeriodicMovementCheckRequired(true);

@@ -17,9 +17,9 @@ using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Diagnostic;
-using Jallavia.Hardware.Device.Sockets;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Extensions;
+
+using Camera = Jallavia.Hardware.Device.Devices.Cameras.Camera;
 
 namespace Jallavia.Hardware.ZalneTia;
 
@@ -47,8 +47,8 @@ public class ZalneTiaTelopsCamera : Camera
     private int _imageHeight = 255;
     private string _waveLengths = "";
     private string _deviceType;
-    private Logger _logger = Logger;
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+    private NLog.Logger _logger = Logger;
+    private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
     private readonly Dictionary<ReferenceTarget, string> _referenceTargetFiles = new();
     private float _maxSignal = 1f;
     private string _snapShotScFilePath = "";

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using ZalneTiaCoreScannerTableMotor;
+using static Jallavia.Hardware.ZalneTia.ZalneTiaCoreScannerTableMotor;
 
 namespace Jallavia.Hardware.ZalneTia.Test
 {
