@@ -141,6 +141,9 @@ public class ZennoriaAlliedVisionCamera(IRuntime runtime) : AlliedVisionCamera(r
         // ConnectedCamera and SerialNo.
         base.Initialize(arguments);
         ConfigureWithUserDataFromCamera();
+        // The base class sets the RGB bands before the calibration and the ROI height are applied,
+        // so they are set again from the calibrated wavelengths.
+        SetRgbBands();
     }
 
     private void ConfigureWithUserDataFromCamera()
@@ -179,7 +182,7 @@ public class ZennoriaAlliedVisionCamera(IRuntime runtime) : AlliedVisionCamera(r
 
         }
 
-        RgbBands = RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths))
+        RgbBands = Jallavia.Breeze.Api.Util.Type.RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths))
             .ToCommaSeparatedString();
     }
 

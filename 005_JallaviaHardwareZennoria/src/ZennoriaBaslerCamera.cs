@@ -105,7 +105,7 @@ public class ZennoriaBaslerCamera(IRuntime runtime) : BaslerCamera(runtime), ICa
         // ImageHeight.
         BinningSpectral = _imagerData.SpectralBinning;
 
-        RgbBands = RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths))
+        RgbBands = Jallavia.Breeze.Api.Util.Type.RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths))
             .ToCommaSeparatedString();
     }
 }

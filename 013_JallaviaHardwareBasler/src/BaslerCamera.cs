@@ -229,7 +229,7 @@ namespace Jallavia.Hardware.Basler
                         // If PixelData is not a byte array, copy is null and that null is still
                         // passed on to the DataBuffer.
                         var copy = grabResult.PixelData as byte[];
-                        OnFrameCallback.OnFrame(new DataBuffer(ref copy), triggerTicks, grabResult.ImageNumber);
+                        OnFrameCallback.OnFrame(new DataBuffer(in copy), triggerTicks, grabResult.ImageNumber);
                     }
                 }
             }
