@@ -4,7 +4,6 @@ using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Hardware.Util.Log;
 using NLog;
 using Math = System.Math;
 
@@ -419,7 +418,10 @@ public class RgbUsbCamera : Camera, ICameraDevice
         {
             var step = mat.Step();
             var beg = (byte*)mat.Data;
-            var ptr = beg + (row * step);
+            // The camera frame has the full width, so the ROI starts at _startOffset; the
+            // reference frames are built at the ROI width and start at column 0.
+            var first = ReferenceEquals(mat, _dataFrame) ? _startOffset : 0;
+            var ptr = beg + (row * step) + first * sizeof(Vec3b);
 
             fixed (byte* ptr2 = _result.Data)
             {
