@@ -350,23 +350,25 @@ public class TeledyneCamera : Camera, ICameraDevice
 
             if (_isBayer)
             {
+                using var rawMat = Mat.FromPixelData(_frameHeight, _imageWidth, _is12Bit ? MatType.CV_16UC1 : MatType.CV_8UC1, pAddress);
+                using var matRGB = new Mat();
+
+                // Converts the Bayer pattern into a standard BGR image.
+                Cv2.CvtColor(rawMat, matRGB, ColorConversionCodes.BayerBG2BGR);
+                var step = matRGB.Step();
+
                 if (IsSnapShot)
                 {
-                    using var rawMat = Mat.FromPixelData(_frameHeight, _imageWidth, _is12Bit ? MatType.CV_16UC1 : MatType.CV_8UC1, pAddress);
-                    using var matRGB = new Mat();
-
-                    // Converts the Bayer pattern into a standard BGR image.
-                    Cv2.CvtColor(rawMat, matRGB, ColorConversionCodes.BayerBG2BGR);
-                    matRGB.Step();
-
                     for (int linenum = 0; linenum < _frameHeight; linenum++)
                     {
+                        ReadBgrRowToBands(matRGB, linenum, step);
                         if (!OnFrameCallback.OnFrame(_frameBuffer, timestamp, FrameNumber++, 0, temperature))
                             return;
                     }
                 }
                 else
                 {
+                    ReadBgrRowToBands(matRGB, 0, step);
                     OnFrameCallback.OnFrame(_frameBuffer, timestamp, FrameNumber++, 0, temperature);
                 }
             }
@@ -385,6 +387,23 @@ public class TeledyneCamera : Camera, ICameraDevice
                         break;
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// Splits one row of the demosaiced BGR image into three band planes of _lineBytes each, in the
+    /// order blue, green, red.
+    /// </summary>
+    private unsafe void ReadBgrRowToBands(Mat bgr, int row, long step)
+    {
+        var bytesPerSample = _lineBytes / _imageWidth;
+        var src = (byte*)bgr.Data + row * step;
+        fixed (byte* dst = _frameBuffer.Data)
+        {
+            for (int x = 0; x < _imageWidth; x++)
+                for (int band = 0; band < 3; band++)
+                    for (int b = 0; b < bytesPerSample; b++)
+                        dst[band * _lineBytes + x * bytesPerSample + b] = src[(x * 3 + band) * bytesPerSample + b];
         }
     }
 
