@@ -1,5 +1,6 @@
 using DorleMex.Peak.API.Core;
 using DorleMex.Peak.API.Exceptions;
+using Buffer = DorleMex.Peak.API.Core.Buffer;
 
 namespace DorleMex.Peak.API
 {

@@ -98,7 +98,7 @@ public class IDSCamera : Camera, ICameraDevice
         var reconnectSuccess = false;
         try
         {
-            reconnectSuccess = _nodeMapService.GetValueBool("IsReconnectEnabled");
+            reconnectSuccess = _nodeMapService.GetValueBool("ReconnectEnable");
         }
         catch (Exception e)
         {
@@ -362,28 +362,21 @@ public class IDSCamera : Camera, ICameraDevice
 
     public static CameraTypeItem[] GetAvailableDevices(CommandArgs _)
     {
-        try
-        {
-            using var closer = DeviceManagerHolder.GetInstance();
-            var knownDeviceList = closer.DeviceManager.Devices();
+        // Disposing the holder closes the library on every path once no camera holds it, so
+        // listing devices neither leaves it open nor closes it under an open camera.
+        using var closer = DeviceManagerHolder.GetInstance();
+        var knownDeviceList = closer.DeviceManager.Devices();
 
-            // Entries are deduplicated by serial number. Double quotes in the display name are
-            // replaced with apostrophes so the listed string stays quotable.
-            return knownDeviceList.Select(deviceDescriptor =>
-                {
-                    string deviceName = deviceDescriptor.ParentInterface().DisplayName();
-                    string serialNumber = deviceDescriptor.SerialNumber();
-                    return (deviceName, serialNumber);
-                }).DistinctBy(ds => ds.serialNumber)
-                .Select(ds => $"{ds.deviceName.Replace('"', '\'')} S/N: {ds.serialNumber}")
-                .Select(s => new CameraTypeItem(s)).ToArray();
-        }
-        finally
-        {
-            // The library is closed on every path, including exceptions, because listing devices
-            // must not leave it open.
-            Library.Close();
-        }
+        // Entries are deduplicated by serial number. Double quotes in the display name are
+        // replaced with apostrophes so the listed string stays quotable.
+        return knownDeviceList.Select(deviceDescriptor =>
+            {
+                string deviceName = deviceDescriptor.ParentInterface().DisplayName();
+                string serialNumber = deviceDescriptor.SerialNumber();
+                return (deviceName, serialNumber);
+            }).DistinctBy(ds => ds.serialNumber)
+            .Select(ds => $"{ds.deviceName.Replace('"', '\'')} S/N: {ds.serialNumber}")
+            .Select(s => new CameraTypeItem(s)).ToArray();
     }
 
     public StateType State { get; set; }
@@ -446,7 +439,7 @@ public class IDSCamera : Camera, ICameraDevice
         catch (Exception e)
         {
             Logger.Warn(e, "Failed to reinitialize IDS peak");
-            throw new CodedException(CodedMessage.IDSError, e);
+            throw new CodedException(CodedMessage.IDSError, e.Message, e);
         }
     }
 

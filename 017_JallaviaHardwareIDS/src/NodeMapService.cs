@@ -2,7 +2,7 @@ using DorleMex.Peak.API.Core.Nodes;
 using NLog;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Hardware.Device.Devices.Cameras;
-using Jallavia.Hardware.Device.Devices.Cameras.Camera;
+using static Jallavia.Hardware.Device.Devices.Cameras.Camera;
 using Exception = System.Exception;
 using Math = System.Math;
 
