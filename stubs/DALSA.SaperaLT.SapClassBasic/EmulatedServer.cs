@@ -16,7 +16,7 @@ internal sealed class EmulatedServer
             ["DeviceScanType"] = 1, ["PixelFormat"] = "Mono8", ["PixelSize"] = 8.0,
             ["Width"] = 256, ["Height"] = 1, ["SensorHeight"] = 1,
             ["AcquisitionLineRate"] = 2000.0,
-            ["DeviceModelName"] = "Linea M256", ["DeviceSerialNumber"] = "LM0001", ["DeviceUserID"] = "",
+            ["DeviceModelName"] = "Linea M256", ["DeviceSerialNumber"] = "LM0001",
         }),
         new("Genie_Color_1", new Dictionary<string, object>
         {
