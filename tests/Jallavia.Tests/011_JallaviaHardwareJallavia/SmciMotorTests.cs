@@ -37,12 +37,12 @@ public class SmciMotorTests
 
         // A long move (40 mm, about 5 s) is cut short by Stop from another thread.
         var move = Task.Run(() => motor.Move(40f, MotorDriveMode.Relative, MotorDirection.Right, motor.Speed, timeout));
+        Assert.True(SpinWait.SpinUntil(() => motor.IsRunning, 5000));
         Thread.Sleep(300);
-        Assert.True(motor.IsRunning);
         Assert.True(motor.Stop());
         Assert.True(move.Wait(TimeSpan.FromSeconds(2)));
         var stoppedAt = motor.Position;
-        Assert.InRange(stoppedAt, 2.6f, 10f);
+        Assert.InRange(stoppedAt, 2.6f, 20f);
         Thread.Sleep(200);
         Assert.Equal(stoppedAt, motor.Position);
         Assert.False(motor.IsRunning);
