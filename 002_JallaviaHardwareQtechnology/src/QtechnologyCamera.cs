@@ -39,9 +39,10 @@ public class QtechnologyCamera : Camera, ICameraDevice
 
     public override bool HasIGenSettings => true;
     /// <summary>
-    /// Each entry as key=value, joined by semicolons, e.g. "Spatial Binning=Failed to set ...".
+    /// Sets the base Warnings to each entry as key=value, joined by semicolons, e.g. "Spatial
+    /// Binning=Failed to set ...".
     /// </summary>
-    public string Warnings => string.Join(";", _listOfWarning.Select(kv => kv.Key + "=" + kv.Value));
+    private void PublishWarnings() => Warnings = string.Join(";", _listOfWarning.Select(kv => kv.Key + "=" + kv.Value));
 
     public override int BinningSpatial
     {
@@ -51,6 +52,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
             _qtechnologyClient.SetBinningHorizontal(value);
             // A successful set clears the warning Initialize may have recorded.
             _listOfWarning.Remove("Spatial Binning");
+            PublishWarnings();
         }
     }
     public override int BinningSpectral
@@ -60,6 +62,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
         {
             _qtechnologyClient.SetBinningVertical(value);
             _listOfWarning.Remove("Spectral Binning");
+            PublishWarnings();
         }
     }
 
@@ -80,7 +83,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
     public override float FrameRate
     {
         get => _qtechnologyClient.GetFramerate();
-        set => _qtechnologyClient.SetFramerate((int)value);
+        set => _qtechnologyClient.SetFramerate(value);
     }
 
     public override string SpectralROI
@@ -107,7 +110,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
 
             // RGB bands are rebuilt because the band count and wavelengths change with the
             // selection.
-            RgbBands = RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths)).ToCommaSeparatedString();
+            RgbBands = Jallavia.Breeze.Api.Util.Type.RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths)).ToCommaSeparatedString();
         }
     }
     public override string AllWavelengths => string.Join(";", _allWaveLengthsList);
@@ -177,7 +180,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
 
         try
         {
-            if (QtechnologyClient.VerifyCamera(host, args.ProgressManager.Token))
+            if (QtechnologyClient.VerifyCamera(host, args.ProgressManager?.Token ?? CancellationToken.None))
                 return new[] { new CameraTypeItem("Oculus") };
         }
         catch (Exception e)
@@ -232,6 +235,7 @@ public class QtechnologyCamera : Camera, ICameraDevice
 
         if (BinningSpectral != spectral)
             _listOfWarning.Add("Spectral Binning", "Failed to set Spectral Binning (Vertical)");
+        PublishWarnings();
 
 
         // Default of 40 frames skipped at each capture start.
