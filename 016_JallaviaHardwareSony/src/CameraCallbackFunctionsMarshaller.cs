@@ -9,35 +9,57 @@ namespace Jallavia.Hardware.Sony;
 /// Free and no managed conversion back.
 /// </summary>
 [CustomMarshaller(typeof(CameraCallbackFunctions), MarshalMode.ManagedToUnmanagedIn, typeof(CameraCallbackFunctionsMarshaller))]
-internal static class CameraCallbackFunctionsMarshaller
+internal static unsafe class CameraCallbackFunctionsMarshaller
 {
 	/// <summary>
-	/// The instance argument is ignored: every pointer comes from static delegate members, so all
-	/// instances marshal to the same table. Those statics must stay referenced for as long as
-	/// native code may call back, because a function pointer does not keep its delegate alive.
+	/// One delegate per callback, held for the life of the process: native code keeps the function
+	/// pointers made from them, and a pointer does not keep its delegate alive.
+	/// </summary>
+	private static readonly CameraCallbackFunctions.OnConnectedCallback OnConnectedCbDelegate = CameraCallbackFunctions.OnConnectedCb;
+	private static readonly CameraCallbackFunctions.OnDisconnectedCallback OnDisconnectedCbDelegate = CameraCallbackFunctions.OnDisconnectedCb;
+	private static readonly CameraCallbackFunctions.OnPropertyChangedCallback OnPropertyChangedCbDelegate = CameraCallbackFunctions.OnPropertyChangedCb;
+	private static readonly CameraCallbackFunctions.OnLvPropertyChangedCallback OnLvPropertyChangedCbDelegate = CameraCallbackFunctions.OnLvPropertyChangedCb;
+	private static readonly CameraCallbackFunctions.OnCompleteDownloadCallback OnCompleteDownloadCbDelegate = CameraCallbackFunctions.OnCompleteDownloadCb;
+	private static readonly CameraCallbackFunctions.OnWarningCallback OnWarningCbDelegate = CameraCallbackFunctions.OnWarningCb;
+	private static readonly CameraCallbackFunctions.OnWarningExtCallback OnWarningExtCbDelegate = CameraCallbackFunctions.OnWarningExtCb;
+	private static readonly CameraCallbackFunctions.OnErrorCallback OnErrorCbDelegate = CameraCallbackFunctions.OnErrorCb;
+	private static readonly CameraCallbackFunctions.OnPropertyChangedCodesCallback OnPropertyChangedCodesCbDelegate = CameraCallbackFunctions.OnPropertyChangedCodesCb;
+	private static readonly CameraCallbackFunctions.OnLvPropertyChangedCodesCallback OnLvPropertyChangedCodesCbDelegate = CameraCallbackFunctions.OnLvPropertyChangedCodesCb;
+	private static readonly CameraCallbackFunctions.OnNotifyContentsTransferCallback OnNotifyContentsTransferCbDelegate = CameraCallbackFunctions.OnNotifyContentsTransferCb;
+	private static readonly CameraCallbackFunctions.OnNotifyFTPTransferResultCallback OnNotifyFTPTransferResultCbDelegate = CameraCallbackFunctions.OnNotifyFTPTransferResultCb;
+	private static readonly CameraCallbackFunctions.OnNotifyRemoteTransferResult1Callback OnNotifyRemoteTransferResult1CbDelegate = CameraCallbackFunctions.OnNotifyRemoteTransferResult1Cb;
+	private static readonly CameraCallbackFunctions.OnNotifyRemoteTransferResult2Callback OnNotifyRemoteTransferResult2CbDelegate = CameraCallbackFunctions.OnNotifyRemoteTransferResult2Cb;
+	private static readonly CameraCallbackFunctions.OnNotifyRemoteTransferContentsListChangedCallback OnNotifyRemoteTransferContentsListChangedCbDelegate = CameraCallbackFunctions.OnNotifyRemoteTransferContentsListChangedCb;
+	private static readonly CameraCallbackFunctions.OnReceivePlaybackTimeCodeCallback OnReceivePlaybackTimeCodeCbDelegate = CameraCallbackFunctions.OnReceivePlaybackTimeCodeCb;
+	private static readonly CameraCallbackFunctions.OnReceivePlaybackDataCallback OnReceivePlaybackDataCbDelegate = CameraCallbackFunctions.OnReceivePlaybackDataCb;
+	private static readonly CameraCallbackFunctions.OnNotifyRemoteFirmwareUpdateResultCallback OnNotifyRemoteFirmwareUpdateResultCbDelegate = CameraCallbackFunctions.OnNotifyRemoteFirmwareUpdateResultCb;
+
+	/// <summary>
+	/// The instance argument is ignored: every pointer comes from the static delegate fields above,
+	/// so all instances marshal to the same table.
 	/// </summary>
 	public static CameraCallbackFunctionsUnmanaged ConvertToUnmanaged(CameraCallbackFunctions c)
 	{
 		return new()
 		{
-			onConnectedCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnConnectedCallback>(CameraCallbackFunctions.OnConnectedCb),
-			onDisconnectedCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnDisconnectedCallback>(CameraCallbackFunctions.OnDisconnectedCb),
-			onPropertyChangedCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnPropertyChangedCallback>(CameraCallbackFunctions.OnPropertyChangedCb),
-			onLvPropertyChangedCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnLvPropertyChangedCallback>(CameraCallbackFunctions.OnLvPropertyChangedCb),
-			onCompleteDownloadCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnCompleteDownloadCallback>(CameraCallbackFunctions.OnCompleteDownloadCb),
-			onWarningCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnWarningCallback>(CameraCallbackFunctions.OnWarningCb),
-			onWarningExtCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnWarningExtCallback>(CameraCallbackFunctions.OnWarningExtCb),
-			onErrorCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnErrorCallback>(CameraCallbackFunctions.OnErrorCb),
-			onPropertyChangedCodesCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnPropertyChangedCodesCallback>(CameraCallbackFunctions.OnPropertyChangedCodesCb),
-			onLvPropertyChangedCodesCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnLvPropertyChangedCodesCallback>(CameraCallbackFunctions.OnLvPropertyChangedCodesCb),
-			onNotifyContentsTransferCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyContentsTransferCallback>(CameraCallbackFunctions.OnNotifyContentsTransferCb),
-			onNotifyFTPTransferResultCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyFTPTransferResultCallback>(CameraCallbackFunctions.OnNotifyFTPTransferResultCb),
-			onNotifyRemoteTransferResult1Cb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyRemoteTransferResult1Callback>(CameraCallbackFunctions.OnNotifyRemoteTransferResult1Cb),
-			onNotifyRemoteTransferResult2Cb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyRemoteTransferResult2Callback>(CameraCallbackFunctions.OnNotifyRemoteTransferResult2Cb),
-			onNotifyRemoteTransferContentsListChangedCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyRemoteTransferContentsListChangedCallback>(CameraCallbackFunctions.OnNotifyRemoteTransferContentsListChangedCb),
-			onReceivePlaybackTimeCodeCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnReceivePlaybackTimeCodeCallback>(CameraCallbackFunctions.OnReceivePlaybackTimeCodeCb),
-			onReceivePlaybackDataCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnReceivePlaybackDataCallback>(CameraCallbackFunctions.OnReceivePlaybackDataCb),
-			onNotifyRemoteFirmwareUpdateResultCb = Marshal.GetFunctionPointerForDelegate<CameraCallbackFunctions.OnNotifyRemoteFirmwareUpdateResultCallback>(CameraCallbackFunctions.OnNotifyRemoteFirmwareUpdateResultCb)
+			onConnectedCb = Marshal.GetFunctionPointerForDelegate(OnConnectedCbDelegate),
+			onDisconnectedCb = Marshal.GetFunctionPointerForDelegate(OnDisconnectedCbDelegate),
+			onPropertyChangedCb = Marshal.GetFunctionPointerForDelegate(OnPropertyChangedCbDelegate),
+			onLvPropertyChangedCb = Marshal.GetFunctionPointerForDelegate(OnLvPropertyChangedCbDelegate),
+			onCompleteDownloadCb = Marshal.GetFunctionPointerForDelegate(OnCompleteDownloadCbDelegate),
+			onWarningCb = Marshal.GetFunctionPointerForDelegate(OnWarningCbDelegate),
+			onWarningExtCb = Marshal.GetFunctionPointerForDelegate(OnWarningExtCbDelegate),
+			onErrorCb = Marshal.GetFunctionPointerForDelegate(OnErrorCbDelegate),
+			onPropertyChangedCodesCb = Marshal.GetFunctionPointerForDelegate(OnPropertyChangedCodesCbDelegate),
+			onLvPropertyChangedCodesCb = Marshal.GetFunctionPointerForDelegate(OnLvPropertyChangedCodesCbDelegate),
+			onNotifyContentsTransferCb = Marshal.GetFunctionPointerForDelegate(OnNotifyContentsTransferCbDelegate),
+			onNotifyFTPTransferResultCb = Marshal.GetFunctionPointerForDelegate(OnNotifyFTPTransferResultCbDelegate),
+			onNotifyRemoteTransferResult1Cb = Marshal.GetFunctionPointerForDelegate(OnNotifyRemoteTransferResult1CbDelegate),
+			onNotifyRemoteTransferResult2Cb = Marshal.GetFunctionPointerForDelegate(OnNotifyRemoteTransferResult2CbDelegate),
+			onNotifyRemoteTransferContentsListChangedCb = Marshal.GetFunctionPointerForDelegate(OnNotifyRemoteTransferContentsListChangedCbDelegate),
+			onReceivePlaybackTimeCodeCb = Marshal.GetFunctionPointerForDelegate(OnReceivePlaybackTimeCodeCbDelegate),
+			onReceivePlaybackDataCb = Marshal.GetFunctionPointerForDelegate(OnReceivePlaybackDataCbDelegate),
+			onNotifyRemoteFirmwareUpdateResultCb = Marshal.GetFunctionPointerForDelegate(OnNotifyRemoteFirmwareUpdateResultCbDelegate)
 		};
 	}
 

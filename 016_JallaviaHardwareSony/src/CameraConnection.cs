@@ -1,6 +1,6 @@
 using NLog;
 using Jallavia.Hardware.Device.Util;
-using SCRSDK;
+using static Jallavia.Hardware.Sony.SCRSDK;
 using Waiting = Jallavia.Hardware.Device.Util.Waiting;
 
 namespace Jallavia.Hardware.Sony;

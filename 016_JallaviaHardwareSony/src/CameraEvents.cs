@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using NLog;
-using SCRSDK;
+using static Jallavia.Hardware.Sony.SCRSDK;
 
 namespace Jallavia.Hardware.Sony;
 

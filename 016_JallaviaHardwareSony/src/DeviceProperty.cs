@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices.Marshalling;
-using SCRSDK;
+using static Jallavia.Hardware.Sony.SCRSDK;
 
 namespace Jallavia.Hardware.Sony;
 

@@ -42,6 +42,9 @@ namespace Jallavia.Hardware.Sony
         [LibraryImport(LibraryName, EntryPoint = "sony_camera_remote_sdk_set_save_info")]
         internal static partial SonySdkResult SetSaveInfo(nint pCamera, [MarshalAs(UnmanagedType.LPWStr)] string saveToFolder, [MarshalAs(UnmanagedType.LPWStr)] string fileNamePrefix, int startNumber);
 
+        [LibraryImport(LibraryName, EntryPoint = "sony_camera_remote_sdk_get_device_properties")]
+        internal static partial SonySdkResult GetDeviceProperties(nint pCamera, SCRSDK.CrDevicePropertyCode[] codes, int nCodes, [In, Out] DeviceProperty[] properties, int nProperties, ref int nWritten);
+
         [LibraryImport(LibraryName, EntryPoint = "sony_camera_remote_sdk_set_device_property")]
         internal static partial SonySdkResult SetDeviceProperty(nint pCamera, uint code, uint type, ulong value);
 

@@ -7,7 +7,7 @@ using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
-using SCRSDK;
+using static Jallavia.Hardware.Sony.SCRSDK;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -484,7 +484,7 @@ public class SonyCamera : Camera, ICameraDevice
                    this.FrameNumber++,
                    this._resultFrameDataBuffer.DataSize,
                    50f)
-               && row < 6336 - this._numberOfFrameToSkipEnd)
+               && row < Math.Min(6336, cvImage.Rows) - this._numberOfFrameToSkipEnd)
         {
             WriteImageLineToBuffer(cvImage, row, rowSize, this._resultFrameDataBuffer);
             row++;
@@ -498,12 +498,17 @@ public class SonyCamera : Camera, ICameraDevice
     protected unsafe void WriteImageLineToBuffer(in Mat cvImage, int row, int rowSize,
         DataBuffer resultFrameDataBuffer)
     {
+        // A picture smaller than ImageWidth x 6336 fills only its own rows and columns; the rest
+        // of the buffer keeps its earlier contents.
+        if (row >= cvImage.Rows)
+            return;
         // The row offset uses Step(), the padded row stride, not width × 3.
         var startingPointInBytes = (byte*)cvImage.Data + (row * rowSize);
         var depthBand = (int)this.DataSize * this.ImageWidth;
+        var width = Math.Min(this.ImageWidth, cvImage.Cols);
         fixed (byte* currentByteBuffer = resultFrameDataBuffer.Data)
         {
-            for (int x = 0; x < this.ImageWidth; x++)
+            for (int x = 0; x < width; x++)
             {
                 // Three second depth bands
                 var cvPixel = (Vec3b*)(startingPointInBytes + x * sizeof(Vec3b));

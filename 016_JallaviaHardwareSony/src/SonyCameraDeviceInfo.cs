@@ -1,4 +1,4 @@
-using SCRSDK;
+using static Jallavia.Hardware.Sony.SCRSDK;
 
 namespace Jallavia.Hardware.Sony;
 
