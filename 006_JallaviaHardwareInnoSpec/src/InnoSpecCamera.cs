@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Jallavia.Hardware.Device;
@@ -102,9 +103,9 @@ namespace Jallavia.Hardware.InnoSpec
 
                 // Poly3: a + b*x + c*x^2 + d*x^3
                 float val = a + b * i + c * i * i + d * i * i * i;
-                // One decimal place, joined with ';'; with a=900, b=2, c=d=0 the string starts
-                // "900.0;902.0;904.0".
-                sb.Append($"{val:F1}");
+                // One decimal place in the invariant culture, joined with ';'; with a=900, b=2,
+                // c=d=0 the string starts "900.0;902.0;904.0".
+                sb.Append(val.ToString("F1", CultureInfo.InvariantCulture));
             }
 
             _wavelength = sb.ToString();
