@@ -1,6 +1,7 @@
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Sony;
+using OpenCvSharp;
 using Xunit;
 using static Jallavia.Hardware.Sony.SCRSDK;
 
@@ -53,6 +54,45 @@ public class SonyCameraTests
             File.Delete(camera.GetPostSnapShotCaptureFile());
         }
         Assert.True(SonyLibHandle.IsCleanedUp());
+    }
+
+    [Fact]
+    public void SonyCamera_PictureSmallerThanTheSensorFillsOnlyItsOwnRowsAndColumns()
+    {
+        using var camera = new SmallPictureCamera();
+        var frames = new List<ushort[]>();
+        camera.OpenShutter();
+        camera.Capture(line => frames.Add(ToShorts(line.PixelData)), 50, new ManualResetEventSlim());
+
+        // 48 rows per picture, so frame 49 is row 1 of the second picture.
+        Assert.Equal(50, frames.Count);
+        Assert.Equal(2, camera.Pictures);
+        Assert.Equal(10 + 63, frames[0][63]);
+        Assert.Equal(0, frames[0][64]);
+        Assert.Equal(20 + 47, frames[47][9504 + 5]);
+        Assert.Equal(20 + 1, frames[49][9504 + 5]);
+        Assert.Equal(0, frames[49][2 * 9504 + 100]);
+    }
+
+    /// <summary>
+    /// Hands the camera a 64 x 48 picture: blue 10 + column, green 20 + row, red 30.
+    /// </summary>
+    private class SmallPictureCamera() : SonyCamera(null)
+    {
+        public int Pictures { get; private set; }
+
+        public override void TakePicture()
+        {
+            var path = Path.Combine(Path.GetTempPath(), $"sony-small-{Guid.NewGuid():N}.png");
+            using var image = new Mat(48, 64, MatType.CV_8UC3);
+            for (int y = 0; y < 48; y++)
+                for (int x = 0; x < 64; x++)
+                    image.Set(y, x, new Vec3b((byte)(10 + x), (byte)(20 + y), 30));
+            Cv2.ImWrite(path, image);
+            LastDownloadedImageFilePath = path;
+            HasDownloadedImage = true;
+            Pictures++;
+        }
     }
 
     private static ushort[] ToShorts(DataBuffer buffer)
