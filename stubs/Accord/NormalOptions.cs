@@ -1,0 +1,12 @@
+// Stand-in for Accord.Statistics.Distributions.Fitting.NormalOptions (Accord.NET is not served on NuGet):
+// fitting options of the normal components of a Gaussian mixture.
+namespace Accord.Statistics.Distributions.Fitting;
+
+public class NormalOptions
+{
+    /// <summary>All components share one pooled covariance matrix.</summary>
+    public bool Shared { get; set; }
+
+    /// <summary>Added to the covariance diagonal so that it stays positive definite.</summary>
+    public double Regularization { get; set; } = 1e-6;
+}
