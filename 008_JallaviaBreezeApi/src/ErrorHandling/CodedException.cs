@@ -10,6 +10,13 @@ namespace Jallavia.Breeze.Api.ErrorHandling
 
         public LogType Type { get; }
 
+        public CodedException(CodedMessage codedMessage, Exception innerException = null, LogType type = LogType.Error)
+            : base(codedMessage.ToString(), innerException)
+        {
+            CodedMessage = new CodedMessage(codedMessage, codedMessage.Message);
+            Type = type;
+        }
+
         public CodedException(string message)
             : this(new CodedMessage(CodedMessage.GeneralError, message), null, LogType.Error)
         {

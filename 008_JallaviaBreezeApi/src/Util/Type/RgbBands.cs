@@ -21,6 +21,10 @@ public partial class RgbBands(IList<int> bands)
     /// </summary>
     private readonly IReadOnlyList<int> _bands = [..bands];
 
+    public RgbBands(int red, int green, int blue) : this([red, green, blue])
+    {
+    }
+
     public static RgbBands? FromEvinceDefaultBands(int[]? defaultBand)
     {
         if (defaultBand == null) return null;
