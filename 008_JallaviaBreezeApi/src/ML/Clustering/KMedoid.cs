@@ -1,5 +1,4 @@
 using Accord.MachineLearning;
-using Accord.MachineLearning.Performance;
 using NLog;
 using Jallavia.Breeze.Api.ML.Clustering.Utils;
 using System;

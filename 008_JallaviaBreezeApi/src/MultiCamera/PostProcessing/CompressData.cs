@@ -1,7 +1,7 @@
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Breeze.Api.Entry.Measurements;
-using Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
+using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Raw;

@@ -6,7 +6,6 @@ using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Array;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Util;

@@ -42,7 +42,7 @@ public class LogAction : AbstractActionFunction
     private readonly BoolParameter _spectraParameter;
     private StreamWriter _writer;
 
-    public override void Init(Workflows.RtWorkflow workflow, Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
+    public override void Init(Entry.Workflows.RtWorkflow workflow, Entry.Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
         // Logs the descriptors of the first segmentation port, or of the root when there is none.

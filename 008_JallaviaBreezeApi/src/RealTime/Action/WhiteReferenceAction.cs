@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Entry.Tree.NodeHolder;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
@@ -173,6 +172,15 @@ namespace Jallavia.Breeze.Api.RealTime.Action
         public partial class PolyDescriptorNode : RtPolyNode
         {
 	        public DescriptorTreeNode node;
+
+	        /// <summary>
+	        /// A variable named after the descriptor node; its value is copied from the sample before
+	        /// each evaluation.
+	        /// </summary>
+	        public PolyDescriptorNode(DescriptorTreeNode node) : base(StringHelper.VariableName(node.AliasOrNodeString))
+	        {
+		        this.node = node;
+	        }
         }
 	}
 }

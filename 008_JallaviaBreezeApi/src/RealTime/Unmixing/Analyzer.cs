@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using MathNet.Numerics.LinearAlgebra.Single;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Holder.Method.Model;
 
 namespace Jallavia.Breeze.Api.RealTime.Unmixing;
 

@@ -2,7 +2,7 @@ using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Single;
 using MathNet.Numerics.LinearAlgebra.Single.Solvers;
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
+using static Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
 using Jallavia.Breeze.Api.RealTime.Unmixing.SumToOne;
 
 namespace Jallavia.Breeze.Api.RealTime.Unmixing
@@ -33,13 +33,13 @@ namespace Jallavia.Breeze.Api.RealTime.Unmixing
         /// method 0 selects non-negative least squares and 1 sum-to-one least squares; any other
         /// value throws. blocks sets how many independent scratch sets UnMix can use.
         /// </summary>
-        public ConstrainedSpectralUnmixer(List<Reference> referenceList, int m, int method, List<Sample.WavelengthRegion> ranges, int maxIter, float tolerance, int blocks)
+        public ConstrainedSpectralUnmixer(List<Reference> referenceList, int m, int method, List<Sample.WavelengthRegion> ranges, int maxiter, float tol, int blocks = 1)
         {
             _referenceList = referenceList;
             _m = m;
             _method = method switch
             {
-                0 => new NonNegativeLeastSquares(maxIter, tolerance),
+                0 => new NonNegativeLeastSquares(maxiter, tol),
                 1 => new SumToOneLeastSquares(),
                 _ => throw new ArgumentException("No such method")
             };

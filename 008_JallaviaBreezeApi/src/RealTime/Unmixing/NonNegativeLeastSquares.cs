@@ -111,7 +111,7 @@ public class NonNegativeLeastSquares : IConstrainedSpectralUnmixerMethod
 
         var P = TryGetVector(numEndMembers, "P"); // Tracks positive variables
         var R = TryGetVector(numEndMembers, "R"); // Tracks zero variables
-        R.Fill(1);
+        R.MapInplace(_ => 1f, Zeros.Include);
 
         var d = TryGetVector(numEndMembers, "d"); // Holds the current prediction
         var s = TryGetVector(numEndMembers, "s"); // Temporary vector to store values that hold rem. convergence criteria

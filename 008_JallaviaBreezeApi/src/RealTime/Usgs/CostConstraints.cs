@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra;
-using Jallavia.Breeze.Api.RealTime.Holder.Model;
 
 namespace Jallavia.Breeze.Api.RealTime.Usgs
 {

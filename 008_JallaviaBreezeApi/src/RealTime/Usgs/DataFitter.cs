@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using MathNet.Numerics.LinearAlgebra;
 using Jallavia.Breeze.Api.RealTime.Usgs;
 using static Jallavia.Breeze.Api.RealTime.Holder.Method.RtUsgsModuleHolder;
-using static Jallavia.Breeze.Api.RealTime.Holder.Model.RtModelParameters;
+using static Jallavia.Breeze.Api.RealTime.RtModelParameters;
 using UnmixingGaussianResampler = Jallavia.Breeze.Api.RealTime.Unmixing.GaussianResampler;
 using ReferenceHelper = Jallavia.Breeze.Api.RealTime.Unmixing.ReferenceHelper;
 using UnmixingReference = Jallavia.Breeze.Api.RealTime.Unmixing.Reference;

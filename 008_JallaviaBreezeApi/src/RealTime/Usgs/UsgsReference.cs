@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Storage;
-using Jallavia.Breeze.Api.RealTime.Holder.Model;
 using UnmixingGaussianResampler = Jallavia.Breeze.Api.RealTime.Unmixing.GaussianResampler;
 using UnmixingReference = Jallavia.Breeze.Api.RealTime.Unmixing.Reference;
 using UnmixingReferenceHelper = Jallavia.Breeze.Api.RealTime.Unmixing.ReferenceHelper;

@@ -1,5 +1,5 @@
 using System.Drawing;
-using Jallavia.Breeze.Api.RealTime.Segmentation.Onnx.IModelProcessing;
+using static Jallavia.Breeze.Api.RealTime.Segmentation.Onnx.IModelProcessing;
 using System;
 using System.Buffers;
 using System.Collections.Generic;

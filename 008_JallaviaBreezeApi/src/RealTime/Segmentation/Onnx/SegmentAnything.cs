@@ -3,7 +3,6 @@ using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 using SkiaSharp;
-using Jallavia.Breeze.Api.File;
 using Jallavia.Breeze.Api.Util.Image;
 using Point = OpenCvSharp.Point;
 

@@ -16,7 +16,7 @@ public class SegmentAnythingSegmentation : OnnxSegmentation
     public class Info : AbstractSegmentationInfo
     {
 
-        public override FunctionTree.AbstractBreezeFunction CreateFunction ()
+        public override Entry.Tree.FunctionTree.AbstractBreezeFunction CreateFunction ()
         {
             return new SegmentAnythingSegmentation(this);
         }

@@ -183,9 +183,10 @@ public class UltralyticsYolo : IModelProcessing
                 maskWeights[c] = v;
             }
 
-            var prediction = new IModelProcessing.Prediction(new IModelProcessing.Box(xmin, ymin, xmax, ymax),
-                classId, confidence);
-            prediction.Weights = maskWeights;
+            var prediction = new DnnUtils.DnnPrediction(classId, confidence)
+            {
+                Rectangle = System.Drawing.RectangleF.FromLTRB(xmin, ymin, xmax, ymax), MaskWeights = maskWeights
+            };
             boxes.Add(prediction);
         });
 
