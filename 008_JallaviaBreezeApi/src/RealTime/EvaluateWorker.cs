@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading;
-using Jallavia.Breeze.Api.Preprocess.Resample;
 using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.Threads;

@@ -3,7 +3,7 @@ using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;

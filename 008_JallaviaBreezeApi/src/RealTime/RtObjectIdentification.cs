@@ -318,7 +318,7 @@ public class RtObjectIdentification
 
         public void ReleaseFrames()
         {
-            FrameStacks.ReleaseFrameStacks(releaseCount: 1);
+            FrameStacks.ReleaseFrameStacks(steps: 1);
         }
 
         public int Count => FrameStacks.Count;

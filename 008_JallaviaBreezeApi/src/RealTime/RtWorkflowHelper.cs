@@ -9,7 +9,7 @@ using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.RealTime.Action;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Model;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter.TransformationParameter;
+using static Jallavia.Breeze.Api.RealTime.Descriptor.Parameter.TransformationParameter;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Holder.Method;
 using Jallavia.Breeze.Api.RealTime.Module;

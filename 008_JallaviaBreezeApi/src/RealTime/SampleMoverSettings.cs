@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 using Jallavia.Hardware.Device;

@@ -1,12 +1,8 @@
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Entry.Tree.Parameters;
-using Jallavia.Breeze.Api.Entry.Tree.Parameters.Type;
-using Jallavia.Breeze.Api.Entry.Util;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Frames.PixelContainer.Type;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.Util.Image;
 

@@ -1,11 +1,7 @@
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.Models;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Entry.Tree.Parameters;
-using Jallavia.Breeze.Api.Entry.Tree.Parameters.Type;
-using Jallavia.Breeze.Api.Entry.Util;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;

@@ -1,5 +1,5 @@
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.Analyses.Analyse;
+using static Jallavia.Breeze.Api.Entry.Analyses.Analyse;
 using Jallavia.Breeze.Api.Entry.Factors;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;

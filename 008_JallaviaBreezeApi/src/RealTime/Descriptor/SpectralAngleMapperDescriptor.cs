@@ -1,12 +1,12 @@
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.Analyses.Analyse;
+using static Jallavia.Breeze.Api.Entry.Analyses.Analyse;
 using Jallavia.Breeze.Api.Entry.Factors;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter.TransformationParameter;
+using static Jallavia.Breeze.Api.RealTime.Descriptor.Parameter.TransformationParameter;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Unmixing;
 using Jallavia.Breeze.Api.Util.Image;
@@ -81,7 +81,7 @@ public class SpectralAngleMapperDescriptor : AbstractDescriptor, RtOptimizer.IMo
         _group = GroupedClassificationHelper.GetGroups(Analyse.CategoryFactor);
     }
 
-    public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
+    public override float[] Perform(DescriptorTreeNode node, Entry.Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
         // Builds a frame from the sample's profile over the descriptor's bands, so the model sees
         // the averaged spectrum, not each pixel.

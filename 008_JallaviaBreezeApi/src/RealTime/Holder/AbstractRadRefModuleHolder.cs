@@ -9,7 +9,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Jallavia.Breeze.Api.Util.Variable;
 using System;
 

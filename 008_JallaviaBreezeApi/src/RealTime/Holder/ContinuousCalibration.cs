@@ -10,7 +10,7 @@ using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Hardware.Device.Devices.Cameras;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder

@@ -1,7 +1,7 @@
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using BandCount = Jallavia.Breeze.Api.Util.Type.BandCount;
 using BandNames = Jallavia.Breeze.Api.Util.Type.BandNames;
 using LineWidth = Jallavia.Breeze.Api.Util.Type.LineWidth;

@@ -7,6 +7,7 @@ using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
 using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Api.RealTime.Worker;
+using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
 using SegmentationNode = Jallavia.Breeze.Api.Entry.Tree.AnalysisTree.SegmentationNode;
 
@@ -21,6 +22,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         private readonly SegmentationListPerThread[] _listPerThreads;
         private readonly SegmentationFrame[] _segmentationFrames;
         private readonly bool[] _blocksAnySet;
+        private readonly BlockLayout _blockLayout;
 
         /// <summary>
         /// The default has no segmentations, one chunk, thread and block, so AnySet is true for
@@ -50,6 +52,24 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
 
             // Computed once here; block activity does not change per frame.
             _blocksAnySet = DoesBlockHaveAnySetValues(segmentations, blocks, lineWidth);
+            _blockLayout = new BlockLayout(lineWidth, blocks);
+        }
+
+        /// <summary>
+        /// Which pixels of one block of the frame are inside the sample, for the segmentations of
+        /// the given thread.
+        /// </summary>
+        public SegmentationBlock IsWithinSample(in RtFrame frame, int chunk, int thread, int block)
+        {
+            return this[chunk].IsWithinSample(frame, block, _listPerThreads[thread]);
+        }
+
+        /// <summary>
+        /// As above, for a block matrix; the block's place in the line comes from this list's layout.
+        /// </summary>
+        public SegmentationBlock IsWithinSample(FloatMatrix matrix, int chunk, int thread, int block)
+        {
+            return this[chunk].IsWithinSample(matrix.Columns, _blockLayout.GetColumnOffsetFor(block).Index, block, _listPerThreads[thread]);
         }
 
         public int Count { get; }
@@ -234,15 +254,20 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
 
             public SegmentationBlock IsWithinSample(in RtFrame frame, BlockIndex block, in SegmentationListPerThread segmentations)
             {
+                return IsWithinSample(frame.GetFloatMatrix(block).Columns, frame.GetBlockLayout().GetColumnOffsetFor(block).Index,
+                    block, segmentations);
+            }
+
+            public SegmentationBlock IsWithinSample(int columns, int offset, BlockIndex block, in SegmentationListPerThread segmentations)
+            {
                 var segmentationBlock = Block[block.Index];
                 // The array is allocated once per block, on first use, and reused for later
                 // frames.
-                var within = segmentationBlock.WithinArray ??= new bool[frame.GetFloatMatrix(block).Columns];
+                var within = segmentationBlock.WithinArray ??= new bool[columns];
 
                 segmentationBlock.NumberWithin = 0;
                 // The segmentations are queried with frame-wide column positions, not positions
                 // inside the block.
-                var offset = frame.GetBlockLayout().GetColumnOffsetFor(block).Index;
 
                 for(var i = 0; i < within.Length; i++)
                 {
@@ -279,6 +304,13 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
             public int NumberWithin;
 
             public bool this[int x] => WithinArray[x];
+
+            public void Deconstruct(out int numberWithin, out bool[] withinArray, out int size)
+            {
+                numberWithin = NumberWithin;
+                withinArray = WithinArray;
+                size = WithinArray?.Length ?? 0;
+            }
         }
     }
 }

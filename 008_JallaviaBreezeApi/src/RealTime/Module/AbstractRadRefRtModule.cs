@@ -6,10 +6,10 @@ using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using MathNet.Numerics.LinearAlgebra;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;
@@ -180,6 +180,38 @@ public class AbstractRadRefRtModule : IRtModule
         Matrix<float> mX = xMatrix.Matrix;
         // This subtracts in place: the result overwrites xMatrix.
         mX.Subtract(minMatrix.Matrix, mX);
+      }
+    }
+  }
+
+  /// <summary>
+  /// With value correction or an absorbance result, values that the later steps cannot take are
+  /// replaced: non-finite or negative values become 0 and, when checkMaxValue, values above
+  /// MaximumReflectance become MaximumReflectance. Replaced cells are flagged for the value
+  /// correction of this block.
+  /// </summary>
+  protected void CheckData(FloatMatrix xMatrix, int block, bool checkMaxValue)
+  {
+    if (!_checkData)
+    {
+      return;
+    }
+
+    var info = _valueCorrectionPixels is { ApplyValueCorrection: true } ? _valueCorrectionPixels.Block(block) : null;
+    var data = xMatrix.Data;
+    var length = xMatrix.MatrixArea;
+    for (var i = 0; i < length; i++)
+    {
+      var v = data[i];
+      if (!float.IsFinite(v) || v < 0)
+      {
+        data[i] = 0;
+        info?.Add(i);
+      }
+      else if (checkMaxValue && v > MaximumReflectance)
+      {
+        data[i] = MaximumReflectance;
+        info?.Add(i);
       }
     }
   }

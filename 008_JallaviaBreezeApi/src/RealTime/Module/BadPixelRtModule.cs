@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Hardware.Device.Devices.Cameras.ZalneTiaHelper;
+using static Jallavia.Hardware.Device.Devices.Cameras.ZalneTiaHelper;
 using Jallavia.Breeze.Api.RealTime.Frames;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;

@@ -1,6 +1,6 @@
 using System;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
-using Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
+using static Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
 using Jallavia.Breeze.Api.Util.Arc;
 using Jallavia.Breeze.Api.Util.Matrix;
 using MathNet.Numerics.LinearAlgebra;

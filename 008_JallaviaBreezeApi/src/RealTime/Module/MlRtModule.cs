@@ -1,10 +1,8 @@
 #nullable enable
 
 using Microsoft.ML;
-using Jallavia.Breeze.Api.DataHandler.Interfaces;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Entry.Model.ML;
 using Microsoft.ML.Data;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;

@@ -2,9 +2,6 @@
 
 using Jallavia.Breeze.Api.Util.Matrix;
 using Microsoft.Win32.SafeHandles;
-using Jallavia.Breeze.Api.DataHandler.Interfaces;
-using Jallavia.Breeze.Api.Entry.Code;
-using Jallavia.Breeze.Api.Entry.Encryption;
 using Jallavia.Breeze.Api.Util;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;

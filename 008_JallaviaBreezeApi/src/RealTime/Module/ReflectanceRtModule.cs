@@ -2,9 +2,8 @@ using Google.Protobuf.WellKnownTypes;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Microsoft.Win32.SafeHandles;
-using Jallavia.Breeze.Api.Entry.Code;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Util;
 

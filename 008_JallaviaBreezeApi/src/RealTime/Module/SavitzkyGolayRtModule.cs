@@ -5,7 +5,6 @@ using System;
 using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Decomposition;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;
 

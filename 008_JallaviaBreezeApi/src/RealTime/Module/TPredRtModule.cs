@@ -4,7 +4,6 @@ using MathNet.Numerics.LinearAlgebra;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Microsoft.Win32.SafeHandles;
-using Jallavia.Breeze.Api.Entry.Code;
 using Jallavia.Breeze.Api.Util;
 
 namespace Jallavia.Breeze.Api.RealTime.Module;

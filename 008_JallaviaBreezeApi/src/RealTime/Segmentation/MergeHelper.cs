@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Jallavia.Breeze.Api.Entry.Samples.SamplePool;
+using static Jallavia.Breeze.Api.Entry.Samples.SamplePool;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.Util.Image;
 using SeparateEnum = Jallavia.Breeze.Api.RealTime.Descriptor.Parameter.SegmentationParameter.SeparateOption.SeparateEnum;

@@ -50,7 +50,7 @@ public class SegmentationNode : FunctionTreeNodeWithId
             FunctionTreeNode newPortNode = null;
             foreach (var cls in classes)
             {
-                var newNode = new DefaultSegmentationPort.no();
+                var newNode = new DefaultSegmentationPort.Info();
                 newPortNode = newNode.CreateNode();
                 newPortNode.Function = newNode.CreateFunction();
                 newPortNode.Alias = cls.ToString();
@@ -114,7 +114,7 @@ public class SegmentationNode : FunctionTreeNodeWithId
 
     public static SegmentationNode CreateDefault()
     {
-        var functionTreeNode = (SegmentationNode)FunctionHelper.CreateNew(new ModelSegmentation.hk());
+        var functionTreeNode = (SegmentationNode)FunctionHelper.CreateNew(new ModelSegmentation.ModelSegmentationInfo());
         functionTreeNode.RecreateSegmentationPorts();
         return functionTreeNode;
     }

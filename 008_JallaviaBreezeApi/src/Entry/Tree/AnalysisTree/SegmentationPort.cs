@@ -1,3 +1,4 @@
+using System.Xml;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 
 namespace Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
@@ -9,4 +10,10 @@ public class SegmentationPort : FunctionTreeNode
     /// </summary>
     public virtual SegmentationNode SegmentationNode => (SegmentationNode)Parent;
     public virtual bool CalculateAverages => SegmentationNode.CalculateAverages;
+
+    /// <summary>
+    /// Ports are not written: their steps are written under the segmentation, and reading the
+    /// file recreates the ports.
+    /// </summary>
+    public override XmlNode Save(XmlNode node) => node;
 }

@@ -5,7 +5,7 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.RtOptimizer;
+using static Jallavia.Breeze.Api.RealTime.RtOptimizer;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Raw;

@@ -23,6 +23,8 @@ public sealed class AnalyseTree(string name = null)
 
             var functionNode = ParseDefaultFunction(function);
             ParseTree(functionNode, function);
+            // Ports are not in the file: each segmentation gets its ports, with its steps under the last.
+            functionNode?.ForEvery(n => (n as SegmentationNode)?.RecreateSegmentationPorts());
 
             Root = functionNode;
         }

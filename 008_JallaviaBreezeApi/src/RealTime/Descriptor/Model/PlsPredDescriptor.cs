@@ -7,7 +7,6 @@ using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
-using Jallavia.Breeze.Api.RealTime.Statistics;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Model

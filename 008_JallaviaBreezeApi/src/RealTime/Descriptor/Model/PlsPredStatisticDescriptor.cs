@@ -9,9 +9,6 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
-using Jallavia.Breeze.Api.RealTime.Statistics;
-using Jallavia.Breeze.Api.RealTime.Statistics.Matrix;
-using Jallavia.Breeze.Api.RealTime.Statistics.Vector;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Model

@@ -1,7 +1,6 @@
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.RealTime.Statistics;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Model

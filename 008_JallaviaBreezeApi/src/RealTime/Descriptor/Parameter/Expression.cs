@@ -54,7 +54,7 @@ public abstract class Expression<T>
     /// index used to usedBandList (duplicates are kept). Parse and range errors are rethrown with
     /// the node alias as a prefix.
     /// </summary>
-    public virtual void PrepareVariables(int cameraId, FunctionTree.FunctionTreeNode node, BandNames bandNames, List<int> usedBandList, bool supportEmpty = false)
+    public virtual void PrepareVariables(int cameraId, Entry.Tree.FunctionTree.FunctionTreeNode node, BandNames bandNames, List<int> usedBandList, bool supportEmpty = false)
     {
         string paramName = ((node != null) ? (node.AliasOrNodeString + " parameter: ") : string.Empty);
         try
@@ -192,7 +192,7 @@ public abstract class Expression<T>
         return 0;
     }
 
-    protected internal virtual void PrepareVariable(FunctionTree.FunctionTreeNode node, RtPolyNode idNode)
+    protected internal virtual void PrepareVariable(Entry.Tree.FunctionTree.FunctionTreeNode node, RtPolyNode idNode)
     {
     }
 

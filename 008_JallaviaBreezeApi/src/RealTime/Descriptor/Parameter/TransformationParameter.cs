@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.RealTime.Module;
-using Jallavia.Breeze.Api.RealTime.Module.Operation;
 using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter

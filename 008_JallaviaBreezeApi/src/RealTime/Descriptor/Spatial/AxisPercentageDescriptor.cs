@@ -5,7 +5,6 @@ using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
-using Jallavia.Breeze.Api.RealTime.Statistics;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial

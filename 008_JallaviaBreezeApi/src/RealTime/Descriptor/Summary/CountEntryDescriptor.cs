@@ -4,7 +4,6 @@ using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Summary;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.Error;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Holder;

@@ -3,7 +3,7 @@ using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
-using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.IntensitySegmentation;
+using static Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.IntensitySegmentation;
 using Jallavia.Breeze.Api.RealTime.Unmixing;
 using static Jallavia.Breeze.Api.RealTime.Unmixing.Sample;
 using Jallavia.Breeze.Api.RealTime.Worker;

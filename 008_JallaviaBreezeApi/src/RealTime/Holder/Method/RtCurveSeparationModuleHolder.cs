@@ -3,7 +3,7 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
-using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.IntensitySegmentation;
+using static Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.IntensitySegmentation;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;

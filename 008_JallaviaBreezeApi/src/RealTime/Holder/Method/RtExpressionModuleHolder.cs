@@ -4,7 +4,7 @@ using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Descriptor.FunctionDescriptor;
+using static Jallavia.Breeze.Api.RealTime.Descriptor.FunctionDescriptor;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;

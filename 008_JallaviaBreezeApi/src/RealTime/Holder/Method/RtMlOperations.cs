@@ -3,8 +3,6 @@ using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
-using PPExport;
-using PPExport.ModelExchange;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Type;
 

@@ -2,7 +2,7 @@ using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Storage;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Unmixing.Sample;
+using static Jallavia.Breeze.Api.RealTime.Unmixing.Sample;
 using Jallavia.Breeze.Api.RealTime.Usgs;
 using Jallavia.Breeze.Api.Util.Arc;
 using Jallavia.Breeze.Api.Util.Matrix;

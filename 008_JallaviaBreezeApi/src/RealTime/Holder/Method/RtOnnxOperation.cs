@@ -1,22 +1,17 @@
 using Newtonsoft.Json.Bson;
 using Onnx;
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.ML.OnnxUtils;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Factory.ProtoSerializer;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
-using PPExport;
-using PPExport.ModelExchange;
 using Google.Protobuf;
 using MathNet.Numerics.LinearAlgebra;
 using Microsoft.ML.OnnxRuntime;
 using NLog;
-using Jallavia.Breeze.Api.Entry.Method;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 {

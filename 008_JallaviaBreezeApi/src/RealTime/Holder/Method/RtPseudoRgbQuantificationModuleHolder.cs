@@ -37,7 +37,7 @@ public class RtPseudoRgbQuantificationModuleHolder : RtModelModuleHolder {
   }
 
   /// <summary>Lists the source analyse and property index of each configured channel.</summary>
-  public override System.Collections.Generic.List<(string analyse, int index)>
+  public override System.Collections.Generic.List<(string, int)>
       GetInputAnalyseProperty() {
     System.Collections.Generic.List<(string analyse, int index)> result = [];
     // A null Analyse yields an empty list. Channels with no analyse configured are left out, so

@@ -7,7 +7,6 @@ using Jallavia.Breeze.Api.Util.Variable;
 using System.Collections;
 using System.Text;
 using MathNet.Numerics.LinearAlgebra;
-using Jallavia.Breeze.Api.RealTime.Holder.Toolbox;
 
 #pragma warning disable CS8509
 #pragma warning disable CA1416

@@ -15,9 +15,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Polynomial;
-using Jallavia.Breeze.Api.Util.Statistical;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Xml;
 
 namespace Jallavia.Breeze.Api.RealTime.Segmentation.Model
 {

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Samples.SamplePath;
+using static Jallavia.Breeze.Api.Entry.Samples.SamplePath;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using SkiaSharp;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Info.Segmentation;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Type;
 

@@ -28,7 +28,7 @@ public class DataSlicingDescriptor : AbstractDescriptor
         AddOutput("value");
     }
 
-    public override Analyses.Analyse Analyse => _analyseParameter.Analyse;
+    public override Entry.Analyses.Analyse Analyse => _analyseParameter.Analyse;
 
     public override Factor Factor(int index)
     {
@@ -37,7 +37,7 @@ public class DataSlicingDescriptor : AbstractDescriptor
 
     public override bool CalculatePixel => true;
 
-    public override void Init(Workflows.RtWorkflow workflow, Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
+    public override void Init(Entry.Workflows.RtWorkflow workflow, Entry.Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
         // The classification uses a single weight of 1.0 over the analysis category factor.
@@ -62,7 +62,7 @@ public class DataSlicingDescriptor : AbstractDescriptor
     /// Slices are checked in list order and the first match wins; with From 0, To 10 and From 5, To
     /// 20, the value 7 gives 1. No match, an empty list or NaN gives 0.
     /// </summary>
-    public override float[] Perform(DescriptorTreeNode node, Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
+    public override float[] Perform(DescriptorTreeNode node, Entry.Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
         float value = sample.DescriptorHolder[_nodeUid];
         float result = 0;

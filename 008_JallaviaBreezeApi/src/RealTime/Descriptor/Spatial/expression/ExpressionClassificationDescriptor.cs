@@ -27,7 +27,7 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
         AddOutput("value");
     }
 
-    public override Analyses.Analyse Analyse => _analyseParameter.Analyse;
+    public override Entry.Analyses.Analyse Analyse => _analyseParameter.Analyse;
 
     public override Factor Factor(int index)
     {
@@ -56,7 +56,7 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
     }
     private readonly TransformationParameter _transformationParameter = new();
 
-    public override void Init(Workflows.RtWorkflow workflow, Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
+    public override void Init(Entry.Workflows.RtWorkflow workflow, Entry.Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
         Expression.Configure((CategoryFactor)Factor(0), null, null);
@@ -65,7 +65,7 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
         IncIdxArray = Expression.PrepareVariables(workflowInfo.CameraId, node, workflowInfo.BandNames).ToArray();
     }
 
-    public override float[] Perform(DescriptorTreeNode node, Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
+    public override float[] Perform(DescriptorTreeNode node, Entry.Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
         // No model frames are passed, since this descriptor is tied to no earlier classification.
         return new float[] { Expression.GetCatClassIndex(sample, null) };

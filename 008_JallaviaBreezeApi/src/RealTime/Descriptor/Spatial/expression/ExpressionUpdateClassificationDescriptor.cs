@@ -57,7 +57,7 @@ public sealed class ExpressionUpdateClassificationDescriptor : AbstractDescripto
     
     private readonly TransformationParameter _transformationParameter = new();
 
-    public override void Init(Workflows.RtWorkflow workflow, Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
+    public override void Init(Entry.Workflows.RtWorkflow workflow, Entry.Workflows.WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
         // Throws at init when the id does not resolve, instead of failing per sample.
@@ -79,7 +79,7 @@ public sealed class ExpressionUpdateClassificationDescriptor : AbstractDescripto
         return descriptorInfo != null && !descriptorInfo.Type.Object ? descriptorInfo.Weights : null;
     }
 
-    public override float[] Perform(DescriptorTreeNode node, Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
+    public override float[] Perform(DescriptorTreeNode node, Entry.Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
         // The previous array is passed back so the frames can be refreshed in place per sample.
         _modelFrames = framesAndRefs.Frames.ModelFrameArray(_analyse, _modelFrames);
