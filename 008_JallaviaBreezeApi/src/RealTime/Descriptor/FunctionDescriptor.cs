@@ -325,6 +325,12 @@ public class FunctionDescriptor : AbstractDescriptor, TransformationParameter.IT
         {
             private readonly Factor factor;
 
+            public FactorPolyNode(Factor factor)
+                : base(factor.Name.VariableName(), Single.NaN)
+            {
+                this.factor = factor;
+            }
+
             public void SetValue(Sample sample)
             {
                 // A factor without a value on the sample becomes NaN, so the expression yields

@@ -36,7 +36,9 @@ public class RtModelFramePool : IFrameReleasePool
     /// chunk is ignored; when the bag is empty a new frame is created, so the pool grows under load
     /// instead of failing.
     /// </summary>
-    public RtFrame Frame(int chunk)
+    RtFrame IFrameReleasePool.Frame(int chunk) => Frame(chunk);
+
+    public RtModelFrame Frame(int chunk)
     {
         var modelFrame = _pool.Dequeue();
 

@@ -112,6 +112,12 @@ public partial class PixelClassSegmentation : AbstractHolderSegmentation
         private readonly Dictionary<ISpatialObject, int> indexHashMap;
         private readonly CategoryFactor factor;
 
+        public SpatialObjectCategoryList(CategoryFactor factor)
+        {
+            this.factor = factor;
+            indexHashMap = new Dictionary<ISpatialObject, int>();
+        }
+
         public void SetClassIndex(ISpatialObject obj, int i)
         {
             indexHashMap.Add(obj, i);

@@ -34,7 +34,7 @@ public class ReferenceDescriptor : AbstractDescriptor
     public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
         // Any type value other than "dark" selects the white reference.
-        var refSpat = _typeParameter.ValueStr.Equals("dark") ? framesAndRefs.DarkReference : framesAndRefs.WhiteReference;
+        var refSpat = _typeParameter.ValueStr.Equals("dark") ? (Util.Measure.SpectralReference)framesAndRefs.DarkReference : framesAndRefs.WhiteReference;
         // Returns null, not an array, when the selected reference is not available.
         if (refSpat == null)
             return null;

@@ -1,6 +1,7 @@
 using MathNet.Numerics.LinearAlgebra;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
+using Jallavia.Breeze.Api.Entry.Factors.Property;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using static Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.IntensitySegmentation;

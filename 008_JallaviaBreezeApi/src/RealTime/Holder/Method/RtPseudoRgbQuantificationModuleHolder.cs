@@ -24,7 +24,7 @@ public class RtPseudoRgbQuantificationModuleHolder : RtModelModuleHolder {
     : base(analyse, modelParameter, bandCount, frameColumns, bandNames, blocks, segmentations) {
     _framePool = new RtModelFramePool(
       frameColumns, blocks, analyse, BandNames,
-      RtModelFrame.ModelFrameType.Quantification, MemoryPoolSize: 300);
+      RtModelFrame.ModelFrameType.Quantification, initialSize: 300);
     _rgbSpec     = ParseRgbSpec(modelParameter);
     RtPseudoRgbQuantificationModuleHolder.ChannelSpec[] specs = _rgbSpec.Specs;
     // The packer is built once from the parsed min/max, so a changed channel range needs a new

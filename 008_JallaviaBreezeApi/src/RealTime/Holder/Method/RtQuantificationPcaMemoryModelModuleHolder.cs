@@ -19,7 +19,7 @@ public class RtQuantificationPcaMemoryModelModuleHolder : RtModelModuleHolder {
     int blocks, SegmentationList segmentations)
     : base(analyse, modelParameters, bandCount, frameColumns, bandNames, blocks,
            segmentations) {
-    _framePool = new RtModelFramePool(frameColumns:frameColumns, blocks, analyse, BandNames, RtModelFrame.ModelFrameType.Quantification, MemoryPoolSize:300);
+    _framePool = new RtModelFramePool(frameColumns:frameColumns, blocks, analyse, BandNames, RtModelFrame.ModelFrameType.Quantification, initialSize:300);
     // A second pool provides a per-analyse copy of the input, so preprocessing changes that copy
     // in place and leaves the shared frame alone.
     framePool = new RtFramePool(bandCount, frameColumns, bandNames, blocks, 300);

@@ -51,7 +51,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial
 
             Measurement? measurement = framesAndRefs.Measurement;
 
-            using SegmentationMatrix segmentationMatrix = new SegmentationMatrix();
+            using SegmentationMatrix segmentationMatrix = new SegmentationMatrix(CameraId, segmentationId, 0, 0);
 
             if (measurement == null)
             {

@@ -117,6 +117,55 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial
         public List<Point> Points => _points;
 
         /// <summary>
+        /// Places the shapes on the measurement through the "map info" of its raw header (ENVI:
+        /// projection, reference pixel x and y (1-based), easting and northing of that pixel, pixel
+        /// width and height). A polygon becomes the object of its pixels; a point becomes a disc of
+        /// "radius" pixels. Shapes outside the base area are left out; without map info nothing is
+        /// found.
+        /// </summary>
+        public override SpatialObjectList Perform(RtFramesAndRefs framesAndRefs, ISpatialObject baseArea, string segmentationId)
+        {
+            var list = new SpatialObjectList();
+            var mapInfo = framesAndRefs.Measurement?.RawFile?.ReadHeader()?.MapInfo;
+            if (mapInfo == null || mapInfo.Length < 7 || framesAndRefs.Frames.Empty)
+                return list;
+
+            double Number(int i) => double.Parse(mapInfo[i].Trim(), System.Globalization.CultureInfo.InvariantCulture);
+            var (refX, refY, easting, northing, sizeX, sizeY) = (Number(1), Number(2), Number(3), Number(4), Number(5), Number(6));
+            var gx = easting - (refX - 1) * sizeX;
+            var gy = northing + (refY - 1) * sizeY;
+            var pixels = framesAndRefs.Frames.Width.Value;
+            var lines = framesAndRefs.Frames.Count;
+            var box = baseArea.BoundingBox;
+
+            foreach (var polygon in _polygons)
+            {
+                var points = polygon.ExteriorRing.Coordinates
+                    .Select(c => ToRelativePoint(c, pixels, lines, gx, gy, sizeX, sizeY))
+                    .Select(p => (p[0], p[1])).ToList();
+                if (points.Count >= 3 && points.Any(p => box.IsInside(p.Item1, p.Item2)))
+                    list.Add(new RtIdentifiedShapeObject(points));
+            }
+
+            foreach (var point in _points)
+            {
+                var center = ToRelativePoint(point.Coordinate, pixels, lines, gx, gy, sizeX, sizeY);
+                if (!box.IsInside(center[0], center[1]))
+                    continue;
+                var disc = new RtIdentifiedObject(0);
+                for (var y = center[1] - _radius; y <= center[1] + _radius; y++)
+                    for (var x = center[0] - _radius; x <= center[0] + _radius; x++)
+                        if ((x - center[0]) * (x - center[0]) + (y - center[1]) * (y - center[1]) <= _radius * _radius &&
+                            x >= 0 && y >= 0 && x < pixels && y < lines)
+                            disc.Add(x, y);
+                disc.AnalyseObject(ObjectModes);
+                list.Add(disc);
+            }
+
+            return list;
+        }
+
+        /// <summary>
         /// Maps a map coordinate to a pixel and line, with gx, gy as the top-left corner. Y falls
         /// as lines grow, so pY works out to (gy - Y) / pixelYsize. With gy 2000 and pixelYsize
         /// 0.5, Y 1990 maps to line 20. Casting truncates toward zero.
