@@ -5,7 +5,7 @@ using NLog;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Samples.PredictionObject;
+using static Jallavia.Breeze.Api.Entry.Samples.PredictionObject;
 using Jallavia.Breeze.Api.Entry.Tree;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
@@ -16,12 +16,12 @@ using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Strategy;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.License;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Threads.ExceptionHandlingThread;
+using static Jallavia.Breeze.Api.Util.Threads.ExceptionHandlingThread;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 
 namespace Jallavia.Breeze.Api
 {
@@ -127,8 +127,8 @@ namespace Jallavia.Breeze.Api
             // references must be set again after every load.
             ReferenceHandler.References.Clear(WorkflowInfo.ReferenceType);
 
-            Predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), _workflow, WorkflowInfo: WorkflowInfo, bandCount: _bandCount, lineWidth: _lineWidth, bandNames: _bandNames,
-                rgbBands: rgbBands, maxSignal: new MaxSignal(maxSignal), integrationTimes: new IntegrationTimes(_camera), referenceHandler: ReferenceHandler, numChunks: GetChunks(workflow.PredictionMode.Setup.Chunks, _camera),
+            Predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), _workflow, workflowInfo: WorkflowInfo, bandCount: _bandCount, lineWidth: _lineWidth, bandNames: _bandNames,
+                rgbBands: rgbBands, maxSignal: new MaxSignal(maxSignal), integrationTimes: new IntegrationTimes(_camera), referenceHandler: ReferenceHandler, chunks: GetChunks(workflow.PredictionMode.Setup.Chunks, _camera),
                 errorEventHandler: _errorEventHandler);
             // Object identification gets a fresh measurement strategy, chosen by index, for each
             // load.

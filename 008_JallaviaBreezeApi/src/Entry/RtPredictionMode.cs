@@ -4,6 +4,8 @@ using Jallavia.Breeze.Client.Core;
 
 namespace Jallavia.Breeze.Api.Entry
 {
+    using Settings = Jallavia.Breeze.Client.Core.Settings;
+
     /// <summary>
     /// There are currently 3 prediction modes:
     /// 1. Prediction of each scanned line independently (i.e. spectral resolution is used for spatial resolution resulting in rectangular image pixels - this mode is valuable primarily for simple visualization or pixel-to-pixel operations where spatial shape is irrelevant - this mode cannot use spatial context like features or convolutions). 

@@ -121,4 +121,12 @@ public class ByteFrame : RawFrame {
         ByteFrame fc = new ByteFrame(this);
         return fc;
     }
+
+    public override PixelFirstEnumerable IterateByPixel(PixelIndex begin, PixelIndex end) {
+        throw new NotImplementedException();
+    }
+
+    public override WavelengthFirstEnumerable IterateByWavelength(WavelengthSelection wavelengthSelection) {
+        throw new NotImplementedException();
+    }
 }

@@ -93,6 +93,12 @@ namespace Jallavia.Breeze.Api.Frames
         }
 
         public abstract void WriteToBufferInRowMajorFormat(Array dst, int srcOffset, int dstOffset, int count);
+
+        /// <summary>
+        /// Writes the whole frame to the start of dst; offsets and count are in bytes, as the
+        /// writers of raw files use them.
+        /// </summary>
+        public void WriteToBufferInRowMajorFormat(Array dst) => WriteToBufferInRowMajorFormat(dst, 0, 0, FrameSize * (int)DataType);
     }
 
     public abstract class PixelsForWavelengthEnumerator

@@ -19,6 +19,8 @@ public struct PixelIndex(int idx)
 
     public static implicit operator PixelIndex(int idx) => new( idx );
 
+    public static PixelIndex First => new( 0 );
+
     public override string ToString() => $"PixelIndex{{{Index}}}";
 }
 

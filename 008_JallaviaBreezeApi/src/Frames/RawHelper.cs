@@ -1,14 +1,8 @@
-using Jallavia.Breeze.Api.Util.Csv;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Worker;
-using Jallavia.Breeze.Api.Util.Checkered;
-using Jallavia.Breeze.Api.Util.File;
-using Jallavia.Breeze.Api.Util.ZalneTia;
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
-using Jallavia.Breeze.Api.Util.MetaData;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.Statistics;
 using Jallavia.Breeze.Api.Util.Type;
 using SkiaSharp;
 using Jallavia.Breeze.Api.Util;

@@ -254,4 +254,14 @@ public class ShortFrame : RawFrame
     {
         return new ShortFrame(this);
     }
+
+    public override PixelFirstEnumerable IterateByPixel(PixelIndex begin, PixelIndex end)
+    {
+        throw new NotImplementedException();
+    }
+
+    public override WavelengthFirstEnumerable IterateByWavelength(WavelengthSelection wavelengthSelection)
+    {
+        throw new NotImplementedException();
+    }
 }

@@ -66,7 +66,7 @@ public class RtFramePredictor : IDisposable
         return defaultValue;
     }
 
-    public RtFramePredictor(IBreezeProgress pManager, Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow workflow, Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo workflowInfo, BandCount bandCount, LineWidth lineWidth, BandNames bandNames, RgbBands rgbBands, MaxSignal maxSignal, Jallavia.Breeze.Api.Util.Type.IntegrationTime.IntegrationTimes integrationTimes, Util.References.ReferenceHandler referenceHandler = null, int chunks = 1, Action<Exception> errorEventHandler = null)
+    public RtFramePredictor(IBreezeProgress pManager, Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow workflow, Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo workflowInfo, BandCount bandCount, LineWidth lineWidth, BandNames bandNames, RgbBands rgbBands, MaxSignal maxSignal, Jallavia.Breeze.Api.Util.Type.IntegrationTime.IntegrationTimes integrationTimes = null, Util.References.ReferenceHandler referenceHandler = null, int chunks = 1, Action<Exception> errorEventHandler = null)
     {
         Workflow = workflow;
         WorkflowInfo = workflowInfo;

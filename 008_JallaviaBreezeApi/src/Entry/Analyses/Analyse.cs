@@ -9,7 +9,6 @@ using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Log;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 
 namespace Jallavia.Breeze.Api.Entry.Analyses

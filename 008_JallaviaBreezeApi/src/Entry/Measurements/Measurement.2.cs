@@ -8,7 +8,10 @@ using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using DarkReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.DarkReference;
+using WhiteReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.WhiteReference;
+using Sample = Jallavia.Breeze.Api.Entry.Samples.Sample;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 

@@ -8,7 +8,6 @@ using System.Text.Json.Serialization.Metadata;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.Image;
-using Jallavia.Breeze.Util.Data.Json;
 
 namespace Jallavia.Breeze.Api.Entry.Samples;
 

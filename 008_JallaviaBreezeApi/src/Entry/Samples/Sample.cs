@@ -124,7 +124,7 @@ SegmentationId = segmentationId;
 /// <param name="measurement">The measurement this sample belongs to.</param>
 /// <param name="node">The XML node containing sample data.</param>
 /// <param name="parent">The parent sample, if any.</param>
-public Sample(Measurement measurement, XmlNode node, Sample? parent)
+public Sample(Measurement measurement, XmlNode node, Sample? parent = null)
 {
 Measurement = measurement;
 Parent = parent;

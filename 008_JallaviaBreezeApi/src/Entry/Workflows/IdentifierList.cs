@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Jallavia.Breeze.Api.History;
-using Jallavia.Breeze.Api.IO;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 using Jallavia.Breeze.Api.Entry.Samples;

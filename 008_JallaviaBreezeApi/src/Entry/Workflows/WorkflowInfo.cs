@@ -2,7 +2,6 @@ using Jallavia.Breeze.Client.Core.Commands;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Strategy;
-using Jallavia.Breeze.Api.Util.Cameras;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;

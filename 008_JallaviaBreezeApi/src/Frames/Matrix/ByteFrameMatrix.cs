@@ -6,7 +6,7 @@ namespace Jallavia.Breeze.Api.Frames.Matrix
 {
     public class ByteFrameMatrix : FloatMatrix
     {
-        public ByteFrameMatrix(BandCount rows, LineWidth columns, byte[] buffer, Interleave interleave, bool flip) :
+        public ByteFrameMatrix(BandCount rows, LineWidth columns, byte[] buffer, Interleave interleave, bool flip = false) :
             base(rows.Value, columns.Value)
         {
             int i = 0;

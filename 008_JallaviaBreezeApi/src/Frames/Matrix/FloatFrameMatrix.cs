@@ -11,7 +11,7 @@ namespace Jallavia.Breeze.Api.Frames.Matrix
 
         }
 
-        public FloatFrameMatrix(BandCount rows, LineWidth columns, float[] buffer, Interleave interleave, bool flip) :
+        public FloatFrameMatrix(BandCount rows, LineWidth columns, float[] buffer, Interleave interleave, bool flip = false) :
             base(rows.Value, columns.Value)
         {
             int i = 0;

@@ -6,7 +6,7 @@ namespace Jallavia.Breeze.Api.Frames.Matrix
 {
     public class ShortFrameMatrix : FloatMatrix
     {
-        public ShortFrameMatrix(BandCount rows, LineWidth columns, byte[] buffer, Interleave interleave, bool flip) :
+        public ShortFrameMatrix(BandCount rows, LineWidth columns, byte[] buffer, Interleave interleave, bool flip = false) :
             base(rows.Value, columns.Value)
         {
             switch (interleave)

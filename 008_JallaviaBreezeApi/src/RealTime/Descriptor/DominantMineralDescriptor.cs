@@ -98,7 +98,7 @@ public class DominantMineralDescriptor : AbstractModelDescriptor, IClassParamete
         {
             // Each pixel's value in the model frame is its class index, so it must lie in [0,
             // ClassCount) or this indexing throws.
-            numbers[_modelFrames[y][0, x]].Number++;
+            numbers[(int)_modelFrames[y][0, x]].Number++;
         });
         
         // Grouped counts are folded into the group's first class and the members are zeroed, so a

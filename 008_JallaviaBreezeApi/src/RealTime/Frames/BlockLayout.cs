@@ -12,7 +12,7 @@ public class BlockLayout
 
   public ReadOnlySpan<int> ColumnOffsets => _columnOffsets.AsSpan(0, _columnOffsets.Length);
 
-  public BlockLayout(LineWidth lineWidth, int nBlocks)
+  public BlockLayout(LineWidth lineWidth, int nBlocks = 1)
   {
     _nBlocks = nBlocks;
     // Every block gets at least one column because nBlocks must not exceed the column count.

@@ -51,13 +51,16 @@ public class RtFrame : Frame
 
     public IFrameReleasePool Pool { get; set; }
 
-    public int Bands => Rows.Value;
+    /// <summary>
+    /// The values band by band: Bands[w][p] is band w of pixel p.
+    /// </summary>
+    public BandView Bands => new(this);
 
     public int Blocks => _matrices.Length;
 
     public override DataSize DataType => DataSize.Single;
 
-    public IEnumerable<FloatMatrix> FloatMatrices => _matrices;
+    public IReadOnlyList<FloatMatrix> FloatMatrices => _matrices;
 
     public BlockLayout GetBlockLayout() => _blockLayout;
 
@@ -205,23 +208,106 @@ public class RtFrame : Frame
         _matrices = [];
     }
 
+    private ref float ValueRef(int w, int p)
+    {
+        var b = _blockLayout.GetBlockIndexFor(p);
+        var matrix = _matrices[b.Index];
+        return ref matrix.Data[_blockLayout.GetIndexWithinBlockFor(p, b) * matrix.Rows + w];
+    }
+
     public override PixelFirstEnumerable IterateByPixel(PixelIndex begin, PixelIndex end)
     {
-        throw new NotImplementedException();
+        return new PixelEnumerable(this, begin.Index, end.Index, AllWavelengths());
     }
 
     public override WavelengthFirstEnumerable IterateByWavelength(WavelengthSelection wavelengthSelection)
     {
-        throw new NotImplementedException();
+        return new WavelengthEnumerable(this, wavelengthSelection, 0, Columns.Value);
     }
 
+    private sealed class PixelEnumerable(RtFrame frame, int begin, int end, WavelengthSelection selection) : PixelFirstEnumerable
+    {
+        public override PixelFirstEnumerator GetEnumerator() => new Enumerator(frame, begin, end, selection);
+
+        public override PixelFirstEnumerable SelectWavelengths(WavelengthSelection wavelengthSelection) =>
+            new PixelEnumerable(frame, begin, end, wavelengthSelection);
+
+        private sealed class Enumerator(RtFrame frame, int begin, int end, WavelengthSelection selection) : PixelFirstEnumerator
+        {
+            private int _p = begin - 1;
+
+            public override WavelengthsForPixelEnumerable Current => new Wavelengths(frame, _p, selection);
+
+            public override bool MoveNext() => ++_p < end;
+        }
+    }
+
+    private sealed class Wavelengths(RtFrame frame, int p, WavelengthSelection selection) : WavelengthsForPixelEnumerable
+    {
+        public override WavelengthsForPixelEnumerator GetEnumerator() => new Enumerator(frame, p, selection);
+
+        private sealed class Enumerator(RtFrame frame, int p, WavelengthSelection selection) : WavelengthsForPixelEnumerator
+        {
+            private int _i = -1;
+
+            public override ref float Current => ref frame.ValueRef(selection.Wavelengths[_i].Index, p);
+
+            public override bool MoveNext() => ++_i < selection.Wavelengths.Length;
+        }
+    }
+
+    private sealed class WavelengthEnumerable(RtFrame frame, WavelengthSelection selection, int begin, int end) : WavelengthFirstEnumerable
+    {
+        public override WavelengthFirstEnumerator GetEnumerator() => new Enumerator(frame, selection, begin, end);
+
+        public override WavelengthFirstEnumerable SelectPixelRange(PixelIndex from, PixelIndex to) =>
+            new WavelengthEnumerable(frame, selection, from.Index, to.Index);
+
+        private sealed class Enumerator(RtFrame frame, WavelengthSelection selection, int begin, int end) : WavelengthFirstEnumerator
+        {
+            private int _i = -1;
+
+            public override PixelsForWavelengthEnumerable Current => new Pixels(frame, selection.Wavelengths[_i].Index, begin, end);
+
+            public override bool MoveNext() => ++_i < selection.Wavelengths.Length;
+        }
+    }
+
+    private sealed class Pixels(RtFrame frame, int w, int begin, int end) : PixelsForWavelengthEnumerable
+    {
+        public override PixelsForWavelengthEnumerator GetEnumerator() => new Enumerator(frame, w, begin, end);
+
+        private sealed class Enumerator(RtFrame frame, int w, int begin, int end) : PixelsForWavelengthEnumerator
+        {
+            private int _p = begin - 1;
+
+            public override ref float Current => ref frame.ValueRef(w, _p);
+
+            public override bool MoveNext() => ++_p < end;
+        }
+    }
+
+    /// <summary>
+    /// Writes the values band by band (w * Columns + p) as floats; offsets and count are in bytes.
+    /// </summary>
     public override void WriteToBufferInRowMajorFormat(Array dst, int srcOffset, int dstOffset, int count)
     {
-        var target = (float[])dst;
-        for (var i = 0; i < count; i++)
-        {
-            var index = srcOffset + i;
-            target[dstOffset + i] = this[index / Columns.Value, index % Columns.Value];
-        }
+        var rowMajor = new float[FrameSize];
+        for (var w = 0; w < Rows.Value; w++)
+            for (var p = 0; p < Columns.Value; p++)
+                rowMajor[w * Columns.Value + p] = this[w, p];
+        Buffer.BlockCopy(rowMajor, srcOffset, dst, dstOffset, count);
+    }
+
+    public readonly struct BandView(RtFrame frame)
+    {
+        public int Count => frame.Rows.Value;
+
+        public BandRow this[int w] => new(frame, w);
+    }
+
+    public readonly struct BandRow(RtFrame frame, int w)
+    {
+        public float this[int p] => frame[w, p];
     }
 }

@@ -1,5 +1,5 @@
 using Jallavia.Breeze.Api.Entry.Factors.Category;
-using Jallavia.Breeze.Api.RealTime.RtModelParameters;
+using static Jallavia.Breeze.Api.RealTime.RtModelParameters;
 
 
 namespace Jallavia.Breeze.Api.Util.Arc;

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using NLog;
 using Jallavia.Breeze.Api.Util.Performance;
-    using Jallavia.Breeze.Api.RealTime.ModelProcessing;
 
 namespace Jallavia.Breeze.Api.Util.Caching;
 

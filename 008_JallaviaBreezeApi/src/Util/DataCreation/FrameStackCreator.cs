@@ -1,12 +1,8 @@
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.ModelProcessing;
-using Jallavia.Breeze.Api.Util.Analysis;
 using Jallavia.Breeze.Api.Util.Image;
-using BreezeClientCore.Models;
 using NumSharp;
 
-using Jallavia.Breeze.Api.Util.Preprocessing;
 using Jallavia.Breeze.Api.Util.Type;
 
 namespace Jallavia.Breeze.Api.Util.DataCreation;

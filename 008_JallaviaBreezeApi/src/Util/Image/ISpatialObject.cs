@@ -1,5 +1,4 @@
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Images.Regions;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
 using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Api.Util.Extensions;

@@ -115,7 +115,7 @@ public class PredictionRawAndHeaderFileWriter
 
         RawFileHeaderWriter.WriteHeader(rawFile.HeaderFile, bandNames.ToBandCount(), lineWidth,
             bandNames, dataSize,
-            default, new FrameCount(frameStackList.Count), description, extraHeaderValues: extraHeaderValues);
+            default, new FrameCount(frameStackList.Count), description, extra: extraHeaderValues);
     }
 
     public class RtFileFrameWriter : IDisposable

@@ -2,11 +2,8 @@ using System.IO;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.Api.Util.Exception;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
-using Jallavia.Hardware.Device.Devices.Cameras.Implementations;
-using Jallavia.Hardware.Device.Devices.Cameras.Implementations.Zalnetia;
 
 namespace Jallavia.Breeze.Api.Util.Raw;
 

@@ -14,7 +14,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
     public static class RawFileWriter
     {
         public static IRawFile WriteFramesAndHeader(string folder, string name, List<RawFrame> frames,
-            BandNames bandNames, RgbBands rgbBands, string description, SKRect? boundingBox = null, RtReferenceTarget referenceTarget = null, long headerOffset = 0, ZalneTiaHeader binaryHeader = null, int? dataIgnoreValue = null)
+            BandNames bandNames, RgbBands rgbBands, string description = null, SKRect? boundingBox = null, RtReferenceTarget referenceTarget = null, long headerOffset = 0, ZalneTiaHeader binaryHeader = null, int? dataIgnoreValue = null)
         {
 
             // The first frame sets the dimensions, so an empty list throws here before the frame
@@ -103,7 +103,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
             raw.Save();
         }
 
-        public static string CreateDefaultDescription(ICamera camera, string projectId, StringBuilder extra = null, float? integrationTime = null, string dataFormat = "raw", DateTime? date = null)
+        public static string CreateDefaultDescription(ICamera camera, string projectId = null, StringBuilder extra = null, float? integrationTime = null, string dataFormat = "raw", DateTime? date = null)
         {
             StringBuilder sb = new StringBuilder();
             // This format must match the one parsed in RawHeader.DescriptionData, or the date

@@ -5,7 +5,7 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;

@@ -1,10 +1,8 @@
 using NLog;
 using Jallavia.Breeze.Api.ErrorHandling;
-using Jallavia.Breeze.Api.Extensions;
 using Jallavia.Breeze.Api.Util.Measure;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.HardwareFramework.Services;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 using System;
@@ -295,6 +293,18 @@ public partial class ReferenceCache
     }
 
     private readonly partial record struct CameraProperties(int ImageHeight, int ImageWidth, int? CameraId, string CameraType, string CameraName, float IntegrationTime, string Mode);
+
+    private readonly partial record struct CameraProperties
+    {
+        /// <summary>
+        /// The camera's values as the reference headers record them (camera type, name and mode as
+        /// in RawFileWriter.CreateDefaultDescription).
+        /// </summary>
+        public CameraProperties(ICamera camera) : this(camera.ImageHeight, camera.ImageWidth, camera.CameraId,
+            camera.GetCameraType, camera.GetName, camera.IntegrationTime, (camera as IModes)?.GetMode())
+        {
+        }
+    }
     private readonly record struct ReferenceData(RawHeader.DescriptionData DescriptionData, RawHeader Header);
 
     /// <summary>

@@ -5,13 +5,11 @@ using System.Xml;
 using System.Linq;
 using System.Text;
 using NLog;
-using Jallavia.Breeze.Api.Set;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.XmlParsing;
 
 namespace Jallavia.Breeze.Api.Util.XmlProperties
 {
-	public class XmlParserHelper
+	public static class XmlParserHelper
 	{
 		private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -78,6 +76,12 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 		public class XmlInvalidRootNodeException : Exception
 		{
 			private readonly string _nodeNameRenamed;
+
+			public XmlInvalidRootNodeException(string nodeName, string[] validNodeNames)
+				: base($"Invalid root node '{nodeName}', expected: {string.Join(", ", validNodeNames)}")
+			{
+				_nodeNameRenamed = nodeName;
+			}
 			
 			public string NodeName()
 			{
@@ -108,32 +112,32 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return AddElement(doc, name, null, doc);
 		}
 		
-		public static XmlElement AddElement(XmlNode parent, string name)
+		public static XmlElement AddElement(this XmlNode parent, string name)
 		{
 			return AddElement(parent, name, parent.OwnerDocument!);
 		}
 		
-		public static XmlElement AddElement(XmlNode parent, string name, int content)
+		public static XmlElement AddElement(this XmlNode parent, string name, int content)
 		{
 			return AddElement(parent, name, content.ToString(), parent.OwnerDocument!);
 		}
 		
-		public static XmlElement AddElement(XmlNode parent, string name, float content)
+		public static XmlElement AddElement(this XmlNode parent, string name, float content)
 		{
 			return AddElement(parent, name, content.ToString(System.Globalization.CultureInfo.InvariantCulture), parent.OwnerDocument!);
 		}
 		
-		public static XmlElement AddElement(XmlNode parent, string name, double content)
+		public static XmlElement AddElement(this XmlNode parent, string name, double content)
 		{
 			return AddElement(parent, name, content.ToString(System.Globalization.CultureInfo.InvariantCulture), parent.OwnerDocument!);
 		}
 		
-		public static XmlElement AddElement(XmlNode parent, string name, string content)
+		public static XmlElement AddElement(this XmlNode parent, string name, string content)
 		{
 			return AddElement(parent, name, content, parent.OwnerDocument!);
 		}
 
-		public static XmlElement AddElement(XmlNode parent, string name, XmlDocument doc)
+		public static XmlElement AddElement(this XmlNode parent, string name, XmlDocument doc)
 		{
 			return AddElement(parent, name, null, doc);
 		}
@@ -147,7 +151,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			doc.Save(writer);
 		}
 
-		public static XmlElement AddElement(XmlNode parent, string name, string? content, XmlDocument doc)
+		public static XmlElement AddElement(this XmlNode parent, string name, string? content, XmlDocument doc)
 		{
 			XmlElement element = doc.CreateElement(name);
 			// Null or empty content leaves the element with no text node, so it serialises as an
@@ -158,7 +162,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return element;
 		}
 		
-		public static bool GetBoolAttribute(XmlNode? node, string str, bool defaultValue)
+		public static bool GetBoolAttribute(this XmlNode? node, string str, bool defaultValue)
 		{
 			string? ret = GetAttribute(node, str);
 			// bool.Parse accepts only "True" or "False" in any case and throws on anything else,
@@ -168,7 +172,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return defaultValue;
 		}
 		
-		public static int GetIntAttribute(XmlNode node, string str, int defaultValue = 0)
+		public static int GetIntAttribute(this XmlNode node, string str, int defaultValue = 0)
 		{
 			string? ret = GetAttribute(node, str);
 			if (ret != null)
@@ -216,7 +220,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return GetAttribute(node, "name");
 		}
 
-		public static XmlNode? GetNode(XmlNode? node, string name, string? attribute = null)
+		public static XmlNode? GetNode(this XmlNode? node, string name, string? attribute = null)
 		{
 			string attributeName, attributeValue = "";
 			attributeName = "name";
@@ -262,7 +266,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return null;
 		}
 
-		public static IList<XmlNode> ParseChildNodes(XmlNode node, string name)
+		public static IList<XmlNode> ParseChildNodes(this XmlNode node, string name)
 		{
 			List<XmlNode> list = new List<XmlNode>();
 			
@@ -279,7 +283,7 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
 			return list;
 		}
 
-		public static IList<XmlNode> GetNodeList(XmlNode? node, string name, string? attribute = null)
+		public static IList<XmlNode> GetNodeList(this XmlNode? node, string name, string? attribute = null)
 		{
 			List<XmlNode> list = new List<XmlNode>();
 			if (node != null)

@@ -577,7 +577,7 @@ public sealed class CategoryFactor : Factor, IEnumerable<CatClass>
         return array;
     }
 
-    public override string GetStringValue(Sample sample, int digits)
+    public override string GetStringValue(Sample sample, int digits = 6)
     {
         var catClass = GetClass(sample);
         if (catClass != null)

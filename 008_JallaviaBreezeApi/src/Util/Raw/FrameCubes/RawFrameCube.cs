@@ -35,7 +35,7 @@ public class RawFrameCube : FrameCube<RawFrame>
 
     public override void Save(string folder, string name)
     {
-        RawFileWriter.WriteFramesAndHeader(folder, name, FrameList, BandNames, RgbBands, Description, selectRect: null, ReferenceTarget);
+        RawFileWriter.WriteFramesAndHeader(folder, name, FrameList, BandNames, RgbBands, Description, boundingBox: null, ReferenceTarget);
     }
 
     public RtFrameStackList CreateFrameStackList()

@@ -1,0 +1,65 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Jallavia.Breeze.Api.Util
+{
+    public static class StringHelper
+    {
+        public static bool EqualsIgnoreCase(this string a, in string b) =>
+            string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+        public static bool HasValue(this string text) => !string.IsNullOrEmpty(text);
+
+        public static bool HasValue(StringBuilder text) => text != null && text.Length > 0;
+
+        /// <summary>
+        /// Splits at every match of the pattern (a regular expression, e.g. "," or "[\[\],]");
+        /// with removeEmpty the parts are trimmed and empty ones dropped. Null text gives none.
+        /// </summary>
+        public static string[] Split(this string text, string pattern, bool removeEmpty = false)
+        {
+            if (text == null) return [];
+            var parts = Regex.Split(text, pattern);
+            return removeEmpty ? parts.Select(p => p.Trim()).Where(p => p.Length > 0).ToArray() : parts;
+        }
+
+        public static string RemoveSpace(string text) => text?.Replace(" ", "");
+
+        /// <summary>
+        /// A name as it is written in an expression: without spaces.
+        /// </summary>
+        public static string VariableName(string name) => RemoveSpace(name);
+
+        /// <summary>
+        /// Letters, digits and underscores only.
+        /// </summary>
+        public static string RemoveSpecialCharacters(string text) =>
+            text == null ? null : new string(text.Where(c => char.IsLetterOrDigit(c) || c == '_').ToArray());
+
+        /// <summary>
+        /// A name shown as a label: underscores become spaces and the first letter is upper case.
+        /// </summary>
+        public static string FormatLabel(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return name;
+            var label = name.Replace('_', ' ').Trim();
+            return label.Length == 0 ? label : char.ToUpper(label[0]) + label[1..];
+        }
+
+        /// <summary>
+        /// Text that goes inside the ENVI header's "description = { ... }": braces would end the
+        /// entry, so they become parentheses.
+        /// </summary>
+        public static string FormatDescriptionText(string text) => text?.Replace('{', '(').Replace('}', ')');
+
+        public static byte[] GetBytes(string text, string encoding) => Encoding.GetEncoding(encoding).GetBytes(text);
+
+        /// <summary>
+        /// Removes the suffix once from the end, e.g. "FastTreeRegression".TrimEnd("Regression") gives "FastTree".
+        /// </summary>
+        public static string TrimEnd(this string text, string suffix) =>
+            suffix.Length > 0 && text.EndsWith(suffix, StringComparison.Ordinal) ? text[..^suffix.Length] : text;
+    }
+}
