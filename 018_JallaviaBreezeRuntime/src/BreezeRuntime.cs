@@ -48,7 +48,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         foreach (var setting in cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera))
         {
             var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
-            camera.Initialize(new CommandArgs(setting.Arguments));
+            camera.Initialize(new CommandArgs(setting.Arguments, BreezeProgressImpl.CreateEmpty()));
             _cameras.Add(camera);
             Logger.Info($"Camera {camera.CameraId}: {setting.DeviceName} ({camera.GetName})");
         }
@@ -202,10 +202,17 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     private string LoadWorkflow(ICamera camera, CommandArgs args)
     {
-        var filePath = Path.Combine(_workspace.WsPath, args.GetValueOrThrowException("FilePath"));
         var command = JsonConvert.DeserializeObject<LoadWorkflowCommand>(args.JsonLine);
-        var info = new WorkflowInfo(camera, command, _motors);
-        var workflow = GetApi(camera.CameraId).LoadWorkflow(filePath, info, info.FieldOfView.Value, info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        return LoadWorkflow(args.GetValueOrThrowException("FilePath"), new WorkflowInfo(camera, command, _motors));
+    }
+
+    /// <summary>
+    /// Loads a workflow file (relative to the workspace) for the workflow info's camera.
+    /// </summary>
+    public string LoadWorkflow(string filePath, WorkflowInfo info)
+    {
+        var workflow = GetApi(info.CameraId).LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
+            info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
         SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
         return workflow.Name;
     }
