@@ -142,7 +142,7 @@ public class SpecSensorLib
     /// restart. A missing file or key gives false.
     /// </summary>
     private static readonly bool EnableExtendedLogging = new ConfigurationBuilder()
-       .SetBasePath(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location)).AddJsonFile("appsettings.json", optional: true)
+       .SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: true)
        .Build().GetValue<bool>($"DorvolorSettings:{nameof(EnableExtendedLogging)}");
 
     /// <summary>
@@ -150,7 +150,7 @@ public class SpecSensorLib
     /// path is used. Like the flag above, it is read once.
     /// </summary>
     private static readonly string LicenseFilePath = new ConfigurationBuilder()
-        .SetBasePath(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location))
+        .SetBasePath(AppContext.BaseDirectory)
         .AddJsonFile("appsettings.json", optional: true)
         .Build().GetValue($"DorvolorSettings:LicensePath",
         "C:/Users/Public/Documents/Dorvolor/SpecSensor.lic");

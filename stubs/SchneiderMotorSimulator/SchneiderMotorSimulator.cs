@@ -14,7 +14,7 @@ namespace Jallavia.Stubs.SchneiderMotor;
 public sealed class SchneiderMotorSimulator : IDisposable
 {
     /// <summary>Travel of the tray from the home switch (0) to the far end, in (negative) steps.</summary>
-    public const long TravelSteps = 1_000_000;
+    public long TravelSteps { get; }
 
     private readonly int _master;
     private readonly int _slave;
@@ -29,8 +29,9 @@ public sealed class SchneiderMotorSimulator : IDisposable
     private volatile bool _abort;
     private double _position;
 
-    public SchneiderMotorSimulator(bool programmed = true, long startPosition = -100_000)
+    public SchneiderMotorSimulator(bool programmed = true, long startPosition = -100_000, long travelSteps = 1_000_000)
     {
+        TravelSteps = travelSteps;
         _master = posix_openpt(O_RDWR | O_NOCTTY);
         if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
             throw new IOException("Could not open a pseudo-terminal");
@@ -107,15 +108,20 @@ public sealed class SchneiderMotorSimulator : IDisposable
         }
     }
 
+    /// <summary>
+    /// Writes the line in pieces of a few bytes, about as fast as 9600 baud carries them, so the
+    /// reader sees lines arrive in parts as from a real serial line.
+    /// </summary>
     private void WriteLine(string text)
     {
         var bytes = Encoding.ASCII.GetBytes(text + "\r\n");
         lock (_writeLock)
             for (var at = 0; at < bytes.Length;)
             {
-                var n = write(_master, bytes[at..], bytes.Length - at);
+                var n = write(_master, bytes[at..], Math.Min(4, bytes.Length - at));
                 if (n <= 0) return;
                 at += (int)n;
+                Thread.Sleep(3);
             }
     }
 

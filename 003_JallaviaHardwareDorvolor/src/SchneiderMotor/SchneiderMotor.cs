@@ -119,14 +119,24 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
 
     /// <summary>
     /// Just wraps the "PR" command, so called 'getters' or 'print" command in Schneider IPOS.
+    /// The chip echoes the command, then prints the value on a line of its own.
     /// </summary>
     private string? GetVariable(string variable)
     {
+      string? value = null;
+      var echoed = false;
       _serialPort!.SendAndAwaitLineOrThrow("PR " + variable, (line) =>
           {
-            return line.Contains("PR " + variable);
+            if (line.Contains("PR " + variable))
+            {
+              echoed = true;
+              return false;
+            }
+            if (!echoed) return false;
+            value = line.Trim();
+            return true;
           }, new Seconds(5), "Failed to get variable " + variable + ", operation timed out");
-      return null;
+      return value;
     }
 
     /// <summary>

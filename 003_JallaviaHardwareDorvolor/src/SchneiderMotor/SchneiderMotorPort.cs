@@ -74,8 +74,8 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
         {
           var lastIndexOfNewline = inputSoFar.LastIndexOf(endOfInputChar);
           // Text after the last newline (a partial line) stays buffered for the next event.
-          dataRecivedBuffer.Remove(0, lastIndexOfNewline);
-          var splittedInput = inputSoFar.Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
+          dataRecivedBuffer.Remove(0, lastIndexOfNewline + 1);
+          var splittedInput = inputSoFar[..lastIndexOfNewline].Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
           foreach (var line in splittedInput)
           {
             Logger.Trace("Read line: " + line);
