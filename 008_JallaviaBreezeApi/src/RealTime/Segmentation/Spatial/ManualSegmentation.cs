@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Samples.SamplePath;
+using static Jallavia.Breeze.Api.Entry.Samples.SamplePath;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using SkiaSharp;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Info.Segmentation;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Type;
 
@@ -52,7 +51,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial
 
             Measurement? measurement = framesAndRefs.Measurement;
 
-            using SegmentationMatrix segmentationMatrix = new SegmentationMatrix();
+            using SegmentationMatrix segmentationMatrix = new SegmentationMatrix(CameraId, segmentationId, 0, 0);
 
             if (measurement == null)
             {
