@@ -99,8 +99,9 @@ public static partial class ZalneTiaCSharpWrapperPINVOKE
             return re;
         }
 
+        /// <summary>One-based numbers of the bands nearest to 640, 550 and 460 nm.</summary>
         public uint[] DefaultBands() => new[] { 640.0, 550.0, 460.0 }
-            .Select(w => (uint)SpectralRoi.Select((b, i) => (d: Math.Abs(Wavelengths[b] - w), i)).MinBy(x => x.d).i).ToArray();
+            .Select(w => (uint)SpectralRoi.Select((b, i) => (d: Math.Abs(Wavelengths[b] - w), i)).MinBy(x => x.d).i + 1).ToArray();
 
         public ushort[] Frame(long line, int option)
         {
