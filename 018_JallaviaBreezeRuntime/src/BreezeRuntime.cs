@@ -49,6 +49,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         {
             var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
             camera.Initialize(new CommandArgs(setting.Arguments, BreezeProgressImpl.CreateEmpty()));
+            ApplySettings(camera, setting);
             _cameras.Add(camera);
             Logger.Info($"Camera {camera.CameraId}: {setting.DeviceName} ({camera.GetName})");
         }
@@ -56,6 +57,20 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         var moverSettings = new SampleMoverSettings(workspace.PropertiesFilePath, workspace.WsPath);
         var mover = moverSettings.Settings.SelectedMover;
         mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
+    }
+
+    /// <summary>
+    /// The typed values of a camera's settings that the workspace gives.
+    /// </summary>
+    private static void ApplySettings(ICamera camera, MultiCameraSettings.CameraSetting setting)
+    {
+        if (setting.FrameRate != null) camera.FrameRate = setting.FrameRate.Value;
+        if (setting.IntegrationTime != null) camera.IntegrationTime = setting.IntegrationTime.Value;
+        if (setting.FieldOfView != null) camera.FieldOfView = setting.FieldOfView.Value;
+        if (setting.MaxLag != null) camera.MaxLag = setting.MaxLag.Value;
+        if (setting.RgbBands != null) camera.RgbBands = setting.RgbBands;
+        camera.FlipPixels = setting.FlipPixels;
+        camera.Offset = setting.Offset;
     }
 
     public RuntimeSettings Settings { get; }
