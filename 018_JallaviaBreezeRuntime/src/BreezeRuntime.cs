@@ -17,7 +17,8 @@ using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
 using Newtonsoft.Json;
 using NLog;
-using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using DarkReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.DarkReference;
+using WhiteReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.WhiteReference;
 
 namespace Jallavia.Breeze.Runtime;
 
@@ -32,6 +33,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private readonly List<ICamera> _cameras = [];
     private readonly InitializedMotors _motors = new();
     private readonly Dictionary<int, BreezeApi> _apis = new();
+    private readonly Dictionary<int, int> _segmentationLevels = new();
     private readonly CameraReader _reader = new();
     private readonly MeasurementSettings _measurementSettings;
     private LineServer _commandServer;
@@ -98,7 +100,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress)
     {
-        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera), progress, ReferenceHandler.ReferenceAction.Take);
+        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera).Value, progress, ReferenceHandler.ReferenceAction.Take);
         GetApi(camera.CameraId).ReferenceHandler.SetDarkReference(new DarkReference(frames), camera.CameraId);
     }
 
@@ -168,7 +170,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
                 TakeAndSetDarkReference(camera, args.ProgressManager);
                 return null;
             case "TakeWhiteReference":
-                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera), args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
+                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera).Value, args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
                 GetApi(camera.CameraId).ReferenceHandler.SetWhiteReference(new WhiteReference(frames), camera.CameraId);
                 return null;
             case "StartPrediction":
@@ -228,6 +230,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     {
         var workflow = GetApi(info.CameraId).LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
             info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        _segmentationLevels[info.CameraId] = workflow.SegmentationLevel;
         SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
         return workflow.Name;
     }
@@ -256,7 +259,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private void OnObjectFound(int cameraId, WorkflowEvaluation evaluation)
     {
         var api = _apis[cameraId];
-        evaluation.RootSample.ForEachSample(evaluation.Workflow.SegmentationLevel, api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
+        evaluation.RootSample.ForEachSample(_segmentationLevels[cameraId], api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
             SendEvent(CodedMessage.PredictionObject, new PredictionObject(cameraId, sample, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, isChild).ToJson(), false));
     }
 

@@ -1,7 +1,14 @@
+using Jallavia.Hardware.Basler;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
+using Jallavia.Hardware.IDS;
+using Jallavia.Hardware.Jallavia;
+using Jallavia.Hardware.Qtechnology;
+using Jallavia.Hardware.Sony;
+using Jallavia.Hardware.Teledyne;
+using Jallavia.Hardware.Zennoria;
 
 namespace Jallavia.Breeze.Runtime;
 
@@ -14,10 +21,20 @@ public static class DeviceTable
     private static readonly Dictionary<string, (Func<IRuntime, ICamera> Create, Func<CommandArgs, CameraTypeItem[]> Devices)> Cameras =
         new(StringComparer.OrdinalIgnoreCase)
         {
+            [nameof(BaslerCamera)] = Camera(runtime => new BaslerCamera(runtime)),
+            [nameof(ZennoriaBaslerCamera)] = Camera(runtime => new ZennoriaBaslerCamera(runtime)),
+            [nameof(ZennoriaAlliedVisionCamera)] = Camera(runtime => new ZennoriaAlliedVisionCamera(runtime)),
+            [nameof(IDSCamera)] = Camera(runtime => new IDSCamera(runtime)),
+            [nameof(TeledyneCamera)] = Camera(runtime => new TeledyneCamera(runtime)),
+            [nameof(RgbUsbCamera)] = Camera(runtime => new RgbUsbCamera(runtime)),
+            [nameof(QtechnologyCamera)] = Camera(runtime => new QtechnologyCamera(runtime)),
+            [nameof(SonyCamera)] = Camera(runtime => new SonyCamera(runtime)),
         };
 
     private static readonly Dictionary<string, Func<MotorDriver>> Motors = new(StringComparer.OrdinalIgnoreCase)
     {
+        [nameof(IxvaniaInspectorHeightMotor)] = () => new IxvaniaInspectorHeightMotor(),
+        [nameof(IxvaniaInspectorWhiteRefMotor)] = () => new IxvaniaInspectorWhiteRefMotor(),
     };
 
     private static (Func<IRuntime, ICamera>, Func<CommandArgs, CameraTypeItem[]>) Camera<T>(Func<IRuntime, T> create)
