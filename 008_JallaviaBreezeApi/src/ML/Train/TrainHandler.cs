@@ -232,10 +232,10 @@ public class TrainHandler
         var trainedModel = result.BestRun.Model;
 
         var testDataFeatured = trainedModel.Transform(_testDataView);
-        var metrics = _mlContext.MulticlassClassification.Evaluate(testDataFeatured, topK: _topK);
+        var metrics = _mlContext.MulticlassClassification.Evaluate(testDataFeatured, topKPredictionCount: _topK);
         
         // The top-K figure shown for the best run comes from the training data, not the test data.
-        var topK = _mlContext.MulticlassClassification.Evaluate(trainedModel.Transform(_trainDataView),topK: _topK);
+        var topK = _mlContext.MulticlassClassification.Evaluate(trainedModel.Transform(_trainDataView),topKPredictionCount: _topK);
         var crossValidationResults = _mlContext.MulticlassClassification.CrossValidate(_trainDataView, result.BestRun.Estimator);
 
         using (var stream = File.OpenWrite(_modelFilePath))
@@ -293,8 +293,8 @@ public class TrainHandler
         using (var stream = File.OpenWrite(_modelFilePath))
             _mlContext.Model.ConvertToOnnx(bestModel, _trainDataView, stream);
 
-        var train = _mlContext.MulticlassClassification.Evaluate(bestModel.Transform(_trainDataView),topK: _topK);
-        var test = _mlContext.MulticlassClassification.Evaluate(bestModel.Transform(_testDataView), topK: _topK);
+        var train = _mlContext.MulticlassClassification.Evaluate(bestModel.Transform(_trainDataView),topKPredictionCount: _topK);
+        var test = _mlContext.MulticlassClassification.Evaluate(bestModel.Transform(_testDataView), topKPredictionCount: _topK);
         var evaluationResult = new EvaluationResult(
             best.TrainerName,
             GetAccuracyString(best.Results.OrderByDescending(r => GetMetricFromResult(r.ValidationMetrics)).First().ValidationMetrics,

@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using RawFile = Jallavia.Breeze.Api.Util.Raw.RawFile;
+using ImageWriter = Jallavia.Breeze.Api.Util.Raw.ImageWriter;
 
 namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
 {

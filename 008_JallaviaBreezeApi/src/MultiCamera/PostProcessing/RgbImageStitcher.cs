@@ -18,7 +18,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
             float markerLength,
             string outputFilePath)
         {
-            Dictionary dictionary = CvAruco.GetPredefinedDictionary(PredefinedDictionaryType.DICT_6X6_250);
+            Dictionary dictionary = CvAruco.GetPredefinedDictionary(PredefinedDictionaryType.Dict6X6_250);
 
             using CharucoBoard charucoBoard = new CharucoBoard(squaresX, squaresY, squareLength, markerLength, dictionary);
             DetectorParameters detectorParams = new DetectorParameters();
@@ -41,7 +41,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                 // The size of the last readable image is used for calibration, so all photos are
                 // expected to share one resolution.
                 imageSize = img.Size();
-                charucoDetector.DetectBoard(img, ref currentCharuco, ref charucoIds, ref markerCorners, ref markerIds);
+                charucoDetector.DetectBoard(img, out currentCharuco, out charucoIds, out markerCorners, out markerIds);
 
                 // Frames with fewer than four detected corners are skipped and add nothing to
                 // calibration.

@@ -45,7 +45,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
             using var frameRoute = new RtFramePredictor(
                 progress, workflow, workflowInfo, inputHeader.BandCount,
                 inputHeader.LineWidth, inputHeader.BandNames, rgbBands, maxSignal,
-                integrationTimes, onLoadingSateInvoke: null, DefaultChunks);
+                integrationTimes, referenceHandler: null, DefaultChunks);
             var reference = new Util.References.RtReference(measurement);
             progress.SetMaximumAndReset(numberOfFrames);
 

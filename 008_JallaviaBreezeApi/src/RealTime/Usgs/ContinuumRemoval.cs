@@ -1,4 +1,3 @@
-using RealTime.Usgs;
 
 namespace Jallavia.Breeze.Api.RealTime.Usgs
 {

@@ -1,7 +1,6 @@
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Storage;
 using static Jallavia.Breeze.Api.RealTime.Holder.Method.RtUsgsModuleHolder;
-using RealTime.Usgs;
 
 // ReSharper disable PossibleNullReferenceException
 

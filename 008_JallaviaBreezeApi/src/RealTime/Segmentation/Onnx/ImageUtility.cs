@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
+using SkiaSharp;
 
 namespace Jallavia.Breeze.Api.RealTime.Segmentation.ONNX
 {
@@ -82,6 +83,33 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.ONNX
             Marshal.Copy(bitmapData.Scan0, rgbValues, 0, numBytes);
 
             toProcess.UnlockBits(bitmapData);
+            return rgbValues;
+        }
+
+        /// <summary>
+        /// SkiaSharp form of the byte[] overload, for the SKBitmap images the segmentation hands over (System.Drawing
+        /// does not run on Linux): the same sideLength x sideLength canvas, the scaled image at the top-left, three
+        /// bytes per pixel in the 24bpp order blue, green, red, rows width*3 bytes apart.
+        /// </summary>
+        public static byte[] GetPixelsResized(SKBitmap image, int sideLength, out int oldWith, out int oldHeight)
+        {
+            oldHeight = image.Height;
+            oldWith = image.Width;
+            GetResizedDimensions(image.Width, image.Height, sideLength, out var newWidth, out var newHeight);
+
+            using var resizedImage = image.Resize(new SKImageInfo(newWidth, newHeight), new SKSamplingOptions(SKCubicResampler.Mitchell));
+            var rgbValues = new byte[sideLength * sideLength * 3];
+            for (var y = 0; y < Math.Min(newHeight, sideLength); y++)
+            {
+                for (var x = 0; x < Math.Min(newWidth, sideLength); x++)
+                {
+                    var pixel = resizedImage.GetPixel(x, y);
+                    var index = (y * sideLength + x) * 3;
+                    rgbValues[index] = pixel.Blue;
+                    rgbValues[index + 1] = pixel.Green;
+                    rgbValues[index + 2] = pixel.Red;
+                }
+            }
             return rgbValues;
         }
 

@@ -5,6 +5,7 @@ using OpenCvSharp;
 using SkiaSharp;
 using Jallavia.Breeze.Api.Util.Image;
 using Point = OpenCvSharp.Point;
+using static Jallavia.Breeze.Api.RealTime.Segmentation.ONNX.ImageUtility;
 
 namespace Jallavia.Breeze.Api.RealTime.Segmentation.ONNX;
 

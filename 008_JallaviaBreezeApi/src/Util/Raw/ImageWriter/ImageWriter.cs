@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
-using Breeze.Api.Util.Raw.ImageWriter;
 using SkiaSharp;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
@@ -25,7 +24,7 @@ public class ImageWriter<TOutPut> {
 
     private readonly SKRect? _boundingBox;
 
-    public ImageWriter(LineWidth pixelWidth, RgbBands rgbBands, MaxValueForVisualization maxSignal, RtWorkflow.ImageHistogram imageHistogram, SKRect? boundingBox) {
+    public ImageWriter(LineWidth pixelWidth, RgbBands rgbBands, MaxValueForVisualization maxSignal, RtWorkflow.ImageHistogram imageHistogram, SKRect? boundingBox = null) {
         _boundingBox = boundingBox;
         DataList = new List<Task<ushort[,]>>();
         // The image width follows the bounding box when one is given, otherwise the line width
