@@ -10,6 +10,10 @@ public struct WavelengthIndex(int idx)
 
     public static implicit operator WavelengthIndex(int idx) => new( idx );
 
+    public static WavelengthIndex FirstIndex => new( 0 );
+
+    public static WavelengthIndex Zero => new( 0 );
+
     public override string ToString() => $"WavelengthIndex{{{Index}}}";
 }
 

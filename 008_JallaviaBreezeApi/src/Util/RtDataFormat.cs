@@ -11,7 +11,7 @@ namespace Jallavia.Breeze.Api.Util
     /// <summary>
     /// Simple helpers for formatting and parsing numeric values.
     /// </summary>
-    public class RtDataFormat
+    public static class RtDataFormat
     {
         /// <summary>
         /// Converts the possible decimal seperator for a value.
@@ -225,10 +225,10 @@ namespace Jallavia.Breeze.Api.Util
                 : double.NaN;
         }
 
-        public static string ToPercent(double val, bool addUnit = true)
+        public static string ToPercent(this double val, bool addUnit = true, bool useZero = false)
         {
-            // Four digits are kept, so 0.12345 gives "12.35%".
-            var txt = ToString(val * 100, 4);
+            // Four digits are kept, so 0.12345 gives "12.35%"; with useZero no decimals, "12%".
+            var txt = useZero ? Math.Round(val * 100).ToString(CultureInfo.InvariantCulture) : ToString(val * 100, 4);
             return addUnit ? txt + "%" : txt;
         }
 

@@ -30,7 +30,7 @@ namespace Jallavia.Breeze.Api.Util
         /// <summary>
         /// A name as it is written in an expression: without spaces.
         /// </summary>
-        public static string VariableName(string name) => RemoveSpace(name);
+        public static string VariableName(this string name) => RemoveSpace(name);
 
         /// <summary>
         /// Letters, digits and underscores only.

@@ -59,6 +59,12 @@ public class FactorHolder
     public int GetFactorIndex(Factor factor) =>
         factor is CategoryFactor ? CategoryFactors.IndexOf(factor) : PropertyFactors.IndexOf(factor);
 
+    /// <summary>
+    /// The category or property factor with this uid, null if none.
+    /// </summary>
+    public Factor GetFactorByUid(string uid) =>
+        GetFactorByUid(uid, CategoryFactors) ?? GetFactorByUid(uid, PropertyFactors);
+
     public static Factor GetFactorByUid(string uid, IEnumerable<Factor> factors) =>
         uid == null ? null : factors.FirstOrDefault(f => uid.Equals(f.Uid));
 

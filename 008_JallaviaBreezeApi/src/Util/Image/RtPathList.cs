@@ -28,6 +28,21 @@ public class RtPathList
         return List[0];
     }
 
+    /// <summary>
+    /// Appends copies of the other list's paths.
+    /// </summary>
+    public void Add(RtPathList other)
+    {
+        for (var i = 0; i < other.Length; i++)
+        {
+            var path = new RtPath();
+            path.AddRange(other[i]);
+            if (Length < List.Count) List[Length] = path;
+            else List.Add(path);
+            Length++;
+        }
+    }
+
     public void DecreaseY(int value)
     {
         for (var i = 0; i < Length; i++) List[i].DecreaseY(value);

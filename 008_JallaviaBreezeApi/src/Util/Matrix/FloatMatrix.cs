@@ -1,6 +1,7 @@
 using System;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Storage;
+using Jallavia.Breeze.Api.Frames;
 
 namespace Jallavia.Breeze.Api.Util.Matrix
 {
@@ -45,6 +46,33 @@ namespace Jallavia.Breeze.Api.Util.Matrix
         {
             Matrix = matrix;
         }
+
+        /// <summary>
+        /// A copy of the frame's values: one row per band, one column per pixel.
+        /// </summary>
+        public FloatMatrix(Frame frame) : this(frame.Rows.Value, frame.Columns.Value)
+        {
+            for (var column = 0; column < Columns; column++)
+            for (var row = 0; row < Rows; row++)
+                this[row, column] = frame[row, column];
+        }
+
+        /// <summary>
+        /// A frame with the matrix's values: one band per row, one pixel per column.
+        /// </summary>
+        public FloatFrame ToFrame()
+        {
+            var frame = new FloatFrame(Rows, Columns);
+            for (var column = 0; column < Columns; column++)
+            for (var row = 0; row < Rows; row++)
+                frame[row, column] = this[row, column];
+            return frame;
+        }
+
+        /// <summary>
+        /// The Moore-Penrose pseudo-inverse as a new matrix.
+        /// </summary>
+        public FloatMatrix Pinv() => new(_matrix.PseudoInverse());
 
         public Matrix<float> Matrix
         {
