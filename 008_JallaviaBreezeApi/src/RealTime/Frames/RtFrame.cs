@@ -95,10 +95,11 @@ public class RtFrame : Frame
 
     /// <summary>
     /// For each block, the index into a band-major camera line (band * columns + pixel) of every
-    /// value of the block matrix, for the given bands.
+    /// value of the block matrix, for the given bands (null = all bands).
     /// </summary>
     public int[][] CreateBlockIndexMap(int[] incIdxArray)
     {
+        incIdxArray ??= Enumerable.Range(0, Rows.Value).ToArray();
         var map = new int[Blocks][];
         for (var b = 0; b < Blocks; b++)
         {

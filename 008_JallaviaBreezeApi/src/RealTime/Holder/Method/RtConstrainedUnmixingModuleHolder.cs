@@ -56,7 +56,7 @@ public class RtConstrainedUnmixingModuleHolder : RtModelModuleHolder
         {
             Reference reference = new(model.GetModule("endMember" + i));
             references.Add(reference);
-            if (_type == 0) RealtimeVariables.Add(new RtVariable(this, analyse.PropertyFactors.GetByName(reference.Name), reference.Name, i, 0, 1));
+            if (_type == 0) RealtimeVariables.Add(new RtVariable(this, (PropertyFactor)analyse.PropertyFactors.GetByName(reference.Name), reference.Name, i, 0, 1));
         }
         if (_type == 1)
         {

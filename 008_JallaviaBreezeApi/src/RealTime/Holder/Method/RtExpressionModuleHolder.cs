@@ -33,7 +33,7 @@ public class RtExpressionModuleHolder : RtModelModuleHolder
         PreProcessingModules.AddRange(pretreatments);
         // Only the first property factor gets a variable, although band names are made for all of
         // them.
-        RealtimeVariables.Add(new RtVariable(this, analyse.PropertyFactors[0], 0));
+        RealtimeVariables.Add(new RtVariable(this, (PropertyFactor)analyse.PropertyFactors[0], 0));
     }
 
     public void Init(string expression, RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node)

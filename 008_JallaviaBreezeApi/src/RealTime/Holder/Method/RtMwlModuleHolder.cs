@@ -1,3 +1,4 @@
+using Jallavia.Breeze.Api.Entry.Factors.Property;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Storage;
 using Jallavia.Breeze.Api.Entry.Analyses;
@@ -73,7 +74,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 
             for (int i = 0; i < analyse.PropertyFactors.Count; i++)
             {
-                RealtimeVariables.Add(new RtVariable(this, analyse.PropertyFactors[i], i));
+                RealtimeVariables.Add(new RtVariable(this, (PropertyFactor)analyse.PropertyFactors[i], i));
             }
 
             PreProcessingModules.AddRange(pretreatments);

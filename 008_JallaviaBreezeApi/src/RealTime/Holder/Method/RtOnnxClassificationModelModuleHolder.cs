@@ -1,3 +1,4 @@
+using Jallavia.Breeze.Api.Entry.Factors.Property;
 using System.Globalization;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.RealTime.Frames;
@@ -38,7 +39,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
             {
                 // Confidence is written to result band 1 under the first property factor, so the
                 // analyse needs at least one.
-                RealtimeVariables.Add(new RtVariable(this, analyse.PropertyFactors[0], 1));
+                RealtimeVariables.Add(new RtVariable(this, (PropertyFactor)analyse.PropertyFactors[0], 1));
             }
         }
 

@@ -1,3 +1,4 @@
+using Jallavia.Breeze.Api.Entry.Factors.Property;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +28,7 @@ public class RtPythonClassificationModuleHolder:RtClassificationModelModuleHolde
     : base(analyse, modelParameter, bandCount, frameColumns, bandNames, blocks,segmentations) {
     RealtimeVariables.Add(new RtCategoryVariable(this, analyse.CategoryFactor));
     if (analyse.PropertyFactors.Count > 0) {
-      RealtimeVariables.Add(new RtVariable(this, analyse.PropertyFactors[0], 1));
+      RealtimeVariables.Add(new RtVariable(this, (PropertyFactor)analyse.PropertyFactors[0], 1));
     }
     
     RtModelParameters.RtModuleSetup module = modelParameter.Model.GetModule("Base");
