@@ -80,6 +80,7 @@ namespace Jallavia.Breeze.Api.Frames
             switch (interleave)
             {
                 case Interleave.Bil:
+                case Interleave.Bsq:
                     CopyDataFromBufferIntoLine(data, OrigLine);
                     break;
                 // Bip data arrives pixel-major (all bands of pixel 0, then pixel 1, ...), so it is

@@ -7,7 +7,7 @@ namespace Jallavia.Breeze.Api.Util
 {
     public static class StringHelper
     {
-        public static bool EqualsIgnoreCase(this string a, in string b) =>
+        public static bool EqualsIgnoreCase(string a, in string b) =>
             string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
         public static bool HasValue(this string text) => !string.IsNullOrEmpty(text);
@@ -61,5 +61,14 @@ namespace Jallavia.Breeze.Api.Util
         /// </summary>
         public static string TrimEnd(this string text, string suffix) =>
             suffix.Length > 0 && text.EndsWith(suffix, StringComparison.Ordinal) ? text[..^suffix.Length] : text;
+    }
+
+    /// <summary>
+    /// Extension form of StringHelper.EqualsIgnoreCase, for "text".EqualsIgnoreCase(other); the
+    /// plain static form stays in StringHelper for callers that import it with using static.
+    /// </summary>
+    public static class StringExtensions
+    {
+        public static bool EqualsIgnoreCase(this string a, in string b) => StringHelper.EqualsIgnoreCase(a, b);
     }
 }

@@ -51,7 +51,7 @@ public abstract class AbstractHolderSegmentation : AbstractSegmentation, IRealti
         _objectExpressionParameter.Prepare(node);
     }
 
-    public int MinArea => _minArea;
+    public int MinArea => _minAreaParameter.GetValueInt();
 
     public int Overlap => _overlapParameter.GetValueInt();
 

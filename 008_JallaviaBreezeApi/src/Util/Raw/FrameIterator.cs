@@ -330,14 +330,13 @@ public class FrameIterator : IDisposable
                 // frame 5 at width 1024 and 2 bytes adds 10,240 bytes.
                 var offset = _bsqOffsets![b] + ((long)_currentFrame * _lineWidth) * _dataSizeValue;
                 _fs!.Seek(offset, SeekOrigin.Begin);
-                // Bands go back to back in the buffer, so the layout matches BIL and the BIL
-                // conversion below applies.
+                // Bands go back to back in the buffer, as in one line of a BIL file.
                 _fs.Read(byteArray, b * _subsetBytes, _subsetBytes);
             }
 
-            // BSQ data is converted as BIL because the loop above has already laid it out band by
-            // band for one frame.
-            frame.CopyFromBuffer(frame.PixelLine, Interleave.BIL, _byteOrder);
+            // The loop above has laid the frame out band by band, the band-major layout that the
+            // frames copy as BSQ.
+            frame.CopyFromBuffer(frame.PixelLine, Interleave.BSQ, _byteOrder);
         }
         else if (_interleave == Interleave.BIL)
         {
@@ -348,7 +347,6 @@ public class FrameIterator : IDisposable
             {
                 // Fast path: entire frame in one sequential read
                 _fs!.Seek(frameOffset, SeekOrigin.Begin);
-                // The fast path skips CopyFromBuffer; only SetData below receives the bytes.
                 _fs.Read(byteArray, 0, _bufferSize);
             }
             else
@@ -379,9 +377,10 @@ public class FrameIterator : IDisposable
                         destOffset += _subsetBytes;
                     }
                 }
-
-                frame.CopyFromBuffer(frame.PixelLine, Interleave.BIL, _byteOrder);
             }
+
+            // A BIL line of the file is band-major, the layout that the frames copy as BSQ.
+            frame.CopyFromBuffer(frame.PixelLine, Interleave.BSQ, _byteOrder);
         }
         else if (_interleave == Interleave.BSQ_WHOLE)
         {

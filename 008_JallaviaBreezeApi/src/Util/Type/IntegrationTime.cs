@@ -33,7 +33,10 @@ namespace Jallavia.Breeze.Api.Util.Type
         {
             private readonly IntegrationTime?[] _times;
 
-            public IntegrationTimes(ICamera camera) : this(new IntegrationTime(camera.IntegrationTime))
+            /// <summary>
+            /// Without a camera the one entry is unknown (null).
+            /// </summary>
+            public IntegrationTimes(ICamera camera) : this(new[] { camera == null ? null : new IntegrationTime(camera.IntegrationTime) })
             {
             }
 
