@@ -38,7 +38,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private readonly MeasurementSettings _measurementSettings;
     private LineServer _commandServer;
     private LineServer _eventServer;
-    private int _predictingCameraId = -1;
+    private Task _prediction = Task.CompletedTask;
 
     public BreezeRuntime(WorkspacePath workspace)
     {
@@ -238,22 +238,23 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private void StartPrediction(ICamera camera, CommandArgs args)
     {
         var api = GetApi(camera.CameraId);
-        if (Interlocked.CompareExchange(ref _predictingCameraId, camera.CameraId, -1) != -1)
+        if (!_prediction.IsCompleted)
         {
             throw new CodedException(CodedMessage.GeneralCommandError, "Prediction is already running");
         }
 
-        _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => api.PredictFrame(frame),
+        _prediction = _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => api.PredictFrame(frame),
             () => api.StopAndWaitUntilFinished(true), e => SendEvent(CodedMessage.GeneralError, e.Message));
     }
 
     private void StopPrediction()
     {
-        var cameraId = Interlocked.Exchange(ref _predictingCameraId, -1);
-        if (cameraId >= 0)
+        if (!_prediction.IsCompleted)
         {
             _reader.StopReadFrames();
         }
+
+        _prediction.Wait();
     }
 
     private void OnObjectFound(int cameraId, WorkflowEvaluation evaluation)

@@ -14,7 +14,7 @@ namespace Jallavia.Tests.Runtime;
 /// </summary>
 public class RuntimeTests
 {
-    private static BreezeRuntime StartRuntime(string workflow = null)
+    private static BreezeRuntime StartRuntime()
     {
         var folder = Directory.CreateTempSubdirectory("breeze-ws").FullName;
         File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), """
@@ -22,14 +22,24 @@ public class RuntimeTests
               <server><commandPort>0</commandPort><eventPort>0</eventPort></server>
               <measurement><darkReferenceFrames>5</darkReferenceFrames><whiteReferenceFrames>5</whiteReferenceFrames></measurement>
               <cameras selected="Basler">
-                <Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>
+                <Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>
               </cameras>
             </root>
             """);
-        if (workflow != null) File.WriteAllText(Path.Combine(folder, "workflow.xml"), workflow);
+        File.Copy(Path.Combine(RepositoryFolder, "018_JallaviaBreezeRuntime", "Workspace", "Workflows", "Frames.xml"), Path.Combine(folder, "workflow.xml"));
         var runtime = new BreezeRuntime(new WorkspacePath(folder));
         runtime.Start();
         return runtime;
+    }
+
+    private static string RepositoryFolder
+    {
+        get
+        {
+            var folder = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "Jallavia.sln"))) folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
     }
 
     private sealed class Client : IDisposable
@@ -83,5 +93,37 @@ public class RuntimeTests
 
         var unknown = commands.Send("""{"Id":6,"Command":"Fly"}""");
         Assert.Equal(1000, (int)unknown["Error"]["Code"]);
+    }
+
+    [Fact]
+    public void Runtime_TakesReferencesFromTheCameraAndSendsFoundObjectsAsEvents()
+    {
+        using var runtime = StartRuntime();
+        using var commands = new Client(runtime.CommandPort);
+        using var events = new Client(runtime.EventPort);
+
+        // Behind the licence check, as the desktop's own workflows are.
+        var camera = runtime.GetCamera(0);
+        Assert.Equal("Frames", runtime.LoadWorkflow("workflow.xml", new WorkflowInfo(camera, new LoadWorkflowCommand()) { Source = "Breeze" }));
+        Assert.True((bool)commands.Send("""{"Id":1,"Command":"TakeDarkReference"}""")["Success"]);
+        Assert.True((bool)commands.Send("""{"Id":2,"Command":"TakeWhiteReference"}""")["Success"]);
+        Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction","FrameCount":25}""")["Success"]);
+
+        var found = new List<JObject>();
+        while (found.Count < 2)
+        {
+            var message = events.Read();
+            if ((string)message["Name"] == "PredictionObject")
+            {
+                Assert.Equal(4000, (int)message["Code"]);
+                found.Add(JObject.Parse((string)message["Message"]));
+            }
+        }
+
+        // FramesSegmentation cuts an object every 10 frames; lines count the camera's frame numbers.
+        Assert.All(found, o => Assert.Equal(10, (long)o["EndLine"] - (long)o["StartLine"]));
+        Assert.Equal((long)found[0]["EndLine"], (long)found[1]["StartLine"]);
+        Assert.Equal((long)found[0]["StartLine"], (long)found[0]["Descriptors"][0]);
+        Assert.True((bool)commands.Send("""{"Id":4,"Command":"StopPrediction"}""")["Success"]);
     }
 }
