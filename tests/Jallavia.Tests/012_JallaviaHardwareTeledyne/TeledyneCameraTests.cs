@@ -38,6 +38,10 @@ public class TeledyneCameraTests
         Assert.Equal(256, camera.ImageWidth);
         Assert.Equal(DataSize.Byte, camera.DataSize);
         Assert.Equal(255f, camera.MaxSignal);
+        // A line camera's frame rate is its line rate; 100 lines/s leaves each of the two buffers
+        // 20 ms before the grab overwrites it.
+        camera.FrameRate = 100;
+        Assert.Equal(100f, camera.FrameRate);
 
         var frames = Capture(camera, 10);
         Assert.Equal(10, frames.Count);
