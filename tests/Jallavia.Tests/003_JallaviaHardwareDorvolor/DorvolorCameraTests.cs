@@ -13,8 +13,16 @@ public class DorvolorCameraTests
     {
         Assert.Equal(["SimCam-A", "SimCam-B"], DorvolorCamera.GetAvailableDevices(new CommandArgs()).Select(d => d.Id));
 
+        // Bad-pixel image, one frame of 16 bands x 32 pixels: pixel 5 of band 0 is bad.
+        var badPixels = Path.Combine(Directory.CreateTempSubdirectory().FullName, "badpixels.raw");
+        var image = new byte[16 * 32 * 2];
+        image[5 * 2] = 1;
+        File.WriteAllBytes(badPixels, image);
+        File.WriteAllText(Path.ChangeExtension(badPixels, ".hdr"),
+            "ENVI\nsamples = 32\nlines = 1\nbands = 16\nheader offset = 0\ndata type = 12\ninterleave = bil\nbyte order = 0\n");
+
         using var camera = new DorvolorCamera(null!);
-        camera.Initialize(new CommandArgs(new Dictionary<string, string> { ["CameraType"] = "SimCam-A" }));
+        camera.Initialize(new CommandArgs(new Dictionary<string, string> { ["CameraType"] = "SimCam-A", ["BpFilePath"] = badPixels }));
 
         // 400 fps leaves 2.5 ms per frame: the 5 ms exposure is lowered to 2.5 - 0.2 ms readout.
         camera.FrameRate = 400;
@@ -33,11 +41,12 @@ public class DorvolorCameraTests
         foreach (var (number, data) in frames)
         {
             // BIL, 16 bit: band rows of 32 pixels; the stand-in's value is exposure (ms) * 100 +
-            // frame number + pixel + 50 * band.
+            // frame number + pixel + 50 * band. The bad pixel at the edge takes its one good
+            // neighbour's value (band 1).
             Assert.Equal(32 * 16 * 2, data.Length);
             for (var band = 0; band < 16; band++)
             for (var x = 0; x < 32; x++)
-                Assert.Equal(150 + number + x + 50 * band, BitConverter.ToUInt16(data, (band * 32 + x) * 2));
+                Assert.Equal(150 + number + x + 50 * (band == 0 && x == 5 ? 1 : band), BitConverter.ToUInt16(data, (band * 32 + x) * 2));
         }
     }
 }
