@@ -17,7 +17,8 @@ using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
 using Newtonsoft.Json;
 using NLog;
-using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using DarkReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.DarkReference;
+using WhiteReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.WhiteReference;
 
 namespace Jallavia.Breeze.Runtime;
 
@@ -32,6 +33,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private readonly List<ICamera> _cameras = [];
     private readonly InitializedMotors _motors = new();
     private readonly Dictionary<int, BreezeApi> _apis = new();
+    private readonly Dictionary<int, int> _segmentationLevels = new();
     private readonly CameraReader _reader = new();
     private readonly MeasurementSettings _measurementSettings;
     private LineServer _commandServer;
@@ -48,7 +50,8 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         foreach (var setting in cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera))
         {
             var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
-            camera.Initialize(new CommandArgs(setting.Arguments));
+            camera.Initialize(new CommandArgs(setting.Arguments, BreezeProgressImpl.CreateEmpty()));
+            ApplySettings(camera, setting);
             _cameras.Add(camera);
             Logger.Info($"Camera {camera.CameraId}: {setting.DeviceName} ({camera.GetName})");
         }
@@ -56,6 +59,20 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         var moverSettings = new SampleMoverSettings(workspace.PropertiesFilePath, workspace.WsPath);
         var mover = moverSettings.Settings.SelectedMover;
         mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
+    }
+
+    /// <summary>
+    /// The typed values of a camera's settings that the workspace gives.
+    /// </summary>
+    private static void ApplySettings(ICamera camera, MultiCameraSettings.CameraSetting setting)
+    {
+        if (setting.FrameRate != null) camera.FrameRate = setting.FrameRate.Value;
+        if (setting.IntegrationTime != null) camera.IntegrationTime = setting.IntegrationTime.Value;
+        if (setting.FieldOfView != null) camera.FieldOfView = setting.FieldOfView.Value;
+        if (setting.MaxLag != null) camera.MaxLag = setting.MaxLag.Value;
+        if (setting.RgbBands != null) camera.RgbBands = setting.RgbBands;
+        camera.FlipPixels = setting.FlipPixels;
+        camera.Offset = setting.Offset;
     }
 
     public RuntimeSettings Settings { get; }
@@ -83,7 +100,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress)
     {
-        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera), progress, ReferenceHandler.ReferenceAction.Take);
+        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera).Value, progress, ReferenceHandler.ReferenceAction.Take);
         GetApi(camera.CameraId).ReferenceHandler.SetDarkReference(new DarkReference(frames), camera.CameraId);
     }
 
@@ -153,7 +170,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
                 TakeAndSetDarkReference(camera, args.ProgressManager);
                 return null;
             case "TakeWhiteReference":
-                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera), args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
+                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera).Value, args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
                 GetApi(camera.CameraId).ReferenceHandler.SetWhiteReference(new WhiteReference(frames), camera.CameraId);
                 return null;
             case "StartPrediction":
@@ -202,10 +219,18 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     private string LoadWorkflow(ICamera camera, CommandArgs args)
     {
-        var filePath = Path.Combine(_workspace.WsPath, args.GetValueOrThrowException("FilePath"));
         var command = JsonConvert.DeserializeObject<LoadWorkflowCommand>(args.JsonLine);
-        var info = new WorkflowInfo(camera, command, _motors);
-        var workflow = GetApi(camera.CameraId).LoadWorkflow(filePath, info, info.FieldOfView.Value, info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        return LoadWorkflow(args.GetValueOrThrowException("FilePath"), new WorkflowInfo(camera, command, _motors));
+    }
+
+    /// <summary>
+    /// Loads a workflow file (relative to the workspace) for the workflow info's camera.
+    /// </summary>
+    public string LoadWorkflow(string filePath, WorkflowInfo info)
+    {
+        var workflow = GetApi(info.CameraId).LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
+            info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        _segmentationLevels[info.CameraId] = workflow.SegmentationLevel;
         SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
         return workflow.Name;
     }
@@ -234,7 +259,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private void OnObjectFound(int cameraId, WorkflowEvaluation evaluation)
     {
         var api = _apis[cameraId];
-        evaluation.RootSample.ForEachSample(evaluation.Workflow.SegmentationLevel, api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
+        evaluation.RootSample.ForEachSample(_segmentationLevels[cameraId], api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
             SendEvent(CodedMessage.PredictionObject, new PredictionObject(cameraId, sample, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, isChild).ToJson(), false));
     }
 
