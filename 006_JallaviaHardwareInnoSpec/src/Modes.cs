@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Jallavia.Breeze.Api.Frames;
@@ -82,7 +83,7 @@ public class Modes
         var wavelengthCalibrationArray = (TomlArray)mode["wavelength_calibration"];
         for (int i = 0; i < 4; i++)
         {
-            wavelengthCalibration[i] = ((object)wavelengthCalibrationArray[i]).ToString().ToNumber();
+            wavelengthCalibration[i] = Convert.ToString(wavelengthCalibrationArray[i], CultureInfo.InvariantCulture).ToNumber();
         }
 
         return new WavelengthCalibration(wavelengthCalibration);
@@ -119,7 +120,7 @@ public class Modes
         var array = (TomlArray)modeTable["smile_correction"];
         for (int i = 0; i < 16; i++)
         {
-            scArray[i] = ((object)array[i]).ToString().ToNumber();
+            scArray[i] = Convert.ToString(array[i], CultureInfo.InvariantCulture).ToNumber();
         }
 
         return new SmilesCorrection(scArray, width, height);
