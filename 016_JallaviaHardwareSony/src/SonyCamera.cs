@@ -474,6 +474,7 @@ public class SonyCamera : Camera, ICameraDevice
         // The first row is sent before the loop, so at least one frame goes out even when the
         // callback stops at once.
         int row = this._numberOfFrameToSkipStart;
+        int endRow = Math.Min(6336, cvImage.Rows) - this._numberOfFrameToSkipEnd;
         WriteImageLineToBuffer(cvImage, row, rowSize, this._resultFrameDataBuffer);
         row++;
         // The callback's return value can end the scan early. Otherwise rows continue until the
@@ -484,7 +485,7 @@ public class SonyCamera : Camera, ICameraDevice
                    this.FrameNumber++,
                    this._resultFrameDataBuffer.DataSize,
                    50f)
-               && row < Math.Min(6336, cvImage.Rows) - this._numberOfFrameToSkipEnd)
+               && row < endRow)
         {
             WriteImageLineToBuffer(cvImage, row, rowSize, this._resultFrameDataBuffer);
             row++;
