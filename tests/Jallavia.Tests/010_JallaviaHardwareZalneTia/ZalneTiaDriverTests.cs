@@ -1,0 +1,161 @@
+using System.Runtime.InteropServices;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
+using Jallavia.Hardware.ZalneTia;
+using Xunit;
+
+namespace Jallavia.Tests.ZalneTia;
+
+/// <summary>The runtime the drivers are handed; these tests use none of its services.</summary>
+internal sealed class NoRuntime : IRuntime
+{
+    public ICamera GetCamera(int? cameraId) => null;
+    public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress) { }
+    public void SendEvent(string message, string eventName = "InitializationEvent", int eventCode = 6001, bool shouldLog = true) { }
+    public IMeasurementSettings MeasurementSettings => null;
+    public string WorkspacePath { get; } = Directory.CreateTempSubdirectory().FullName;
+    public RecordMode RecordMode => RecordMode.FixedLength;
+}
+
+public class ZalneTiaDriverTests
+{
+    private static CommandArgs Args(params (string Key, object Value)[] values) =>
+        new(values.ToDictionary(v => v.Key, v => v.Value));
+
+    private static List<byte[]> Capture(Camera camera, int frames)
+    {
+        var lines = new List<byte[]>();
+        camera.Capture(line => lines.Add(line.PixelData.Data.ToArray()), frames, new ManualResetEventSlim());
+        return lines;
+    }
+
+    [Fact]
+    public void ZalneTiaCamera_CapturesLinesOfTheSelectedCamera()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllLines(Path.Combine(dir, "vnir.set"), ["id=VNIR_1800", "serial=11", "spatial=8", "spectral=5"]);
+        File.WriteAllLines(Path.Combine(dir, "swir.set"),
+            ["id=SWIR_640", "serial=22", "spatial=6", "spectral=4", "lenses=1x;2x", "lens_fov=0.2;0.1", "lens_working_distance=30;60"]);
+
+        Assert.Equal(["SWIR_640", "VNIR_1800"], ZalneTiaCamera.GetAvailableDevices(Args(("SetFilePath", dir))).Select(d => d.Id).Order());
+        using var camera = new ZalneTiaCamera(new NoRuntime());
+        camera.Initialize(Args(("SetFilePath", dir), ("CameraType", "SWIR_640"), ("LensId", 1), ("ImageOption", "BS")));
+        camera.IntegrationTime = 2000;
+
+        Assert.Equal(6, camera.ImageWidth);
+        Assert.Equal(4, camera.ImageHeight);
+        Assert.Equal("22", camera.SerialNo);
+        // Lens 1: 2 * 60 cm * tan(0.05) in mm.
+        Assert.Equal(20 * 60 * Math.Tan(0.05), camera.FieldOfView, 3);
+        var lines = Capture(camera, 3);
+        Assert.Equal(3, lines.Count);
+        for (var k = 0; k < lines.Count; k++)
+        {
+            var values = MemoryMarshal.Cast<byte, ushort>(lines[k]).ToArray();
+            Assert.Equal(6 * 4, values.Length);
+            // Band rows of pixels: pixel + 2 * band + 3 * line + integration time / 100.
+            for (var band = 0; band < 4; band++)
+            for (var pixel = 0; pixel < 6; pixel++)
+                Assert.Equal(pixel + 2 * band + 3 * k + 20, values[band * 6 + pixel]);
+        }
+    }
+
+    [Fact]
+    public void TelopsCamera_CapturesACubeAsReflectanceFromItsFourReferences()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = Path.Combine(dir, "telops.cfg");
+        File.WriteAllLines(settings, ["cameras=Telops_LWIR", "spatial=4", "lines=3", "spectral=5",
+            "wavelength_start=8000", "wavelength_end=12000", "output_dir=" + Path.Combine(dir, "cubes")]);
+        using var camera = new ZalneTiaTelopsCamera(new NoRuntime()) { SerialNo = "12112" };
+        camera.Initialize(Args(("settingsFile", settings), ("CameraType", "Telops_LWIR")));
+        Assert.Equal("8000;9000;10000;11000;12000", camera.Wavelengths);
+
+        foreach (var target in Enum.GetValues<ZalneTiaTelopsCamera.ReferenceTarget>())
+        {
+            Assert.True(File.Exists(camera.GetAndUpdateReferences(target, CancellationToken.None)));
+        }
+
+        var lines = Capture(camera, 3);
+        Assert.Equal(3, lines.Count);
+        // The simulated radiance is 1000 + 10 * band + pixel + line + 50 * cube. High1/High2 are
+        // cubes 0 and 1, Low1/Low2 cubes 2 and 3, each averaged over their lines (mean line 1);
+        // the capture is cube 4. Without correction maps the reflectance of line k is
+        // (M - L) / (H - L) = (200 + k - 126) / (26 - 126).
+        for (var k = 0; k < lines.Count; k++)
+        {
+            var values = MemoryMarshal.Cast<byte, float>(lines[k]).ToArray();
+            Assert.Equal(4 * 5, values.Length);
+            Assert.All(values, v => Assert.Equal(-(74f + k) / 100f, v, 4));
+        }
+    }
+
+    [Fact]
+    public void LineProfiler_DeliversProfilesAndWritesThemToItsProfileFile()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = Path.Combine(dir, "profiler.cfg");
+        File.WriteAllLines(settings, ["id=LP1", "profile_size=10", "profile_rate=500"]);
+        using var profiler = new ZalneTiaLineProfiler(new NoRuntime());
+        profiler.Initialize(Args(("SettingsFile", settings)));
+        Assert.Equal(10, profiler.ImageWidth);
+
+        var lines = Capture(profiler, 3);
+        Assert.Equal(3, lines.Count);
+        for (var k = 0; k < 3; k++)
+        {
+            var z = MemoryMarshal.Cast<byte, float>(lines[k]).ToArray();
+            Assert.Equal(Enumerable.Range(0, 10).Select(i => 50f + 0.1f * i + k), z);
+        }
+
+        // Header: 40 text bytes, version, profile count, points, intensities, profile size; then the profiles.
+        var bin = File.ReadAllBytes(profiler.ProfileBinPath);
+        Assert.Equal(3u, BitConverter.ToUInt32(bin, 44));
+        Assert.Equal(10u, BitConverter.ToUInt32(bin, 48));
+        Assert.Equal(60 + 3 * 10 * sizeof(float), bin.Length);
+        Assert.Equal(lines[2], bin[^40..]);
+    }
+
+    private static string StageFolder()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        // Hardware units are a tenth of a millimetre: 0..100 is 0..1000 mm, 10/s is 100 mm/s.
+        File.WriteAllText(Path.Combine(dir, "zalnetia_auxiliary.json"), """
+            { "stages": [ { "type": "translation", "id": "T1", "min": 0, "max": 100, "max_speed": 10,
+                            "acceleration": 100, "deceleration": 100 } ] }
+            """);
+        return dir;
+    }
+
+    [Fact]
+    public void StepperTable_MovesToAnAbsolutePositionInMillimetres()
+    {
+        using var table = new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor();
+        table.Initialize(Args(("SetFilePath", StageFolder())));
+        Assert.Equal(1000f, table.MaxLength);
+
+        table.Move(120, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 50, new Time.Seconds(10));
+        Thread.Sleep(50);
+        Assert.False(table.IsRunning);
+        Assert.Equal(120f, table.Position, 3);
+        // A position beyond the stage's range is refused.
+        Assert.ThrowsAny<Exception>(() => table.Move(2000, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 50, new Time.Seconds(10)));
+    }
+
+    [Fact]
+    public void StepperTable_ScansOverTheLengthPlusItsAccelerationDistance()
+    {
+        using var table = new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor();
+        table.Initialize(Args(("SetFilePath", StageFolder())));
+        var events = new List<string>();
+        table.Scan(new MotorDriver.ScanDto("Scan", 10, 20, 20, 50, 100, 100,
+            () => events.Add("started"), () => events.Add("finished"), new Time.Seconds(10), [0], new NoRuntime()));
+
+        Assert.Equal(["started", "finished"], events);
+        // 50 mm/s with 1000 mm/s^2 needs 1.25 mm to reach speed, added beyond 10 + 20.
+        Thread.Sleep(50);
+        Assert.Equal(31.25f, table.Position, 2);
+    }
+}
