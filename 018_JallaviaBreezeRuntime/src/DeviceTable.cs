@@ -8,6 +8,7 @@ using Jallavia.Hardware.Jallavia;
 using Jallavia.Hardware.Qtechnology;
 using Jallavia.Hardware.Sony;
 using Jallavia.Hardware.Teledyne;
+using Jallavia.Hardware.ZalneTia;
 using Jallavia.Hardware.Zennoria;
 
 namespace Jallavia.Breeze.Runtime;
@@ -29,12 +30,22 @@ public static class DeviceTable
             [nameof(RgbUsbCamera)] = Camera(runtime => new RgbUsbCamera(runtime)),
             [nameof(QtechnologyCamera)] = Camera(runtime => new QtechnologyCamera(runtime)),
             [nameof(SonyCamera)] = Camera(runtime => new SonyCamera(runtime)),
+            [nameof(ZalneTiaCamera)] = (runtime => new ZalneTiaCamera(runtime), ZalneTiaCamera.GetAvailableDevices),
+            // SerialNo is required by the driver and not known before Initialize.
+            [nameof(ZalneTiaTelopsCamera)] = (runtime => new ZalneTiaTelopsCamera(runtime) { SerialNo = "N/A" }, ZalneTiaTelopsCamera.GetAvailableDevices),
+            [nameof(ZalneTiaLineProfiler)] = Camera(runtime => new ZalneTiaLineProfiler(runtime)),
         };
 
     private static readonly Dictionary<string, Func<MotorDriver>> Motors = new(StringComparer.OrdinalIgnoreCase)
     {
         [nameof(IxvaniaInspectorHeightMotor)] = () => new IxvaniaInspectorHeightMotor(),
         [nameof(IxvaniaInspectorWhiteRefMotor)] = () => new IxvaniaInspectorWhiteRefMotor(),
+        ["ZalneTiaStepperTableMotor"] = () => new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor(),
+        ["ZalneTiaFocusMotor"] = () => new ZalneTiaMotorDriverBase.ZalneTiaFocusMotor(),
+        ["ZalneTiaWhiteReferenceMotor"] = () => new ZalneTiaMotorDriverBase.ZalneTiaWhiteReferenceMotor(),
+        ["ZalneTiaCameraLiftMotor"] = () => new ZalneTiaMotorDriverBase.ZalneTiaCameraLiftMotor(),
+        [nameof(ZalneTiaCameraLiftModbusMotor)] = () => new ZalneTiaCameraLiftModbusMotor(),
+        [nameof(ZalneTiaCoreScannerTableMotor)] = () => new ZalneTiaCoreScannerTableMotor(),
     };
 
     private static (Func<IRuntime, ICamera>, Func<CommandArgs, CameraTypeItem[]>) Camera<T>(Func<IRuntime, T> create)
