@@ -237,7 +237,7 @@ public static partial class PostProcessingCSharpWrapperPINVOKE
         var b = B(h);
         var info = new Struct();
         rc = b.Config == null ? JsonOpenFail
-            : b.Inputs.Count < 2 ? NotEnoughImages
+            : b.Inputs.Count == 0 ? NotEnoughImages
             : b.Correspondence == null || !File.Exists(b.ProfilerFile ?? "") ? PixelCorrespondenceFail
             : b.Inputs.All(i => !SamePath(i.Input.Get<string>("image_file"), b.PrimaryFile)) ? PrimaryNotFound
             : Ok;
@@ -411,6 +411,7 @@ public static partial class PostProcessingCSharpWrapperPINVOKE
         }
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(mergedFile))!);
             File.WriteAllBytes(mergedFile, MemoryMarshal.AsBytes(output.AsSpan()).ToArray());
             var inv = CultureInfo.InvariantCulture;
             var sb = new StringBuilder("ENVI\n");
