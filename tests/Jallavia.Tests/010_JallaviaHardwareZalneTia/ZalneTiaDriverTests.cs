@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Text.Json;
+using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
@@ -8,10 +10,10 @@ using Xunit;
 
 namespace Jallavia.Tests.ZalneTia;
 
-/// <summary>The runtime the drivers are handed; these tests use none of its services.</summary>
-internal sealed class NoRuntime : IRuntime
+/// <summary>The runtime the drivers are handed: it only hands out the cameras given, by id.</summary>
+internal sealed class NoRuntime(params ICamera[] cameras) : IRuntime
 {
-    public ICamera GetCamera(int? cameraId) => null;
+    public ICamera GetCamera(int? cameraId) => cameras[cameraId ?? 0];
     public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress) { }
     public void SendEvent(string message, string eventName = "InitializationEvent", int eventCode = 6001, bool shouldLog = true) { }
     public IMeasurementSettings MeasurementSettings => null;
@@ -136,7 +138,7 @@ public class ZalneTiaDriverTests
         table.Initialize(Args(("SetFilePath", StageFolder())));
         Assert.Equal(1000f, table.MaxLength);
 
-        table.Move(120, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 50, new Time.Seconds(10));
+        table.Move(120, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 200, new Time.Seconds(10));
         Thread.Sleep(50);
         Assert.False(table.IsRunning);
         Assert.Equal(120f, table.Position, 3);
@@ -145,17 +147,54 @@ public class ZalneTiaDriverTests
     }
 
     [Fact]
-    public void StepperTable_ScansOverTheLengthPlusItsAccelerationDistance()
+    public void CoreScannerTable_SweepsTheProfilerFromItsLocationAndReturnsItsProfileFile()
     {
-        using var table = new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor();
-        table.Initialize(Args(("SetFilePath", StageFolder())));
-        var events = new List<string>();
-        table.Scan(new MotorDriver.ScanDto("Scan", 10, 20, 20, 50, 100, 100,
-            () => events.Add("started"), () => events.Add("finished"), new Time.Seconds(10), [0], new NoRuntime()));
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "zalnetia_auxiliary.json"), """
+            { "stages": [ { "type": "translation", "id": "T1", "min": 0, "max": 100, "max_speed": 50,
+                            "acceleration": 100, "deceleration": 100 } ] }
+            """);
+        var settings = Path.Combine(dir, "profiler.cfg");
+        File.WriteAllLines(settings, ["id=LP1", "profile_size=4", "profile_rate=200"]);
+        using var profiler = new ZalneTiaLineProfiler(new NoRuntime());
+        profiler.Initialize(Args(("SettingsFile", settings)));
+        var runtime = new NoRuntime(profiler);
 
-        Assert.Equal(["started", "finished"], events);
-        // 50 mm/s with 1000 mm/s^2 needs 1.25 mm to reach speed, added beyond 10 + 20.
+        using var table = new ZalneTiaCoreScannerTableMotor();
+        // cameraIdsInOrder: Sony, Profile, LWIR, MWIR, VNIR, SWIR; only the profiler is connected (id 0).
+        table.Initialize(Args(("SetFilePath", dir), ("profilerLocation", 100f), ("lineScannersLocation", 150f),
+            ("activeDevices", "Profile"), ("cameraIdsInOrder", "-1;0;-1;-1;-1;-1")));
+        var started = new List<int>();
+        ManualResetEventSlim StartCamera(MotorDriver.StartCameraArguments args)
+        {
+            started.Add(args.CameraId);
+            var done = new ManualResetEventSlim();
+            var capturing = new ManualResetEventSlim();
+            Task.Run(() =>
+            {
+                profiler.Capture(_ => { }, args.FrameCount, capturing);
+                done.Set();
+            });
+            capturing.Wait();
+            return done;
+        }
+
+        var result = table.Scan(new MotorDriver.ScanDto("Normal", 0, 200, 200, 200, 400, 500, () => { }, () => { },
+            new Time.Seconds(10), [0], runtime, StartCamera, BreezeProgressImpl.CreateEmpty(), [5]));
+
+        Assert.Equal([0], started);
+        // The sweep runs from the profiler (100 mm) over the length plus the gap to the line
+        // scanners (50 mm), plus the 20 mm it takes to stop from 200 mm/s at 1000 mm/s^2.
         Thread.Sleep(50);
-        Assert.Equal(31.25f, table.Position, 2);
+        Assert.Equal(370f, table.Position, 1);
+        var profileFile = JsonSerializer.Deserialize<Dictionary<string, string>>(result)!["0"];
+        Assert.Equal(profiler.ProfileBinPath, profileFile);
+        Assert.Equal(5u, BitConverter.ToUInt32(File.ReadAllBytes(profileFile), 44));
+
+        // A scan whose cameras do not include the profiler starts no camera.
+        started.Clear();
+        Assert.Equal("", table.Scan(new MotorDriver.ScanDto("Normal", 0, 200, 200, 200, 400, 500, () => { }, () => { },
+            new Time.Seconds(10), [3], runtime, StartCamera, BreezeProgressImpl.CreateEmpty(), [0])));
+        Assert.Empty(started);
     }
 }
