@@ -11,7 +11,7 @@ using Xunit;
 namespace Jallavia.Tests.ZalneTia;
 
 /// <summary>The runtime the drivers are handed: it only hands out the cameras given, by id.</summary>
-internal sealed class NoRuntime(params ICamera[] cameras) : IRuntime
+internal sealed class TestRuntime(params ICamera[] cameras) : IRuntime
 {
     public ICamera GetCamera(int? cameraId) => cameras[cameraId ?? 0];
     public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress) { }
@@ -42,7 +42,7 @@ public class ZalneTiaDriverTests
             ["id=SWIR_640", "serial=22", "spatial=6", "spectral=4", "lenses=1x;2x", "lens_fov=0.2;0.1", "lens_working_distance=30;60"]);
 
         Assert.Equal(["SWIR_640", "VNIR_1800"], ZalneTiaCamera.GetAvailableDevices(Args(("SetFilePath", dir))).Select(d => d.Id).Order());
-        using var camera = new ZalneTiaCamera(new NoRuntime());
+        using var camera = new ZalneTiaCamera(new TestRuntime());
         camera.Initialize(Args(("SetFilePath", dir), ("CameraType", "SWIR_640"), ("LensId", 1), ("ImageOption", "BS")));
         camera.IntegrationTime = 2000;
 
@@ -71,7 +71,7 @@ public class ZalneTiaDriverTests
         var settings = Path.Combine(dir, "telops.cfg");
         File.WriteAllLines(settings, ["cameras=Telops_LWIR", "spatial=4", "lines=3", "spectral=5",
             "wavelength_start=8000", "wavelength_end=12000", "output_dir=" + Path.Combine(dir, "cubes")]);
-        using var camera = new ZalneTiaTelopsCamera(new NoRuntime()) { SerialNo = "12112" };
+        using var camera = new ZalneTiaTelopsCamera(new TestRuntime()) { SerialNo = "12112" };
         camera.Initialize(Args(("settingsFile", settings), ("CameraType", "Telops_LWIR")));
         Assert.Equal("8000;9000;10000;11000;12000", camera.Wavelengths);
 
@@ -100,7 +100,7 @@ public class ZalneTiaDriverTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settings = Path.Combine(dir, "profiler.cfg");
         File.WriteAllLines(settings, ["id=LP1", "profile_size=10", "profile_rate=500"]);
-        using var profiler = new ZalneTiaLineProfiler(new NoRuntime());
+        using var profiler = new ZalneTiaLineProfiler(new TestRuntime());
         profiler.Initialize(Args(("SettingsFile", settings)));
         Assert.Equal(10, profiler.ImageWidth);
 
@@ -156,9 +156,9 @@ public class ZalneTiaDriverTests
             """);
         var settings = Path.Combine(dir, "profiler.cfg");
         File.WriteAllLines(settings, ["id=LP1", "profile_size=4", "profile_rate=200"]);
-        using var profiler = new ZalneTiaLineProfiler(new NoRuntime());
+        using var profiler = new ZalneTiaLineProfiler(new TestRuntime());
         profiler.Initialize(Args(("SettingsFile", settings)));
-        var runtime = new NoRuntime(profiler);
+        var runtime = new TestRuntime(profiler);
 
         using var table = new ZalneTiaCoreScannerTableMotor();
         // cameraIdsInOrder: Sony, Profile, LWIR, MWIR, VNIR, SWIR; only the profiler is connected (id 0).
