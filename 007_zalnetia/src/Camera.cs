@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Wrapper for one native camera. Cameras from CameraManager.getCameraByIndex are not owned, so disposing them does not delete the camera.
+/// Wrapper for one native camera. Cameras from CameraManager.getCameraByIndex are not owned, so
+/// disposing them does not delete the camera.
 /// </summary>
 public class Camera : IDisposable {
   private HandleRef swigCPtr;

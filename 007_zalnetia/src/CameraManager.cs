@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Reads the camera settings files and detects the cameras. Cameras it hands out stay owned by the manager.
+/// Reads the camera settings files and detects the cameras. Cameras it hands out stay owned by the
+/// manager.
 /// </summary>
 public class CameraManager : IDisposable {
   private HandleRef swigCPtr;

@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// One acquired line (a spatial by spectral frame). Lines from Camera.getNextImage are not owned: they stay valid until releaseImage.
+/// One acquired line (a spatial by spectral frame). Lines from Camera.getNextImage are not owned:
+/// they stay valid until releaseImage.
 /// </summary>
 public class ImageLine : IDisposable {
   private HandleRef swigCPtr;

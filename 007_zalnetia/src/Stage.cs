@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Wrapper for one native stage. Stages from StageManager.getStageByIndex are not owned. Positions are in the stage's hardware unit.
+/// Wrapper for one native stage. Stages from StageManager.getStageByIndex are not owned. Positions
+/// are in the stage's hardware unit.
 /// </summary>
 public class Stage : IDisposable {
   private HandleRef swigCPtr;

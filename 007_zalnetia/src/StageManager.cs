@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Reads the auxiliary (stage) configuration and detects stages and external shutters. Devices it hands out stay owned by the manager.
+/// Reads the auxiliary (stage) configuration and detects stages and external shutters. Devices it
+/// hands out stay owned by the manager.
 /// </summary>
 public class StageManager : IDisposable {
   private HandleRef swigCPtr;

@@ -4,7 +4,8 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Handle to a native std::vector of 16-bit values, as returned by ConstBufferUnsignedShort.getList.
+/// Handle to a native std::vector of 16-bit values, as returned by
+/// ConstBufferUnsignedShort.getList.
 /// </summary>
 public class UnsignedShortVector : IDisposable {
   private HandleRef swigCPtr;
