@@ -3,7 +3,10 @@ using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
+using Jallavia.Hardware.Dorvolor;
+using Jallavia.Hardware.Dorvolor.SchneiderMotor;
 using Jallavia.Hardware.IDS;
+using Jallavia.Hardware.InnoSpec;
 using Jallavia.Hardware.Jallavia;
 using Jallavia.Hardware.Qtechnology;
 using Jallavia.Hardware.Sony;
@@ -26,6 +29,9 @@ public static class DeviceTable
             [nameof(ZennoriaBaslerCamera)] = Camera(runtime => new ZennoriaBaslerCamera(runtime)),
             [nameof(ZennoriaAlliedVisionCamera)] = Camera(runtime => new ZennoriaAlliedVisionCamera(runtime)),
             [nameof(IDSCamera)] = Camera(runtime => new IDSCamera(runtime)),
+            [nameof(DorvolorCamera)] = Camera(runtime => new DorvolorCamera(runtime)),
+            [nameof(InnoSpecCamera)] = Camera(runtime => new InnoSpecCamera(runtime)),
+            [nameof(InnoSpecPhotonFocusCamera)] = Camera(runtime => new InnoSpecPhotonFocusCamera(runtime)),
             [nameof(TeledyneCamera)] = Camera(runtime => new TeledyneCamera(runtime)),
             [nameof(RgbUsbCamera)] = Camera(runtime => new RgbUsbCamera(runtime)),
             [nameof(QtechnologyCamera)] = Camera(runtime => new QtechnologyCamera(runtime)),
@@ -38,6 +44,7 @@ public static class DeviceTable
 
     private static readonly Dictionary<string, Func<MotorDriver>> Motors = new(StringComparer.OrdinalIgnoreCase)
     {
+        [nameof(SchneiderMotorTray)] = () => new SchneiderMotorTray(),
         [nameof(IxvaniaInspectorHeightMotor)] = () => new IxvaniaInspectorHeightMotor(),
         [nameof(IxvaniaInspectorWhiteRefMotor)] = () => new IxvaniaInspectorWhiteRefMotor(),
         ["ZalneTiaStepperTableMotor"] = () => new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor(),

@@ -7,11 +7,13 @@
  * from the camera's state: blue ramps over the columns, green over the rows, and red is the
  * exposure level given by how long the shutter button was held (bulb mode).
  */
+#define _GNU_SOURCE
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <dlfcn.h>
 #include <jpeglib.h>
 
 typedef uint16_t u16;
@@ -300,23 +302,64 @@ SonyResult sony_camera_remote_sdk_shutter_button_down(handle_t camera)
     return ok();
 }
 
+/*
+ * libjpeg is opened in a link-map namespace of its own (dlmopen) and called through these
+ * pointers: a library loaded into the process before, such as OpenCV's, may export its own
+ * jpeg_* symbols, and a plain link, or a libjpeg that another library has already loaded, would
+ * bind the calls to that copy. The picture is compressed into memory that the namespace's own
+ * malloc gives, so it is freed there too.
+ */
+static struct {
+    struct jpeg_error_mgr *(*std_error)(struct jpeg_error_mgr *);
+    void (*create_compress)(j_compress_ptr, int, size_t);
+    void (*mem_dest)(j_compress_ptr, unsigned char **, unsigned long *);
+    void (*free)(void *);
+    void (*set_defaults)(j_compress_ptr);
+    void (*set_quality)(j_compress_ptr, int, boolean);
+    void (*start_compress)(j_compress_ptr, boolean);
+    JDIMENSION (*write_scanlines)(j_compress_ptr, JSAMPARRAY, JDIMENSION);
+    void (*finish_compress)(j_compress_ptr);
+    void (*destroy_compress)(j_compress_ptr);
+} jpeg;
+
+static int load_jpeg(void)
+{
+    if (jpeg.destroy_compress) return 1;
+    void *lib = dlmopen(LM_ID_NEWLM, "libjpeg.so.62", RTLD_NOW);
+    if (!lib) return 0;
+    jpeg.std_error = dlsym(lib, "jpeg_std_error");
+    jpeg.create_compress = dlsym(lib, "jpeg_CreateCompress");
+    jpeg.mem_dest = dlsym(lib, "jpeg_mem_dest");
+    jpeg.free = dlsym(lib, "free");
+    jpeg.set_defaults = dlsym(lib, "jpeg_set_defaults");
+    jpeg.set_quality = dlsym(lib, "jpeg_set_quality");
+    jpeg.start_compress = dlsym(lib, "jpeg_start_compress");
+    jpeg.write_scanlines = dlsym(lib, "jpeg_write_scanlines");
+    jpeg.finish_compress = dlsym(lib, "jpeg_finish_compress");
+    jpeg.destroy_compress = dlsym(lib, "jpeg_destroy_compress");
+    return jpeg.destroy_compress != NULL;
+}
+
 static int write_picture(const char *path, int red)
 {
+    if (!load_jpeg()) return 0;
     FILE *f = fopen(path, "wb");
     if (!f) return 0;
     struct jpeg_compress_struct c;
     struct jpeg_error_mgr err;
-    c.err = jpeg_std_error(&err);
-    jpeg_create_compress(&c);
-    jpeg_stdio_dest(&c, f);
+    c.err = jpeg.std_error(&err);
+    jpeg.create_compress(&c, JPEG_LIB_VERSION, sizeof c);
+    unsigned char *data = NULL;
+    unsigned long size = 0;
+    jpeg.mem_dest(&c, &data, &size);
     c.image_width = IMAGE_WIDTH;
     c.image_height = IMAGE_HEIGHT;
     c.input_components = 3;
     c.in_color_space = JCS_RGB;
-    jpeg_set_defaults(&c);
-    jpeg_set_quality(&c, 95, TRUE);
+    jpeg.set_defaults(&c);
+    jpeg.set_quality(&c, 95, TRUE);
     for (int i = 0; i < 3; i++) c.comp_info[i].h_samp_factor = c.comp_info[i].v_samp_factor = 1;
-    jpeg_start_compress(&c, TRUE);
+    jpeg.start_compress(&c, TRUE);
     unsigned char *row = malloc(IMAGE_WIDTH * 3);
     while (c.next_scanline < c.image_height) {
         int y = (int)c.next_scanline;
@@ -326,11 +369,13 @@ static int write_picture(const char *path, int red)
             row[3 * x + 2] = (unsigned char)(x * 255 / (IMAGE_WIDTH - 1));
         }
         JSAMPROW rows[1] = {row};
-        jpeg_write_scanlines(&c, rows, 1);
+        jpeg.write_scanlines(&c, rows, 1);
     }
-    jpeg_finish_compress(&c);
-    jpeg_destroy_compress(&c);
+    jpeg.finish_compress(&c);
+    jpeg.destroy_compress(&c);
     free(row);
+    fwrite(data, 1, size, f);
+    jpeg.free(data);
     fclose(f);
     return 1;
 }
