@@ -1,0 +1,58 @@
+using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.Settings;
+using Jallavia.Breeze.Api.Util;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi;
+
+/// <summary>
+/// Tests that point the user data folder (BreezePaths: settings, licence) at a temporary folder.
+/// </summary>
+[CollectionDefinition(nameof(UserDataFolder), DisableParallelization = true)]
+public class UserDataFolder;
+
+[Collection(nameof(UserDataFolder))]
+public class WorkspaceSettingsTests
+{
+    internal static string UseTemporaryUserDataFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        return folder;
+    }
+
+    [Fact]
+    public void Workspace_FromBreezeSettings_GivesPathsPortsAndMeasurementSettings()
+    {
+        UseTemporaryUserDataFolder();
+        Assert.Null(BreezeSettings.GetSettings());
+        var workspaceFolder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.GetDirectoryName(Jallavia.Breeze.Client.Core.BreezePaths.SettingFilePath)!);
+        BreezeSettings.SetSettings(new BreezeSettings.Settings { RootFolder = workspaceFolder, Recent = [workspaceFolder] });
+
+        var settings = BreezeSettings.GetSettings();
+        Assert.Equal(workspaceFolder, settings.RootFolder);
+
+        var workspace = new WorkspacePath(settings.RootFolder);
+        // A folder without BreezeProperties.xml is no workspace.
+        Assert.Throws<CodedException>(workspace.VerifyWorkspacePath);
+        File.WriteAllText(workspace.PropertiesFilePath, """
+            <root>
+              <server><commandPort>2100</commandPort><eventPort>2600</eventPort></server>
+              <measurement><darkReferenceValid>30</darkReferenceValid><whiteReferenceFrames>40</whiteReferenceFrames></measurement>
+            </root>
+            """);
+        workspace.VerifyWorkspacePath();
+
+        Assert.True(Directory.Exists(workspace.RuntimePath));
+        Assert.Equal(Path.Combine(workspaceFolder, "Data", "Runtime", "References"), workspace.ReferencesPath);
+        var runtimeSettings = new RuntimeSettings(workspace.PropertiesFilePath);
+        Assert.Equal(2100, runtimeSettings.CommandPort);
+        Assert.Equal(2600, runtimeSettings.EventPort);
+        Assert.Equal(3000, runtimeSettings.StreamPort);
+        var measurementSettings = new MeasurementSettings(workspace.PropertiesFilePath);
+        Assert.Equal(TimeSpan.FromMinutes(30), measurementSettings.DarkReferenceValid);
+        Assert.Null(measurementSettings.WhiteReferenceValid);
+        Assert.Equal(40, measurementSettings.RealWhiteReferenceFrames(null).Value);
+    }
+}
