@@ -1,0 +1,191 @@
+using System.Text.Json;
+using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.RealTime.Evaluate;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi.RealTime;
+
+/// <summary>
+/// The library's main job: a workflow file (raw -> reflectance -> FramesSegmentation -> Object
+/// descriptor) loaded through BreezeApi, references from raw files, frames predicted, objects
+/// evaluated on the worker and turned into prediction-object JSON.
+/// </summary>
+public class BreezeApiPredictionTests : IDisposable
+{
+    private const int Width = 16;
+    private const int Bands = 4;
+    private const short Dark = 100;
+    private const short White = 1100;
+    private const short Sample = 600; // reflectance (600 - 100) / (1100 - 100) = 0.5
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("apib-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private const string Workflow = """
+        <breezeapi name="Minimal" id="wf-min-1" sourceversion="1.0.0">
+          <settings>
+            <maxlines>10000</maxlines>
+            <minPixels>1</minPixels>
+            <referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo>
+          </settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="FramesSegmentation" id="seg1">
+                <param name="frames">10</param>
+                <param name="gap">2</param>
+                <param name="overlap">0</param>
+                <param name="reqsamples">false</param>
+                <function type="Object" id="start" alias="Start"/>
+                <function type="Object" id="end" alias="End" index="1"/>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    private static ShortFrame Frame(short value, long frameNumber) => Frame(frameNumber, (_, _) => value);
+
+    private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel)
+    {
+        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
+        {
+            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
+        };
+        for (var b = 0; b < Bands; b++)
+            for (var p = 0; p < Width; p++)
+                frame[b, p] = valueOfBandAndPixel(b, p);
+        return frame;
+    }
+
+    private string WriteReference(string name, short value)
+    {
+        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(value, i)).ToList();
+        var bandNames = BandNames.FromIndex(Bands);
+        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
+        return Directory.GetFiles(_folder, name + "*.raw").Single();
+    }
+
+    private (Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow)
+    {
+        var path = Path.Combine(_folder, "workflow.xml");
+        File.WriteAllText(path, workflow);
+        var json = new List<string>();
+        var errors = new List<Exception>();
+        Jallavia.Breeze.Api.BreezeApi api = null;
+        api = new Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
+        {
+            foreach (var child in evaluation.RootSample.ChildList)
+            {
+                lock (json)
+                    json.Add(new PredictionObject(0, child, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
+            }
+        })
+        {
+            ReferenceHandler = new ReferenceHandler()
+        };
+        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
+        {
+            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
+            Source = "Breeze"
+        };
+        api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
+        return (api, json, errors);
+    }
+
+    [Fact]
+    public void PredictsObjectsWithLinesAndDescriptors()
+    {
+        var (api, json, errors) = Load();
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+
+        for (var n = 0; n < 36; n++)
+        {
+            // Lines 0-9, 13-21 and 25-33 are sample lines of FramesSegmentation (frames 10, gap 2).
+            var stack = api.PredictFrame(Frame(Sample, n));
+            if (n == 3)
+                Assert.Equal(0.5f, stack.ReflectanceFrame[2, 5], 3);
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var objects = json.Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        Assert.Equal(3, objects.Count);
+        Assert.Equal([0L, 13L, 25L], objects.Select(o => o.GetProperty("StartLine").GetInt64()));
+        Assert.Equal([10L, 23L, 35L], objects.Select(o => o.GetProperty("EndLine").GetInt64()));
+        // Descriptors in node order: Start (Object output 0) and End (output 1).
+        Assert.Equal([0f, 10f], objects[0].GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()));
+        Assert.Equal([13f, 23f], objects[1].GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()));
+    }
+
+    [Fact]
+    public void PredictingWithoutReferencesFails()
+    {
+        var (api, _, _) = Load();
+        var e = Assert.ThrowsAny<Exception>(() => api.PredictFrame(Frame(Sample, 0)));
+        var coded = e as CodedException ?? e.InnerException as CodedException;
+        Assert.NotNull(coded);
+        Assert.Equal(CodedMessage.MissingReferences.Code, coded.CodedMessage.Code);
+        api.StopAndWaitUntilFinished();
+    }
+
+    private const string IntensityWorkflow = """
+        <breezeapi name="Intensity" id="wf-int-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="Spatial" id="area"><param name="siunit">false</param></function>
+                <function type="Spatial" id="width" index="2"><param name="siunit">false</param></function>
+                <function type="Function" id="b2"><param name="expression">B2</param></function>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// Segmentation and descriptor families: IntensitySegmentation finds the areas where its
+    /// expression holds (on reflectance), Spatial measures them and Function averages a band.
+    /// </summary>
+    [Fact]
+    public void IntensitySegmentationFindsObjectsWithSizeAndBandAverage()
+    {
+        var (api, json, errors) = Load(IntensityWorkflow);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+
+        // Background reflectance 0.1; object A: columns 2-4, lines 2-5, reflectance 0.8; object B:
+        // columns 9-12, lines 3-4, band 1 at 0.8 and band 2 at 0.6.
+        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
+        for (var n = 0; n < 10; n++)
+        {
+            var line = n;
+            api.PredictFrame(Frame(n, (b, p) =>
+                p is >= 2 and <= 4 && line is >= 2 and <= 5 ? Value(0.8)
+                : p is >= 9 and <= 12 && line is >= 3 and <= 4 ? Value(b == 1 ? 0.6 : 0.8)
+                : Value(0.1)));
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var objects = json.Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        Assert.Equal(2, objects.Count);
+        var descriptors = objects.Select(o => o.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray()).ToList();
+        Assert.Equal([12f, 3f], descriptors[0][..2]);
+        Assert.Equal(0.8f, descriptors[0][2], 3);
+        Assert.Equal([8f, 4f], descriptors[1][..2]);
+        Assert.Equal(0.6f, descriptors[1][2], 3);
+    }
+}
