@@ -223,7 +223,8 @@ public class RtObjectIdentification
                         // object's start line into a new list.
                         _currentFrameStacks = new FrameStacksAndSamplePixelCount(_currentFrameStacks, partialOffsetY, nextObjectStartLine);
 
-                        _frameNumber = frameStack.FrameNumber - _currentFrameStacks.Count;
+                        // The carried stacks end with this one, so the first is Count - 1 lines back.
+                        _frameNumber = frameStack.FrameNumber - _currentFrameStacks.Count + 1;
                     }
                     else if (_sampleDetectionSegmentation.Overlap > 0)
                     {

@@ -74,7 +74,8 @@ public class BreezeApiPredictionTests : IDisposable
         return Directory.GetFiles(_folder, name + "*.raw").Single();
     }
 
-    private (Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow)
+    private (Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow,
+        RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance)
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
@@ -94,7 +95,7 @@ public class BreezeApiPredictionTests : IDisposable
         };
         var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
         {
-            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
+            ConvertTo = convertTo,
             Source = "Breeze"
         };
         api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
@@ -187,5 +188,80 @@ public class BreezeApiPredictionTests : IDisposable
         Assert.Equal(0.8f, descriptors[0][2], 3);
         Assert.Equal([8f, 4f], descriptors[1][..2]);
         Assert.Equal(0.6f, descriptors[1][2], 3);
+    }
+
+    private const string ModuleWorkflow = """
+        <breezeapi name="Modules" id="wf-mod-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Absorbance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="FramesSegmentation" id="seg1">
+                <param name="frames">6</param>
+                <function type="Function" id="b4"><param name="expression">B4</param></function>
+                <function type="Function" id="snv"><param name="expression">B1</param><param name="transformations">SNV</param></function>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// Module family: references convert to absorbance (-log10 of reflectance), and a Function
+    /// descriptor with the SNV transformation standardises the object's average spectrum.
+    /// </summary>
+    [Fact]
+    public void AbsorbanceAndSnvModulesGiveKnownNumbers()
+    {
+        var (api, json, errors) = Load(ModuleWorkflow, RtWorkflow.ReferenceConvertTo.Absorbance);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+
+        double[] reflectance = [0.8, 0.4, 0.2, 0.1];
+        var absorbance = reflectance.Select(r => -Math.Log10(r)).ToArray();
+        for (var n = 0; n < 8; n++)
+        {
+            var stack = api.PredictFrame(Frame(n, (b, _) => (short)(Dark + reflectance[b] * (White - Dark))));
+            if (n == 2)
+                Assert.Equal((float)absorbance[1], stack.AbsorbanceFrame[1, 7], 3);
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var descriptors = JsonDocument.Parse(json.First()).RootElement.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray();
+        var mean = absorbance.Average();
+        var std = Math.Sqrt(absorbance.Sum(a => (a - mean) * (a - mean)) / (absorbance.Length - 1));
+        Assert.Equal(1f, descriptors[0], 3);
+        Assert.Equal((float)((absorbance[0] - mean) / std), descriptors[1], 3);
+    }
+
+    /// <summary>
+    /// With parallelMeasurementSegmentation each object is its own measurement as soon as it ends,
+    /// even while another object that started earlier is still open.
+    /// </summary>
+    [Fact]
+    public void ParallelIdentificationReportsEachObjectWhenItEnds()
+    {
+        var workflow = IntensityWorkflow
+            .Replace("<settings>", "<settings><parallelMeasurementSegmentation>true</parallelMeasurementSegmentation>");
+        var (api, json, errors) = Load(workflow);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+
+        // A: columns 1-3, lines 1-6; B: columns 8-10, lines 3-4 (ends first).
+        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
+        for (var n = 0; n < 10; n++)
+        {
+            var line = n;
+            api.PredictFrame(Frame(n, (_, p) =>
+                p is >= 1 and <= 3 && line is >= 1 and <= 6 || p is >= 8 and <= 10 && line is >= 3 and <= 4 ? Value(0.8) : Value(0.1)));
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var objects = json.Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        Assert.Equal(2, objects.Count);
+        Assert.Equal([3L, 1L], objects.Select(o => o.GetProperty("StartLine").GetInt64()));
+        Assert.Equal([5L, 7L], objects.Select(o => o.GetProperty("EndLine").GetInt64()));
+        Assert.Equal([6f, 18f], objects.Select(o => o.GetProperty("Descriptors")[0].GetSingle()));
     }
 }
