@@ -29,6 +29,7 @@ public abstract class AbstractHolderSegmentation : AbstractSegmentation, IRealti
     private readonly SegmentationParameter _separateParameter;
     private readonly ObjectExpressionParameter _objectExpressionParameter;
     private readonly Dictionary<string, SegmentationMatrix> _matrices = new();
+    private RtWorkflow _workflow;
 
     protected AbstractHolderSegmentation(AbstractSegmentationInfo info, int defaultMinArea)
         : base(info)
@@ -45,6 +46,7 @@ public abstract class AbstractHolderSegmentation : AbstractSegmentation, IRealti
     public override void Init(RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
+        _workflow = workflow;
         _minArea = _minAreaParameter.GetValueInt();
         _maxArea = _maxAreaParameter.GetValueInt();
         _shrink = _shrinkParameter.GetValueInt();
@@ -77,7 +79,7 @@ public abstract class AbstractHolderSegmentation : AbstractSegmentation, IRealti
     public virtual IRealtimeSampleDetectionSegmentation CreateCloneForThreadSafety(WorkflowInfo workflowInfo, FunctionTreeNode node)
     {
         var clone = (AbstractHolderSegmentation)Clone();
-        clone.Init(null, workflowInfo, node, Holder);
+        clone.Init(_workflow, workflowInfo, node, Holder);
         return clone;
     }
 
