@@ -43,6 +43,7 @@ public class MetaDataProperties : MetaDictionary
             Add("PixelsPerLine", camera.ImageWidth);
             Add("RgbBands", camera.RgbBands);
             Add("FramesIgnored", camera.IgnoredFramesCount);
+            Add("BaseLineOffset", camera.BaseLineOffset);
             // Millimetres per pixel across the line.
             if (camera.ImageWidth > 0) Add("Resolution", fieldOfView / camera.ImageWidth);
             camera.AddSpecificProperties(this);
