@@ -1,6 +1,7 @@
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Client.Core;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi;
@@ -27,7 +28,7 @@ public class WorkspaceSettingsTests
         UseTemporaryUserDataFolder();
         Assert.Null(BreezeSettings.GetSettings());
         var workspaceFolder = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(Path.GetDirectoryName(Jallavia.Breeze.Client.Core.BreezePaths.SettingFilePath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(BreezePaths.SettingFilePath)!);
         BreezeSettings.SetSettings(new BreezeSettings.Settings { RootFolder = workspaceFolder, Recent = [workspaceFolder] });
 
         var settings = BreezeSettings.GetSettings();
