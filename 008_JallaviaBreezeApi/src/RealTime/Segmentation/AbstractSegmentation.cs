@@ -18,9 +18,10 @@ public abstract class AbstractSegmentation(AbstractSegmentationInfo info) : Abst
     public abstract SpatialObjectList Perform(RtFramesAndRefs framesAndRefs, ISpatialObject baseArea, string segmentationId);
 
     /// <summary>
-    /// Whether pixel i of the realtime frame belongs to an object.
+    /// Whether pixel i of the realtime frame belongs to an object; a segmentation without its own
+    /// pixel rule takes the whole area (and then finds its objects in Perform).
     /// </summary>
-    public virtual bool GetSegmentationValue(RtFrameStack frameStack, RtFrame mf, int i) => false;
+    public virtual bool GetSegmentationValue(RtFrameStack frameStack, RtFrame mf, int i) => true;
 
     /// <summary>
     /// Whether an area with or without found objects counts as segmented.

@@ -74,15 +74,15 @@ public class BreezeApiPredictionTests : IDisposable
         return Directory.GetFiles(_folder, name + "*.raw").Single();
     }
 
-    private (Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow,
+    private (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow,
         RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance)
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
         var json = new List<string>();
         var errors = new List<Exception>();
-        Jallavia.Breeze.Api.BreezeApi api = null;
-        api = new Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
+        global::Jallavia.Breeze.Api.BreezeApi api = null;
+        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
         {
             foreach (var child in evaluation.RootSample.ChildList)
             {

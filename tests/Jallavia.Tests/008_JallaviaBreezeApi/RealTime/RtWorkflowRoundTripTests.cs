@@ -59,7 +59,7 @@ public class RtWorkflowRoundTripTests : IDisposable
         Assert.Equal(1, workflow.AnalyseTree.Root.ChildCount);
         var port = seg1.GetDefaultPort();
         Assert.NotNull(port);
-        Assert.Equal(["start", "seg2"], port.ChildList.Select(n => ((Jallavia.Breeze.Api.Entry.Tree.FunctionTree.FunctionTreeNodeWithId)n).Id));
+        Assert.Equal(["start", "seg2"], port.ChildList.Select(n => ((global::Jallavia.Breeze.Api.Entry.Tree.FunctionTree.FunctionTreeNodeWithId)n).Id));
         var seg2 = (SegmentationNode)port.GetChild(1);
         Assert.False(seg2.Enabled);
         Assert.Equal(1, ((DescriptorTreeNode)seg2.GetDefaultPort().GetChild(0)).Index);
