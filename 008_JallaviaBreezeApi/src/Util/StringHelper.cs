@@ -15,14 +15,14 @@ namespace Jallavia.Breeze.Api.Util
         public static bool HasValue(StringBuilder text) => text != null && text.Length > 0;
 
         /// <summary>
-        /// Splits at every match of the pattern (a regular expression, e.g. "," or "[\[\],]");
-        /// with removeEmpty the parts are trimmed and empty ones dropped. Null text gives none.
+        /// Splits at every occurrence of the separator; with regex the separator is a regular
+        /// expression (e.g. "[\[\],]"). Empty parts are kept, so "[2,3]1,2" split at "[\[\],]"
+        /// gives "", "2", "3", "1", "2". Null text gives none.
         /// </summary>
-        public static string[] Split(this string text, string pattern, bool removeEmpty = false)
+        public static string[] Split(this string text, string separator, bool regex = false)
         {
             if (text == null) return [];
-            var parts = Regex.Split(text, pattern);
-            return removeEmpty ? parts.Select(p => p.Trim()).Where(p => p.Length > 0).ToArray() : parts;
+            return regex ? Regex.Split(text, separator) : text.Split(separator);
         }
 
         public static string RemoveSpace(string text) => text?.Replace(" ", "");
