@@ -149,7 +149,7 @@ public class TrainHandler
             Analyse.ModelType.InnerEnum.Quantification => RegressionExperiment(pManager.Token)
                 .Select(x => x with
                 {
-                    AlgorithmName = x.AlgorithmName == "Scda"
+                    AlgorithmName = x.AlgorithmName == "Sdca"
                         ? RegressionTrainer.StochasticDualCoordinateAscent.ToString()
                         : x.AlgorithmName
                 })

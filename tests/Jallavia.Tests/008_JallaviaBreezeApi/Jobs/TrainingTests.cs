@@ -33,6 +33,18 @@ public class TrainingTests : IDisposable
         return path;
     }
 
+    /// <summary>Runs the exported model on one row; inputs other than the features get zeros.</summary>
+    private static T Predict<T>(InferenceSession session, float[] features, string output)
+    {
+        var inputs = session.InputMetadata.Select(input => input.Key == "Features"
+            ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>(features, [1, features.Length]))
+            : input.Value.ElementDataType == TensorElementType.UInt32
+                ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<uint>([1, 1]))
+                : NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>([1, 1]))).ToList();
+        using var outputs = session.Run(inputs);
+        return outputs.First(o => o.Name.StartsWith(output)).AsTensor<T>().Single();
+    }
+
     [Fact]
     public void TrainHandlerTrainsAClassifierWhoseExportedOnnxModelPredictsTheTrainingLabels()
     {
@@ -58,15 +70,35 @@ public class TrainingTests : IDisposable
 
         using var session = new InferenceSession(command.ModelFilePath);
         foreach (var (label, features) in train)
+            Assert.Equal(label, Predict<uint>(session, features, "PredictedLabel"));
+    }
+
+    [Fact]
+    public void TrainHandlerTrainsARegressionNamedByItsTrainerWhoseOnnxModelPredictsTheValues()
+    {
+        // value = 2 * f1 + 3 * f2 + 1 on a grid of whole numbers.
+        var rows = (from f1 in Enumerable.Range(0, 8) from f2 in Enumerable.Range(0, 8)
+            select ((uint)(2 * f1 + 3 * f2 + 1), new float[] { f1, f2 })).ToList();
+        var command = new TrainCommand
         {
-            var inputs = session.InputMetadata.Select(input => input.Key == "Features"
-                ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>(features, [1, features.Length]))
-                : input.Value.ElementDataType == TensorElementType.UInt32
-                    ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<uint>([1, 1]))
-                    : NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>([1, 1]))).ToList();
-            using var outputs = session.Run(inputs);
-            var predicted = outputs.First(o => o.Name.StartsWith("PredictedLabel")).AsTensor<uint>().Single();
-            Assert.Equal(label, predicted);
-        }
+            DataFile = Write("train.csv", rows),
+            TestDataFile = Write("test.csv", rows.Where((_, i) => i % 3 == 0).ToList()),
+            ModelFilePath = Path.Combine(_dir, "model.onnx"),
+            Type = "Quantification",
+            Method = "StochasticDualCoordinateAscent",
+            Metric = "RSquared",
+            NumberOfFolds = 3,
+            Time = 30
+        };
+
+        var results = new TrainHandler(command).Perform(BreezeProgressImpl.CreateEmpty());
+
+        // The result names the trainer as the client chooses it again.
+        Assert.Equal("StochasticDualCoordinateAscent", Assert.Single(results).AlgorithmName);
+        Assert.True(results[0].AccuracyTest > 0.99, "R² " + results[0].AccuracyTest);
+        using var session = new InferenceSession(command.ModelFilePath);
+        // Values run from 1 to 36; the exported model is off by well under one on average.
+        var meanError = rows.Average(r => Math.Abs(r.Item1 - Predict<float>(session, r.Item2, "Score")));
+        Assert.True(meanError < 1, "mean error " + meanError);
     }
 }
