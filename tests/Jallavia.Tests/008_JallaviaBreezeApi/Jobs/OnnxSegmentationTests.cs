@@ -1,0 +1,171 @@
+using System.Text.Json;
+using Google.Protobuf;
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Onnx;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi.Jobs;
+
+/// <summary>
+/// A workflow with an ONNX object detector: FramesSegmentation cuts the lines into areas, OnnxSegmentation
+/// turns each area into an image, runs the model with ONNX Runtime and makes its boxes objects.
+/// </summary>
+public class OnnxSegmentationTests : IDisposable
+{
+    private const int Width = 16;
+    private const int Bands = 3;
+    private const short Dark = 100;
+    private const short White = 1100;
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("onnx-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static ValueInfoProto Value(string name, TensorProto.Types.DataType type, params long[] dims)
+    {
+        var shape = new TensorShapeProto();
+        foreach (var d in dims)
+            shape.Dim.Add(new TensorShapeProto.Types.Dimension { DimValue = d });
+        return new ValueInfoProto
+        {
+            Name = name,
+            Type = new TypeProto { TensorType = new TypeProto.Types.Tensor { ElemType = (int)type, Shape = shape } }
+        };
+    }
+
+    private static NodeProto Constant(string output, TensorProto value) => new()
+    {
+        OpType = "Constant", Output = { output },
+        Attribute = { new AttributeProto { Name = "value", Type = AttributeProto.Types.AttributeType.Tensor, T = value } }
+    };
+
+    /// <summary>
+    /// A detector in the FasterRCNN output form: one box at x 2-10, y 3-12 of its 16 x 16 input, label 1, with the
+    /// brightest input value as score, so an image without bright pixels finds nothing.
+    /// </summary>
+    private string WriteDetector()
+    {
+        var graph = new GraphProto
+        {
+            Name = "detector",
+            Input = { Value("image", TensorProto.Types.DataType.Float, 1, 3, Width, Width) },
+            Output =
+            {
+                Value("boxes", TensorProto.Types.DataType.Float, 1, 4),
+                Value("labels", TensorProto.Types.DataType.Int64, 1),
+                Value("scores", TensorProto.Types.DataType.Float, 1)
+            },
+            Node =
+            {
+                Constant("boxes", new TensorProto { DataType = (int)TensorProto.Types.DataType.Float, Dims = { 1, 4 }, FloatData = { 2, 3, 10, 12 } }),
+                Constant("labels", new TensorProto { DataType = (int)TensorProto.Types.DataType.Int64, Dims = { 1 }, Int64Data = { 1 } }),
+                Constant("shape", new TensorProto { DataType = (int)TensorProto.Types.DataType.Int64, Dims = { 1 }, Int64Data = { 1 } }),
+                new NodeProto
+                {
+                    OpType = "ReduceMax", Input = { "image" }, Output = { "max" },
+                    Attribute = { new AttributeProto { Name = "keepdims", Type = AttributeProto.Types.AttributeType.Int, I = 0 } }
+                },
+                new NodeProto { OpType = "Reshape", Input = { "max", "shape" }, Output = { "scores" } }
+            }
+        };
+        var model = new ModelProto { IrVersion = 8, Graph = graph, OpsetImport = { new OperatorSetIdProto { Version = 13 } } };
+        var path = Path.Combine(_folder, "detector.onnx");
+        File.WriteAllBytes(path, model.ToByteArray());
+        return path;
+    }
+
+    private static string Workflow(string model) => $"""
+        <breezeapi name="Onnx" id="wf-onnx-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="FramesSegmentation" id="frames">
+                <param name="frames">{Width}</param>
+                <param name="gap">0</param>
+                <param name="overlap">0</param>
+                <param name="reqsamples">false</param>
+                <function type="OnnxSegmentation" id="onnx">
+                  <param name="type">FasterRCNN</param>
+                  <param name="file">{model}</param>
+                  <param name="confidence">0.7</param>
+                  <param name="minarea">1</param>
+                  <function type="Object" id="start" alias="Start"/>
+                  <function type="Spatial" id="area"><param name="siunit">false</param></function>
+                </function>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfPixel)
+    {
+        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
+        {
+            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
+        };
+        for (var b = 0; b < Bands; b++)
+            for (var p = 0; p < Width; p++)
+                frame[b, p] = valueOfPixel(p);
+        return frame;
+    }
+
+    private string WriteReference(string name, short value)
+    {
+        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(i, _ => value)).ToList();
+        var bandNames = BandNames.FromIndex(Bands);
+        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
+        return Directory.GetFiles(_folder, name + "*.raw").Single();
+    }
+
+    [Fact]
+    public void OnnxDetectorBoxesBecomeObjects()
+    {
+        var workflow = Path.Combine(_folder, "workflow.xml");
+        File.WriteAllText(workflow, Workflow(WriteDetector()));
+        var json = new List<string>();
+        var errors = new List<Exception>();
+        global::Jallavia.Breeze.Api.BreezeApi api = null;
+        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
+        {
+            foreach (var area in evaluation.RootSample.ChildList)
+                foreach (var found in area.ChildList)
+                    lock (json)
+                        json.Add(new PredictionObject(0, found, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
+        })
+        {
+            ReferenceHandler = new ReferenceHandler()
+        };
+        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
+        {
+            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
+            Source = "Breeze"
+        };
+        // As the camera's WorkflowInfo sets it: the images of reflectance are scaled to its maximum.
+        info.MaxValueForVisualization = new MaxValueForVisualization(true, info.ReferenceType, info.MaxSignal);
+        api.LoadWorkflow(workflow, info, Width, Width, Bands, 4095);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+
+        // Two areas of 16 lines: the first has a bright patch, the second is dark all over.
+        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
+        for (var n = 0; n < 2 * Width; n++)
+        {
+            var line = n;
+            api.PredictFrame(Frame(n, p => line < Width && p is >= 4 and <= 9 && line is >= 4 and <= 9 ? Value(0.9) : Value(0.1)));
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var objects = json.Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        var found = Assert.Single(objects);
+        Assert.Equal(3L, found.GetProperty("StartLine").GetInt64());
+        Assert.Equal(8 * 9f, found.GetProperty("Descriptors")[1].GetSingle());
+    }
+}
