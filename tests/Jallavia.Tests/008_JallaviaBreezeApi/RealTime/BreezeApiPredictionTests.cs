@@ -18,6 +18,9 @@ namespace Jallavia.Tests.BreezeApi.RealTime;
 /// descriptor) loaded through BreezeApi, references from raw files, frames predicted, objects
 /// evaluated on the worker and turned into prediction-object JSON.
 /// </summary>
+// Loading a workflow points the process-wide MasterCache at it, so tests that load workflows
+// run one after the other.
+[Collection("BreezeWorkflow")]
 public class BreezeApiPredictionTests : IDisposable
 {
     private const int Width = 16;
@@ -150,15 +153,28 @@ public class BreezeApiPredictionTests : IDisposable
                 <function type="Spatial" id="area"><param name="siunit">false</param></function>
                 <function type="Spatial" id="width" index="2"><param name="siunit">false</param></function>
                 <function type="Function" id="b2"><param name="expression">B2</param></function>
+                <function type="PlsPred" id="pls"><param name="analyse">pls1</param></function>
               </function>
             </function>
           </graph>
+          <analyse id="pls1" name="Index" method="QuantificationPls">
+            <variables><quantitative name="Index" id="index"/></variables>
+            <models variables="4" variableIndex="0,1,2,3">
+              <model name="Pls">
+                <module name="Pls" type="model">
+                  <parameter name="Bprim" type="matrix">[1,4]1,2,0,0</parameter>
+                  <parameter name="variables" type="sarray"><value>Index</value></parameter>
+                </module>
+              </model>
+            </models>
+          </analyse>
         </breezeapi>
         """;
 
     /// <summary>
-    /// Segmentation and descriptor families: IntensitySegmentation finds the areas where its
-    /// expression holds (on reflectance), Spatial measures them and Function averages a band.
+    /// Segmentation, descriptor and model families: IntensitySegmentation finds the areas where its
+    /// expression holds (on reflectance), Spatial measures them, Function averages a band and a
+    /// PLS model from the file (Bprim = [1, 2, 0, 0]) predicts B1 + 2 B2 from the object's average.
     /// </summary>
     [Fact]
     public void IntensitySegmentationFindsObjectsWithSizeAndBandAverage()
@@ -188,6 +204,8 @@ public class BreezeApiPredictionTests : IDisposable
         Assert.Equal(0.8f, descriptors[0][2], 3);
         Assert.Equal([8f, 4f], descriptors[1][..2]);
         Assert.Equal(0.6f, descriptors[1][2], 3);
+        Assert.Equal(2.4f, descriptors[0][3], 3);
+        Assert.Equal(2.0f, descriptors[1][3], 3);
     }
 
     private const string ModuleWorkflow = """

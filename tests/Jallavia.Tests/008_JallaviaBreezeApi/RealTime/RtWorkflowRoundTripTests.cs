@@ -11,6 +11,9 @@ namespace Jallavia.Tests.BreezeApi.RealTime;
 /// A workflow file read into RtWorkflow and saved back keeps its graph: node types, ids, aliases,
 /// indices, enabled flags, parameters and nesting (segmentation steps under the default port).
 /// </summary>
+// Loading a workflow points the process-wide MasterCache at it, so tests that load workflows
+// run one after the other.
+[Collection("BreezeWorkflow")]
 public class RtWorkflowRoundTripTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("apib-wf-").FullName;
