@@ -10,7 +10,7 @@ public class LicenseTests
     [Fact]
     public void BreezeRuntimeLicense_IsRefusedWithoutALicenceFile()
     {
-        WorkspaceSettingsTests.UseTemporaryUserDataFolder();
+        using var userData = new WorkspaceSettingsTests.TemporaryUserDataFolder();
         Assert.False(File.Exists(BreezePaths.LicenseFilePath));
 
         Assert.Throws<BreezeLicense.LicenseException>(() => new BreezeLicense().AssertBreezeRuntimeLicense());
@@ -19,7 +19,7 @@ public class LicenseTests
     [Fact]
     public void BreezeRuntimeLicense_IsRefusedForATamperedLicenceFile()
     {
-        WorkspaceSettingsTests.UseTemporaryUserDataFolder();
+        using var userData = new WorkspaceSettingsTests.TemporaryUserDataFolder();
         Directory.CreateDirectory(Path.GetDirectoryName(BreezePaths.LicenseFilePath)!);
         // A well-formed signature (DER: two 20-byte integers) that was not made for this text.
         var der = new sbyte[46];

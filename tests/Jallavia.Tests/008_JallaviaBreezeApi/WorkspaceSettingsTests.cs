@@ -15,17 +15,23 @@ public class UserDataFolder;
 [Collection(nameof(UserDataFolder))]
 public class WorkspaceSettingsTests
 {
-    internal static string UseTemporaryUserDataFolder()
+    /// <summary>
+    /// Points the user data folder at a new temporary folder until disposed.
+    /// </summary>
+    internal sealed class TemporaryUserDataFolder : IDisposable
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-        return folder;
+        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public TemporaryUserDataFolder() =>
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
+
+        public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
     }
 
     [Fact]
     public void Workspace_FromBreezeSettings_GivesPathsPortsAndMeasurementSettings()
     {
-        UseTemporaryUserDataFolder();
+        using var userData = new TemporaryUserDataFolder();
         Assert.Null(BreezeSettings.GetSettings());
         var workspaceFolder = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.GetDirectoryName(BreezePaths.SettingFilePath)!);
