@@ -12,6 +12,7 @@ namespace Jallavia.Tests.Runtime;
 /// The runtime on a workspace with the Basler stand-in camera, driven over its command and event
 /// ports as a client would.
 /// </summary>
+[Collection("BreezeWorkflow")]
 public class RuntimeTests
 {
     private static BreezeRuntime StartRuntime()
