@@ -4,6 +4,7 @@ using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.ML.Train;
+using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.Settings;
@@ -36,6 +37,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private readonly Dictionary<int, int> _segmentationLevels = new();
     private readonly CameraReader _reader = new();
     private readonly MeasurementSettings _measurementSettings;
+    private readonly MultiCamera _multiCamera;
     private LineServer _commandServer;
     private LineServer _eventServer;
     private Task _prediction = Task.CompletedTask;
@@ -47,7 +49,8 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         _measurementSettings = new MeasurementSettings(workspace.PropertiesFilePath);
 
         var cameraSettings = new MultiCameraSettings(workspace.PropertiesFilePath, workspace.WsPath);
-        foreach (var setting in cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera))
+        var selected = cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera).ToList();
+        foreach (var setting in selected)
         {
             var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
             camera.Initialize(new CommandArgs(setting.Arguments, BreezeProgressImpl.CreateEmpty()));
@@ -59,6 +62,13 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         var moverSettings = new SampleMoverSettings(workspace.PropertiesFilePath, workspace.WsPath);
         var mover = moverSettings.Settings.SelectedMover;
         mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
+
+        // Several cameras are combined as the first <cameras> element's mode says.
+        var mode = selected.Count > 1 ? MultiCamera.MultiCameraSetting.Parse(selected[0].Arguments["CameraMode"]).Mode : MultiCamera.MultiCameraMode.None;
+        if (MultiCamera.IsMulti(mode))
+        {
+            _multiCamera = MultiCamera.Create(this, mode, _cameras, _motors.FirstOrDefault());
+        }
     }
 
     /// <summary>
@@ -94,8 +104,12 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         SendEvent(CodedMessage.BreezeRuntimeStarted, "Runtime started");
     }
 
+    /// <summary>
+    /// Without an id: the combined camera when the workspace has several, else the first.
+    /// </summary>
     public ICamera GetCamera(int? cameraId) =>
-        _cameras.FirstOrDefault(camera => camera.CameraId == (cameraId ?? 0))
+        (cameraId == null ? _multiCamera : null)
+        ?? _cameras.FirstOrDefault(camera => camera.CameraId == (cameraId ?? 0))
         ?? throw new CodedException(CodedMessage.GeneralCommandError, $"No camera with id {cameraId}");
 
     public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress)
@@ -161,7 +175,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     private object Execute(string command, CommandArgs args)
     {
-        var camera = GetCamera(args.GetValueInt("CameraId", 0));
+        var camera = GetCamera(args.IsSet("CameraId") ? args.GetValueInt("CameraId", 0) : null);
         switch (command)
         {
             case "LoadWorkflow":
@@ -294,6 +308,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     public void Dispose()
     {
         StopPrediction();
+        _multiCamera?.Dispose();
         _commandServer?.Dispose();
         _eventServer?.Dispose();
         foreach (var api in _apis.Values)
