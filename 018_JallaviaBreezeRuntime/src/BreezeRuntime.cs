@@ -76,6 +76,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     /// </summary>
     private static void ApplySettings(ICamera camera, MultiCameraSettings.CameraSetting setting)
     {
+        camera.CameraId = int.Parse(setting.Arguments["CameraId"]);
         if (setting.FrameRate != null) camera.FrameRate = setting.FrameRate.Value;
         if (setting.IntegrationTime != null) camera.IntegrationTime = setting.IntegrationTime.Value;
         if (setting.FieldOfView != null) camera.FieldOfView = setting.FieldOfView.Value;

@@ -15,16 +15,16 @@ namespace Jallavia.Tests.Runtime;
 [Collection("BreezeWorkflow")]
 public class RuntimeTests
 {
-    private static BreezeRuntime StartRuntime()
+    private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
+
+    private static BreezeRuntime StartRuntime(string cameras = $"""<cameras selected="Basler">{Basler}</cameras>""")
     {
         var folder = Directory.CreateTempSubdirectory("breeze-ws").FullName;
-        File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), """
+        File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), $"""
             <root>
               <server><commandPort>0</commandPort><eventPort>0</eventPort></server>
               <measurement><darkReferenceFrames>5</darkReferenceFrames><whiteReferenceFrames>5</whiteReferenceFrames></measurement>
-              <cameras selected="Basler">
-                <Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>
-              </cameras>
+              {cameras}
             </root>
             """);
         File.Copy(Path.Combine(RepositoryFolder, "018_JallaviaBreezeRuntime", "Workspace", "Workflows", "Frames.xml"), Path.Combine(folder, "workflow.xml"));
@@ -126,5 +126,17 @@ public class RuntimeTests
         Assert.Equal((long)found[0]["EndLine"], (long)found[1]["StartLine"]);
         Assert.Equal((long)found[0]["StartLine"], (long)found[0]["Descriptors"][0]);
         Assert.True((bool)commands.Send("""{"Id":4,"Command":"StopPrediction"}""")["Success"]);
+    }
+
+    [Fact]
+    public void Runtime_CombinesSeveralConfiguredCamerasIntoOne()
+    {
+        using var runtime = StartRuntime($"""<cameras selected="Basler" mode="Parallel">{Basler}</cameras><cameras2 selected="Basler">{Basler}</cameras2>""");
+        using var commands = new Client(runtime.CommandPort);
+
+        // Without a camera id the commands go to the combined camera: the two lines side by side.
+        var properties = commands.Send("""{"Id":1,"Command":"GetProperty"}""")["Result"];
+        Assert.Equal(640, (int)properties["ImageWidth"]);
+        Assert.Equal(320, (int)commands.Send("""{"Id":2,"Command":"GetProperty","CameraId":1,"Name":"ImageWidth"}""")["Result"]);
     }
 }
