@@ -71,7 +71,7 @@ public abstract class AlliedVisionCamera : Camera
     public override float MaxSignal => 16383;
     public override float Temperature => (float)_vimbaCamera!.Features["DeviceTemperature"].FloatValue;
     public override DataSize DataSize => DataSize.UNSIGNED_INTEGER_14;
-    public override Interleave Interleave => Interleave.BIP;
+    public override Interleave Interleave => Interleave.BSQ;
     public override string GetCameraType => DeviceType;
     public override bool Shutter => false;
 

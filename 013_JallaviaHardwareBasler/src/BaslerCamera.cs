@@ -113,7 +113,7 @@ namespace Jallavia.Hardware.Basler
         public override float Temperature => (float)_camera.Parameters[PLCamera.DeviceTemperature].GetValue();
         public override DataSize DataSize => DataSize.Int16;
 
-        public override Interleave Interleave => Interleave.Bip;
+        public override Interleave Interleave => Interleave.Bsq;
         public override string GetName => "Basler Pylon SDK";
         public override string GetCameraType => GetType().ToString();
 

@@ -79,4 +79,22 @@ public class BaslerCameraTests
         Assert.Equal(["400.5", "402.5", "404.5"], wavelengths.Take(3));
         Assert.Equal("910.5", wavelengths[^1]);
     }
+
+    [Fact]
+    public void BaslerCamera_FramesReadThroughCameraReaderHaveTheSensorRowsAsBands()
+    {
+        using var camera = new BaslerCamera(null);
+        camera.Initialize(new CommandArgs(new Dictionary<string, string>
+        {
+            ["CameraType"] = BaslerCamera.GetAvailableDevices(new CommandArgs())[0].Id, ["BinningSpatial"] = "2", ["BinningSpectral"] = "4"
+        }));
+        camera.IntegrationTime = 2000;
+
+        var frame = new global::Jallavia.Breeze.Api.CameraReader().CaptureFrames(camera, 1)[0];
+
+        var number = frame.PixelLine.FrameNumber;
+        Assert.Equal((256, 640), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var (row, column) in new[] { (0, 0), (100, 321), (255, 639) })
+            Assert.Equal((number + 2000 + column * 2 + row * 4) % 4096, frame[row * 640 + column]);
+    }
 }
