@@ -29,7 +29,7 @@ public class GaussianMixtureModel
     public int Initializations { get; set; } = 1;
     /// <summary>EM iterations; 0 runs until the log-likelihood changes by less than <see cref="Tolerance"/>.</summary>
     public int MaxIterations { get; set; }
-    public double Tolerance { get; set; } = 1e-3;
+    private const double Tolerance = 1e-3;
     /// <summary>Responsibilities are computed in log space (always done here, it only avoids underflow).</summary>
     public bool UseLogarithm { get; set; } = true;
     /// <summary>Compute the log-likelihood of the final fit (<see cref="LogLikelihood"/>).</summary>
@@ -188,7 +188,7 @@ public class GaussianMixtureModel
         for (var a = 0; a < d; a++)
         {
             for (var b = 0; b <= a; b++) scatter[b, a] = scatter[a, b] /= count;
-            scatter[a, a] += Options.Regularization;
+            scatter[a, a] += NormalOptions.Regularization;
         }
     }
 }
@@ -211,8 +211,6 @@ public class GaussianClusterCollection
     public double[] Weights { get; }
     public double[][] Means { get; }
     public double[][,] Covariances { get; }
-    public int Count => _components.Length;
-
     internal double LogWeightedDensity(int component, double[] x) =>
         _logWeights[component] + _components[component].LogProbabilityDensityFunction(x);
 

@@ -8,5 +8,5 @@ public class NormalOptions
     public bool Shared { get; set; }
 
     /// <summary>Added to the covariance diagonal so that it stays positive definite.</summary>
-    public double Regularization { get; set; } = 1e-6;
+    internal const double Regularization = 1e-6;
 }

@@ -169,9 +169,6 @@ public sealed class MulticlassClassificationExperiment
     public ExperimentResult<MulticlassClassificationMetrics> Execute(IDataView trainData, string labelColumnName = "Label") =>
         Run(trainData, null, labelColumnName);
 
-    public ExperimentResult<MulticlassClassificationMetrics> Execute(IDataView trainData, IDataView validationData,
-        string labelColumnName = "Label") => Run(trainData, validationData, labelColumnName);
-
     public CrossValidationExperimentResult<MulticlassClassificationMetrics> Execute(IDataView trainData,
         uint numberOfCVFolds, string labelColumnName = "Label") =>
         RunCrossValidation(trainData, numberOfCVFolds, labelColumnName);
@@ -246,9 +243,6 @@ public sealed class RegressionExperiment : ExperimentBase<RegressionMetrics, Reg
 
     internal RegressionExperiment(MLContext context, RegressionExperimentSettings settings)
         : base(context, settings) => _settings = settings;
-
-    public ExperimentResult<RegressionMetrics> Execute(IDataView trainData, string labelColumnName = "Label") =>
-        Run(trainData, null, labelColumnName);
 
     public ExperimentResult<RegressionMetrics> Execute(IDataView trainData, IDataView validationData,
         string labelColumnName = "Label") => Run(trainData, validationData, labelColumnName);

@@ -86,7 +86,6 @@ public class TrainResult<TMetrics>
 {
     public ITransformer Model { get; internal init; }
     public TMetrics ValidationMetrics { get; internal init; }
-    public Exception Exception { get; internal init; }
 }
 
 /// <summary>One trainer's cross-validated run.</summary>
@@ -96,7 +95,7 @@ public class CrossValidationRunDetail<TMetrics>
     public double RuntimeInSeconds { get; internal init; }
     public IEstimator<ITransformer> Estimator { get; internal init; }
     public IEnumerable<TrainResult<TMetrics>> Results { get; internal init; }
-    public Exception Exception { get; internal init; }
+    internal Exception Exception { get; init; }
 }
 
 public class ExperimentResult<TMetrics>

@@ -36,12 +36,9 @@ public class ShapefileHeader
         if (BinaryPrimitives.ReadInt32BigEndian(b) != 9994) throw new InvalidDataException("Not a shapefile (file code).");
         FileLength = BinaryPrimitives.ReadInt32BigEndian(b[24..]) * 2L;
         ShapeType = (ShapeGeometryType)BinaryPrimitives.ReadInt32LittleEndian(b[32..]);
-        Bounds = new Envelope(BitConverter.ToDouble(b[36..]), BitConverter.ToDouble(b[52..]),
-            BitConverter.ToDouble(b[44..]), BitConverter.ToDouble(b[60..]));
     }
 
     public ShapeGeometryType ShapeType { get; }
-    public Envelope Bounds { get; }
     /// <summary>Length of the .shp file in bytes.</summary>
     public long FileLength { get; }
 }
@@ -51,15 +48,13 @@ public class ShapefileReader
     private readonly byte[] _data;
     private readonly GeometryFactory _factory;
 
-    public ShapefileReader(string filename) : this(filename, new GeometryFactory()) { }
-
-    public ShapefileReader(string filename, GeometryFactory factory)
+    public ShapefileReader(string filename)
     {
         var path = File.Exists(filename) ? filename : Path.ChangeExtension(filename, ".shp");
         _data = File.ReadAllBytes(path);
         if (_data.Length < 100) throw new InvalidDataException("Shapefile too short: " + path);
         Header = new ShapefileHeader(_data);
-        _factory = factory;
+        _factory = new GeometryFactory();
     }
 
     public ShapefileHeader Header { get; }

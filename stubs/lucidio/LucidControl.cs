@@ -16,8 +16,7 @@ public enum IoReturn
 /// <summary>Module type: kind, output count and range ("_min_max", "MA" for milliampere outputs).</summary>
 public enum DeviceType
 {
-    AO4_0_10,
-    DO4
+    AO4_0_10
 }
 
 /// <summary>A value sent to an output channel.</summary>
