@@ -16,6 +16,7 @@ namespace Jallavia.Tests.BreezeApi.Jobs;
 /// A workflow with an ONNX object detector: FramesSegmentation cuts the lines into areas, OnnxSegmentation
 /// turns each area into an image, runs the model with ONNX Runtime and makes its boxes objects.
 /// </summary>
+[Collection("BreezeWorkflow")]
 public class OnnxSegmentationTests : IDisposable
 {
     private const int Width = 16;

@@ -14,6 +14,7 @@ namespace Jallavia.Tests.BreezeApi.Jobs;
 /// A workflow whose segmentation is a user's Python script: BreezeApi runs python3 on the script and the
 /// pixels it labels become objects.
 /// </summary>
+[Collection("BreezeWorkflow")]
 public class PythonSegmentationTests : IDisposable
 {
     private const int Width = 16;

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
 
+[Collection("BreezeWorkflow")]
 public class ShapefileTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("shape-").FullName;
