@@ -1,0 +1,48 @@
+using Jallavia.Breeze.Api.Entry.Factors.Category;
+using Jallavia.Breeze.Api.Entry.Measurements;
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi;
+
+// Loading a workflow points the process-wide MasterCache at it.
+[Collection("BreezeWorkflow")]
+public class MeasurementTests
+{
+    [Fact]
+    public void SavedMeasurement_ReadsBackItsMetadataAndTheSamplesVariableValues()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var workflowFile = Path.Combine(folder, "workflow.xml");
+        File.WriteAllText(workflowFile, """
+            <breezeapi name="W" id="w1" sourceversion="1.0.0">
+              <variables>
+                <quantitative name="Moisture" id="0000abcd" unit="%"><low>0</low><high>100</high></quantitative>
+                <qualitative name="Grade" id="0000abce"><class name="Good" id="00000011"/><class name="Bad" id="00000012"/></qualitative>
+              </variables>
+              <graph type="evaluation"><function type="None"/></graph>
+            </breezeapi>
+            """);
+        var workflow = new RtWorkflow(workflowFile, 16);
+        var moisture = workflow.FactorHolder.GetFactorByUid("0000abcd");
+        var grade = (CategoryFactor)workflow.FactorHolder.GetFactorByUid("0000abce");
+        Assert.Equal((0f, 100f), (moisture.Min, moisture.Max));
+
+        var measurementFolder = Path.Combine(folder, "m1");
+        var measurement = new Measurement(workflow, measurementFolder);
+        var sample = new Sample("seg");
+        sample.SampleValues.SetValue(moisture, 12.5f);
+        sample.SampleValues.SetValue(grade, grade.GetClass("Bad").ValueIdx);
+        measurement.RootSample.AddChild(sample);
+        measurement.MetaDataProperties.Add("Frames", 7);
+        measurement.Save();
+
+        var loaded = new Measurement(measurementFolder, workflow);
+        Assert.Equal(7, loaded.MetaDataProperties.GetNumberInt("Frames"));
+        var loadedSample = loaded.RootSample.GetChild(0);
+        Assert.Equal(12.5f, loadedSample.SampleValues.GetValue(moisture));
+        Assert.Equal("Bad", grade.GetClass(loadedSample).Name);
+        Assert.Equal("12.5", moisture.GetStringValue(loadedSample, 3));
+    }
+}
