@@ -1,0 +1,151 @@
+using System.Text.Json;
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi.RealTime;
+
+/// <summary>
+/// Model families through a workflow file: a small model in the file's analyse block, loaded
+/// through BreezeApi and run on synthetic frames whose results are worked out by hand.
+/// </summary>
+[Collection("BreezeWorkflow")]
+public class ModelFamilyTests : IDisposable
+{
+    private const int Width = 16;
+    private const int Bands = 4;
+    private const short Dark = 100;
+    private const short White = 1100;
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("apim-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static short Value(double reflectance) => (short)Math.Round(Dark + reflectance * (White - Dark));
+
+    private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel)
+    {
+        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
+        {
+            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
+        };
+        for (var b = 0; b < Bands; b++)
+            for (var p = 0; p < Width; p++)
+                frame[b, p] = valueOfBandAndPixel(b, p);
+        return frame;
+    }
+
+    private string WriteReference(string name, short value)
+    {
+        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(i, (_, _) => value)).ToList();
+        var bandNames = BandNames.FromIndex(Bands);
+        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
+        return Directory.GetFiles(_folder, name + "*.raw").Single();
+    }
+
+    /// <summary>
+    /// Loads the workflow, sets both references, predicts one frame per line from spectrumAt(line,
+    /// pixel) (reflectance per band) and returns each object's descriptors.
+    /// </summary>
+    private List<float[]> Predict(string workflow, int lines, Func<int, int, double[]> spectrumAt)
+    {
+        var path = Path.Combine(_folder, "workflow.xml");
+        File.WriteAllText(path, workflow);
+        var json = new List<string>();
+        var errors = new List<Exception>();
+        global::Jallavia.Breeze.Api.BreezeApi api = null;
+        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
+        {
+            foreach (var child in evaluation.RootSample.ChildList)
+                lock (json)
+                    json.Add(new PredictionObject(0, child, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
+        })
+        {
+            ReferenceHandler = new ReferenceHandler()
+        };
+        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
+        {
+            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
+            Source = "Breeze"
+        };
+        api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+        for (var n = 0; n < lines; n++)
+        {
+            var line = n;
+            api.PredictFrame(Frame(n, (b, p) => Value(spectrumAt(line, p)[b])));
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        return json.Select(j => JsonDocument.Parse(j).RootElement.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray()).ToList();
+    }
+
+    // Two orthonormal loadings p1 = (1, 1, 1, 1) / 2 and p2 = (1, 1, -1, -1) / 2 around the mean
+    // 0.2. DmodX = sqrt(|residual|^2 / (K - A)) / S0[A - 1] = sqrt(|r|^2 / 2) / 0.05 must stay at
+    // or below dcrit 1; Hotelling T2 = t1^2 / 0.04 + t2^2 / 0.01 at or below 10.
+    private const string PcaWorkflow = """
+        <breezeapi name="Pca" id="wf-pca-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="ModelSegmentation" id="seg1">
+                <param name="analyse">pca1</param>
+                <param name="minarea">4</param>
+                <function type="Spatial" id="area"><param name="siunit">false</param></function>
+              </function>
+            </function>
+          </graph>
+          <analyse id="pca1" name="Pca" method="SamplePca">
+            <variables><qualitative name="Pca" id="inmodel"><class name="Outside" color="#000000"/><class name="Inside" color="#00ff00"/></qualitative></variables>
+            <models variables="4" variableIndex="0,1,2,3">
+              <model name="Pca">
+                <module name="Center" type="forward"><parameter name="vector" type="vector">0.2,0.2,0.2,0.2</parameter></module>
+                <module name="DmodX" type="model">
+                  <parameter name="P" type="matrix">[4,2]0.5,0.5,0.5,0.5,0.5,-0.5,0.5,-0.5</parameter>
+                  <parameter name="S0" type="matrix">[1,2]0.1,0.05</parameter>
+                </module>
+                <module name="Dcrit" type="model"><parameter name="dcrit" type="value">1</parameter></module>
+                <module name="Tpred" type="model">
+                  <parameter name="P" type="matrix">[4,2]0.5,0.5,0.5,0.5,0.5,-0.5,0.5,-0.5</parameter>
+                  <parameter name="components" type="value">2</parameter>
+                </module>
+                <module name="Hotelling" type="model">
+                  <parameter name="r2x" type="matrix">[1,2]0.04,0.01</parameter>
+                  <parameter name="hotellingt2" type="value">10</parameter>
+                </module>
+              </model>
+            </models>
+          </analyse>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// PCA family: ModelSegmentation keeps the pixels that the PCA model accepts (DmodX within
+    /// Dcrit and Hotelling T2 within its limit), so only the objects near the model plane with
+    /// small scores are found.
+    /// </summary>
+    [Fact]
+    public void PcaModelSegmentationFindsTheObjectsInsideTheModel()
+    {
+        double[] background = [0.9, 0.9, 0.9, 0.9];    // t1 = 1.4: T2 = 49
+        double[] nearPlane = [0.545, 0.455, 0.3, 0.3];  // t = (0.4, 0.2), T2 = 8; DmodX 0.9
+        double[] offPlane = [0.555, 0.445, 0.3, 0.3];   // DmodX 1.1
+        double[] largeScore = [0.525, 0.525, 0.275, 0.275]; // t = (0.4, 0.25): T2 = 10.25
+        double[] inside = [0.515, 0.515, 0.285, 0.285]; // t = (0.4, 0.23): T2 = 9.29
+        var objects = Predict(PcaWorkflow, 10, (line, p) =>
+            line is >= 1 and <= 4 && p is >= 1 and <= 2 ? nearPlane
+            : line is >= 1 and <= 4 && p is >= 5 and <= 6 ? offPlane
+            : line is >= 1 and <= 4 && p is >= 9 and <= 10 ? largeScore
+            : line is >= 5 and <= 8 && p is >= 12 and <= 14 ? inside
+            : background);
+
+        Assert.Equal([8f, 12f], objects.Select(d => d[0]));
+    }
+}
