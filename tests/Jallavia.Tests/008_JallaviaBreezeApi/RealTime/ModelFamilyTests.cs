@@ -148,4 +148,63 @@ public class ModelFamilyTests : IDisposable
 
         Assert.Equal([8f, 12f], objects.Select(d => d[0]));
     }
+
+    private static string SimcaClassModel(string name, string mean) => $"""
+        <model name="{name}">
+          <module name="Center" type="forward"><parameter name="vector" type="vector">{mean}</parameter></module>
+          <module name="DmodX" type="model">
+            <parameter name="P" type="matrix">[4,1]0.5,0.5,0.5,0.5</parameter>
+            <parameter name="S0" type="matrix">[1,1]0.1</parameter>
+          </module>
+          <module name="Dcrit" type="model"><parameter name="dcrit" type="value">1</parameter></module>
+        </model>
+        """;
+
+    // One single-component model per class (loading (1, 1, 1, 1) / 2 around the class mean):
+    // DmodX = sqrt(|residual|^2 / 3) / 0.1, and a class accepts a spectrum at or below dcrit 1.
+    private static readonly string SimcaWorkflow = $"""
+        <breezeapi name="Simca" id="wf-simca-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 + B3 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="PlsClassification" id="kind"><param name="analyse">simca1</param><param name="pixel">false</param></function>
+              </function>
+            </function>
+          </graph>
+          <analyse id="simca1" name="Kind" method="SimcaClassification">
+            <variables>
+              <qualitative name="Kind" id="kind">
+                <class name="-" color="#000000" noclass=""/><class name="A" color="#ff0000"/><class name="B" color="#0000ff"/>
+              </qualitative>
+            </variables>
+            <models variables="4" variableIndex="0,1,2,3">
+              {SimcaClassModel("A", "0.6,0.6,0.2,0.2")}
+              {SimcaClassModel("B", "0.2,0.2,0.6,0.6")}
+            </models>
+          </analyse>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// SIMCA family: each object's average spectrum goes to the class whose model accepts it with
+    /// the smallest distance, and to no class (0) when no model accepts it.
+    /// </summary>
+    [Fact]
+    public void SimcaClassifiesObjectsByTheirClassModel()
+    {
+        double[] background = [0.1, 0.1, 0.1, 0.1];
+        double[] nearA = [0.65, 0.55, 0.2, 0.2]; // to A: DmodX 0.41; to B: 4.6
+        double[] nearB = [0.2, 0.2, 0.7, 0.5];   // to B: DmodX 0.82; to A: 4.7
+        double[] neither = [0.4, 0.4, 0.4, 0.4]; // DmodX 2.3 to both
+        var objects = Predict(SimcaWorkflow, 8, (line, p) =>
+            line is >= 1 and <= 3 && p is >= 1 and <= 3 ? nearA
+            : line is >= 2 and <= 4 && p is >= 6 and <= 8 ? nearB
+            : line is >= 3 and <= 5 && p is >= 11 and <= 13 ? neither
+            : background);
+
+        Assert.Equal([1f, 2f, 0f], objects.Select(d => d[0]));
+    }
 }
