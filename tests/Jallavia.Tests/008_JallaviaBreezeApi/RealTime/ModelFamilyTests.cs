@@ -207,4 +207,37 @@ public class ModelFamilyTests : IDisposable
 
         Assert.Equal([1f, 2f, 0f], objects.Select(d => d[0]));
     }
+
+    private const string ExpressionWorkflow = """
+        <breezeapi name="Expression" id="wf-expr-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="Spatial" id="area" alias="Size"><param name="siunit">false</param></function>
+                <function type="Function" id="poly"><param name="expression">2 * (B1 + B2) - B3 / B4 ^ 2 + Size / 4 - AREA</param></function>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// Expression family: a Function descriptor's polynomial over the object's average bands, a
+    /// sibling descriptor by its alias and a spatial measure by name, with the usual precedence.
+    /// </summary>
+    [Fact]
+    public void FunctionExpressionCombinesBandsSiblingsAndSpatialMeasures()
+    {
+        double[] spectrum = [0.8, 0.4, 0.2, 0.5];
+        double[] background = [0.1, 0.1, 0.1, 0.1];
+        var objects = Predict(ExpressionWorkflow, 8, (line, p) => line is >= 2 and <= 5 && p is >= 3 and <= 5 ? spectrum : background);
+
+        // 2 * 1.2 - 0.2 / 0.25 + 12 / 4 - 12
+        var descriptors = Assert.Single(objects);
+        Assert.Equal(12f, descriptors[0]);
+        Assert.Equal(-7.4f, descriptors[1], 3);
+    }
 }
