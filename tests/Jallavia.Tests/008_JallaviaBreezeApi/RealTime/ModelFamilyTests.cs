@@ -2,6 +2,7 @@ using System.Text.Json;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
@@ -52,7 +53,8 @@ public class ModelFamilyTests : IDisposable
     /// Loads the workflow, sets both references, predicts one frame per line from spectrumAt(line,
     /// pixel) (reflectance per band) and returns each object's descriptors.
     /// </summary>
-    private List<float[]> Predict(string workflow, int lines, Func<int, int, double[]> spectrumAt)
+    private List<float[]> Predict(string workflow, int lines, Func<int, int, double[]> spectrumAt,
+        Action<WorkflowEvaluation, Sample> inspect = null)
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
@@ -63,7 +65,10 @@ public class ModelFamilyTests : IDisposable
         {
             foreach (var child in evaluation.RootSample.ChildList)
                 lock (json)
+                {
+                    inspect?.Invoke(evaluation, child);
                     json.Add(new PredictionObject(0, child, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
+                }
         })
         {
             ReferenceHandler = new ReferenceHandler()
@@ -239,5 +244,47 @@ public class ModelFamilyTests : IDisposable
         var descriptors = Assert.Single(objects);
         Assert.Equal(12f, descriptors[0]);
         Assert.Equal(-7.4f, descriptors[1], 3);
+    }
+
+    private const string ClusterWorkflow = """
+        <breezeapi name="Cluster" id="wf-clu-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="ClusterClassification" id="clusters"><param name="analyse">clu1</param><param name="cluster">2</param></function>
+              </function>
+            </function>
+          </graph>
+          <analyse id="clu1" name="Clusters" method="ClassificationCluster">
+            <variables><qualitative name="Cluster" id="cluster"><class name="C1" color="#ff0000"/><class name="C2" color="#0000ff"/></qualitative></variables>
+            <models variables="4" variableIndex="0,1,2,3"><model name="Cluster"/></models>
+          </analyse>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// Cluster descriptor: k-means over the object's pixel spectra writes each pixel's cluster into
+    /// the analyse's result frame, so the two halves of an object with two spectra get one cluster
+    /// each.
+    /// </summary>
+    [Fact]
+    public void ClusterClassificationSplitsAnObjectIntoItsTwoSpectra()
+    {
+        double[] left = [0.8, 0.3, 0.2, 0.1];
+        double[] right = [0.8, 0.1, 0.5, 0.6];
+        double[] background = [0.1, 0.1, 0.1, 0.1];
+        var clusters = new Dictionary<bool, HashSet<float>> { [true] = [], [false] = [] };
+        var objects = Predict(ClusterWorkflow, 8,
+            (line, p) => line is < 2 or > 5 || p is < 2 or > 7 ? background : p <= 4 ? left : right,
+            (evaluation, sample) => sample.SpatialObject.ForEveryPixel((x, y) =>
+                clusters[x <= 4].Add(evaluation.FrameAndRefs.Frames[y].ModelFrame("clu1")[0, x])));
+
+        Assert.Single(objects);
+        var leftCluster = Assert.Single(clusters[true]);
+        var rightCluster = Assert.Single(clusters[false]);
+        Assert.NotEqual(leftCluster, rightCluster);
     }
 }
