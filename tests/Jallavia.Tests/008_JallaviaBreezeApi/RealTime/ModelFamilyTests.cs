@@ -287,4 +287,45 @@ public class ModelFamilyTests : IDisposable
         var rightCluster = Assert.Single(clusters[false]);
         Assert.NotEqual(leftCluster, rightCluster);
     }
+
+    private const string PixelExpressionWorkflow = """
+        <breezeapi name="PixelExpression" id="wf-pexpr-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="Function" id="expr"><param name="expression">B1 * B2 + 1</param><param name="type">Pixels</param><param name="analyse">expr1</param></function>
+              </function>
+            </function>
+          </graph>
+          <analyse id="expr1" name="Product" method="QuantificationExpression">
+            <variables><quantitative name="Product" id="product"/></variables>
+            <models variables="4" variableIndex="0,1,2,3"><model name="Expression"/></models>
+          </analyse>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// Expression model: with an analyse and type Pixels the Function expression also runs per
+    /// pixel inside the sample into the analyse's result frame, while the object value comes from
+    /// the average spectrum.
+    /// </summary>
+    [Fact]
+    public void ExpressionModelEvaluatesEachPixelInsideTheSample()
+    {
+        double[] left = [0.8, 0.4, 0.2, 0.1];  // 1.32
+        double[] right = [0.6, 0.1, 0.2, 0.1]; // 1.06
+        double[] background = [0.1, 0.1, 0.1, 0.1];
+        var pixels = new Dictionary<bool, HashSet<float>> { [true] = [], [false] = [] };
+        var objects = Predict(PixelExpressionWorkflow, 8,
+            (line, p) => line is < 2 or > 5 || p is < 2 or > 7 ? background : p <= 4 ? left : right,
+            (evaluation, sample) => sample.SpatialObject.ForEveryPixel((x, y) =>
+                pixels[x <= 4].Add(MathF.Round(evaluation.FrameAndRefs.Frames[y].ModelFrame("expr1")[0, x], 3))));
+
+        Assert.Equal(1.175f, Assert.Single(objects)[0], 3); // 0.7 * 0.25 + 1 on the average
+        Assert.Equal([1.32f], pixels[true]);
+        Assert.Equal([1.06f], pixels[false]);
+    }
 }
