@@ -27,20 +27,10 @@ public class RuntimeTests
               {cameras}
             </root>
             """);
-        File.Copy(Path.Combine(RepositoryFolder, "018_JallaviaBreezeRuntime", "Workspace", "Workflows", "Frames.xml"), Path.Combine(folder, "workflow.xml"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Frames.xml"), Path.Combine(folder, "workflow.xml"));
         var runtime = new BreezeRuntime(new WorkspacePath(folder));
         runtime.Start();
         return runtime;
-    }
-
-    private static string RepositoryFolder
-    {
-        get
-        {
-            var folder = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "Jallavia.sln"))) folder = Path.GetDirectoryName(folder);
-            return folder;
-        }
     }
 
     private sealed class Client : IDisposable
