@@ -116,7 +116,7 @@ namespace Jallavia.Breeze.Api.RealTime.Action
                 var text = _groupingsParameter.Text;
                 // Only the first two numbers are used as the input range; anything after them,
                 // including the part after '=', is ignored here.
-                var inputMinMax = text.Split(';', '-');
+                var inputMinMax = text.Split('=')[0].Split(';', '-');
                 _minInputValue = float.Parse(inputMinMax[0], CultureInfo.InvariantCulture);
                 _maxInputValue = float.Parse(inputMinMax[1], CultureInfo.InvariantCulture);
                 if (text.Contains('=')) // check if output values are specified ie., 'analysis output min max=newMin-newMax'

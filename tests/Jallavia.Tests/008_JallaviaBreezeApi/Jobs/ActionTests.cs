@@ -1,11 +1,20 @@
+using System.Globalization;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.RealTime.Action;
 using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -50,5 +59,130 @@ public class ActionTests
         Assert.Equal(40, json.GetProperty("boundHeight").GetInt32());
         context.Response.Close();
         await post;
+    }
+}
+
+/// <summary>
+/// Actions reached through a workflow's action nodes: after each object's descriptors are known the
+/// evaluation runs the actions beside them (a FramesSegmentation object, a PLS model on reflectance
+/// predicting B0 + 2 B1).
+/// </summary>
+[Collection("BreezeWorkflow")]
+public class ActionWorkflowTests : IDisposable
+{
+    private const int Width = 8;
+    private const int Bands = 4;
+    private const short Dark = 100;
+    private const short White = 1100;
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("apif-action-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private const string Workflow = """
+        <breezeapi name="Actions" id="wf-act-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="FramesSegmentation" id="seg1">
+                <param name="frames">6</param>
+                <param name="gap">2</param>
+                <function type="Object" id="start" alias="Start"/>
+                <function type="PlsPred" id="pls" alias="Index"><param name="analyse">pls1</param></function>
+                ACTION
+              </function>
+            </function>
+          </graph>
+          <analyse id="pls1" name="Index" method="QuantificationPls">
+            <variables><quantitative name="Index" id="index"/></variables>
+            <models variables="4" variableIndex="0,1,2,3">
+              <model name="Pls">
+                <module name="Pls" type="model">
+                  <parameter name="Bprim" type="matrix">[1,4]1,2,0,0</parameter>
+                  <parameter name="variables" type="sarray"><value>Index</value></parameter>
+                </module>
+              </model>
+            </models>
+          </analyse>
+        </breezeapi>
+        """;
+
+    private static ShortFrame Frame(long frameNumber, short value)
+    {
+        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
+        {
+            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
+        };
+        for (var b = 0; b < Bands; b++)
+            for (var p = 0; p < Width; p++)
+                frame[b, p] = value;
+        return frame;
+    }
+
+    private string WriteReference(string name, short value)
+    {
+        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(i, value)).ToList();
+        var bandNames = BandNames.FromIndex(Bands);
+        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
+        return Directory.GetFiles(_folder, name + "*.raw").Single();
+    }
+
+    /// <summary>Loads the workflow with the action, predicts two objects of reflectance 0.5 (index 1.5).</summary>
+    private List<Exception> Run(string action)
+    {
+        var path = Path.Combine(_folder, "workflow.xml");
+        File.WriteAllText(path, Workflow.Replace("ACTION", action));
+        var errors = new List<Exception>();
+        var api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, _ => { }) { ReferenceHandler = new ReferenceHandler() };
+        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
+        {
+            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
+            Source = "Breeze"
+        };
+        api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
+        // Objects on lines 0-5 and 9-14.
+        for (var n = 0; n < 16; n++)
+            api.PredictFrame(Frame(n, 600));
+        api.StopAndWaitUntilFinished();
+        return errors;
+    }
+
+    [Fact]
+    public void LogActionWritesAHeaderAndOneLinePerObject()
+    {
+        var log = Path.Combine(_folder, "objects.log");
+        var errors = Run($"""<function type="LogAction" id="log"><param name="file">{log}</param></function>""");
+
+        Assert.Empty(errors);
+        var lines = File.ReadAllLines(log);
+        Assert.Equal("Timestamp;Start;Index", lines[0]);
+        Assert.Equal(3, lines.Length);
+        Assert.Equal(["0", "1.5"], lines[1].Split(';')[1..].Select(v => float.Parse(v, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)));
+        Assert.Equal("9", lines[2].Split(';')[1]);
+    }
+
+    /// <summary>
+    /// The index 1.5 on the input range 0-3 maps linearly onto the output range 2-8 V: 5 V on channel 1
+    /// of the analog module on the port.
+    /// </summary>
+    [Fact]
+    public void LucidControlActionSetsTheAnalogOutputFromTheDescriptor()
+    {
+        var port = "/dev/ttyTEST" + Guid.NewGuid().ToString("N")[..6];
+        // The holder keeps one device per port and the action takes it from there; the workflow's
+        // clean-up closes it again. The stand-in module keeps the last value set per channel.
+        var device = LucidControlDeviceHolder.Instance.GetDevice(port, false);
+        var errors = Run($"""
+            <function type="LucidControlAction" id="lucid">
+              <param name="comPort">{port}</param><param name="channel">1</param>
+              <param name="groupings">0-3=2-8</param><param name="nodeId">pls</param>
+            </function>
+            """);
+
+        Assert.Empty(errors);
+        var outputs = (float[])typeof(lucidio.LucidControlAO).GetField("_outputs", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(device)!;
+        Assert.Equal(5f, outputs[1], 3);
     }
 }
