@@ -69,8 +69,9 @@ namespace Jallavia.Breeze.Api.Util
 
         /// <summary>
         /// Prepares an exported model file in place: a Reshape node that only reshapes a graph output
-        /// is removed (its input takes the output's name), and the version is stored under
-        /// VersionKey in the model's metadata.
+        /// is removed (its input takes the output's name), outputs that pass an input through are
+        /// dropped with what only they need, and the version is stored under VersionKey in the
+        /// model's metadata.
         /// </summary>
         public static void TrimModel(string version, string modelFile)
         {
@@ -94,6 +95,20 @@ namespace Jallavia.Breeze.Api.Util
                 graph.Node.Remove(reshape);
                 Logger.Debug($"Removed reshape of output {output}");
             }
+
+            // Outputs that pass an input column through (e.g. "Label.output") are dropped, then the
+            // nodes and inputs that serve no output, so the model runs on its features alone.
+            var inputs = graph.Input.Select(i => i.Name).ToHashSet();
+            foreach (var passThrough in graph.Output.Where(o => inputs.Any(i => o.Name == i + ".output" || o.Name == i + "_output")).ToList())
+                graph.Output.Remove(passThrough);
+            var needed = graph.Output.Select(o => o.Name).ToHashSet();
+            foreach (var node in graph.Node.Reverse().ToList())
+            {
+                if (node.Output.Any(needed.Contains)) needed.UnionWith(node.Input);
+                else graph.Node.Remove(node);
+            }
+            foreach (var unused in graph.Input.Where(i => !needed.Contains(i.Name)).ToList())
+                graph.Input.Remove(unused);
 
             var entry = model.MetadataProps.FirstOrDefault(m => m.Key == VersionKey);
             if (entry == null) model.MetadataProps.Add(new StringStringEntryProto { Key = VersionKey, Value = version });

@@ -1,6 +1,8 @@
 using System.Globalization;
 using Jallavia.Breeze.Api.ML.Train;
+using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Client.Core.Commands;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
@@ -33,15 +35,11 @@ public class TrainingTests : IDisposable
         return path;
     }
 
-    /// <summary>Runs the exported model on one row; inputs other than the features get zeros.</summary>
+    /// <summary>Runs the exported model on one row; the trimmed model takes the features alone.</summary>
     private static T Predict<T>(InferenceSession session, float[] features, string output)
     {
-        var inputs = session.InputMetadata.Select(input => input.Key == "Features"
-            ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>(features, [1, features.Length]))
-            : input.Value.ElementDataType == TensorElementType.UInt32
-                ? NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<uint>([1, 1]))
-                : NamedOnnxValue.CreateFromTensor(input.Key, new DenseTensor<float>([1, 1]))).ToList();
-        using var outputs = session.Run(inputs);
+        Assert.Equal("Features", Assert.Single(session.InputMetadata).Key);
+        using var outputs = session.Run([NamedOnnxValue.CreateFromTensor("Features", new DenseTensor<float>(features, [1, features.Length]))]);
         return outputs.First(o => o.Name.StartsWith(output)).AsTensor<T>().Single();
     }
 
@@ -71,6 +69,13 @@ public class TrainingTests : IDisposable
         using var session = new InferenceSession(command.ModelFilePath);
         foreach (var (label, features) in train)
             Assert.Equal(label, Predict<uint>(session, features, "PredictedLabel"));
+
+        // The prediction path runs the file in OnnxRtModule, a block of spectra at a time.
+        using var runOptions = new RunOptions();
+        var module = new OnnxRtModule(OnnxRtModule.ModelType.Classification, train.Count, 3, session, runOptions);
+        var labels = new FloatMatrix(1, train.Count);
+        module.Apply(train.SelectMany(r => r.features).ToArray(), labels);
+        Assert.Equal(train.Select(r => (float)r.label), labels.Data.Take(train.Count));
     }
 
     [Fact]
