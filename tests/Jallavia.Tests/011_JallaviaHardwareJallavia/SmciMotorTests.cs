@@ -36,7 +36,9 @@ public class SmciMotorTests
         Assert.Equal("2.5", metadata.GetValue("Height"));
 
         // A long move (40 mm, about 5 s) is cut short by Stop from another thread.
-        var move = Task.Run(() => motor.Move(40f, MotorDriveMode.Relative, MotorDirection.Right, motor.Speed, timeout));
+        // A thread of its own, so a thread pool busy with other tests can't hold the move back.
+        var move = Task.Factory.StartNew(() => motor.Move(40f, MotorDriveMode.Relative, MotorDirection.Right, motor.Speed, timeout),
+            TaskCreationOptions.LongRunning);
         Assert.True(SpinWait.SpinUntil(() => motor.IsRunning, 5000));
         Thread.Sleep(300);
         Assert.True(motor.Stop());
