@@ -107,25 +107,10 @@ public class ActionWorkflowTests : IDisposable
         </breezeapi>
         """;
 
-    private static ShortFrame Frame(long frameNumber, short value)
-    {
-        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
-        {
-            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
-        };
-        for (var b = 0; b < Bands; b++)
-            for (var p = 0; p < Width; p++)
-                frame[b, p] = value;
-        return frame;
-    }
+    private static ShortFrame Frame(long frameNumber, short value) =>
+        WorkflowFrames.Frame(Bands, Width, frameNumber, (_, _) => value);
 
-    private string WriteReference(string name, short value)
-    {
-        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(i, value)).ToList();
-        var bandNames = BandNames.FromIndex(Bands);
-        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
-        return Directory.GetFiles(_folder, name + "*.raw").Single();
-    }
+    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
 
     /// <summary>Loads the workflow with the action, predicts two objects of reflectance 0.5 (index 1.5).</summary>
     private List<Exception> Run(string action)

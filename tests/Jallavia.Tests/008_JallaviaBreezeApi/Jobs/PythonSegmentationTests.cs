@@ -57,25 +57,10 @@ public class PythonSegmentationTests : IDisposable
         </breezeapi>
         """;
 
-    private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfPixel)
-    {
-        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
-        {
-            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
-        };
-        for (var b = 0; b < Bands; b++)
-            for (var p = 0; p < Width; p++)
-                frame[b, p] = valueOfPixel(p);
-        return frame;
-    }
+    private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfPixel) =>
+        WorkflowFrames.Frame(Bands, Width, frameNumber, (_, p) => valueOfPixel(p));
 
-    private string WriteReference(string name, short value)
-    {
-        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(i, _ => value)).ToList();
-        var bandNames = BandNames.FromIndex(Bands);
-        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
-        return Directory.GetFiles(_folder, name + "*.raw").Single();
-    }
+    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
 
     [Fact]
     public void PythonScriptLabelsThePixelsOfTheObjects()

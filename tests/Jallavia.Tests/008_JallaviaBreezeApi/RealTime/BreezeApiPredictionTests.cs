@@ -57,25 +57,10 @@ public class BreezeApiPredictionTests : IDisposable
 
     private static ShortFrame Frame(short value, long frameNumber) => Frame(frameNumber, (_, _) => value);
 
-    private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel)
-    {
-        var frame = new ShortFrame(new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands))
-        {
-            PixelLine = new PixelLineWithTimestamp(frameNumber) { InTime = 1000 + frameNumber }
-        };
-        for (var b = 0; b < Bands; b++)
-            for (var p = 0; p < Width; p++)
-                frame[b, p] = valueOfBandAndPixel(b, p);
-        return frame;
-    }
+    private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel) =>
+        WorkflowFrames.Frame(Bands, Width, frameNumber, valueOfBandAndPixel);
 
-    private string WriteReference(string name, short value)
-    {
-        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(value, i)).ToList();
-        var bandNames = BandNames.FromIndex(Bands);
-        RawFileWriter.WriteFramesAndHeader(_folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(Bands), bandNames), "test");
-        return Directory.GetFiles(_folder, name + "*.raw").Single();
-    }
+    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
 
     private (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow,
         RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance)
