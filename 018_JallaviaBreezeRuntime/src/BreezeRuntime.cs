@@ -3,6 +3,7 @@ using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.ML.Train;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.RealTime;
@@ -221,9 +222,12 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         {
             if (!_apis.TryGetValue(cameraId, out var api))
             {
-                api = new BreezeApi(new BreezeLicense(), e => SendEvent(CodedMessage.GeneralError, e.Message), evaluation => OnObjectFound(cameraId, evaluation))
+                var license = new BreezeLicense();
+                Action<Exception> onError = e => SendEvent(CodedMessage.GeneralError, e.Message);
+                // The handler reads frames from the running prediction when an action takes a reference.
+                api = new BreezeApi(license, onError, evaluation => OnObjectFound(cameraId, evaluation))
                 {
-                    ReferenceHandler = new ReferenceHandler(_measurementSettings)
+                    ReferenceHandler = new ReferenceHandler(license, _measurementSettings, onError, null, _reader, _workspace)
                 };
                 _apis[cameraId] = api;
             }
@@ -258,8 +262,28 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             throw new CodedException(CodedMessage.GeneralCommandError, "Prediction is already running");
         }
 
-        _prediction = _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => api.PredictFrame(frame),
-            () => api.StopAndWaitUntilFinished(true), e => SendEvent(CodedMessage.GeneralError, e.Message));
+        api.ReferenceHandler.State = ReferenceHandler.RuntimeState.Predicting;
+        // A failed capture has already been sent as an error event; either way the handler is idle again.
+        _prediction = _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => PredictFrame(api, frame),
+                () => api.StopAndWaitUntilFinished(true), e => SendEvent(CodedMessage.GeneralError, e.Message))
+            .ContinueWith(_ => api.ReferenceHandler.State = ReferenceHandler.RuntimeState.Idle);
+    }
+
+    /// <summary>
+    /// An evaluation's failure comes back from the next frame; it is sent to the client, as camera
+    /// drivers may only log what their frame callback throws.
+    /// </summary>
+    private void PredictFrame(BreezeApi api, RawFrame frame)
+    {
+        try
+        {
+            api.PredictFrame(frame);
+        }
+        catch (Exception e)
+        {
+            SendEvent(CodedMessage.GeneralError, e.Message);
+            throw;
+        }
     }
 
     private void StopPrediction()

@@ -17,8 +17,7 @@ public static class Program
                      ?? BreezeSettings.GetSettings()?.RootFolder
                      ?? throw new ArgumentException("No workspace: pass its folder as an argument or set it in the Breeze settings");
         var workspace = new WorkspacePath(Path.GetFullPath(folder));
-        workspace.VerifyWorkspacePath();
-        workspace.PrintWorkspacePath();
+        workspace.VerifyAndPrintWorkspacePath();
 
         using var runtime = new BreezeRuntime(workspace);
         runtime.Start();

@@ -2,10 +2,15 @@ using System.IO;
 using NLog;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util.Measure;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.RealTime;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Hardware.Device.Devices.Cameras;
 
 namespace Jallavia.Breeze.Api.Settings;
 
-public class WorkspacePath
+public class WorkspacePath : IWorkspace
 {
     protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -64,4 +69,55 @@ public class WorkspacePath
             throw new CodedException("Invalid workspace, " + WsPath + "/BreezeProperties.xml not found");
     }
 
+    private RuntimeSettings _runtimeSettings;
+    private MeasurementSettings _measurementSettings;
+    private MultiCameraSettings _cameraSettings;
+    private SampleMoverSettings _sampleMoverSettings;
+
+    public RuntimeSettings RuntimeSettings => _runtimeSettings ??= new RuntimeSettings(PropertiesFilePath);
+    public MeasurementSettings MeasurementSettings => _measurementSettings ??= new MeasurementSettings(PropertiesFilePath);
+    public MultiCameraSettings CameraSettings => _cameraSettings ??= new MultiCameraSettings(PropertiesFilePath, WsPath);
+    public SampleMoverSettings SampleMoverSettings => _sampleMoverSettings ??= new SampleMoverSettings(PropertiesFilePath, WsPath);
+
+    /// <summary>
+    /// The settings are read again from the properties file when next asked for.
+    /// </summary>
+    public void Reload()
+    {
+        _runtimeSettings = null;
+        _measurementSettings = null;
+        _cameraSettings = null;
+        _sampleMoverSettings = null;
+    }
+
+    public string GetReferenceFilePath(SpectralReference.ReferenceType referenceType, SpectralReferenceQuality.ReferenceState referenceState = SpectralReferenceQuality.ReferenceState.Good) =>
+        GetReferenceFolderPath(referenceType, referenceState);
+
+    /// <summary>
+    /// Writes the reference with its header into the folder of its type and state, named by its
+    /// time-stamp as ReferenceCache reads it back (20180629_090814_256.raw).
+    /// </summary>
+    public string WriteReferenceToFile(ICamera camera, SpectralReference reference)
+    {
+        var header = reference.ReadHeader();
+        var folder = GetReferenceFolderPath(reference.Type(), reference.Quality?.State ?? SpectralReferenceQuality.ReferenceState.Good);
+        var file = RawFileWriter.WriteFramesAndHeader(folder, reference.TimeStamp.ToString("yyyyMMdd_HHmmss_fff"), header, reference.ReadFrames(),
+            header.BandNames, header.RgbBands, reference.CreateDescription(camera), referenceTarget: reference.ReferenceTarget, binaryHeader: reference.ZalneTiaHeader);
+        return file.File;
+    }
+
+    public void VerifyAndPrintWorkspacePath()
+    {
+        VerifyWorkspacePath();
+        PrintWorkspacePath();
+    }
+
+    // Workflows are loaded by file path (BreezeApi.LoadWorkflow); nothing asks the workspace for them.
+    public void DeleteWorkflow(string workflowId) => throw new NotSupportedException();
+    public RtWorkflow GetWorkflow(string workflowId) => throw new NotSupportedException();
+    public List<RtWorkflow> GetWorkflows(bool includeTestWorkflows) => throw new NotSupportedException();
+
+    public void Dispose()
+    {
+    }
 }

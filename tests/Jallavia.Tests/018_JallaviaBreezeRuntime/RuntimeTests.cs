@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Settings;
+using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Client.Core.Commands;
 using Jallavia.Breeze.Runtime;
 using Newtonsoft.Json.Linq;
@@ -115,6 +116,35 @@ public class RuntimeTests
         Assert.All(found, o => Assert.Equal(10, (long)o["EndLine"] - (long)o["StartLine"]));
         Assert.Equal((long)found[0]["EndLine"], (long)found[1]["StartLine"]);
         Assert.Equal((long)found[0]["StartLine"], (long)found[0]["Descriptors"][0]);
+        Assert.True((bool)commands.Send("""{"Id":4,"Command":"StopPrediction"}""")["Success"]);
+    }
+
+    /// <summary>
+    /// While predicting, a workflow's reference actions take references from the running capture: the white
+    /// one from the object's bright frames, written into the workspace; the dark one is refused without a licence.
+    /// </summary>
+    [Fact]
+    public void Runtime_ReferenceActionsTakeReferencesWhilePredicting()
+    {
+        using var runtime = StartRuntime();
+        using var commands = new Client(runtime.CommandPort);
+        using var events = new Client(runtime.EventPort);
+        var workflow = Path.Combine(runtime.WorkspacePath, "workflow.xml");
+        File.WriteAllText(workflow, File.ReadAllText(workflow).Replace("""<function type="Object" id="end" alias="End" index="1"/>""",
+            """<function type="WhiteReferenceAction" id="white"><param name="percent">1</param></function><function type="DarkReferenceAction" id="dark"/>"""));
+
+        runtime.LoadWorkflow("workflow.xml", new WorkflowInfo(runtime.GetCamera(0), new LoadWorkflowCommand()) { Source = "Breeze" });
+        Assert.True((bool)commands.Send("""{"Id":1,"Command":"TakeDarkReference"}""")["Success"]);
+        Assert.True((bool)commands.Send("""{"Id":2,"Command":"TakeWhiteReference"}""")["Success"]);
+        Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction"}""")["Success"]);
+
+        JObject error;
+        do error = events.Read(); while ((string)error["Name"] != "GeneralError");
+        Assert.Contains("licen", (string)error["Message"], StringComparison.OrdinalIgnoreCase);
+        var white = new WorkspacePath(runtime.WorkspacePath).GetReferenceFilePath(SpectralReference.ReferenceType.White);
+        Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(white, "*.raw").Length > 0, 10000));
+        var reference = new SpectralReference.WhiteReference(Directory.GetFiles(white, "*.raw")[0]);
+        Assert.Equal(10, reference.ReadFrames().Count);
         Assert.True((bool)commands.Send("""{"Id":4,"Command":"StopPrediction"}""")["Success"]);
     }
 
