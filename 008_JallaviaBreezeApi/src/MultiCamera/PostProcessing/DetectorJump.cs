@@ -32,7 +32,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                     AdjustOverlap(progress, measurement.WhiteReference, trimmedBandNames, (start, end, overlapSize));
                 }
                 measurement.MetaDataProperties.Add("DetectorJumpAdjustment", "True");
-                // Uses the band count read before trimming.
+                // rawHeader is the raw file's cached header, which AdjustOverlap updated to the trimmed count.
                 measurement.MetaDataProperties.Add("Wavelength", rawHeader.BandCount.Value.ToString()); //Rewrite for Wavelength is needed after detector jump op
                 measurement.Save();
                 measurement.CleanUp();

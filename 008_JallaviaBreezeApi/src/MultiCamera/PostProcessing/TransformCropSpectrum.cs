@@ -86,7 +86,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
             // folder leaves the measurement record untouched.
             if (measurement.Folder == outputFolder)
             {
-                // Records the band count from before the crop.
+                // ApplyFile updated the raw file's cached header, so this is the count after the crop.
                 measurement.MetaDataProperties.Add("Wavelength", origHeader.BandCount.Value.ToString());
                 measurement.MetaDataProperties.Add("Transform", "SpectrumMask");
                 measurement.Save();
