@@ -201,12 +201,12 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
         }
 
         /// <summary>
-        /// Parses a semicolon-separated list of band indexes; a trailing semicolon gives an empty
-        /// entry that goes to ToNumberInt.
+        /// Parses a semicolon-separated list of band indexes; empty entries are skipped, so an
+        /// empty text gives an empty list.
         /// </summary>
         private static int[] GetBand(string bandStr)
         {
-            string[] split = bandStr.Split(";");
+            string[] split = bandStr.Split(";", StringSplitOptions.RemoveEmptyEntries);
             int[] band = new int[split.Length];
             for (int i = 0; i < split.Length; i++)
             {

@@ -73,6 +73,10 @@ public class PostProcessingATests : IDisposable
         var measurement = Measurement(names, 2, (l, b, p) => 100 * b + 10 * l + p, b => 5 + b, b => 1000 + b);
         var raw = measurement.RawFile.File;
 
+        // An empty list leaves the measurement as it is.
+        TransformCropSpectrum.Mask(Progress, measurement, new CommandArgs(new Dictionary<string, string> { ["Band"] = "" }));
+        Assert.Equal(names, Names(raw));
+
         // Crop in place: data and both references keep bands 3 and 1, in that order.
         TransformCropSpectrum.Crop(Progress, measurement, new CommandArgs(new Dictionary<string, string> { ["Band"] = "3;1" }));
 
@@ -210,7 +214,6 @@ public class PostProcessingATests : IDisposable
     public void ConvertToWritesTheWorkflowsReflectanceOfEveryFrame()
     {
         var measurement = Measurement(["0", "1"], 3, (l, b, p) => 100 + 100 * (l + b + p), _ => 100, _ => 1100);
-        measurement.MetaDataProperties.Add("MaxSignal", 4095);
         var output = Directory.CreateDirectory(Path.Combine(_dir, "converted")).FullName;
 
         var file = TransformConvertTo.ConvertTo(Progress, _workflow, measurement, RtWorkflow.ReferenceConvertTo.Reflectance, output);
