@@ -4,12 +4,8 @@ using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
-using Jallavia.Breeze.Api.RealTime.Action;
-using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
@@ -18,49 +14,6 @@ using Jallavia.Hardware.Device.Devices.Cameras;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
-
-public class ActionTests
-{
-    [Fact]
-    public async Task WebserviceActionPostsTheFoundObjectAsJsonWithBasicAuthentication()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var received = server.GetContextAsync();
-
-        // The service chosen by name gets the classification node; the sample is a found object.
-        var node = new DescriptorTreeNode();
-        var service = new WebserviceAction.WebServiceParameter { Text = "ABB Robot" }.WebService!;
-        service.DescriptorTreeNode = node;
-        var sample = new Sample();
-        sample.Clear(new SpatialRectangleObject(10, 20, 30, 40), 1000, "segmentation");
-        sample.DescriptorHolder[node.Id] = 2;
-
-        var post = WebserviceAction.PublishObjectToWebService("user", "secret", service.CreateJson(sample),
-            new Uri($"http://127.0.0.1:{port}/objects"));
-
-        var context = await received.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.IsType<WebserviceAction.AbbRobotWebService>(service);
-        Assert.Equal("POST", context.Request.HttpMethod);
-        Assert.Equal("/objects", context.Request.Url!.AbsolutePath);
-        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:secret")),
-            context.Request.Headers["Authorization"]);
-        using var body = await JsonDocument.ParseAsync(context.Request.InputStream);
-        var json = body.RootElement;
-        Assert.Equal(2, json.GetProperty("class").GetInt32());
-        Assert.Equal(1020, json.GetProperty("startFrameNumber").GetInt64());
-        Assert.Equal(1060, json.GetProperty("endFrameNumber").GetInt64());
-        Assert.Equal(30, json.GetProperty("boundWidth").GetInt32());
-        Assert.Equal(40, json.GetProperty("boundHeight").GetInt32());
-        context.Response.Close();
-        await post;
-    }
-}
 
 /// <summary>
 /// Actions reached through a workflow's action nodes: after each object's descriptors are known the
@@ -113,10 +66,10 @@ public class ActionWorkflowTests : IDisposable
     private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
 
     /// <summary>Loads the workflow with the action, predicts two objects of reflectance 0.5 (index 1.5).</summary>
-    private List<Exception> Run(string action)
+    private List<Exception> Run(string action, string analyse = "")
     {
         var path = Path.Combine(_folder, "workflow.xml");
-        File.WriteAllText(path, Workflow.Replace("ACTION", action));
+        File.WriteAllText(path, Workflow.Replace("ACTION", action).Replace("</breezeapi>", analyse + "</breezeapi>"));
         var errors = new List<Exception>();
         var api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, _ => { }) { ReferenceHandler = new ReferenceHandler() };
         var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
@@ -146,6 +99,57 @@ public class ActionWorkflowTests : IDisposable
         Assert.Equal(3, lines.Length);
         Assert.Equal(["0", "1.5"], lines[1].Split(';')[1..].Select(v => float.Parse(v, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)));
         Assert.Equal("9", lines[2].Split(';')[1]);
+    }
+
+    /// <summary>
+    /// The service posts each object with the class of the first classification beside it: a SIMCA model
+    /// around reflectance 0.5 puts both objects in class 1.
+    /// </summary>
+    [Fact]
+    public async Task WebserviceActionPostsTheFoundObjectAsJsonWithBasicAuthentication()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var received = server.GetContextAsync();
+
+        var errors = Run($"""
+            <function type="PlsClassification" id="kind"><param name="analyse">simca1</param><param name="pixel">false</param></function>
+            <function type="WebserviceAction" id="web">
+              <param name="host">127.0.0.1:{port}</param><param name="path">objects</param><param name="service">ABB Robot</param>
+              <param name="username">user</param><param name="password">secret</param>
+            </function>
+            """, """
+            <analyse id="simca1" name="Kind" method="SimcaClassification">
+              <variables><qualitative name="Kind" id="kind"><class name="-" color="#000000" noclass=""/><class name="A" color="#ff0000"/></qualitative></variables>
+              <models variables="4" variableIndex="0,1,2,3">
+                <model name="A">
+                  <module name="Center" type="forward"><parameter name="vector" type="vector">0.5,0.5,0.5,0.5</parameter></module>
+                  <module name="DmodX" type="model"><parameter name="P" type="matrix">[4,1]0.5,0.5,0.5,0.5</parameter><parameter name="S0" type="matrix">[1,1]0.1</parameter></module>
+                  <module name="Dcrit" type="model"><parameter name="dcrit" type="value">1</parameter></module>
+                </model>
+              </models>
+            </analyse>
+            """);
+
+        var context = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(errors);
+        Assert.Equal("POST", context.Request.HttpMethod);
+        Assert.Equal("/objects", context.Request.Url!.AbsolutePath);
+        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:secret")),
+            context.Request.Headers["Authorization"]);
+        using var body = await JsonDocument.ParseAsync(context.Request.InputStream);
+        var json = body.RootElement;
+        Assert.Equal(1, json.GetProperty("class").GetInt32());
+        Assert.Equal(0, json.GetProperty("startFrameNumber").GetInt64());
+        Assert.Equal(6, json.GetProperty("endFrameNumber").GetInt64());
+        Assert.Equal(Width, json.GetProperty("boundWidth").GetInt32());
+        Assert.Equal(6, json.GetProperty("boundHeight").GetInt32());
+        context.Response.Close();
     }
 
     /// <summary>
