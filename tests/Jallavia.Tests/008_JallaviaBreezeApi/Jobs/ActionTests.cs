@@ -145,8 +145,10 @@ public class ActionWorkflowTests : IDisposable
         using var body = await JsonDocument.ParseAsync(context.Request.InputStream);
         var json = body.RootElement;
         Assert.Equal(1, json.GetProperty("class").GetInt32());
-        Assert.Equal(0, json.GetProperty("startFrameNumber").GetInt64());
-        Assert.Equal(6, json.GetProperty("endFrameNumber").GetInt64());
+        // The posts are not awaited, so either object's may come first: lines 0-5 or 9-14.
+        var start = json.GetProperty("startFrameNumber").GetInt64();
+        Assert.Contains(start, new[] { 0L, 9L });
+        Assert.Equal(start + 6, json.GetProperty("endFrameNumber").GetInt64());
         Assert.Equal(Width, json.GetProperty("boundWidth").GetInt32());
         Assert.Equal(6, json.GetProperty("boundHeight").GetInt32());
         context.Response.Close();
