@@ -25,7 +25,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
             SpectralReference.DarkReference darkReference = measurement.DarkReference;
 
             // Nothing to compress, so cleanup is skipped as well.
-            if (!whiteReference.Exists() && !darkReference.Exists())
+            if (whiteReference?.Exists() != true && darkReference?.Exists() != true)
             {
                 return;
             }
@@ -40,7 +40,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
             // Each reference file written below holds exactly one averaged frame.
             rawHeader.FrameCount = new FrameCount(1);
 
-            if (whiteReference.Exists())
+            if (whiteReference?.Exists() == true)
             {
                 AverageFrame averageFrameWhite = whiteReference.Average();
                 // The thumbnail is read from the reference's own raw file, before the averaged
@@ -49,7 +49,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                 RawFileWriter.WriteFramesAndHeader(measurement.Folder, "whiteref_measurement", new[] { averageFrameWhite }, rawHeader, null, whiteReference.ZalneTiaHeader);
             }
 
-            if (darkReference.Exists())
+            if (darkReference?.Exists() == true)
             {
                 AverageFrame averageFrameDark = darkReference.Average();
                 GenerateThumbnail(progress, darkReference, maxValue);

@@ -1,0 +1,96 @@
+using Jallavia.Breeze.Api.Entry.Measurements;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.MultiCamera.PostProcessing;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using SkiaSharp;
+using Xunit;
+
+namespace Jallavia.Tests.BreezeApi.Jobs;
+
+/// <summary>
+/// The measurement post-processing entries a client calls on a finished measurement: compress
+/// references, rotate, keypoint realignment of a second camera, and ChArUco calibration.
+/// </summary>
+[Collection("BreezeWorkflow")]
+public class PostProcessingBTests
+{
+    private static RawFrame Frame(int bands, int width, int frameNumber, Func<int, int, int> value) =>
+        WorkflowFrames.Frame(bands, width, frameNumber, (b, p) => (short)value(b, p));
+
+    private static void WriteRaw(string folder, string name, List<RawFrame> frames)
+    {
+        var bands = frames[0].Rows.Value;
+        var bandNames = BandNames.FromIndex(bands);
+        RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(bands), bandNames), "test");
+    }
+
+    [Fact]
+    public void CompressReferences_ReplacesEachReferenceByItsAverageFrameInFloat_AndWritesThumbnails()
+    {
+        var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
+        WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
+        // Four frames rising by 3 (white) or 1 (dark) per frame: the averages end in .5.
+        WriteRaw(folder, "whiteref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 1000 + 3 * i + 6 * b + p)).ToList());
+        WriteRaw(folder, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i + 6 * b + p)).ToList());
+        var measurement = new Measurement((RtWorkflow)null!, folder);
+        measurement.MetaDataProperties.Add("MaxSignal", 4095);
+
+        CompressData.CompressReferences(BreezeProgressImpl.CreateEmpty(), measurement, null!);
+
+        foreach (var (name, average) in new[] { ("whiteref_measurement", 1004.5f), ("darkref_measurement", 101.5f) })
+        {
+            var file = new RawFile(Path.Combine(folder, name + ".raw"));
+            Assert.Equal(DataSize.Float, file.ReadHeader().DataSize);
+            var frame = Assert.Single(file.ReadFrames());
+            Assert.Equal((4, 6), (frame.Rows.Value, frame.Columns.Value));
+            Assert.Equal(average, frame[(WavelengthIndex)0, (PixelIndex)0]);
+            Assert.Equal(average + 6 * 3 + 5, frame[(WavelengthIndex)3, (PixelIndex)5]);
+            // The thumbnail shows the four frames the reference held before compression.
+            using var png = SKBitmap.Decode(Path.Combine(folder, name + ".png"));
+            Assert.Equal((6, 4), (png.Width, png.Height));
+        }
+        // The measurement let go of its references: they are read again, one frame each.
+        Assert.Equal(1, measurement.WhiteReference.Count);
+        Assert.Equal(1, measurement.DarkReference.Count);
+
+        // A measurement taken with a dark reference only: the dark one is compressed, no white one appears.
+        var darkOnly = Directory.CreateTempSubdirectory("pp-b").FullName;
+        WriteRaw(darkOnly, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
+        WriteRaw(darkOnly, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i)).ToList());
+        var darkOnlyMeasurement = new Measurement((RtWorkflow)null!, darkOnly);
+        CompressData.CompressReferences(BreezeProgressImpl.CreateEmpty(), darkOnlyMeasurement, null!);
+        Assert.Equal(101.5f, Assert.Single(darkOnlyMeasurement.DarkReference.ReadFrames())[(WavelengthIndex)2, (PixelIndex)3]);
+        Assert.Null(darkOnlyMeasurement.WhiteReference);
+    }
+
+    [Fact]
+    public void TransformRotateRight_TurnsFramesIntoPixelsClockwise_AndMarksTheMeasurement()
+    {
+        var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
+        var workflowFile = Path.Combine(folder, "workflow.xml");
+        File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
+        var measurementFolder = Path.Combine(folder, "m1");
+        Directory.CreateDirectory(measurementFolder);
+        // 3 frames of 5 pixels: value = 100 * frame + 10 * pixel + band.
+        WriteRaw(measurementFolder, "measurement", Enumerable.Range(0, 3).Select(f => Frame(2, 5, f, (b, p) => 100 * f + 10 * p + b)).ToList());
+        var measurement = new Measurement(new RtWorkflow(workflowFile, 16), measurementFolder);
+        measurement.Descriptors["4"] = 7f;
+
+        TransformRotate.TransformImages(BreezeProgressImpl.CreateEmpty(), measurement, rotateRight: true);
+
+        // Clockwise: old pixel x becomes frame x, and old frame y becomes pixel 2 - y.
+        var frames = new RawFile(Path.Combine(measurementFolder, "measurement.raw")).ReadFrames();
+        Assert.Equal(5, frames.Count);
+        for (var x = 0; x < 5; x++)
+            for (var y = 0; y < 3; y++)
+                for (var b = 0; b < 2; b++)
+                    Assert.Equal(100 * y + 10 * x + b, frames[x][(WavelengthIndex)b, (PixelIndex)(2 - y)]);
+        var saved = new Measurement(measurementFolder, measurement.Workflow);
+        Assert.Equal("Right", saved.MetaDataProperties.GetValue("Rotated", null));
+        Assert.Equal(0, saved.Descriptors.Count);
+    }
+}
