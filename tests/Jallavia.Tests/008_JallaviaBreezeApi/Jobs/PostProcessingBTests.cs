@@ -7,6 +7,7 @@ using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using OpenCvSharp;
+using OpenCvSharp.Aruco;
 using SkiaSharp;
 using Xunit;
 
@@ -145,5 +146,47 @@ public class PostProcessingBTests
         Assert.All(Enumerable.Range(0, width), x => Assert.Equal(0, frames[frameCount - 2][(WavelengthIndex)3, (PixelIndex)x]));
         Assert.True(File.Exists(Path.Combine(folder, "keypoint_mapping.png")));
         Assert.Equal("OrbAndRansac", new Measurement(folder, measurement.Workflow).MetaDataProperties.GetValue("RealignMethod", null));
+    }
+
+    [Fact]
+    public void CharucoCalibration_FindsTheIntrinsicsOfTheCameraThatTookTheViews()
+    {
+        // A 5 x 7 board drawn at 100 px per square (0.04 m) and seen by a camera with f = 800 px and
+        // its centre at (400, 300), from eight poses 0.5 m away.
+        const float squareLength = 0.04f;
+        using var board = new CharucoBoard(5, 7, squareLength, 0.02f, CvAruco.GetPredefinedDictionary(PredefinedDictionaryType.Dict6X6_250));
+        using var boardImage = new Mat();
+        board.GenerateImage(new Size(600, 800), boardImage, 50, 1);
+        var k = new double[,] { { 800, 0, 400 }, { 0, 800, 300 }, { 0, 0, 1 } };
+        var boardToMetres = new double[,] { { squareLength / 100, 0, -0.12 }, { 0, squareLength / 100, -0.16 }, { 0, 0, 1 } };
+        var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
+        var views = new[] { (0, 0), (30, 0), (-30, 0), (0, 30), (0, -30), (25, 25), (-25, 25), (25, -25) }.Select((angles, i) =>
+        {
+            using var rotation = new Mat();
+            Cv2.Rodrigues(InputArray.Create(new[] { angles.Item1 * Math.PI / 180, angles.Item2 * Math.PI / 180, 0 }), rotation);
+            var pose = new double[,] { { rotation.At<double>(0, 0), rotation.At<double>(0, 1), 0 }, { rotation.At<double>(1, 0), rotation.At<double>(1, 1), 0 }, { rotation.At<double>(2, 0), rotation.At<double>(2, 1), 0.5 } };
+            using var homography = new Mat();
+            Cv2.Gemm(Mat.FromArray(k), Mat.FromArray(pose), 1, new Mat(), 0, homography);
+            Cv2.Gemm(homography, Mat.FromArray(boardToMetres), 1, new Mat(), 0, homography);
+            using var view = new Mat();
+            Cv2.WarpPerspective(boardImage, view, homography, new Size(800, 600), InterpolationFlags.Linear, BorderTypes.Constant, Scalar.White);
+            var path = Path.Combine(folder, $"view{i}.png");
+            Cv2.ImWrite(path, view);
+            return path;
+        }).ToArray();
+        var output = Path.Combine(folder, "calibration.yml");
+
+        new RgbImageStitcher().CalibrateAndSaveCharuco(views, 5, 7, squareLength, 0.02f, output);
+
+        using var storage = new FileStorage(output, FileStorage.Modes.Read);
+        using var cameraMatrix = storage["cameraMatrix"]!.ReadMat();
+        using var distCoeffs = storage["distCoeffs"]!.ReadMat();
+        Assert.Equal((3, 3), (cameraMatrix.Rows, cameraMatrix.Cols));
+        Assert.Equal(5, distCoeffs.Total());
+        Assert.InRange(cameraMatrix.At<double>(0, 0), 790, 810);
+        Assert.InRange(cameraMatrix.At<double>(1, 1), 790, 810);
+        Assert.InRange(cameraMatrix.At<double>(0, 2), 395, 405);
+        Assert.InRange(cameraMatrix.At<double>(1, 2), 295, 305);
+        Assert.InRange(distCoeffs.At<double>(0), -0.05, 0.05);
     }
 }
