@@ -83,7 +83,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                 // The offset shifts camera 2's RGB band indices past camera 1's bands in the
                 // shared frame.
                 using var image2 = CreateImg(frames, rgbBandsStr2, dataInReflectance ? 10 : camera2Max, camera1BandCount, edgeDetectionAlgorithms);
-                double[] transformerMatrix = FindTransformationWithContours(image1, image2, folder);
+                double[] transformerMatrix = FindTransformationWithContours(firstReference ? image1 : image2, firstReference ? image2 : image1, folder);
                 transformDelegate = (x, y) =>
                 {
                     return (

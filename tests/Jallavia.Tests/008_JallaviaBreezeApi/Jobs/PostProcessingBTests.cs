@@ -96,56 +96,81 @@ public class PostProcessingBTests
         Assert.Equal(0, saved.Descriptors.Count);
     }
 
-    [Fact]
-    public void KeypointRealign_WithOrb_MovesTheSecondCamerasBandsOntoTheFirstCamera()
+    /// <summary>
+    /// Writes the merged frames of a ScaleUp two-camera measurement (camera 1's three bands, then
+    /// camera 2's three, each band = the camera's scene + 100 * band) and realigns them.
+    /// </summary>
+    private static (List<RawFrame> Frames, string Method, string Folder) Realign(Func<int, int, int, int> scene, int width, int frameCount, int camera1Width,
+        KeypointDetectionAndRealign.KeypointDetectionAlgorithm algorithm, string options)
     {
-        const int width = 200, frameCount = 160, dx = 6, dy = 4;
-        // A scene of flat shapes; camera 2 sees it shifted by (dx, dy): camera2(x + dx, y + dy) = camera1(x, y).
-        using var scene = new Mat(frameCount + 20, width + 20, MatType.CV_16UC1, new Scalar(1000));
-        var random = new Random(3);
-        for (var i = 0; i < 60; i++)
-        {
-            var (x, y, v) = (random.Next(width + 20), random.Next(frameCount + 20), new Scalar(random.Next(100, 4000)));
-            if (i % 2 == 0) Cv2.Rectangle(scene, new Rect(x, y, random.Next(6, 30), random.Next(6, 30)), v, -1);
-            else Cv2.Circle(scene, new Point(x, y), random.Next(4, 15), v, -1);
-        }
-        int Camera(int camera, int x, int y) => camera == 1 ? scene.At<ushort>(y + 10, x + 10) : scene.At<ushort>(y + 10 - dy, x + 10 - dx);
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
         var workflowFile = Path.Combine(folder, "workflow.xml");
         File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
-        // Merged frames as a ScaleUp multi-camera writes them: camera 1's three bands, then camera 2's three.
-        WriteRaw(folder, "measurement", Enumerable.Range(0, frameCount).Select(f => Frame(6, width, f, (b, p) => Camera(b / 3 + 1, p, f) + 100 * (b % 3))).ToList());
+        WriteRaw(folder, "measurement", Enumerable.Range(0, frameCount).Select(f => Frame(6, width, f, (b, p) => scene(b / 3 + 1, p, f) + 100 * (b % 3))).ToList());
         var measurement = new Measurement(new RtWorkflow(workflowFile, 16), folder);
-        foreach (var camera in new[] { "Camera1", "Camera2" })
+        foreach (var (camera, cameraWidth) in new[] { ("Camera1", camera1Width), ("Camera2", width) })
         {
             measurement.MetaDataProperties.Add(camera + "MaxSignal", 4095);
-            measurement.MetaDataProperties.Add(camera + "PixelsPerLine", width);
+            measurement.MetaDataProperties.Add(camera + "PixelsPerLine", cameraWidth);
             measurement.MetaDataProperties.Add(camera + "Wavelength", 3);
             measurement.MetaDataProperties.Add(camera + "RgbBands", "0;1;2");
         }
         measurement.MetaDataProperties.Add("MultiCameraMode", "ScaleUp");
 
-        KeypointDetectionAndRealign.TransformImages(BreezeProgressImpl.CreateEmpty(), measurement, false,
-            KeypointDetectionAndRealign.KeypointDetectionAlgorithm.Orb, "1000;1.2;8;15;0;2;15;10");
+        KeypointDetectionAndRealign.TransformImages(BreezeProgressImpl.CreateEmpty(), measurement, false, algorithm, options);
 
         var frames = new RawFile(Path.Combine(folder, "measurement.raw")).ReadFrames();
         Assert.Equal((frameCount, 6, width), (frames.Count, frames[0].Rows.Value, frames[0].Columns.Value));
+        return (frames, new Measurement(folder, measurement.Workflow).MetaDataProperties.GetValue("RealignMethod", null), folder);
+    }
+
+    [Fact]
+    public void KeypointRealign_MovesTheOtherCamerasBandsOntoTheReferenceCamera()
+    {
+        const int width = 200, frameCount = 160, dx = 6, dy = 4;
+        // ORB, camera 1 (as wide as camera 2) the reference. A scene of flat shapes that camera 2
+        // sees shifted by (dx, dy): camera2(x + dx, y + dy) = camera1(x, y).
+        using var shapes = new Mat(frameCount + 20, width + 20, MatType.CV_16UC1, new Scalar(1000));
+        var random = new Random(3);
+        for (var i = 0; i < 60; i++)
+        {
+            var (x, y, v) = (random.Next(width + 20), random.Next(frameCount + 20), new Scalar(random.Next(100, 4000)));
+            if (i % 2 == 0) Cv2.Rectangle(shapes, new Rect(x, y, random.Next(6, 30), random.Next(6, 30)), v, -1);
+            else Cv2.Circle(shapes, new Point(x, y), random.Next(4, 15), v, -1);
+        }
+        int Shapes(int camera, int x, int y) => camera == 1 ? shapes.At<ushort>(y + 10, x + 10) : shapes.At<ushort>(y + 10 - dy, x + 10 - dx);
+
+        var (frames, method, folder) = Realign(Shapes, width, frameCount, width, KeypointDetectionAndRealign.KeypointDetectionAlgorithm.Orb, "1000;1.2;8;15;0;2;15;10");
+
+        Assert.Equal("OrbAndRansac", method);
+        Assert.True(File.Exists(Path.Combine(folder, "keypoint_mapping.png")));
         var exact = 0;
         for (var y = 0; y < frameCount - dy - 1; y++)
             for (var x = 0; x < width - dx - 1; x++)
             {
-                Assert.Equal(Camera(1, x, y) + 200, frames[y][(WavelengthIndex)2, (PixelIndex)x]);
+                Assert.Equal(Shapes(1, x, y) + 200, frames[y][(WavelengthIndex)2, (PixelIndex)x]);
                 // The found shift is sub-pixel and sources are truncated, so a pixel may come from one step beside.
                 var moved = (int)frames[y][(WavelengthIndex)5, (PixelIndex)x] - 200;
-                Assert.Contains(moved, new[] { (0, 0), (-1, 0), (0, -1), (-1, -1), (1, 0), (0, 1), (1, 1) }.Select(o => Camera(1, x + o.Item1, y + o.Item2)));
-                exact += moved == Camera(1, x, y) ? 1 : 0;
+                Assert.Contains(moved, new[] { (0, 0), (-1, 0), (0, -1), (-1, -1), (1, 0), (0, 1), (1, 1) }.Select(o => Shapes(1, x + o.Item1, y + o.Item2)));
+                exact += moved == Shapes(1, x, y) ? 1 : 0;
             }
         Assert.True(exact > 0.9 * (frameCount - dy - 1) * (width - dx - 1), $"{exact} pixels in place");
         // Destination pixels whose source lies past the last pixel or frame are zero.
         Assert.All(frames, f => Assert.Equal(0, f[(WavelengthIndex)4, (PixelIndex)(width - 2)]));
         Assert.All(Enumerable.Range(0, width), x => Assert.Equal(0, frames[frameCount - 2][(WavelengthIndex)3, (PixelIndex)x]));
-        Assert.True(File.Exists(Path.Combine(folder, "keypoint_mapping.png")));
-        Assert.Equal("OrbAndRansac", new Measurement(folder, measurement.Workflow).MetaDataProperties.GetValue("RealignMethod", null));
+
+        // Contour and centroid, camera 2 (wider before the ScaleUp merge) the reference: one bright
+        // rectangle, seen by camera 2 shifted by (dx, dy). Camera 1's bands now show it where camera 2 does.
+        int Square(int camera, int x, int y) => x - (camera == 1 ? 0 : dx) is >= 60 and < 100 && y - (camera == 1 ? 0 : dy) is >= 50 and < 80 ? 3000 : 200;
+        (frames, method, _) = Realign(Square, width, frameCount, 100, KeypointDetectionAndRealign.KeypointDetectionAlgorithm.ContourAndCentroid, "Dilate");
+
+        Assert.Equal("ContourAndCentroid", method);
+        for (var y = 0; y < frameCount; y++)
+            for (var x = 0; x < width; x++)
+            {
+                Assert.Equal(x >= dx && y >= dy ? Square(2, x, y) + 100 : 0, frames[y][(WavelengthIndex)1, (PixelIndex)x]);
+                Assert.Equal(Square(2, x, y) + 100, frames[y][(WavelengthIndex)4, (PixelIndex)x]);
+            }
     }
 
     [Fact]
