@@ -30,6 +30,16 @@ public class PostProcessingBTests
         RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(bands), bandNames), "test");
     }
 
+    /// <summary>
+    /// A workflow with no variables, which Measurement.Save needs.
+    /// </summary>
+    private static RtWorkflow Workflow(string folder)
+    {
+        var workflowFile = Path.Combine(folder, "workflow.xml");
+        File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
+        return new RtWorkflow(workflowFile, 16);
+    }
+
     [Fact]
     public void CompressReferences_ReplacesEachReferenceByItsAverageFrameInFloat_AndWritesThumbnails()
     {
@@ -73,25 +83,21 @@ public class PostProcessingBTests
     public void TransformRotateRight_TurnsFramesIntoPixelsClockwise_AndMarksTheMeasurement()
     {
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
-        var workflowFile = Path.Combine(folder, "workflow.xml");
-        File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
-        var measurementFolder = Path.Combine(folder, "m1");
-        Directory.CreateDirectory(measurementFolder);
         // 3 frames of 5 pixels: value = 100 * frame + 10 * pixel + band.
-        WriteRaw(measurementFolder, "measurement", Enumerable.Range(0, 3).Select(f => Frame(2, 5, f, (b, p) => 100 * f + 10 * p + b)).ToList());
-        var measurement = new Measurement(new RtWorkflow(workflowFile, 16), measurementFolder);
+        WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(f => Frame(2, 5, f, (b, p) => 100 * f + 10 * p + b)).ToList());
+        var measurement = new Measurement(Workflow(folder), folder);
         measurement.Descriptors["4"] = 7f;
 
         TransformRotate.TransformImages(BreezeProgressImpl.CreateEmpty(), measurement, rotateRight: true);
 
         // Clockwise: old pixel x becomes frame x, and old frame y becomes pixel 2 - y.
-        var frames = new RawFile(Path.Combine(measurementFolder, "measurement.raw")).ReadFrames();
+        var frames = new RawFile(Path.Combine(folder, "measurement.raw")).ReadFrames();
         Assert.Equal(5, frames.Count);
         for (var x = 0; x < 5; x++)
             for (var y = 0; y < 3; y++)
                 for (var b = 0; b < 2; b++)
                     Assert.Equal(100 * y + 10 * x + b, frames[x][(WavelengthIndex)b, (PixelIndex)(2 - y)]);
-        var saved = new Measurement(measurementFolder, measurement.Workflow);
+        var saved = new Measurement(folder, measurement.Workflow);
         Assert.Equal("Right", saved.MetaDataProperties.GetValue("Rotated", null));
         Assert.Equal(0, saved.Descriptors.Count);
     }
@@ -104,10 +110,8 @@ public class PostProcessingBTests
         KeypointDetectionAndRealign.KeypointDetectionAlgorithm algorithm, string options)
     {
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
-        var workflowFile = Path.Combine(folder, "workflow.xml");
-        File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
         WriteRaw(folder, "measurement", Enumerable.Range(0, frameCount).Select(f => Frame(6, width, f, (b, p) => scene(b / 3 + 1, p, f) + 100 * (b % 3))).ToList());
-        var measurement = new Measurement(new RtWorkflow(workflowFile, 16), folder);
+        var measurement = new Measurement(Workflow(folder), folder);
         foreach (var (camera, cameraWidth) in new[] { ("Camera1", camera1Width), ("Camera2", width) })
         {
             measurement.MetaDataProperties.Add(camera + "MaxSignal", 4095);
