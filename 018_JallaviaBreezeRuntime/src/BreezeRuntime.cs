@@ -11,6 +11,7 @@ using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.License;
+using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Client.Core.Commands;
 using Jallavia.Hardware.Device;
@@ -227,8 +228,13 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
                 // The handler reads frames from the running prediction when an action takes a reference.
                 api = new BreezeApi(license, onError, evaluation => OnObjectFound(cameraId, evaluation))
                 {
-                    ReferenceHandler = new ReferenceHandler(license, _measurementSettings, onError, null, _reader, _workspace)
+                    ReferenceHandler = new ReferenceHandler(license, _measurementSettings, onError, type =>
+                    {
+                        SendEvent(type == SpectralReference.ReferenceType.Dark ? CodedMessage.DarkReferenceOutdated : CodedMessage.WhiteReferenceOutdated, cameraId.ToString());
+                        return true;
+                    }, _reader, _workspace)
                 };
+                api.ReferenceHandler.Start();
                 _apis[cameraId] = api;
             }
 
@@ -338,6 +344,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         _eventServer?.Dispose();
         foreach (var api in _apis.Values)
         {
+            api.ReferenceHandler.CleanUp();
             api.Dispose();
         }
 

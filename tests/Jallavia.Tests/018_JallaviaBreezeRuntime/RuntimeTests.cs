@@ -24,7 +24,7 @@ public class RuntimeTests
         File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), $"""
             <root>
               <server><commandPort>0</commandPort><eventPort>0</eventPort></server>
-              <measurement><darkReferenceFrames>5</darkReferenceFrames><whiteReferenceFrames>5</whiteReferenceFrames></measurement>
+              <measurement><darkReferenceFrames>5</darkReferenceFrames><whiteReferenceFrames>5</whiteReferenceFrames><darkReferenceValid>0.02</darkReferenceValid></measurement>
               {cameras}
             </root>
             """);
@@ -101,11 +101,14 @@ public class RuntimeTests
         Assert.True((bool)commands.Send("""{"Id":2,"Command":"TakeWhiteReference"}""")["Success"]);
         Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction","FrameCount":25}""")["Success"]);
 
+        // The dark reference is valid for 0.02 minutes, so it is reported outdated soon after.
         var found = new List<JObject>();
-        while (found.Count < 2)
+        var outdated = false;
+        while (found.Count < 2 || !outdated)
         {
             var message = events.Read();
-            if ((string)message["Name"] == "PredictionObject")
+            outdated |= (int)message["Code"] == 2001 && (string)message["Message"] == "0";
+            if ((string)message["Name"] == "PredictionObject" && found.Count < 2)
             {
                 Assert.Equal(4000, (int)message["Code"]);
                 found.Add(JObject.Parse((string)message["Message"]));
