@@ -268,6 +268,11 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             throw new CodedException(CodedMessage.GeneralCommandError, "Prediction is already running");
         }
 
+        if (!_segmentationLevels.ContainsKey(camera.CameraId))
+        {
+            throw new CodedException(CodedMessage.WorkflowNotLoaded);
+        }
+
         api.ReferenceHandler.State = ReferenceHandler.RuntimeState.Predicting;
         // A failed capture has already been sent as an error event; either way the handler is idle again.
         _prediction = _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => PredictFrame(api, frame),

@@ -83,7 +83,10 @@ public class RuntimeTests
         Assert.Equal(1002, (int)load["Error"]["Code"]);
         Assert.Equal("InvalidLicense", (string)load["Error"]["Name"]);
 
-        var unknown = commands.Send("""{"Id":6,"Command":"Fly"}""");
+        // Nothing to predict with.
+        Assert.Equal(1010, (int)commands.Send("""{"Id":6,"Command":"StartPrediction"}""")["Error"]["Code"]);
+
+        var unknown = commands.Send("""{"Id":7,"Command":"Fly"}""");
         Assert.Equal(1000, (int)unknown["Error"]["Code"]);
     }
 
