@@ -20,8 +20,6 @@ using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
 using Newtonsoft.Json;
 using NLog;
-using DarkReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.DarkReference;
-using WhiteReference = Jallavia.Breeze.Api.Util.Measure.SpectralReference.WhiteReference;
 
 namespace Jallavia.Breeze.Runtime;
 
@@ -115,11 +113,11 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         ?? _cameras.FirstOrDefault(camera => camera.CameraId == (cameraId ?? 0))
         ?? throw new CodedException(CodedMessage.GeneralCommandError, $"No camera with id {cameraId}");
 
-    public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress)
-    {
-        var frames = _reader.CaptureFrames(camera, _measurementSettings.RealDarkReferenceFrames(camera).Value, progress, ReferenceHandler.ReferenceAction.Take);
-        GetApi(camera.CameraId).ReferenceHandler.SetDarkReference(new DarkReference(frames), camera.CameraId);
-    }
+    /// <summary>
+    /// References are taken, checked and written to the workspace by the camera's ReferenceHandler.
+    /// </summary>
+    public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress) =>
+        GetApi(camera.CameraId).ReferenceHandler.TakeDarkReference(progress, camera, ReferenceHandler.ReferenceAction.Take, SpectralReference.ReferenceType.Dark);
 
     public void SendEvent(string message, string eventName = "InitializationEvent", int eventCode = 6001, bool shouldLog = true)
     {
@@ -187,8 +185,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
                 TakeAndSetDarkReference(camera, args.ProgressManager);
                 return null;
             case "TakeWhiteReference":
-                var frames = _reader.CaptureFrames(camera, _measurementSettings.RealWhiteReferenceFrames(camera).Value, args.ProgressManager, ReferenceHandler.ReferenceAction.Take);
-                GetApi(camera.CameraId).ReferenceHandler.SetWhiteReference(new WhiteReference(frames), camera.CameraId);
+                GetApi(camera.CameraId).ReferenceHandler.TakeWhiteReference(args.ProgressManager, camera, ReferenceHandler.ReferenceAction.Take);
                 return null;
             case "StartPrediction":
                 StartPrediction(camera, args);
@@ -253,8 +250,11 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     /// </summary>
     public string LoadWorkflow(string filePath, WorkflowInfo info)
     {
-        var workflow = GetApi(info.CameraId).LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
+        var api = GetApi(info.CameraId);
+        var workflow = api.LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
             info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
+        // Loading clears the references; the camera's latest ones in the workspace are set again.
+        api.ReferenceHandler.SetAllReferencesFromLatestFiles(info.Camera);
         _segmentationLevels[info.CameraId] = workflow.SegmentationLevel;
         SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
         return workflow.Name;

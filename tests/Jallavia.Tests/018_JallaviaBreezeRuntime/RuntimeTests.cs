@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util.Measure;
@@ -32,6 +33,18 @@ public class RuntimeTests
         var runtime = new BreezeRuntime(new WorkspacePath(folder));
         runtime.Start();
         return runtime;
+    }
+
+    /// <summary>
+    /// Reference files in the workspace, as a licensed capture leaves them: five frames of the camera each.
+    /// </summary>
+    private static void WriteReferences(BreezeRuntime runtime)
+    {
+        var camera = runtime.GetCamera(0);
+        var workspace = new WorkspacePath(runtime.WorkspacePath);
+        var reader = new CameraReader();
+        workspace.WriteReferenceToFile(camera, new SpectralReference.DarkReference(reader.CaptureFramesInMemory(camera, 5)));
+        workspace.WriteReferenceToFile(camera, new SpectralReference.WhiteReference(reader.CaptureFramesInMemory(camera, 5)));
     }
 
     private sealed class Client : IDisposable
@@ -83,25 +96,27 @@ public class RuntimeTests
         Assert.Equal(1002, (int)load["Error"]["Code"]);
         Assert.Equal("InvalidLicense", (string)load["Error"]["Name"]);
 
-        // Nothing to predict with.
-        Assert.Equal(1010, (int)commands.Send("""{"Id":6,"Command":"StartPrediction"}""")["Error"]["Code"]);
+        // Taking references needs the licence too.
+        Assert.Equal(1002, (int)commands.Send("""{"Id":6,"Command":"TakeDarkReference"}""")["Error"]["Code"]);
 
-        var unknown = commands.Send("""{"Id":7,"Command":"Fly"}""");
+        // Nothing to predict with.
+        Assert.Equal(1010, (int)commands.Send("""{"Id":7,"Command":"StartPrediction"}""")["Error"]["Code"]);
+
+        var unknown = commands.Send("""{"Id":8,"Command":"Fly"}""");
         Assert.Equal(1000, (int)unknown["Error"]["Code"]);
     }
 
     [Fact]
-    public void Runtime_TakesReferencesFromTheCameraAndSendsFoundObjectsAsEvents()
+    public void Runtime_SetsTheWorkspacesReferencesAndSendsFoundObjectsAsEvents()
     {
         using var runtime = StartRuntime();
         using var commands = new Client(runtime.CommandPort);
         using var events = new Client(runtime.EventPort);
 
-        // Behind the licence check, as the desktop's own workflows are.
+        // Behind the licence check, as the desktop's own workflows are; the load sets the workspace's references.
+        WriteReferences(runtime);
         var camera = runtime.GetCamera(0);
         Assert.Equal("Frames", runtime.LoadWorkflow("workflow.xml", new WorkflowInfo(camera, new LoadWorkflowCommand()) { Source = "Breeze" }));
-        Assert.True((bool)commands.Send("""{"Id":1,"Command":"TakeDarkReference"}""")["Success"]);
-        Assert.True((bool)commands.Send("""{"Id":2,"Command":"TakeWhiteReference"}""")["Success"]);
         Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction","FrameCount":25}""")["Success"]);
 
         // The dark reference is valid for 0.02 minutes, so it is reported outdated soon after.
@@ -139,17 +154,16 @@ public class RuntimeTests
         File.WriteAllText(workflow, File.ReadAllText(workflow).Replace("""<function type="Object" id="end" alias="End" index="1"/>""",
             """<function type="WhiteReferenceAction" id="white"><param name="percent">1</param></function><function type="DarkReferenceAction" id="dark"/>"""));
 
+        WriteReferences(runtime);
         runtime.LoadWorkflow("workflow.xml", new WorkflowInfo(runtime.GetCamera(0), new LoadWorkflowCommand()) { Source = "Breeze" });
-        Assert.True((bool)commands.Send("""{"Id":1,"Command":"TakeDarkReference"}""")["Success"]);
-        Assert.True((bool)commands.Send("""{"Id":2,"Command":"TakeWhiteReference"}""")["Success"]);
         Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction"}""")["Success"]);
 
         JObject error;
         do error = events.Read(); while ((string)error["Name"] != "GeneralError");
         Assert.Contains("licen", (string)error["Message"], StringComparison.OrdinalIgnoreCase);
         var white = new WorkspacePath(runtime.WorkspacePath).GetReferenceFilePath(SpectralReference.ReferenceType.White);
-        Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(white, "*.raw").Length > 0, 10000));
-        var reference = new SpectralReference.WhiteReference(Directory.GetFiles(white, "*.raw")[0]);
+        Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(white, "*.raw").Length > 1, 10000));
+        var reference = new SpectralReference.WhiteReference(Directory.GetFiles(white, "*.raw").Max());
         Assert.Equal(10, reference.ReadFrames().Count);
         Assert.True((bool)commands.Send("""{"Id":4,"Command":"StopPrediction"}""")["Success"]);
     }
