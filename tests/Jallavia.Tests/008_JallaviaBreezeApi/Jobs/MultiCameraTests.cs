@@ -19,17 +19,22 @@ public class MultiCameraTests
 {
     private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
 
-    [Fact]
-    public void ParallelCamerasAreMergedSideBySideAndTheMergedCubeRotates()
+    private static BreezeRuntime Runtime(string mode, string basler2 = Basler)
     {
         var folder = Directory.CreateTempSubdirectory("breeze-ws").FullName;
         File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), $"""
             <root>
               <server><commandPort>0</commandPort><eventPort>0</eventPort></server>
-              <cameras selected="Basler" mode="Parallel">{Basler}</cameras><cameras2 selected="Basler">{Basler}</cameras2>
+              <cameras selected="Basler" mode="{mode}">{Basler}</cameras><cameras2 selected="Basler">{basler2}</cameras2>
             </root>
             """);
-        using var runtime = new BreezeRuntime(new WorkspacePath(folder));
+        return new BreezeRuntime(new WorkspacePath(folder));
+    }
+
+    [Fact]
+    public void ParallelCamerasAreMergedSideBySideAndTheMergedCubeRotates()
+    {
+        using var runtime = Runtime("Parallel");
         runtime.GetCamera(0).IntegrationTime = 1000;
         runtime.GetCamera(1).IntegrationTime = 2000;
         var camera = Assert.IsAssignableFrom<MultiCamera>(runtime.GetCamera(null));
@@ -56,5 +61,28 @@ public class MultiCameraTests
         Assert.Equal(640, rotated.FrameList.Count);
         Assert.Equal(frames[2][(WavelengthIndex)7, (PixelIndex)639], rotated.FrameList[0][(WavelengthIndex)7, (PixelIndex)2]);
         Assert.Equal(frames[0][(WavelengthIndex)7, (PixelIndex)0], rotated.FrameList[639][(WavelengthIndex)7, (PixelIndex)0]);
+    }
+
+    /// <summary>
+    /// ScaleUp stacks the cameras' bands at the widest camera's width; the narrower camera's pixels are repeated.
+    /// </summary>
+    [Fact]
+    public void ScaledCamerasAreStackedBandWiseAtTheWidestWidth()
+    {
+        using var runtime = Runtime("ScaleUp", Basler.Replace("<binningSpatial>4</binningSpatial>", "<binningSpatial>2</binningSpatial>"));
+        runtime.GetCamera(0).IntegrationTime = 1000;
+        runtime.GetCamera(1).IntegrationTime = 2000;
+        var camera = Assert.IsAssignableFrom<MultiCamera>(runtime.GetCamera(null));
+
+        var frames = new CameraReader().CaptureFramesInMemory(camera, 2).ReadFrames();
+
+        Assert.All(frames, f => Assert.Equal(640, f.Columns.Value));
+        Assert.All(frames, f => Assert.Equal(512, f.Rows.Value));
+        foreach (var (frame, number) in frames.Select((f, i) => (f, i + 1L)))
+            foreach (var (band, pixel) in new[] { (0, 0), (5, 101), (255, 639) })
+            {
+                Assert.Equal((number + 1000 + pixel / 2 * 4 + band * 4) % 4096, frame[(WavelengthIndex)band, (PixelIndex)pixel]);
+                Assert.Equal((number + 2000 + pixel * 2 + band * 4) % 4096, frame[(WavelengthIndex)(256 + band), (PixelIndex)pixel]);
+            }
     }
 }
