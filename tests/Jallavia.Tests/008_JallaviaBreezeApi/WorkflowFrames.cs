@@ -1,5 +1,9 @@
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 
@@ -31,5 +35,39 @@ internal static class WorkflowFrames
         var bandNames = BandNames.FromIndex(bands);
         RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(bands), bandNames), "test");
         return Directory.GetFiles(folder, name + "*.raw").Single();
+    }
+
+    /// <summary>
+    /// A BreezeApi with the workflow file loaded for lines of width pixels and bands, behind the licence check as
+    /// the desktop's own workflows are (Source "Breeze"). The JSON of each found object (the root sample's
+    /// children, or what objectsOf picks) and the errors are collected; inspect sees each object first.
+    /// </summary>
+    public static (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string path, int bands, int width,
+        RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance, Func<WorkflowEvaluation, IEnumerable<Sample>> objectsOf = null,
+        Action<WorkflowEvaluation, Sample> inspect = null, Action<WorkflowInfo> configure = null)
+    {
+        var json = new List<string>();
+        var errors = new List<Exception>();
+        global::Jallavia.Breeze.Api.BreezeApi api = null;
+        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
+        {
+            foreach (var found in objectsOf?.Invoke(evaluation) ?? evaluation.RootSample.ChildList)
+                lock (json)
+                {
+                    inspect?.Invoke(evaluation, found);
+                    json.Add(new PredictionObject(0, found, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
+                }
+        })
+        {
+            ReferenceHandler = new ReferenceHandler()
+        };
+        var info = new WorkflowInfo(true, new FieldOfView(width), new LineWidth(width), new BandCount(bands), new MaxSignal(4095))
+        {
+            ConvertTo = convertTo,
+            Source = "Breeze"
+        };
+        configure?.Invoke(info);
+        api.LoadWorkflow(path, info, width, width, bands, 4095);
+        return (api, json, errors);
     }
 }

@@ -1,16 +1,11 @@
 using System.Globalization;
 using System.Net;
-using System.Reflection;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Hardware.Device.Devices.Cameras;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -70,14 +65,7 @@ public class ActionWorkflowTests : IDisposable
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, Workflow.Replace("ACTION", action).Replace("</breezeapi>", analyse + "</breezeapi>"));
-        var errors = new List<Exception>();
-        var api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, _ => { }) { ReferenceHandler = new ReferenceHandler() };
-        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
-        {
-            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
-            Source = "Breeze"
-        };
-        api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
+        var (api, _, errors) = WorkflowFrames.Load(path, Bands, Width);
         api.SetDarkReference(WriteReference("dark", Dark));
         api.SetWhiteReference(WriteReference("white", White));
         // Objects on lines 0-5 and 9-14.

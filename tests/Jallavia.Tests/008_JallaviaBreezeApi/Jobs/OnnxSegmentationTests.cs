@@ -1,12 +1,7 @@
 using System.Text.Json;
 using Google.Protobuf;
-using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Hardware.Device.Devices.Cameras;
 using Onnx;
 using Xunit;
 
@@ -115,27 +110,9 @@ public class OnnxSegmentationTests : IDisposable
     {
         var workflow = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(workflow, Workflow(WriteDetector()));
-        var json = new List<string>();
-        var errors = new List<Exception>();
-        global::Jallavia.Breeze.Api.BreezeApi api = null;
-        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
-        {
-            foreach (var area in evaluation.RootSample.ChildList)
-                foreach (var found in area.ChildList)
-                    lock (json)
-                        json.Add(new PredictionObject(0, found, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
-        })
-        {
-            ReferenceHandler = new ReferenceHandler()
-        };
-        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
-        {
-            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
-            Source = "Breeze"
-        };
         // As the camera's WorkflowInfo sets it: the images of reflectance are scaled to its maximum.
-        info.MaxValueForVisualization = new MaxValueForVisualization(true, info.ReferenceType, info.MaxSignal);
-        api.LoadWorkflow(workflow, info, Width, Width, Bands, 4095);
+        var (api, json, errors) = WorkflowFrames.Load(workflow, Bands, Width, objectsOf: evaluation => evaluation.RootSample.ChildList.SelectMany(area => area.ChildList),
+            configure: info => info.MaxValueForVisualization = new MaxValueForVisualization(true, info.ReferenceType, info.MaxSignal));
         api.SetDarkReference(WriteReference("dark", Dark));
         api.SetWhiteReference(WriteReference("white", White));
 

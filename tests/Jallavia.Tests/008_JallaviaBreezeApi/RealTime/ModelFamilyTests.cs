@@ -1,12 +1,7 @@
 using System.Text.Json;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Evaluate;
-using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Hardware.Device.Devices.Cameras;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.RealTime;
@@ -43,27 +38,7 @@ public class ModelFamilyTests : IDisposable
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
-        var json = new List<string>();
-        var errors = new List<Exception>();
-        global::Jallavia.Breeze.Api.BreezeApi api = null;
-        api = new global::Jallavia.Breeze.Api.BreezeApi(errors.Add, evaluation =>
-        {
-            foreach (var child in evaluation.RootSample.ChildList)
-                lock (json)
-                {
-                    inspect?.Invoke(evaluation, child);
-                    json.Add(new PredictionObject(0, child, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, false).ToJson());
-                }
-        })
-        {
-            ReferenceHandler = new ReferenceHandler()
-        };
-        var info = new WorkflowInfo(true, new FieldOfView(Width), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095))
-        {
-            ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance,
-            Source = "Breeze"
-        };
-        api.LoadWorkflow(path, info, Width, Width, Bands, 4095);
+        var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width, inspect: inspect);
         api.SetDarkReference(WriteReference("dark", Dark));
         api.SetWhiteReference(WriteReference("white", White));
         for (var n = 0; n < lines; n++)
