@@ -45,11 +45,10 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     public BreezeRuntime(WorkspacePath workspace)
     {
         _workspace = workspace;
-        Settings = new RuntimeSettings(workspace.PropertiesFilePath);
-        _measurementSettings = new MeasurementSettings(workspace.PropertiesFilePath);
+        Settings = workspace.RuntimeSettings;
+        _measurementSettings = workspace.MeasurementSettings;
 
-        var cameraSettings = new MultiCameraSettings(workspace.PropertiesFilePath, workspace.WsPath);
-        var selected = cameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera).ToList();
+        var selected = workspace.CameraSettings.Settings.Where(s => s?.SelectedCamera != null).Select(s => s.SelectedCamera).ToList();
         foreach (var setting in selected)
         {
             var camera = DeviceTable.CreateCamera(setting.DeviceName, this);
@@ -59,8 +58,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             Logger.Info($"Camera {camera.CameraId}: {setting.DeviceName} ({camera.GetName})");
         }
 
-        var moverSettings = new SampleMoverSettings(workspace.PropertiesFilePath, workspace.WsPath);
-        var mover = moverSettings.Settings.SelectedMover;
+        var mover = workspace.SampleMoverSettings.Settings.SelectedMover;
         mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
 
         // Several cameras are combined as the first <cameras> element's mode says.
