@@ -31,10 +31,32 @@ internal static class WorkflowFrames
     /// </summary>
     public static string WriteReference(string folder, int bands, int width, string name, short value)
     {
-        var frames = Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(bands, width, i, (_, _) => value)).ToList();
-        var bandNames = BandNames.FromIndex(bands);
-        RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(bands), bandNames), "test");
+        WriteRaw(folder, name, Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(bands, width, i, (_, _) => value)).ToList());
         return Directory.GetFiles(folder, name + "*.raw").Single();
+    }
+
+    /// <summary>
+    /// Writes name.raw and its header in the folder, with the band names given or the band indices.
+    /// </summary>
+    public static void WriteRaw(string folder, string name, List<RawFrame> frames, BandNames bandNames = null)
+    {
+        bandNames ??= BandNames.FromIndex(frames[0].Rows.Value);
+        RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(bandNames.ToBandCount(), bandNames), "test");
+    }
+
+    /// <summary>
+    /// A workflow with no variables converting to reflectance, as a stored measurement needs one.
+    /// </summary>
+    public static RtWorkflow Workflow(string folder)
+    {
+        var file = Path.Combine(folder, "workflow.xml");
+        File.WriteAllText(file, """
+            <breezeapi name="W" id="w1" sourceversion="1.0.0">
+              <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+              <graph type="evaluation"><function type="None"/></graph>
+            </breezeapi>
+            """);
+        return new RtWorkflow(file, 16);
     }
 
     /// <summary>

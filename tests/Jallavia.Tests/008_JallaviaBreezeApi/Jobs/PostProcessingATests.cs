@@ -26,30 +26,16 @@ public class PostProcessingATests : IDisposable
     private readonly RtWorkflow _workflow;
     private int _measurements;
 
-    public PostProcessingATests()
-    {
-        var file = Path.Combine(_dir, "workflow.xml");
-        File.WriteAllText(file, """
-            <breezeapi name="W" id="w1" sourceversion="1.0.0">
-              <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
-              <graph type="evaluation"><function type="None"/></graph>
-            </breezeapi>
-            """);
-        _workflow = new RtWorkflow(file, 16);
-    }
+    public PostProcessingATests() => _workflow = WorkflowFrames.Workflow(_dir);
 
     public void Dispose() => Directory.Delete(_dir, true);
 
     private static IBreezeProgress Progress => BreezeProgressImpl.CreateEmpty();
 
     /// <summary>Writes name.raw/.hdr in the folder: lines frames of the value of (line, band, pixel).</summary>
-    private static void Write(string folder, string name, string[] bandNames, int lines, Func<int, int, int, int> value)
-    {
-        var names = new BandNames(bandNames);
-        var frames = Enumerable.Range(0, lines)
-            .Select(l => (RawFrame)WorkflowFrames.Frame(names.Count, Width, l, (b, p) => (short)value(l, b, p))).ToList();
-        RawFileWriter.WriteFramesAndHeader(folder, name, frames, names, RgbBands.FromDefault(names.ToBandCount(), names), "test");
-    }
+    private static void Write(string folder, string name, string[] bandNames, int lines, Func<int, int, int, int> value) =>
+        WorkflowFrames.WriteRaw(folder, name, Enumerable.Range(0, lines)
+            .Select(l => (RawFrame)WorkflowFrames.Frame(bandNames.Length, Width, l, (b, p) => (short)value(l, b, p))).ToList(), new BandNames(bandNames));
 
     /// <summary>A measurement of the data with a dark and a white reference of five frames each.</summary>
     private Measurement Measurement(string[] bandNames, int lines, Func<int, int, int, int> value,

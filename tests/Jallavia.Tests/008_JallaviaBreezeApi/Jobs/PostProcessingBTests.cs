@@ -4,7 +4,6 @@ using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera.PostProcessing;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using OpenCvSharp;
 using OpenCvSharp.Aruco;
@@ -23,31 +22,14 @@ public class PostProcessingBTests
     private static RawFrame Frame(int bands, int width, int frameNumber, Func<int, int, int> value) =>
         WorkflowFrames.Frame(bands, width, frameNumber, (b, p) => (short)value(b, p));
 
-    private static void WriteRaw(string folder, string name, List<RawFrame> frames)
-    {
-        var bands = frames[0].Rows.Value;
-        var bandNames = BandNames.FromIndex(bands);
-        RawFileWriter.WriteFramesAndHeader(folder, name, frames, bandNames, RgbBands.FromDefault(new BandCount(bands), bandNames), "test");
-    }
-
-    /// <summary>
-    /// A workflow with no variables, which Measurement.Save needs.
-    /// </summary>
-    private static RtWorkflow Workflow(string folder)
-    {
-        var workflowFile = Path.Combine(folder, "workflow.xml");
-        File.WriteAllText(workflowFile, """<breezeapi name="W" id="w1" sourceversion="1.0.0"><graph type="evaluation"><function type="None"/></graph></breezeapi>""");
-        return new RtWorkflow(workflowFile, 16);
-    }
-
     [Fact]
     public void CompressReferences_ReplacesEachReferenceByItsAverageFrameInFloat_AndWritesThumbnails()
     {
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
-        WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
+        WorkflowFrames.WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
         // Four frames rising by 3 (white) or 1 (dark) per frame: the averages end in .5.
-        WriteRaw(folder, "whiteref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 1000 + 3 * i + 6 * b + p)).ToList());
-        WriteRaw(folder, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i + 6 * b + p)).ToList());
+        WorkflowFrames.WriteRaw(folder, "whiteref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 1000 + 3 * i + 6 * b + p)).ToList());
+        WorkflowFrames.WriteRaw(folder, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i + 6 * b + p)).ToList());
         var measurement = new Measurement((RtWorkflow)null!, folder);
         measurement.MetaDataProperties.Add("MaxSignal", 4095);
 
@@ -71,8 +53,8 @@ public class PostProcessingBTests
 
         // A measurement taken with a dark reference only: the dark one is compressed, no white one appears.
         var darkOnly = Directory.CreateTempSubdirectory("pp-b").FullName;
-        WriteRaw(darkOnly, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
-        WriteRaw(darkOnly, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i)).ToList());
+        WorkflowFrames.WriteRaw(darkOnly, "measurement", Enumerable.Range(0, 3).Select(i => Frame(4, 6, i, (b, p) => 50)).ToList());
+        WorkflowFrames.WriteRaw(darkOnly, "darkref_measurement", Enumerable.Range(0, 4).Select(i => Frame(4, 6, i, (b, p) => 100 + i)).ToList());
         var darkOnlyMeasurement = new Measurement((RtWorkflow)null!, darkOnly);
         CompressData.CompressReferences(BreezeProgressImpl.CreateEmpty(), darkOnlyMeasurement, null!);
         Assert.Equal(101.5f, Assert.Single(darkOnlyMeasurement.DarkReference.ReadFrames())[(WavelengthIndex)2, (PixelIndex)3]);
@@ -84,8 +66,8 @@ public class PostProcessingBTests
     {
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
         // 3 frames of 5 pixels: value = 100 * frame + 10 * pixel + band.
-        WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(f => Frame(2, 5, f, (b, p) => 100 * f + 10 * p + b)).ToList());
-        var measurement = new Measurement(Workflow(folder), folder);
+        WorkflowFrames.WriteRaw(folder, "measurement", Enumerable.Range(0, 3).Select(f => Frame(2, 5, f, (b, p) => 100 * f + 10 * p + b)).ToList());
+        var measurement = new Measurement(WorkflowFrames.Workflow(folder), folder);
         measurement.Descriptors["4"] = 7f;
 
         TransformRotate.TransformImages(BreezeProgressImpl.CreateEmpty(), measurement, rotateRight: true);
@@ -110,8 +92,8 @@ public class PostProcessingBTests
         KeypointDetectionAndRealign.KeypointDetectionAlgorithm algorithm, string options)
     {
         var folder = Directory.CreateTempSubdirectory("pp-b").FullName;
-        WriteRaw(folder, "measurement", Enumerable.Range(0, frameCount).Select(f => Frame(6, width, f, (b, p) => scene(b / 3 + 1, p, f) + 100 * (b % 3))).ToList());
-        var measurement = new Measurement(Workflow(folder), folder);
+        WorkflowFrames.WriteRaw(folder, "measurement", Enumerable.Range(0, frameCount).Select(f => Frame(6, width, f, (b, p) => scene(b / 3 + 1, p, f) + 100 * (b % 3))).ToList());
+        var measurement = new Measurement(WorkflowFrames.Workflow(folder), folder);
         foreach (var (camera, cameraWidth) in new[] { ("Camera1", camera1Width), ("Camera2", width) })
         {
             measurement.MetaDataProperties.Add(camera + "MaxSignal", 4095);
