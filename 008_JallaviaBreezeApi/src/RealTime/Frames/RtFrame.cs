@@ -116,19 +116,16 @@ public class RtFrame : Frame
     }
 
     /// <summary>
-    /// Copies the given bands of one block into the destination frame's block (its bands in that order).
+    /// Copies one block's values into the destination frame's block. The indices hold one entry per
+    /// destination value of the whole block, column by column, as RtModelModuleHolder.UpdateIncIdxBlock
+    /// builds them.
     /// </summary>
     public void CopySpecificRows(int[] rows, RtFrame destination, int block)
     {
-        var from = _matrices[block];
-        var to = destination._matrices[block];
-        var bands = from.Rows;
-        var destinationBands = to.Rows;
-        for (var p = 0; p < from.Columns; p++)
-        {
-            for (var i = 0; i < rows.Length; i++)
-                to.Data[p * destinationBands + i] = from.Data[p * bands + rows[i]];
-        }
+        var from = _matrices[block].Data;
+        var to = destination._matrices[block].Data;
+        for (var i = 0; i < rows.Length; i++)
+            to[i] = from[rows[i]];
     }
 
     /// <summary>
