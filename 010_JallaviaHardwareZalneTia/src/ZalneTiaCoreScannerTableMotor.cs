@@ -541,10 +541,6 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
     }
 
     /// <summary>
-    /// Only Reflectivity1 to Reflectivity4 map to a target. Any other mode returns null, which
-    /// means a normal capture.
-    /// </summary>
-    /// <summary>
     /// A sensor takes part when it is active, connected and its camera is among the scan's
     /// cameras. A reference-target mode captures only with the Telops sensors. Cancellation is
     /// checked before each decision.
@@ -561,6 +557,10 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
                cameraIds.Contains(id);
     }
 
+    /// <summary>
+    /// Only Reflectivity1 to Reflectivity4 map to a target. Any other mode returns null, which
+    /// means a normal capture.
+    /// </summary>
     private static ZalneTiaTelopsCamera.ReferenceTarget? GetReferenceTarget(ReadOnlySpan<char> mode)
     {
         return mode switch

@@ -439,7 +439,7 @@ public class IDSCamera : Camera, ICameraDevice
         catch (Exception e)
         {
             Logger.Warn(e, "Failed to reinitialize IDS peak");
-            throw new CodedException(CodedMessage.IDSError, e.Message, e);
+            throw new CodedException(CodedMessage.IDSError, e);
         }
     }
 

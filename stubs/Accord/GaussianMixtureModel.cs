@@ -23,7 +23,7 @@ public class GaussianMixtureModel
     public ParallelOptions ParallelOptions { get; set; } = new();
     public CancellationToken Token { get; set; }
     public NormalOptions Options { get; set; } = new();
-    /// <summary>Keep the labels of the training points after learning (<see cref="Labels"/>).</summary>
+    /// <summary>Accord's switch for keeping the training points' labels, which this stand-in does not keep.</summary>
     public bool ComputeLabels { get; set; }
     /// <summary>Number of restarts from different initial clusters; the most likely fit is kept.</summary>
     public int Initializations { get; set; } = 1;
@@ -32,11 +32,8 @@ public class GaussianMixtureModel
     private const double Tolerance = 1e-3;
     /// <summary>Responsibilities are computed in log space (always done here, it only avoids underflow).</summary>
     public bool UseLogarithm { get; set; } = true;
-    /// <summary>Compute the log-likelihood of the final fit (<see cref="LogLikelihood"/>).</summary>
+    /// <summary>Compute the log-likelihood of the final fit, by which a restart is kept.</summary>
     public bool ComputeLogLikelihood { get; set; } = true;
-
-    public double LogLikelihood { get; private set; } = double.NaN;
-    public int[] Labels { get; private set; }
 
     public GaussianClusterCollection Learn(double[][] x)
     {
@@ -54,8 +51,6 @@ public class GaussianMixtureModel
             }
         }
 
-        LogLikelihood = ComputeLogLikelihood ? bestLl : double.NaN;
-        if (ComputeLabels) Labels = best.Decide(x, new int[x.Length]);
         return best;
     }
 
@@ -201,16 +196,14 @@ public class GaussianClusterCollection
 
     internal GaussianClusterCollection(double[] weights, double[][] means, double[][,] covariances)
     {
-        Weights = weights;
         Means = means;
         Covariances = covariances;
         _logWeights = weights.Select(w => System.Math.Log(w)).ToArray();
         _components = means.Select((m, c) => new MultivariateNormalDistribution(m, covariances[c])).ToArray();
     }
 
-    public double[] Weights { get; }
-    public double[][] Means { get; }
-    public double[][,] Covariances { get; }
+    internal double[][] Means { get; }
+    internal double[][,] Covariances { get; }
     internal double LogWeightedDensity(int component, double[] x) =>
         _logWeights[component] + _components[component].LogProbabilityDensityFunction(x);
 

@@ -27,13 +27,11 @@ public class KMedoids
     public CancellationToken Token { get; set; }
     /// <summary>Swapping stops once the best swap lowers the total distance by less than this fraction.</summary>
     public double Tolerance { get; set; } = 1e-3;
-    /// <summary>Compute the total distance of the points to their medoids after learning (<see cref="Error"/>).</summary>
+    /// <summary>Accord's switch for the total distance after learning, which this stand-in does not keep.</summary>
     public bool ComputeError { get; set; } = true;
     /// <summary>Swap iterations; 0 swaps until no swap helps.</summary>
     public int MaxIterations { get; set; }
     public Seeding Initialization { get; set; } = Seeding.PamBuild;
-
-    public double Error { get; private set; } = double.NaN;
 
     private static double Distance(double[] a, double[] b) => System.Math.Sqrt(KMeansClustering.SquaredDistance(a, b));
 
@@ -86,7 +84,6 @@ public class KMedoids
             cost = Assign(x, medoids, nearest, second, slot);
         }
 
-        Error = ComputeError ? cost : double.NaN;
         var centers = new double[_k][];
         for (var m = 0; m < _k; m++) centers[m] = (double[])x[medoids[m]].Clone();
         return new KMedoidsClusterCollection(centers);
@@ -157,7 +154,7 @@ public class KMedoidsClusterCollection
 {
     internal KMedoidsClusterCollection(double[][] medoids) => Centroids = medoids;
 
-    public double[][] Centroids { get; }
+    private double[][] Centroids { get; }
 
     /// <summary>Writes the zero-based index of the nearest medoid of each point into result.</summary>
     public int[] Decide(double[][] input, int[] result)

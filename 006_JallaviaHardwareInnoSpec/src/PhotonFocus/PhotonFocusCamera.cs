@@ -77,7 +77,7 @@ public class PhotonFocusCamera : Camera
     public override string GetCameraType => GetType().ToString();
 
     /// <summary>
-    /// The camera has no shutter.
+    /// The camera has no shutter to close, so it counts as always open (as InnoSpecCamera's open shutter gives true).
     /// </summary>
     public override bool Shutter => true;
     public override void OpenShutter() { }

@@ -69,11 +69,7 @@ public class RawFileTests
     public void RawFileWriter_RefusesAnEmptyFrameList()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var frames = CreateFrames(1, new BandCount(1), new LineWidth(2), BandNames.FromIndex(1));
-        var header = new RawHeader(Path.Combine(folder, "empty.hdr"), new FrameCount(0), new BandCount(1), new LineWidth(2),
-            DataSize.Short, null, BandNames.FromIndex(1));
-
-        Assert.Throws<InvalidOperationException>(() => RawFileWriter.WriteFramesAndHeader(folder, "empty", frames, header));
+        Assert.Throws<InvalidOperationException>(() => RawFileWriter.WriteFramesAndHeader(folder, "empty", new List<RawFrame>(), BandNames.FromIndex(1), null));
         Assert.False(File.Exists(Path.Combine(folder, "empty.raw")));
     }
 }

@@ -17,8 +17,11 @@ namespace Jallavia.Breeze.Api.Util.Raw
             BandNames bandNames, RgbBands rgbBands, string description = null, SKRect? boundingBox = null, RtReferenceTarget referenceTarget = null, long headerOffset = 0, ZalneTiaHeader binaryHeader = null, int? dataIgnoreValue = null)
         {
 
-            // The first frame sets the dimensions, so an empty list throws here before the frame
-            // count check below.
+            // The first frame sets the dimensions, so an empty list is refused before it is read.
+            if (frames.Count == 0)
+            {
+                throw new InvalidOperationException("Cannot write empty raw file");
+            }
             LineWidth lineWidth = frames[0].Columns;
             // Rows of a frame are bands and columns are samples, as in the
             // band-interleaved-by-line layout.
