@@ -137,7 +137,9 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             return;
         }
 
+        // Each motor's events carry its own id.
         var motor = DeviceTable.CreateMotor(deviceName);
+        motor.Id = Guid.NewGuid();
         motor.Initialize(args);
         motor.EventBus = (type, json) => SendEvent(json, type, CodedMessage.MotorRuntimeEvent.Code, false);
         motor.StartEventPublication();
@@ -203,8 +205,11 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             case "Train":
                 return new TrainHandler(JsonConvert.DeserializeObject<TrainCommand>(args.JsonLine)).Perform(args.ProgressManager, BreezeRuntimeUtil.GetVersionStr());
             case "MoveMotor":
-                var motor = _motors.TryGetValue(args.GetValueOrThrowException("DeviceName"), out var found) ? found : throw new MotorNotFoundException(args.GetValue("DeviceName"));
-                motor.Move(args.GetValueFloat("Destination"), args.GetValue("DriveMode", "Absolute").ToEnum(MotorDriveMode.Absolute),
+                // A motor that no sample mover created starts on its first move, with the command's own arguments.
+                var deviceName = args.GetValueOrThrowException("DeviceName");
+                InitializeMotor(args, deviceName);
+                var motor = _motors[deviceName];
+                motor.Move(args.GetValueOrThrowException<float>("Destination"), args.GetValue("DriveMode", "Absolute").ToEnum(MotorDriveMode.Absolute),
                     args.GetValue("Direction", "Forward").ToEnum(MotorDirection.Forward), args.GetValueFloat("Speed", 10f), new Time.Seconds(args.GetValueInt("TimeOut", 30)));
                 return motor.Position;
             default:
