@@ -4,7 +4,9 @@
 // line ending in "\r\n"; "NAME=value" sets a variable; PR prints text and variables; FD, PG and S
 // clear, upload and save the motor programs; EX runs a program (find length, homing, scan, white
 // reference, focus, sample position, demo), which moves the position P over time at the variable
-// speeds and prints what the uploaded programs print; ESC aborts the running program.
+// speeds and prints what the uploaded programs print; ESC aborts the running program. It can also
+// link the terminal under a port name, e.g. COM7, which .NET opens on Linux as a file in the working
+// folder (SchneiderMotorTray opens "COM" + SerialPort).
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -29,7 +31,8 @@ public sealed class SchneiderMotorSimulator : IDisposable
     private volatile bool _abort;
     private double _position;
 
-    public SchneiderMotorSimulator(bool programmed = true, long startPosition = -100_000, long travelSteps = 1_000_000)
+    /// <param name="link">A path (relative to the working folder) to link to the terminal, or null.</param>
+    public SchneiderMotorSimulator(bool programmed = true, long startPosition = -100_000, long travelSteps = 1_000_000, string? link = null)
     {
         TravelSteps = travelSteps;
         _master = posix_openpt(O_RDWR | O_NOCTTY);
@@ -50,6 +53,13 @@ public sealed class SchneiderMotorSimulator : IDisposable
             tcsetattr(_slave, 0, termios);
         }
 
+        if (link != null)
+        {
+            LinkPath = Path.GetFullPath(link);
+            File.Delete(LinkPath);
+            File.CreateSymbolicLink(LinkPath, PortPath);
+        }
+
         if (programmed)
         {
             SetProgramVariables();
@@ -62,6 +72,8 @@ public sealed class SchneiderMotorSimulator : IDisposable
 
     /// <summary>Path of the serial port the driver opens, e.g. /dev/pts/3.</summary>
     public string PortPath { get; }
+
+    public string? LinkPath { get; }
 
     /// <summary>Current position in steps (0 at home, negative towards the far end).</summary>
     public long Position { get { lock (_stateLock) return (long)Math.Round(_position); } }
@@ -76,6 +88,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
         _disposed = true;
         _abort = true;
         _reader.Join(1000);
+        if (LinkPath != null) File.Delete(LinkPath);
         close(_master);
         if (_slave >= 0) close(_slave);
     }
