@@ -9,28 +9,20 @@ namespace Jallavia.Tests.Dorvolor;
 /// <summary>
 /// The tray motor over a pseudo-terminal that the Schneider stand-in answers on
 /// (stubs/SchneiderMotorSimulator). The stand-in sends its lines in small pieces, as a 9600 baud
-/// line does.
+/// line does. Homing and moves to a sample position go through the runtime (018 RuntimeMotorTests.cs).
 /// </summary>
 public class SchneiderMotorTests
 {
     private const int StepsPerMm = 1000;
 
     [Fact]
-    public void Motor_HomesMovesFindsLengthAndScansWithCallbacks()
+    public void Motor_FindsLengthAndScansWithCallbacks()
     {
         using var standIn = new SchneiderMotorSimulator(programmed: true, startPosition: -20_000, travelSteps: 150_000);
         var motor = new SchneiderMotor();
         motor.Connect(null, new ComPort(standIn.PortPath));
         try
         {
-            Assert.True(new SchneiderMotorProgram(motor.GetSerialPort()).IsProgrammed());
-
-            motor.PerformHoming(50, StepsPerMm);
-            Assert.Equal(0, standIn.Position);
-
-            motor.MoveToSamplePosition(100, 20, StepsPerMm, new Seconds(10));
-            Assert.Equal(-20 * StepsPerMm, standIn.Position);
-
             // The chip travels to the far end and prints PZ, its position there.
             Assert.Equal(150, motor.FindLength(100, StepsPerMm));
 

@@ -21,6 +21,11 @@ internal sealed class TestRuntime(params ICamera[] cameras) : IRuntime
     public RecordMode RecordMode => RecordMode.FixedLength;
 }
 
+/// <summary>
+/// In the runtime tests' collection: the ZalneTia camera manager and stage manager are shared by the
+/// whole process, and the runtime's ZalneTia mover test uses them too.
+/// </summary>
+[Collection("BreezeWorkflow")]
 public class ZalneTiaDriverTests
 {
     private static CommandArgs Args(params (string Key, object Value)[] values) =>
@@ -118,32 +123,6 @@ public class ZalneTiaDriverTests
         Assert.Equal(10u, BitConverter.ToUInt32(bin, 48));
         Assert.Equal(60 + 3 * 10 * sizeof(float), bin.Length);
         Assert.Equal(lines[2], bin[^40..]);
-    }
-
-    private static string StageFolder()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        // Hardware units are a tenth of a millimetre: 0..100 is 0..1000 mm, 10/s is 100 mm/s.
-        File.WriteAllText(Path.Combine(dir, "zalnetia_auxiliary.json"), """
-            { "stages": [ { "type": "translation", "id": "T1", "min": 0, "max": 100, "max_speed": 10,
-                            "acceleration": 100, "deceleration": 100 } ] }
-            """);
-        return dir;
-    }
-
-    [Fact]
-    public void StepperTable_MovesToAnAbsolutePositionInMillimetres()
-    {
-        using var table = new ZalneTiaMotorDriverBase.ZalneTiaStepperTableMotor();
-        table.Initialize(Args(("SetFilePath", StageFolder())));
-        Assert.Equal(1000f, table.MaxLength);
-
-        table.Move(120, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 200, new Time.Seconds(10));
-        Thread.Sleep(50);
-        Assert.False(table.IsRunning);
-        Assert.Equal(120f, table.Position, 3);
-        // A position beyond the stage's range is refused.
-        Assert.ThrowsAny<Exception>(() => table.Move(2000, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 50, new Time.Seconds(10)));
     }
 
     [Fact]

@@ -15,7 +15,7 @@ namespace Jallavia.Tests.Runtime;
 /// ports as a client would.
 /// </summary>
 [Collection("BreezeWorkflow")]
-public class RuntimeTests
+public partial class RuntimeTests
 {
     private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
 
