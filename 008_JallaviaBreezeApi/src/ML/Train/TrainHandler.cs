@@ -238,7 +238,7 @@ public class TrainHandler
         var topK = _mlContext.MulticlassClassification.Evaluate(trainedModel.Transform(_trainDataView),topKPredictionCount: _topK);
         var crossValidationResults = _mlContext.MulticlassClassification.CrossValidate(_trainDataView, result.BestRun.Estimator);
 
-        using (var stream = File.OpenWrite(_modelFilePath))
+        using (var stream = File.Create(_modelFilePath))
             _mlContext.Model.ConvertToOnnx(trainedModel, _trainDataView, stream);
 
         var evaluationResult = new EvaluationResult(
@@ -290,7 +290,7 @@ public class TrainHandler
         // AutoML's cross-validated run keeps only per-fold models, so the best pipeline is refit
         // on the full training set before export.
         var bestModel = best.Estimator.Fit(_trainDataView);
-        using (var stream = File.OpenWrite(_modelFilePath))
+        using (var stream = File.Create(_modelFilePath))
             _mlContext.Model.ConvertToOnnx(bestModel, _trainDataView, stream);
 
         var train = _mlContext.MulticlassClassification.Evaluate(bestModel.Transform(_trainDataView),topKPredictionCount: _topK);
@@ -412,7 +412,7 @@ public class TrainHandler
             (int)_numberOfFolds,
             "LabelFeaturized");
         
-        using (var stream = File.OpenWrite(_modelFilePath))
+        using (var stream = File.Create(_modelFilePath))
             _mlContext.Model.ConvertToOnnx(trainedModel, _trainDataView, stream);
 
         var evaluationResult = new EvaluationResult(
@@ -446,7 +446,7 @@ public class TrainHandler
         var result = experiment.Execute(_trainDataView, _numberOfFolds, "LabelFeaturized");
         var model = result.BestRun.Estimator.Fit(_trainDataView);
 
-        using (var stream = File.OpenWrite(_modelFilePath))
+        using (var stream = File.Create(_modelFilePath))
         {
             _mlContext.Model.ConvertToOnnx(model, _trainDataView, stream);
         }
