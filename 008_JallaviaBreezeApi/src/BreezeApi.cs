@@ -127,6 +127,13 @@ namespace Jallavia.Breeze.Api
             // references must be set again after every load.
             ReferenceHandler.References.Clear(WorkflowInfo.ReferenceType);
 
+            // The predictor converts as the workflow's <referenceConvertTo> says, as the measurement
+            // path of WorkflowInfo takes it; a dynamic-calibration camera keeps its reflectance.
+            if (_camera is not Jallavia.Hardware.Device.Devices.Cameras.IDynCalInterface)
+            {
+                workflowInfo.ConvertTo = _workflow.ConvertTo;
+            }
+
             Predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), _workflow, workflowInfo: WorkflowInfo, bandCount: _bandCount, lineWidth: _lineWidth, bandNames: _bandNames,
                 rgbBands: rgbBands, maxSignal: new MaxSignal(maxSignal), integrationTimes: new IntegrationTimes(_camera), referenceHandler: ReferenceHandler, chunks: GetChunks(workflow.PredictionMode.Setup.Chunks, _camera),
                 errorEventHandler: _errorEventHandler);
@@ -273,14 +280,10 @@ namespace Jallavia.Breeze.Api
         {
             if (_workflow != null)
             {
-                if (identifyLastObject)
-                {
-                    // Pass "empty" asyncFrame to force measurement end
-                    PredictFrame(new ByteFrame(_bandCount, _lineWidth, _bandNames), true);
-                }
-                // By-length strategies, or workflows that force it, may hold a pending measurement
-                // that must be flushed before the worker stops.
-                if (WorkflowInfo.ForceMeasurementEnd || _objectIdentification is { MeasurementStrategy: ByLengthMeasurementStrategy })
+                // The open measurement ends with the frames it has (an empty frame predicted to end it
+                // would become its last frame). By-length strategies, or workflows that force it, may
+                // hold a pending measurement that must be flushed before the worker stops.
+                if (identifyLastObject && _objectFoundEventHandler != null || WorkflowInfo.ForceMeasurementEnd || _objectIdentification is { MeasurementStrategy: ByLengthMeasurementStrategy })
                 {
                     HandleMeasurementInfo(_objectIdentification.ForceMeasurementEnd());
                 }

@@ -61,11 +61,12 @@ internal static class WorkflowFrames
 
     /// <summary>
     /// A BreezeApi with the workflow file loaded for lines of width pixels and bands, behind the licence check as
-    /// the desktop's own workflows are (Source "Breeze"). The JSON of each found object (the root sample's
-    /// children, or what objectsOf picks) and the errors are collected; inspect sees each object first.
+    /// the desktop's own workflows are (Source "Breeze"); it converts as the workflow says. The JSON of each found
+    /// object (the root sample's children, or what objectsOf picks) and the errors are collected; inspect sees
+    /// each object first.
     /// </summary>
     public static (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string path, int bands, int width,
-        RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance, Func<WorkflowEvaluation, IEnumerable<Sample>> objectsOf = null,
+        Func<WorkflowEvaluation, IEnumerable<Sample>> objectsOf = null,
         Action<WorkflowEvaluation, Sample> inspect = null, Action<WorkflowInfo> configure = null)
     {
         var json = new List<string>();
@@ -85,7 +86,6 @@ internal static class WorkflowFrames
         };
         var info = new WorkflowInfo(true, new FieldOfView(width), new LineWidth(width), new BandCount(bands), new MaxSignal(4095))
         {
-            ConvertTo = convertTo,
             Source = "Breeze"
         };
         configure?.Invoke(info);

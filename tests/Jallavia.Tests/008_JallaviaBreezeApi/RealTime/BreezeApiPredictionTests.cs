@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Jallavia.Breeze.Api;
-using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Xunit;
@@ -56,12 +55,11 @@ public class BreezeApiPredictionTests : IDisposable
 
     private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
 
-    private (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow,
-        RtWorkflow.ReferenceConvertTo convertTo = RtWorkflow.ReferenceConvertTo.Reflectance)
+    private (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow)
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
-        return WorkflowFrames.Load(path, Bands, Width, convertTo);
+        return WorkflowFrames.Load(path, Bands, Width);
     }
 
     [Fact]
@@ -189,7 +187,7 @@ public class BreezeApiPredictionTests : IDisposable
     [Fact]
     public void AbsorbanceAndSnvModulesGiveKnownNumbers()
     {
-        var (api, json, errors) = Load(ModuleWorkflow, RtWorkflow.ReferenceConvertTo.Absorbance);
+        var (api, json, errors) = Load(ModuleWorkflow);
         api.SetDarkReference(WriteReference("dark", Dark));
         api.SetWhiteReference(WriteReference("white", White));
 
