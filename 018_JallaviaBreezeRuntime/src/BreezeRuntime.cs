@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
@@ -12,6 +13,7 @@ using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.License;
 using Jallavia.Breeze.Api.Util.Measure;
+using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Client.Core.Commands;
 using Jallavia.Hardware.Device;
@@ -35,12 +37,13 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private readonly InitializedMotors _motors = new();
     private readonly Dictionary<int, BreezeApi> _apis = new();
     private readonly Dictionary<int, int> _segmentationLevels = new();
-    private readonly CameraReader _reader = new();
+    private readonly Dictionary<int, CameraReader> _readers = new();
+    private readonly Dictionary<int, Task> _predictions = new();
+    private readonly Dictionary<int, MeasurementWriter> _writers = new();
     private readonly MeasurementSettings _measurementSettings;
     private readonly MultiCamera _multiCamera;
     private LineServer _commandServer;
     private LineServer _eventServer;
-    private Task _prediction = Task.CompletedTask;
 
     public BreezeRuntime(WorkspacePath workspace)
     {
@@ -61,9 +64,10 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         var mover = workspace.SampleMoverSettings.Settings.SelectedMover;
         mover?.InitializeMotors(new CommandArgs(mover.Arguments), InitializeMotor, _cameras);
 
-        // Several cameras are combined as the first <cameras> element's mode says.
+        // Several cameras are combined as the first <cameras> element's mode says; in SeparateFiles
+        // mode each camera is addressed by its own id.
         var mode = selected.Count > 1 ? MultiCamera.MultiCameraSetting.Parse(selected[0].Arguments["CameraMode"]).Mode : MultiCamera.MultiCameraMode.None;
-        if (MultiCamera.IsMulti(mode))
+        if (MultiCamera.IsMerged(mode))
         {
             _multiCamera = MultiCamera.Create(this, mode, _cameras, _motors.FirstOrDefault());
         }
@@ -104,7 +108,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     }
 
     /// <summary>
-    /// Without an id: the combined camera when the workspace has several, else the first.
+    /// Without an id: the combined camera when the workspace combines several, else the first.
     /// </summary>
     public ICamera GetCamera(int? cameraId) =>
         (cameraId == null ? _multiCamera : null)
@@ -163,6 +167,12 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private void SendError(LineClient client, object id, Exception exception)
     {
         Logger.Error(exception);
+        // A property that the camera refuses throws inside the reflection call.
+        if (exception is TargetInvocationException { InnerException: { } inner })
+        {
+            exception = inner;
+        }
+
         var message = exception switch
         {
             CodedException coded => coded.CodedMessage,
@@ -174,26 +184,29 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     private object Execute(string command, CommandArgs args)
     {
-        var camera = GetCamera(args.IsSet("CameraId") ? args.GetValueInt("CameraId", 0) : null);
+        // Only the commands that use a camera look it up, so a workspace without one can still list devices and train.
+        ICamera Camera() => GetCamera(args.IsSet("CameraId") ? args.GetValueInt("CameraId", 0) : null);
         switch (command)
         {
             case "LoadWorkflow":
-                return LoadWorkflow(camera, args);
+                return LoadWorkflow(Camera(), args);
             case "TakeDarkReference":
-                TakeAndSetDarkReference(camera, args.ProgressManager);
+                TakeAndSetDarkReference(Camera(), args.ProgressManager);
                 return null;
             case "TakeWhiteReference":
-                GetApi(camera.CameraId).ReferenceHandler.TakeWhiteReference(args.ProgressManager, camera, ReferenceHandler.ReferenceAction.Take);
+                var white = Camera();
+                GetApi(white.CameraId).ReferenceHandler.TakeWhiteReference(args.ProgressManager, white, ReferenceHandler.ReferenceAction.Take);
                 return null;
             case "StartPrediction":
-                StartPrediction(camera, args);
+                StartPrediction(Camera(), args);
                 return null;
             case "StopPrediction":
-                StopPrediction();
+                StopPrediction(Camera().CameraId);
                 return null;
             case "GetProperty":
-                return GetProperties(camera, args.GetValueOrNull("Name"));
+                return GetProperties(Camera(), args.GetValueOrNull("Name"));
             case "SetProperty":
+                var camera = Camera();
                 var (property, value) = args.GetPropertyValue(camera);
                 var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                 property.SetValue(camera, type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
@@ -219,6 +232,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
             if (!_apis.TryGetValue(cameraId, out var api))
             {
                 var license = new BreezeLicense();
+                var reader = _readers[cameraId] = new CameraReader();
                 Action<Exception> onError = e => SendEvent(CodedMessage.GeneralError, e.Message);
                 // The handler reads frames from the running prediction when an action takes a reference.
                 api = new BreezeApi(license, onError, evaluation => OnObjectFound(cameraId, evaluation))
@@ -227,7 +241,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
                     {
                         SendEvent(type == SpectralReference.ReferenceType.Dark ? CodedMessage.DarkReferenceOutdated : CodedMessage.WhiteReferenceOutdated, cameraId.ToString());
                         return true;
-                    }, _reader, _workspace)
+                    }, reader, _workspace)
                 };
                 api.ReferenceHandler.Start();
                 _apis[cameraId] = api;
@@ -249,11 +263,30 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     public string LoadWorkflow(string filePath, WorkflowInfo info)
     {
         var api = GetApi(info.CameraId);
+        // The previous workflow's measurements are saved before it is replaced.
+        if (_writers.Remove(info.CameraId, out var previous))
+        {
+            previous.CleanUp();
+        }
+
+        info.RuntimeVersion = BreezeRuntimeUtil.GetVersionStr();
         var workflow = api.LoadWorkflow(Path.Combine(_workspace.WsPath, filePath), info, info.FieldOfView.Value,
             info.LineWidth.Value, info.BandCount.Value, info.BandNames, info.RgbBands, info.MaxSignal.Value);
         // Loading clears the references; the camera's latest ones in the workspace are set again.
         api.ReferenceHandler.SetAllReferencesFromLatestFiles(info.Camera);
         _segmentationLevels[info.CameraId] = workflow.SegmentationLevel;
+        // A group folder (relative to the workspace) receives the measurements; in SeparateFiles mode each
+        // camera's names end with its id.
+        var command = info.Command;
+        if (!string.IsNullOrEmpty(command?.GroupFolder))
+        {
+            command.GroupFolder = Directory.CreateDirectory(Path.Combine(_workspace.WsPath, command.GroupFolder)).FullName;
+            var writer = new MeasurementWriter(command, info.Camera, workflow, info, _workspace.TempPath,
+                _cameras.Count > 1 && _multiCamera == null ? $"Camera{info.CameraId}" : "");
+            writer.Init(api.Predictor);
+            _writers[info.CameraId] = writer;
+        }
+
         SendEvent(CodedMessage.WorkflowLoaded, workflow.Name);
         return workflow.Name;
     }
@@ -261,7 +294,7 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
     private void StartPrediction(ICamera camera, CommandArgs args)
     {
         var api = GetApi(camera.CameraId);
-        if (!_prediction.IsCompleted)
+        if (_predictions.TryGetValue(camera.CameraId, out var running) && !running.IsCompleted)
         {
             throw new CodedException(CodedMessage.GeneralCommandError, "Prediction is already running");
         }
@@ -273,20 +306,24 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
         api.ReferenceHandler.State = ReferenceHandler.RuntimeState.Predicting;
         // A failed capture has already been sent as an error event; either way the handler is idle again.
-        _prediction = _reader.CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => PredictFrame(api, frame),
+        var writer = _writers.GetValueOrDefault(camera.CameraId);
+        _predictions[camera.CameraId] = _readers[camera.CameraId].CaptureFrames(camera, args.GetValueInt("FrameCount", -1), false, frame => PredictFrame(api, writer, frame),
                 () => api.StopAndWaitUntilFinished(true), e => SendEvent(CodedMessage.GeneralError, e.Message))
             .ContinueWith(_ => api.ReferenceHandler.State = ReferenceHandler.RuntimeState.Idle);
     }
 
     /// <summary>
     /// An evaluation's failure comes back from the next frame; it is sent to the client, as camera
-    /// drivers may only log what their frame callback throws.
+    /// drivers may only log what their frame callback throws. A measurement writer gets each frame
+    /// before the object identification can end a measurement that it saves.
     /// </summary>
-    private void PredictFrame(BreezeApi api, RawFrame frame)
+    private void PredictFrame(BreezeApi api, MeasurementWriter writer, RawFrame frame)
     {
         try
         {
-            api.PredictFrame(frame);
+            var stack = api.PredictFrameOnly(frame);
+            writer?.Apply(stack);
+            api.ObjectIdentification(stack);
         }
         catch (Exception e)
         {
@@ -295,14 +332,19 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         }
     }
 
-    private void StopPrediction()
+    private void StopPrediction(int cameraId)
     {
-        if (!_prediction.IsCompleted)
+        if (!_predictions.TryGetValue(cameraId, out var prediction))
         {
-            _reader.StopReadFrames();
+            return;
         }
 
-        _prediction.Wait();
+        if (!prediction.IsCompleted)
+        {
+            _readers[cameraId].StopReadFrames();
+        }
+
+        prediction.Wait();
     }
 
     private void OnObjectFound(int cameraId, WorkflowEvaluation evaluation)
@@ -310,6 +352,10 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
         var api = _apis[cameraId];
         evaluation.RootSample.ForEachSample(_segmentationLevels[cameraId], api.PredObjectEventSettings.IncludeChildObject, (sample, isChild) =>
             SendEvent(CodedMessage.PredictionObject, new PredictionObject(cameraId, sample, evaluation.FrameAndRefs.Frames, api.DescriptorNodes, false, isChild).ToJson(), false));
+        if (_writers.TryGetValue(cameraId, out var writer) && writer.ShouldSave(evaluation))
+        {
+            writer.SaveMeasurement(evaluation, api.WorkflowInfo.Camera, _motors);
+        }
     }
 
     private static object GetProperties(ICamera camera, string name)
@@ -341,7 +387,16 @@ public sealed class BreezeRuntime : IRuntime, IDisposable
 
     public void Dispose()
     {
-        StopPrediction();
+        foreach (var cameraId in _predictions.Keys)
+        {
+            StopPrediction(cameraId);
+        }
+
+        foreach (var writer in _writers.Values)
+        {
+            writer.CleanUp();
+        }
+
         _multiCamera?.Dispose();
         _commandServer?.Dispose();
         _eventServer?.Dispose();
