@@ -98,11 +98,14 @@ public class TeledyneCamera : Camera, ICameraDevice
     /// <summary>
     /// If line camera, the number of vertical pixels used.
     /// If area camera, the height of the moving average area.
+    /// A Bayer camera's frames hold three bands, blue, green and red, of one image row (CaptureFrame).
     /// </summary>
     public override int ImageHeight
     {
         get
         {
+            if (_acqDevice.GetFeatureValue("PixelFormat", out string pixelFormat) && pixelFormat.StartsWith("Bayer", StringComparison.OrdinalIgnoreCase))
+                return 3;
             if (!_acqDevice.GetFeatureValue("Height", out int height))
                 return 0;
             return height;

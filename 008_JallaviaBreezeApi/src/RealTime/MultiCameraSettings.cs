@@ -138,6 +138,9 @@ public class MultiCameraSettings
                 Setting.DataServerCamera => new DataServerCameraSetting(node, workspacePath),
                 Setting.SonyCamera => new SonySetting(node, workspacePath),
                 Setting.CameraIndexSampleMover => new CameraIndexSampleMoverSetting(node, workspacePath),
+                Setting.TeledyneCamera => new TeledyneCameraSetting(node, workspacePath),
+                Setting.ZalneTiaTelopsCamera => new ZalneTiaTelopsCameraSetting(node, workspacePath),
+                Setting.ZalneTiaLineProfiler => new ZalneTiaLineProfilerSetting(node, workspacePath),
                 _ => null,
             };
             return setting;
@@ -198,7 +201,10 @@ public class MultiCameraSettings
         Qtech,
         SonyCamera,
         DataServerCamera,
-        CameraIndexSampleMover
+        CameraIndexSampleMover,
+        TeledyneCamera,
+        ZalneTiaTelopsCamera,
+        ZalneTiaLineProfiler
     }
 
     public abstract class CameraSetting
@@ -475,30 +481,30 @@ public class MultiCameraSettings
 
     public class DetectionTechnologySetting : CameraSetting
     {
-        private readonly List<string> _acceptedArguments;
+        // A field initializer, so the list is ready when the base constructor parses the children.
+        private readonly List<string> _acceptedArguments =
+        [
+            "BaseLineOffset",
+            "DynCalEnable",
+            "DynCalLines",
+            "DynCalThreshold",
+            "DynCalNbBlockSaved",
+            "GeoCorrEnable",
+            "SD",
+            "DLE",
+            "DHE",
+            "CenterPixel",
+            "BroadCastPort",
+            "BroadCastSendPort",
+            "CommandPort",
+            "HostIp",
+            "SpatialBinning",
+            "UseServerCameraForTest",
+            "TestDataFolder",
+        ];
 
         public DetectionTechnologySetting(XmlNode node, string workspacePath) : base(node, workspacePath)
         {
-            _acceptedArguments =
-            [
-                "BaseLineOffset",
-                "DynCalEnable",
-                "DynCalLines",
-                "DynCalThreshold",
-                "DynCalNbBlockSaved",
-                "GeoCorrEnable",
-                "SD",
-                "DLE",
-                "DHE",
-                "CenterPixel",
-                "BroadCastPort",
-                "BroadCastSendPort",
-                "CommandPort",
-                "HostIp",
-                "SpatialBinning",
-                "UseServerCameraForTest",
-                "TestDataFolder",
-            ];
         }
 
         public override string DeviceName => "DeeTeeCamera";
@@ -677,24 +683,23 @@ public class MultiCameraSettings
 
     public class InnoSpecPhotonFocusCameraSetting : CameraSetting
     {
-        private readonly Dictionary<string, string> _keyValuePairs;
+        // A field initializer, so the map is ready when the base constructor parses the children.
+        // The binning entries come first. Keys in the concatenated list must be unique, because
+        // ToDictionary throws on duplicates under the case-insensitive comparer.
+        private readonly Dictionary<string, string> _keyValuePairs = BinningDictionary.Concat([
+            new KeyValuePair<string, string>("TriggerActivation", "TriggerActivation"),
+            new KeyValuePair<string, string>("TriggerDelay", "TriggerDelay"),
+            new KeyValuePair<string, string>("TriggerSource", "TriggerSource"),
+            new KeyValuePair<string, string>("TriggerMode", "TriggerMode"),
+            new KeyValuePair<string, string>("configurationFile", "ConfigFilePath"),
+            new KeyValuePair<string, string>("correctionMode", "CorrectionMode"),
+            new KeyValuePair<string, string>("spectralRoi", "SpectralRoi"),
+            new KeyValuePair<string, string>("spectralRange", "SpectralRange"),
+            new KeyValuePair<string, string>("spatialRoi", "SpatialRoi"),
+        ]).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.CurrentCultureIgnoreCase);
 
         public InnoSpecPhotonFocusCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath)
         {
-            // The binning entries come first. Keys in the concatenated list must be unique,
-            // because ToDictionary throws on duplicates under the case-insensitive comparer.
-            var enumerable = BinningDictionary.Concat([
-                new KeyValuePair<string, string>("TriggerActivation", "TriggerActivation"),
-                new KeyValuePair<string, string>("TriggerDelay", "TriggerDelay"),
-                new KeyValuePair<string, string>("TriggerSource", "TriggerSource"),
-                new KeyValuePair<string, string>("TriggerMode", "TriggerMode"),
-                new KeyValuePair<string, string>("configurationFile", "ConfigFilePath"),
-                new KeyValuePair<string, string>("correctionMode", "CorrectionMode"),
-                new KeyValuePair<string, string>("spectralRoi", "SpectralRoi"),
-                new KeyValuePair<string, string>("spectralRange", "SpectralRange"),
-                new KeyValuePair<string, string>("spatialRoi", "SpatialRoi"),
-            ]);
-            _keyValuePairs = enumerable.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.CurrentCultureIgnoreCase);
         }
 
         public override string DeviceName => "InnoSpecPhotonFocusCamera";
@@ -710,11 +715,19 @@ public class MultiCameraSettings
         }
     }
 
-    public class ZennoriaAlliedVisionCameraSetting : NoCameraSpecificArgumentToParse
+    /// <summary>
+    /// Takes the trigger and binning elements as IdsCameraSetting does: the Allied Vision camera's
+    /// Initialize requires TriggerSelector, TriggerActivation and TriggerSource.
+    /// </summary>
+    public class ZennoriaAlliedVisionCameraSetting : IdsCameraSetting
     {
-        public ZennoriaAlliedVisionCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath, "ZennoriaAlliedVisionCamera", Setting.ZennoriaAlliedVisionCamera)
+        public ZennoriaAlliedVisionCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath)
         {
         }
+
+        public override string DeviceName => "ZennoriaAlliedVisionCamera";
+
+        public override Setting Name => Setting.ZennoriaAlliedVisionCamera;
     }
 
     public class ZennoriaBaslerCameraSetting : NoCameraSpecificArgumentToParse
@@ -765,20 +778,19 @@ public class MultiCameraSettings
 
     public class QtechnologyCameraSetting : CameraSetting
     {
-        private readonly Dictionary<string, string> _keyValuePairs;
+        // A field initializer, so the map is ready when the base constructor parses the children.
+        // The enumerable is concatenated with the binning entries and then copied by ToDictionary
+        // without a comparer, so the resulting map uses the default string comparer. A key present
+        // in both sources makes ToDictionary throw.
+        private readonly Dictionary<string, string> _keyValuePairs = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase)
+        {
+            {"PixelFormat", "PixelFormat"},
+            {"hostIp", "Host"},
+            {"spectralRoi", "SpectralRoi"},
+        }.Concat(BinningDictionary).ToDictionary(kv => kv.Key, kv => kv.Value);
 
         public QtechnologyCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath)
         {
-            // The enumerable is concatenated with the binning entries and then copied by
-            // ToDictionary without a comparer, so the resulting map uses the default string
-            // comparer. A key present in both sources makes ToDictionary throw.
-            var enumerable = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase)
-            {
-                {"PixelFormat", "PixelFormat"},
-                {"hostIp", "Host"},
-                {"spectralRoi", "SpectralRoi"},
-            }.Concat(BinningDictionary);
-            _keyValuePairs = enumerable.ToDictionary(kv => kv.Key, kv => kv.Value);
         }
 
         public override string DeviceName => "QtechnologyCamera";
@@ -821,6 +833,54 @@ public class MultiCameraSettings
                 argsDictionary[newName] = value;
             }
         }
+    }
+
+    public class TeledyneCameraSetting : NoCameraSpecificArgumentToParse
+    {
+        public TeledyneCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath, "TeledyneCamera", Setting.TeledyneCamera)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The settingsFile element names the camera configuration file the driver reads.
+    /// </summary>
+    public class ZalneTiaTelopsCameraSetting : CameraSetting
+    {
+        public ZalneTiaTelopsCameraSetting(XmlNode node, string workspacePath) : base(node, workspacePath)
+        {
+        }
+
+        public override string DeviceName => "ZalneTiaTelopsCamera";
+
+        public override Setting Name => Setting.ZalneTiaTelopsCamera;
+
+        /// <summary>
+        /// The argument name the driver reads the file from; a constant, as the base constructor
+        /// reads it while parsing.
+        /// </summary>
+        protected virtual string SettingsFileArgument => "settingsFile";
+
+        protected override void ParseIntoArguments(Dictionary<string, string> argsDictionary, string name, string value, XmlAttributeCollection attributes)
+        {
+            if (name.Equals("settingsFile", StringComparison.CurrentCultureIgnoreCase))
+            {
+                argsDictionary[SettingsFileArgument] = value;
+            }
+        }
+    }
+
+    public class ZalneTiaLineProfilerSetting : ZalneTiaTelopsCameraSetting
+    {
+        public ZalneTiaLineProfilerSetting(XmlNode node, string workspacePath) : base(node, workspacePath)
+        {
+        }
+
+        public override string DeviceName => "ZalneTiaLineProfiler";
+
+        public override Setting Name => Setting.ZalneTiaLineProfiler;
+
+        protected override string SettingsFileArgument => "SettingsFile";
     }
 
     public class CameraIndexSampleMoverSetting : NoCameraSpecificArgumentToParse
