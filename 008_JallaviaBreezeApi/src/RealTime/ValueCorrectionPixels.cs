@@ -39,8 +39,8 @@ public class ValueCorrectionPixels
 			for (var row = 0; row < rows; row++)
 			{
 				// Interior rows have two neighbours, the rows above and below in the same column.
-				// Edge rows have only their single inner neighbour. With rows = 1, row 0 points to
-				// index 1, which belongs to the next column or lies past the end.
+				// Edge rows have only their single inner neighbour. With rows = 1 (a single band,
+				// such as three RGB bands clamped to one) a pixel has none.
 				if (row > 0 && row < rows - 1)
 				{
 					var tmp3 = new int[2];
@@ -54,11 +54,15 @@ public class ValueCorrectionPixels
 					tmp1[0] = col * rows + row - 1; // Add left
 					Neighbours[col * rows + row] = tmp1;
 				}
-				else
+				else if (rows > 1)
 				{
 					var tmp2 = new int[1];
 					tmp2[0] = col * rows + row + 1; // Add right!
 					Neighbours[col * rows + row] = tmp2;
+				}
+				else
+				{
+					Neighbours[col * rows + row] = [];
 				}
 			}
 		}

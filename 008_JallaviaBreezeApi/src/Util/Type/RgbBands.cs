@@ -95,8 +95,9 @@ public partial class RgbBands(IList<int> bands)
     public static RgbBands FromCamera(ICamera camera)
     {
         // An empty camera string gives null, so the default is then derived from the image height
-        // and band names.
-        return FromString(camera.RgbBands) ??
+        // and band names. Bands past the camera's last (such as Camera's default "640;550;460" on
+        // a camera with fewer bands) are clamped to it.
+        return FromString(camera.RgbBands)?.GetCheckBandCount(camera.ImageHeight) ??
                new BandCount(camera.ImageHeight).RgbBands(BandNames.FromCamera(camera));
     }
 
