@@ -362,7 +362,9 @@ public class DorvolorCamera : Camera, ICameraDevice
 
     public override DataSize DataSize => DataSize.Int16;
 
-    public override Interleave Interleave => Interleave.BIL;
+    // The sensor delivers each frame as band rows of pixels (as BadPixelMap reads it): the layout
+    // that frames copy as BSQ.
+    public override Interleave Interleave => Interleave.BSQ;
 
     public override string GetName { get { return "Dorvolor LUMO SDK"; } }
 

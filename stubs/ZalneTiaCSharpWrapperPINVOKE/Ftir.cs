@@ -498,7 +498,7 @@ public static partial class ZalneTiaCSharpWrapperPINVOKE
     }
 
     /// <summary>
-    /// Writes the cube as ENVI float32 BIL (the header beside it, extension .hdr): reflectance when
+    /// Writes the cube as ENVI float32 BIP (the header beside it, extension .hdr): reflectance when
     /// a converter with references is set, radiance otherwise.
     /// </summary>
     public static bool ConvertFTIRtoENVI_convertImage(HandleRef h, string source, string destination)
@@ -513,12 +513,15 @@ public static partial class ZalneTiaCSharpWrapperPINVOKE
             var frame = cube.Frame(l);
             var converted = reflectance ? e.Converter.Convert(frame, cube.Spatial) : frame;
             if (converted == null) return false;
-            converted.CopyTo(data, l * cube.FrameValues);
+            // Pixel after pixel, each with its bands.
+            for (var b = 0; b < cube.Spectral; b++)
+            for (var p = 0; p < cube.Spatial; p++)
+                data[l * cube.FrameValues + p * cube.Spectral + b] = converted[b * cube.Spatial + p];
         }
         try
         {
             System.IO.File.WriteAllBytes(destination, MemoryMarshal.AsBytes(data.AsSpan()).ToArray());
-            Envi.WriteHeader(destination, cube.Spatial, cube.Lines, cube.Spectral, Envi.Float32, "bil", cube.Wavelengths, FtirIgnoreValue,
+            Envi.WriteHeader(destination, cube.Spatial, cube.Lines, cube.Spectral, Envi.Float32, "bip", cube.Wavelengths, FtirIgnoreValue,
                 $"{{Serial number = {e.SerialNumber}, Converted to = {(reflectance ? "Reflectance" : "Radiance")}}}");
             return true;
         }

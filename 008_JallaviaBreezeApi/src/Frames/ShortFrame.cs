@@ -66,10 +66,11 @@ public class ShortFrame : RawFrame
                 break;
 
             case Interleave.BIL:
+            case Interleave.BIP:
                 for (int i = 0; i < Columns.Value; i++)
                 {
-                    // BIL input is pixel-major (all bands of pixel i together); this transposes it
-                    // into band-major OrigLine.
+                    // BIL and BIP input is pixel-major (all bands of pixel i together); this
+                    // transposes it into band-major OrigLine.
                     int index = i * Rows.Value;
                     for (int j = 0; j < Rows.Value; j++)
                     {

@@ -384,8 +384,8 @@ public class FrameIterator : IDisposable
         }
         else if (_interleave == Interleave.BSQ_WHOLE)
         {
-            // BSQ_WHOLE is read as pixel-interleaved here: the subset begins _pixelStart full
-            // pixel strides into the frame.
+            // BSQ_WHOLE (a "bip" header) is read as pixel-interleaved here: the subset begins
+            // _pixelStart full pixel strides into the frame.
             var frameOffset = _headerOffset + (long)_currentFrame * _frameSize + _pixelStart * _pixelStrideBIP;
             // Reads every band for the subset pixels, which matches _bufferSize because band
             // subsets are not applied in this layout.

@@ -18,6 +18,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         Picture = Bsq,
         Band = Bsq,
         Hyperspectral = Bsq,
-        BSQ_WHOLE = BsqCol
+        // ENVI "bip": the raw reader reads BSQ_WHOLE files pixel-interleaved.
+        BSQ_WHOLE = Bip
     }
 }
