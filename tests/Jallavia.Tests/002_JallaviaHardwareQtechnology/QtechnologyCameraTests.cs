@@ -1,8 +1,10 @@
+using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Qtechnology;
 using Jallavia.Stubs.Qtechnology;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.Qtechnology;
@@ -66,6 +68,20 @@ public class QtechnologyCameraTests
                 Assert.Equal(QtechnologyCameraServer.PixelValue(2000, number, x, sensorRows[row]),
                     BitConverter.ToUInt16(data, (row * 64 + x) * 2));
         }
+    }
+
+    [Fact]
+    public void Runtime_StartsTheCameraFromItsWorkspaceAndReadsItsBandRows()
+    {
+        using var runtime = RuntimeTests.StartRuntime(
+            """<cameras selected="Qtech"><Qtech><hostIp>127.0.0.1</hostIp><integrationTime>3000</integrationTime></Qtech></cameras>""");
+
+        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
+
+        // All 24 sensor rows are bands.
+        Assert.Equal((24, 64), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var (band, pixel) in new[] { (2, 5), (17, 40) })
+            Assert.Equal(QtechnologyCameraServer.PixelValue(3000, frame.PixelLine.FrameNumber, pixel, band), frame[band, pixel]);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
+using Jallavia.Breeze.Api;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Dorvolor;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.Dorvolor;
@@ -48,5 +50,21 @@ public class DorvolorCameraTests
             for (var x = 0; x < 32; x++)
                 Assert.Equal(150 + number + x + 50 * (band == 0 && x == 5 ? 1 : band), BitConverter.ToUInt16(data, (band * 32 + x) * 2));
         }
+    }
+
+    [Fact]
+    public void Runtime_StartsTheCameraFromItsWorkspaceAndReadsItsBandRows()
+    {
+        using var runtime = RuntimeTests.StartRuntime(
+            """<cameras selected="SpecSensor"><SpecSensor><type>SimCam-B</type><integrationTime>1500</integrationTime></SpecSensor></cameras>""");
+
+        var captured = new CameraReader().CaptureFramesInMemory(runtime.GetCamera(0), 1);
+
+        var frame = captured.ReadFrames()[0];
+        Assert.Equal((8, 64), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var (band, pixel) in new[] { (1, 5), (6, 50) })
+            Assert.Equal(150 + frame.PixelLine.FrameNumber + pixel + 50 * band, frame[band, pixel]);
+        // Without <rgbBands> the camera's default "640;550;460" is clamped to its last band.
+        Assert.Equal([7, 7, 7], captured.ReadHeader().RgbBands.Array());
     }
 }

@@ -1,11 +1,13 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Hardware.ZalneTia;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.ZalneTia;
@@ -196,5 +198,64 @@ public class ZalneTiaDriverTests
         Assert.Equal("", table.Scan(new MotorDriver.ScanDto("Normal", 0, 200, 200, 200, 400, 500, () => { }, () => { },
             new Time.Seconds(10), [3], runtime, StartCamera, BreezeProgressImpl.CreateEmpty(), [0])));
         Assert.Empty(started);
+    }
+
+    // The drivers started by the runtime from a workspace, frames read through CameraReader.
+
+    [Fact]
+    public void Runtime_StartsTheCameraFromItsWorkspaceAndReadsItsBandRows()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllLines(Path.Combine(dir, "vnir.set"), ["id=VNIR_1800", "serial=11", "spatial=40", "spectral=12"]);
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTia"><ZalneTia><type>VNIR_1800</type><setfile>{dir}</setfile><integrationTime>3000</integrationTime></ZalneTia></cameras>
+            """);
+
+        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
+
+        // The raw option's dark level 100 + pixel + 2 * band + 3 * line + integration time / 100.
+        Assert.Equal((12, 40), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var (band, pixel) in new[] { (1, 3), (10, 33) })
+            Assert.Equal(100 + pixel + 2 * band + 3 * frame.PixelLine.FrameNumber + 30, frame[band, pixel]);
+    }
+
+    [Fact]
+    public void Runtime_StartsTheTelopsCameraFromItsWorkspaceAndReadsItsBands()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = Path.Combine(dir, "telops.cfg");
+        File.WriteAllLines(settings, ["cameras=Telops_MWIR", "spatial=6", "lines=3", "spectral=5",
+            "wavelength_start=3000", "wavelength_end=5000", "output_dir=" + Path.Combine(dir, "cubes")]);
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTiaTelopsCamera"><ZalneTiaTelopsCamera><type>Telops_MWIR</type>
+              <settingsFile>{settings}</settingsFile><frameRate>10</frameRate></ZalneTiaTelopsCamera></cameras>
+            """);
+
+        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
+
+        // Without references the radiance: 1000 + 10 * band + pixel + line + 50 * cube, here the
+        // first line of the first cube.
+        Assert.Equal((5, 6), (frame.Rows.Value, frame.Columns.Value));
+        Assert.Equal(1, frame.PixelLine.FrameNumber);
+        foreach (var (band, pixel) in new[] { (1, 4), (3, 2) })
+            Assert.Equal(1000 + 10 * band + pixel, frame[band, pixel]);
+    }
+
+    [Fact]
+    public void Runtime_StartsTheLineProfilerFromItsWorkspaceAndReadsItsProfile()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = Path.Combine(dir, "profiler.cfg");
+        File.WriteAllLines(settings, ["id=LP1", "profile_size=10", "profile_rate=500"]);
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTiaLineProfiler"><ZalneTiaLineProfiler><settingsFile>{settings}</settingsFile><frameRate>500</frameRate></ZalneTiaLineProfiler></cameras>
+            """);
+
+        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
+
+        // One band: the height 50 + 0.1 * point + profile number.
+        Assert.Equal((1, 10), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var pixel in new[] { 2, 7 })
+            Assert.Equal(50f + 0.1f * pixel + frame.PixelLine.FrameNumber, frame[0, pixel], 4);
     }
 }

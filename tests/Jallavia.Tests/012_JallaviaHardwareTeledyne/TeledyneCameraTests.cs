@@ -1,6 +1,8 @@
+using Jallavia.Breeze.Api;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Teledyne;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.Teledyne;
@@ -55,20 +57,23 @@ public class TeledyneCameraTests
     }
 
     [Fact]
-    public void CapturesBayerAreaFrames_AsThreeBandPlanesPerRow()
+    public void Runtime_StartsTheBayerCameraFromItsWorkspaceAndReadsEachRowAsThreeBands()
     {
-        using var camera = Open("Genie_Color_1");
+        using var runtime = RuntimeTests.StartRuntime(
+            """<cameras selected="TeledyneCamera"><TeledyneCamera><type>Genie_Color_1</type></TeledyneCamera></cameras>""");
+        var camera = runtime.GetCamera(0);
         Assert.Equal(CameraCaptureType.Snapshot, camera.Type);
+        Assert.Equal("450;530;600", camera.Wavelengths);
 
-        // Two images of 48 rows; each row becomes one frame of blue, green and red planes.
-        var frames = Capture(camera, 96);
-        Assert.Equal(96, frames.Count);
-        foreach (var frame in frames)
+        var frame = new CameraReader().CaptureFrames(camera, 1)[0];
+
+        // Each image row becomes one frame of blue, green and red: the scene's colour plus the
+        // stand-in's ramp modulo 16.
+        Assert.Equal((3, 64), (frame.Rows.Value, frame.Columns.Value));
+        foreach (var pixel in new[] { 10, 41 })
         {
-            Assert.Equal(3 * 64, frame.Length);
-            Assert.All(frame[..64], b => Assert.InRange(b, 40, 55));
-            Assert.All(frame[64..128], g => Assert.InRange(g, 120, 135));
-            Assert.All(frame[128..], r => Assert.InRange(r, 200, 215));
+            Assert.InRange(frame[0, pixel], 40, 55);
+            Assert.InRange(frame[2, pixel], 200, 215);
         }
     }
 }

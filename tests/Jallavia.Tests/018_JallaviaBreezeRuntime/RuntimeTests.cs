@@ -19,7 +19,11 @@ public class RuntimeTests
 {
     private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
 
-    private static BreezeRuntime StartRuntime(string cameras = $"""<cameras selected="Basler">{Basler}</cameras>""")
+    /// <summary>
+    /// The runtime started on a new workspace with the cameras elements given; the driver tests
+    /// start their cameras through it too.
+    /// </summary>
+    internal static BreezeRuntime StartRuntime(string cameras = $"""<cameras selected="Basler">{Basler}</cameras>""")
     {
         var folder = Directory.CreateTempSubdirectory("breeze-ws").FullName;
         File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), $"""
