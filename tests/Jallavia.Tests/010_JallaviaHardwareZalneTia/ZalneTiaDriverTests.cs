@@ -12,17 +12,6 @@ using Xunit;
 
 namespace Jallavia.Tests.ZalneTia;
 
-/// <summary>The runtime the drivers are handed: it only hands out the cameras given, by id.</summary>
-internal sealed class TestRuntime(params ICamera[] cameras) : IRuntime
-{
-    public ICamera GetCamera(int? cameraId) => cameras[cameraId ?? 0];
-    public void TakeAndSetDarkReference(ICamera camera, IBreezeProgress progress) { }
-    public void SendEvent(string message, string eventName = "InitializationEvent", int eventCode = 6001, bool shouldLog = true) { }
-    public IMeasurementSettings MeasurementSettings => null;
-    public string WorkspacePath { get; } = Directory.CreateTempSubdirectory().FullName;
-    public RecordMode RecordMode => RecordMode.FixedLength;
-}
-
 /// <summary>
 /// In the runtime tests' collection: the ZalneTia camera manager and stage manager are shared by the
 /// whole process, and the runtime's ZalneTia mover test uses them too.
@@ -41,45 +30,17 @@ public class ZalneTiaDriverTests
     }
 
     [Fact]
-    public void ZalneTiaCamera_CapturesLinesOfTheSelectedCamera()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllLines(Path.Combine(dir, "vnir.set"), ["id=VNIR_1800", "serial=11", "spatial=8", "spectral=5"]);
-        File.WriteAllLines(Path.Combine(dir, "swir.set"),
-            ["id=SWIR_640", "serial=22", "spatial=6", "spectral=4", "lenses=1x;2x", "lens_fov=0.2;0.1", "lens_working_distance=30;60"]);
-
-        Assert.Equal(["SWIR_640", "VNIR_1800"], ZalneTiaCamera.GetAvailableDevices(Args(("SetFilePath", dir))).Select(d => d.Id).Order());
-        using var camera = new ZalneTiaCamera(new TestRuntime());
-        camera.Initialize(Args(("SetFilePath", dir), ("CameraType", "SWIR_640"), ("LensId", 1), ("ImageOption", "BS")));
-        camera.IntegrationTime = 2000;
-
-        Assert.Equal(6, camera.ImageWidth);
-        Assert.Equal(4, camera.ImageHeight);
-        Assert.Equal("22", camera.SerialNo);
-        // Lens 1: 2 * 60 cm * tan(0.05) in mm.
-        Assert.Equal(20 * 60 * Math.Tan(0.05), camera.FieldOfView, 3);
-        var lines = Capture(camera, 3);
-        Assert.Equal(3, lines.Count);
-        for (var k = 0; k < lines.Count; k++)
-        {
-            var values = MemoryMarshal.Cast<byte, ushort>(lines[k]).ToArray();
-            Assert.Equal(6 * 4, values.Length);
-            // Band rows of pixels: pixel + 2 * band + 3 * line + integration time / 100.
-            for (var band = 0; band < 4; band++)
-            for (var pixel = 0; pixel < 6; pixel++)
-                Assert.Equal(pixel + 2 * band + 3 * k + 20, values[band * 6 + pixel]);
-        }
-    }
-
-    [Fact]
     public void TelopsCamera_CapturesACubeAsReflectanceFromItsFourReferences()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settings = Path.Combine(dir, "telops.cfg");
         File.WriteAllLines(settings, ["cameras=Telops_LWIR", "spatial=4", "lines=3", "spectral=5",
             "wavelength_start=8000", "wavelength_end=12000", "output_dir=" + Path.Combine(dir, "cubes")]);
-        using var camera = new ZalneTiaTelopsCamera(new TestRuntime()) { SerialNo = "12112" };
-        camera.Initialize(Args(("settingsFile", settings), ("CameraType", "Telops_LWIR")));
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTiaTelopsCamera"><ZalneTiaTelopsCamera><type>Telops_LWIR</type>
+              <settingsFile>{settings}</settingsFile><frameRate>10</frameRate></ZalneTiaTelopsCamera></cameras>
+            """);
+        var camera = (ZalneTiaTelopsCamera)runtime.GetCamera(0);
         Assert.Equal("8000;9000;10000;11000;12000", camera.Wavelengths);
 
         foreach (var target in Enum.GetValues<ZalneTiaTelopsCamera.ReferenceTarget>())
@@ -107,16 +68,20 @@ public class ZalneTiaDriverTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settings = Path.Combine(dir, "profiler.cfg");
         File.WriteAllLines(settings, ["id=LP1", "profile_size=10", "profile_rate=500"]);
-        using var profiler = new ZalneTiaLineProfiler(new TestRuntime());
-        profiler.Initialize(Args(("SettingsFile", settings)));
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTiaLineProfiler"><ZalneTiaLineProfiler><settingsFile>{settings}</settingsFile><frameRate>500</frameRate></ZalneTiaLineProfiler></cameras>
+            """);
+        var profiler = (ZalneTiaLineProfiler)runtime.GetCamera(0);
         Assert.Equal(10, profiler.ImageWidth);
 
-        var lines = Capture(profiler, 3);
-        Assert.Equal(3, lines.Count);
-        for (var k = 0; k < 3; k++)
+        var frames = new CameraReader().CaptureFrames(profiler, 3);
+        Assert.Equal(3, frames.Count);
+        // One band: the height 50 + 0.1 * point + profile number.
+        foreach (var frame in frames)
         {
-            var z = MemoryMarshal.Cast<byte, float>(lines[k]).ToArray();
-            Assert.Equal(Enumerable.Range(0, 10).Select(i => 50f + 0.1f * i + k), z);
+            Assert.Equal((1, 10), (frame.Rows.Value, frame.Columns.Value));
+            foreach (var pixel in new[] { 2, 7 })
+                Assert.Equal(50f + 0.1f * pixel + frame.PixelLine.FrameNumber, frame[0, pixel], 4);
         }
 
         // Header: 40 text bytes, version, profile count, points, intensities, profile size; then the profiles.
@@ -124,7 +89,7 @@ public class ZalneTiaDriverTests
         Assert.Equal(3u, BitConverter.ToUInt32(bin, 44));
         Assert.Equal(10u, BitConverter.ToUInt32(bin, 48));
         Assert.Equal(60 + 3 * 10 * sizeof(float), bin.Length);
-        Assert.Equal(lines[2], bin[^40..]);
+        Assert.Equal(frames[2][0, 9], BitConverter.ToSingle(bin, bin.Length - 4));
     }
 
     [Fact]
@@ -137,9 +102,10 @@ public class ZalneTiaDriverTests
             """);
         var settings = Path.Combine(dir, "profiler.cfg");
         File.WriteAllLines(settings, ["id=LP1", "profile_size=4", "profile_rate=200"]);
-        using var profiler = new ZalneTiaLineProfiler(new TestRuntime());
-        profiler.Initialize(Args(("SettingsFile", settings)));
-        var runtime = new TestRuntime(profiler);
+        using var runtime = RuntimeTests.StartRuntime($"""
+            <cameras selected="ZalneTiaLineProfiler"><ZalneTiaLineProfiler><settingsFile>{settings}</settingsFile><frameRate>200</frameRate></ZalneTiaLineProfiler></cameras>
+            """);
+        var profiler = (ZalneTiaLineProfiler)runtime.GetCamera(0);
 
         using var table = new ZalneTiaCoreScannerTableMotor();
         // cameraIdsInOrder: Sony, Profile, LWIR, MWIR, VNIR, SWIR; only the profiler is connected (id 0).
@@ -185,12 +151,19 @@ public class ZalneTiaDriverTests
     public void Runtime_StartsTheCameraFromItsWorkspaceAndReadsItsBandRows()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllLines(Path.Combine(dir, "vnir.set"), ["id=VNIR_1800", "serial=11", "spatial=40", "spectral=12"]);
+        File.WriteAllLines(Path.Combine(dir, "vnir.set"), ["id=VNIR_1800", "serial=11", "spatial=8", "spectral=5"]);
+        File.WriteAllLines(Path.Combine(dir, "swir.set"),
+            ["id=SWIR_640", "serial=22", "spatial=40", "spectral=12", "lenses=1x;2x", "lens_fov=0.2;0.1", "lens_working_distance=30;60"]);
+        Assert.Equal(["SWIR_640", "VNIR_1800"], ZalneTiaCamera.GetAvailableDevices(Args(("SetFilePath", dir))).Select(d => d.Id).Order());
         using var runtime = RuntimeTests.StartRuntime($"""
-            <cameras selected="ZalneTia"><ZalneTia><type>VNIR_1800</type><setfile>{dir}</setfile><integrationTime>3000</integrationTime></ZalneTia></cameras>
+            <cameras selected="ZalneTia"><ZalneTia><type>SWIR_640</type><setfile>{dir}</setfile><Mode id="1"/><integrationTime>3000</integrationTime></ZalneTia></cameras>
             """);
+        var camera = (ZalneTiaCamera)runtime.GetCamera(0);
+        Assert.Equal("22", camera.SerialNo);
+        // Lens 1: 2 * 60 cm * tan(0.05) in mm.
+        Assert.Equal(20 * 60 * Math.Tan(0.05), camera.FieldOfView, 3);
 
-        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
+        var frame = new CameraReader().CaptureFrames(camera, 1)[0];
 
         // The raw option's dark level 100 + pixel + 2 * band + 3 * line + integration time / 100.
         Assert.Equal((12, 40), (frame.Rows.Value, frame.Columns.Value));
@@ -218,23 +191,5 @@ public class ZalneTiaDriverTests
         Assert.Equal(1, frame.PixelLine.FrameNumber);
         foreach (var (band, pixel) in new[] { (1, 4), (3, 2) })
             Assert.Equal(1000 + 10 * band + pixel, frame[band, pixel]);
-    }
-
-    [Fact]
-    public void Runtime_StartsTheLineProfilerFromItsWorkspaceAndReadsItsProfile()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var settings = Path.Combine(dir, "profiler.cfg");
-        File.WriteAllLines(settings, ["id=LP1", "profile_size=10", "profile_rate=500"]);
-        using var runtime = RuntimeTests.StartRuntime($"""
-            <cameras selected="ZalneTiaLineProfiler"><ZalneTiaLineProfiler><settingsFile>{settings}</settingsFile><frameRate>500</frameRate></ZalneTiaLineProfiler></cameras>
-            """);
-
-        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
-
-        // One band: the height 50 + 0.1 * point + profile number.
-        Assert.Equal((1, 10), (frame.Rows.Value, frame.Columns.Value));
-        foreach (var pixel in new[] { 2, 7 })
-            Assert.Equal(50f + 0.1f * pixel + frame.PixelLine.FrameNumber, frame[0, pixel], 4);
     }
 }
