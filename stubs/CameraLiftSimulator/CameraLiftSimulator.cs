@@ -7,8 +7,6 @@
 // (at most the maximum speed register's), up when the direction register holds 2 and down
 // otherwise, until the stop coil or the end of its travel; it draws current while it runs. Other
 // addresses get exception 2, other functions exception 1; a frame with a bad checksum gets no answer.
-using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Jallavia.Stubs.CameraLift;
 
@@ -21,8 +19,7 @@ public sealed class CameraLiftSimulator : IDisposable
     /// <summary>Control mode, continuous rotation, maximum speed, speed, direction, hall sensors.</summary>
     private readonly Dictionary<ushort, ushort> _registers = new() { [0x5004] = 0, [0x5006] = 0, [RegMaxSpeed] = 0, [RegSpeed] = 0, [RegDirection] = 1, [0x5010] = 1 };
 
-    private readonly int _master;
-    private readonly int _slave;
+    private readonly PseudoTerminal _terminal;
     private readonly Thread _reader;
     private readonly object _lock = new();
     private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
@@ -36,36 +33,14 @@ public sealed class CameraLiftSimulator : IDisposable
     public CameraLiftSimulator(string? link = null, double travelRevolutions = 100)
     {
         TravelRevolutions = travelRevolutions;
-        _master = posix_openpt(O_RDWR | O_NOCTTY);
-        var name = new byte[256];
-        if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0 || ptsname_r(_master, name, name.Length) != 0)
-            throw new IOException("Could not open a pseudo-terminal");
-        PortPath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
-
-        // The slave side stays open so reads on the master never fail while no client is
-        // connected; raw mode keeps the line discipline off the binary frames.
-        _slave = open(PortPath, O_RDWR | O_NOCTTY);
-        var termios = new byte[256];
-        if (_slave >= 0 && tcgetattr(_slave, termios) == 0)
-        {
-            cfmakeraw(termios);
-            tcsetattr(_slave, 0, termios);
-        }
-
-        if (link != null)
-        {
-            LinkPath = Path.GetFullPath(link);
-            File.Delete(LinkPath);
-            File.CreateSymbolicLink(LinkPath, PortPath);
-        }
-
+        _terminal = new PseudoTerminal(link);
         _reader = new Thread(ReadLoop) { IsBackground = true, Name = "Camera lift stand-in" };
         _reader.Start();
     }
 
-    public string PortPath { get; }
+    public string PortPath => _terminal.PortPath;
 
-    public string? LinkPath { get; }
+    public string? LinkPath => _terminal.LinkPath;
 
     public double TravelRevolutions { get; }
 
@@ -78,9 +53,7 @@ public sealed class CameraLiftSimulator : IDisposable
     {
         _disposed = true;
         _reader.Join(1000);
-        if (LinkPath != null) File.Delete(LinkPath);
-        close(_master);
-        if (_slave >= 0) close(_slave);
+        _terminal.Dispose();
     }
 
     /// <summary>Moves the lift on to the present time; it stops at either end of its travel.</summary>
@@ -106,13 +79,10 @@ public sealed class CameraLiftSimulator : IDisposable
     {
         var buffer = new byte[256];
         var received = new List<byte>();
-        var poll = new PollFd { fd = _master, events = POLLIN };
         while (!_disposed)
         {
-            if (Poll(ref poll, 1, 50) <= 0) continue;
-            var n = read(_master, buffer, buffer.Length);
-            if (n <= 0) { Thread.Sleep(10); continue; }
-            received.AddRange(buffer[..(int)n]);
+            var n = _terminal.Read(buffer);
+            received.AddRange(buffer[..n]);
             // Every request of the three functions is 8 bytes: unit, function, address, value, CRC.
             while (received.Count >= 8)
             {
@@ -126,7 +96,7 @@ public sealed class CameraLiftSimulator : IDisposable
                 received.RemoveRange(0, 8);
                 if (frame[0] != Unit) continue;
                 var response = Answer(frame[1], (ushort)((frame[2] << 8) | frame[3]), (ushort)((frame[4] << 8) | frame[5]), frame);
-                write(_master, response, response.Length);
+                _terminal.Write(response, response.Length);
             }
         }
     }
@@ -168,25 +138,4 @@ public sealed class CameraLiftSimulator : IDisposable
 
         return [.. message, (byte)crc, (byte)(crc >> 8)];
     }
-
-    // ---------------------------------------------------------------- libc
-
-    private const int O_RDWR = 2, O_NOCTTY = 0x100;
-    private const short POLLIN = 1;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PollFd { public int fd; public short events; public short revents; }
-
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int posix_openpt(int flags);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int grantpt(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int unlockpt(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int ptsname_r(int fd, byte[] buf, nint len);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int open([MarshalAs(UnmanagedType.LPStr)] string path, int flags);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int close(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern nint read(int fd, byte[] buf, nint count);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern nint write(int fd, byte[] buf, nint count);
-    [DllImport("libc.so.6", EntryPoint = "poll", SetLastError = true)] private static extern int Poll(ref PollFd fds, nuint n, int timeout);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int tcsetattr(int fd, int action, byte[] termios);
-    [DllImport("libc.so.6")] private static extern void cfmakeraw(byte[] termios);
 }

@@ -8,7 +8,6 @@
 // link the terminal under a port name, e.g. COM7, which .NET opens on Linux as a file in the working
 // folder (SchneiderMotorTray opens "COM" + SerialPort).
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Jallavia.Stubs.SchneiderMotor;
@@ -18,8 +17,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
     /// <summary>Travel of the tray from the home switch (0) to the far end, in (negative) steps.</summary>
     public long TravelSteps { get; }
 
-    private readonly int _master;
-    private readonly int _slave;
+    private readonly PseudoTerminal _terminal;
     private readonly Thread _reader;
     private readonly object _writeLock = new();
     private readonly object _stateLock = new();
@@ -35,30 +33,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
     public SchneiderMotorSimulator(bool programmed = true, long startPosition = -100_000, long travelSteps = 1_000_000, string? link = null)
     {
         TravelSteps = travelSteps;
-        _master = posix_openpt(O_RDWR | O_NOCTTY);
-        if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
-            throw new IOException("Could not open a pseudo-terminal");
-        var name = new byte[256];
-        if (ptsname_r(_master, name, name.Length) != 0)
-            throw new IOException("Could not name the pseudo-terminal");
-        PortPath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
-
-        // The stand-in keeps the slave side open so reads on the master never fail while no
-        // client is connected, and puts it in raw mode (no echo by the line discipline).
-        _slave = open(PortPath, O_RDWR | O_NOCTTY);
-        var termios = new byte[256];
-        if (_slave >= 0 && tcgetattr(_slave, termios) == 0)
-        {
-            cfmakeraw(termios);
-            tcsetattr(_slave, 0, termios);
-        }
-
-        if (link != null)
-        {
-            LinkPath = Path.GetFullPath(link);
-            File.Delete(LinkPath);
-            File.CreateSymbolicLink(LinkPath, PortPath);
-        }
+        _terminal = new PseudoTerminal(link);
 
         if (programmed)
         {
@@ -71,9 +46,9 @@ public sealed class SchneiderMotorSimulator : IDisposable
     }
 
     /// <summary>Path of the serial port the driver opens, e.g. /dev/pts/3.</summary>
-    public string PortPath { get; }
+    public string PortPath => _terminal.PortPath;
 
-    public string? LinkPath { get; }
+    public string? LinkPath => _terminal.LinkPath;
 
     /// <summary>Current position in steps (0 at home, negative towards the far end).</summary>
     public long Position { get { lock (_stateLock) return (long)Math.Round(_position); } }
@@ -88,9 +63,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
         _disposed = true;
         _abort = true;
         _reader.Join(1000);
-        if (LinkPath != null) File.Delete(LinkPath);
-        close(_master);
-        if (_slave >= 0) close(_slave);
+        _terminal.Dispose();
     }
 
     // ---------------------------------------------------------------- serial line
@@ -99,13 +72,10 @@ public sealed class SchneiderMotorSimulator : IDisposable
     {
         var buffer = new byte[256];
         var line = new StringBuilder();
-        var poll = new PollFd { fd = _master, events = POLLIN };
         while (!_disposed)
         {
-            if (Poll(ref poll, 1, 50) <= 0) continue;
-            var n = read(_master, buffer, buffer.Length);
-            if (n <= 0) { Thread.Sleep(10); continue; }
-            foreach (var c in Encoding.ASCII.GetString(buffer, 0, (int)n))
+            var n = _terminal.Read(buffer);
+            foreach (var c in Encoding.ASCII.GetString(buffer, 0, n))
             {
                 if (c == '\r')
                 {
@@ -131,7 +101,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
         lock (_writeLock)
             for (var at = 0; at < bytes.Length;)
             {
-                var n = write(_master, bytes[at..], Math.Min(4, bytes.Length - at));
+                var n = _terminal.Write(bytes[at..], Math.Min(4, bytes.Length - at));
                 if (n <= 0) return;
                 at += (int)n;
                 Thread.Sleep(3);
@@ -347,25 +317,4 @@ public sealed class SchneiderMotorSimulator : IDisposable
                  })
             _variables[name] = value;
     }
-
-    // ---------------------------------------------------------------- libc
-
-    private const int O_RDWR = 2, O_NOCTTY = 0x100;
-    private const short POLLIN = 1;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PollFd { public int fd; public short events; public short revents; }
-
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int posix_openpt(int flags);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int grantpt(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int unlockpt(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int ptsname_r(int fd, byte[] buf, nint len);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int open([MarshalAs(UnmanagedType.LPStr)] string path, int flags);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int close(int fd);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern nint read(int fd, byte[] buf, nint count);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern nint write(int fd, byte[] buf, nint count);
-    [DllImport("libc.so.6", EntryPoint = "poll", SetLastError = true)] private static extern int Poll(ref PollFd fds, nuint n, int timeout);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
-    [DllImport("libc.so.6", SetLastError = true)] private static extern int tcsetattr(int fd, int action, byte[] termios);
-    [DllImport("libc.so.6")] private static extern void cfmakeraw(byte[] termios);
 }
