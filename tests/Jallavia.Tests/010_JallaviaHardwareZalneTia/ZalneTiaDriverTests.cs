@@ -30,7 +30,7 @@ public class ZalneTiaDriverTests
     }
 
     [Fact]
-    public void TelopsCamera_CapturesACubeAsReflectanceFromItsFourReferences()
+    public void TelopsCamera_StartsFromItsWorkspaceAndCapturesReflectanceFromItsFourReferences()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settings = Path.Combine(dir, "telops.cfg");
@@ -43,6 +43,14 @@ public class ZalneTiaDriverTests
         var camera = (ZalneTiaTelopsCamera)runtime.GetCamera(0);
         Assert.Equal("8000;9000;10000;11000;12000", camera.Wavelengths);
 
+        // Without references the radiance 1000 + 10 * band + pixel + line + 50 * cube, here the first
+        // line of the first cube, read through CameraReader.
+        var frame = new CameraReader().CaptureFrames(camera, 1)[0];
+        Assert.Equal((5, 4), (frame.Rows.Value, frame.Columns.Value));
+        Assert.Equal(1, frame.PixelLine.FrameNumber);
+        foreach (var (band, pixel) in new[] { (1, 3), (3, 2) })
+            Assert.Equal(1000 + 10 * band + pixel, frame[band, pixel]);
+
         foreach (var target in Enum.GetValues<ZalneTiaTelopsCamera.ReferenceTarget>())
         {
             Assert.True(File.Exists(camera.GetAndUpdateReferences(target, CancellationToken.None)));
@@ -50,10 +58,9 @@ public class ZalneTiaDriverTests
 
         var lines = Capture(camera, 3);
         Assert.Equal(3, lines.Count);
-        // The simulated radiance is 1000 + 10 * band + pixel + line + 50 * cube. High1/High2 are
-        // cubes 0 and 1, Low1/Low2 cubes 2 and 3, each averaged over their lines (mean line 1);
-        // the capture is cube 4. Without correction maps the reflectance of line k is
-        // (M - L) / (H - L) = (200 + k - 126) / (26 - 126).
+        // High1/High2 are the next two cubes n and n + 1, Low1/Low2 the two after, each averaged over
+        // their lines (mean line 1); the capture is cube n + 4. Without correction maps the
+        // reflectance of line k is (M - L) / (H - L) = (200 + k - 126) / (26 - 126), whatever n is.
         for (var k = 0; k < lines.Count; k++)
         {
             var values = MemoryMarshal.Cast<byte, float>(lines[k]).ToArray();
@@ -169,27 +176,5 @@ public class ZalneTiaDriverTests
         Assert.Equal((12, 40), (frame.Rows.Value, frame.Columns.Value));
         foreach (var (band, pixel) in new[] { (1, 3), (10, 33) })
             Assert.Equal(100 + pixel + 2 * band + 3 * frame.PixelLine.FrameNumber + 30, frame[band, pixel]);
-    }
-
-    [Fact]
-    public void Runtime_StartsTheTelopsCameraFromItsWorkspaceAndReadsItsBands()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var settings = Path.Combine(dir, "telops.cfg");
-        File.WriteAllLines(settings, ["cameras=Telops_MWIR", "spatial=6", "lines=3", "spectral=5",
-            "wavelength_start=3000", "wavelength_end=5000", "output_dir=" + Path.Combine(dir, "cubes")]);
-        using var runtime = RuntimeTests.StartRuntime($"""
-            <cameras selected="ZalneTiaTelopsCamera"><ZalneTiaTelopsCamera><type>Telops_MWIR</type>
-              <settingsFile>{settings}</settingsFile><frameRate>10</frameRate></ZalneTiaTelopsCamera></cameras>
-            """);
-
-        var frame = new CameraReader().CaptureFrames(runtime.GetCamera(0), 1)[0];
-
-        // Without references the radiance: 1000 + 10 * band + pixel + line + 50 * cube, here the
-        // first line of the first cube.
-        Assert.Equal((5, 6), (frame.Rows.Value, frame.Columns.Value));
-        Assert.Equal(1, frame.PixelLine.FrameNumber);
-        foreach (var (band, pixel) in new[] { (1, 4), (3, 2) })
-            Assert.Equal(1000 + 10 * band + pixel, frame[band, pixel]);
     }
 }
