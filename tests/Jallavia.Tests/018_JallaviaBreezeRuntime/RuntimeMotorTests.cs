@@ -20,9 +20,7 @@ public partial class RuntimeTests
         var ids = new List<string>();
         while (true)
         {
-            var message = events.Read();
-            if ((string)message["Name"] != "MotorPosition") continue;
-            var motorEvent = JObject.Parse((string)message["Message"]);
+            var motorEvent = JObject.Parse((string)events.Next("MotorPosition")["Message"]);
             ids.Add((string)motorEvent["Guid"]);
             if (Math.Abs(float.Parse((string)motorEvent["Message"], CultureInfo.InvariantCulture) - position) < 0.01f) return ids;
         }

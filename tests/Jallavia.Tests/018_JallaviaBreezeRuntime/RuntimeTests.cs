@@ -71,12 +71,7 @@ public partial class RuntimeTests
     /// <summary>
     /// The next found object among the events.
     /// </summary>
-    private static JObject NextObject(Client events)
-    {
-        JObject message;
-        do message = events.Read(); while ((string)message["Name"] != "PredictionObject");
-        return JObject.Parse((string)message["Message"]);
-    }
+    private static JObject NextObject(Client events) => JObject.Parse((string)events.Next("PredictionObject")["Message"]);
 
     private sealed class Client : IDisposable
     {
@@ -99,6 +94,16 @@ public partial class RuntimeTests
         }
 
         public JObject Read() => JObject.Parse(_reader.ReadLine());
+
+        /// <summary>
+        /// The next event of that name; the others before it are passed over.
+        /// </summary>
+        public JObject Next(string name)
+        {
+            JObject message;
+            do message = Read(); while ((string)message["Name"] != name);
+            return message;
+        }
 
         public void Dispose() => _tcp.Dispose();
     }
@@ -192,8 +197,7 @@ public partial class RuntimeTests
         Load(runtime, runtime.GetCamera(0));
         Assert.True((bool)commands.Send("""{"Id":3,"Command":"StartPrediction"}""")["Success"]);
 
-        JObject error;
-        do error = events.Read(); while ((string)error["Name"] != "GeneralError");
+        var error = events.Next("GeneralError");
         Assert.Contains("licen", (string)error["Message"], StringComparison.OrdinalIgnoreCase);
         var white = new WorkspacePath(runtime.WorkspacePath).GetReferenceFilePath(SpectralReference.ReferenceType.White);
         Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(white, "*.raw").Length > 1, 10000));
