@@ -72,6 +72,16 @@ public class FunctionDescriptor : AbstractDescriptor, TransformationParameter.IT
 
         // One block of pretreatments, applied to the average profile in Evaluate.
         _pretreatments = Modules(1);
+        if (_pretreatments.Count > 0 && IncIdxArray.Length > 0)
+        {
+            // A transformation such as SNV reads the whole profile, so every band is kept.
+            IncIdxArray = Enumerable.Range(0, workflowInfo.BandCount.Value).ToArray();
+        }
+    }
+
+    public override void Optimize(int[] optimizedIncIdxArray)
+    {
+        Expression.Optimize(optimizedIncIdxArray);
     }
 
     public override void AddObjectModes(ISet<ObjectMode> modes, int index)

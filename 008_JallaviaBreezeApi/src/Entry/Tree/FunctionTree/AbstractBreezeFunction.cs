@@ -199,9 +199,10 @@ public abstract class AbstractBreezeFunction(AbstractBreezeFunctionInfo info) : 
         return false;
     }
     /// <summary>
-    /// Kept empty on purpose so optimization does not recurse into holder sub-models.
+    /// Kept empty on purpose so optimization does not recurse into holder sub-models; a function
+    /// that reads bands of the cut profile moves its own band indexes.
     /// </summary>
-    public void Optimize(int[] optimizedIncIdxArray)
+    public virtual void Optimize(int[] optimizedIncIdxArray)
     {
         //empty- all rtoptimizers must have an empty implementation of this method to stop recursion into the holders sub models.
     }

@@ -8,6 +8,7 @@ using Jallavia.Breeze.Api.Util.XmlProperties;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Tree;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 
@@ -190,6 +191,17 @@ public abstract class Expression<T>
             return bandNames.ClosestIndexOfThrowOutsideTolerance(bandStr);
         }
         return 0;
+    }
+
+    /// <summary>
+    /// Moves each band variable to its position among the bands the optimizer kept.
+    /// </summary>
+    public void Optimize(int[] optimizedIncIdxArray)
+    {
+        for (int i = 0; i < BandList.Count; i++)
+        {
+            BandList[i] = BandList[i] with { Band = RtModelModuleHolder.IndexOf(optimizedIncIdxArray, BandList[i].Band) };
+        }
     }
 
     protected internal virtual void PrepareVariable(Entry.Tree.FunctionTree.FunctionTreeNode node, RtPolyNode idNode)

@@ -50,6 +50,15 @@ public abstract class ExpressionParameter<TExpr, T> : FunctionParameter where TE
         return used;
     }
 
+    /// <summary>
+    /// Moves the band variables of every expression to the optimizer's cut.
+    /// </summary>
+    public void Optimize(int[] optimizedIncIdxArray)
+    {
+        foreach (var expression in ExpressionLists)
+            expression.Optimize(optimizedIncIdxArray);
+    }
+
     public override void Copy(FunctionParameter parameter)
     {
         if (parameter is ExpressionParameter<TExpr, T> other)

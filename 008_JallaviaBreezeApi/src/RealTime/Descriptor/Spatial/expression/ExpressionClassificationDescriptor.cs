@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Jallavia.Breeze.Api.Entry.Factors;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
@@ -63,6 +64,16 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
         // Variables are resolved once per workflow init; the indexes feed IncIdxArray for the
         // evaluation order.
         IncIdxArray = Expression.PrepareVariables(workflowInfo.CameraId, node, workflowInfo.BandNames).ToArray();
+        if (IncIdxArray.Length > 0 && Expression.Modules.Count > 0)
+        {
+            // A transformation such as SNV reads the whole profile, so every band is kept.
+            IncIdxArray = Enumerable.Range(0, workflowInfo.BandCount.Value).ToArray();
+        }
+    }
+
+    public override void Optimize(int[] optimizedIncIdxArray)
+    {
+        Expression.Optimize(optimizedIncIdxArray);
     }
 
     public override float[] Perform(DescriptorTreeNode node, Entry.Samples.Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
@@ -81,6 +92,11 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
     public override void AddObjectModes(ISet<ObjectMode> modes, int index)
     {
         modes.Add(ObjectMode.Radius);
+        if (IncIdxArray?.Length > 0)
+        {
+            // Rules that read bands read them from the average profile.
+            modes.Add(ObjectMode.Averages);
+        }
         SpatialDescriptor.AddModes(modes, Expression.GetUnits());
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
@@ -67,6 +68,16 @@ public sealed class ExpressionUpdateClassificationDescriptor : AbstractDescripto
         _factor = (CategoryFactor)idNode.Factor;
         Expression.Configure(_factor, idNode, GetWeights(idNode));
         IncIdxArray = Expression.PrepareVariables(workflowInfo.CameraId, node, workflowInfo.BandNames).ToArray();
+        if (IncIdxArray.Length > 0 && Expression.Modules.Count > 0)
+        {
+            // A transformation such as SNV reads the whole profile, so every band is kept.
+            IncIdxArray = Enumerable.Range(0, workflowInfo.BandCount.Value).ToArray();
+        }
+    }
+
+    public override void Optimize(int[] optimizedIncIdxArray)
+    {
+        Expression.Optimize(optimizedIncIdxArray);
     }
 
     /// <summary>
@@ -108,6 +119,11 @@ public sealed class ExpressionUpdateClassificationDescriptor : AbstractDescripto
     public override void AddObjectModes(ISet<ObjectMode> modes, int index)
     {
         modes.Add(ObjectMode.Radius);
+        if (IncIdxArray?.Length > 0)
+        {
+            // Rules that read bands read them from the average profile.
+            modes.Add(ObjectMode.Averages);
+        }
         SpatialDescriptor.AddModes(modes, Expression.GetUnits());
     }
 
