@@ -280,9 +280,8 @@ namespace Jallavia.Breeze.Api
         {
             if (_workflow != null)
             {
-                // The open measurement ends with the frames it has (an empty frame predicted to end it
-                // would become its last frame). By-length strategies, or workflows that force it, may
-                // hold a pending measurement that must be flushed before the worker stops.
+                // The open measurement ends with the frames it has. By-length strategies, or workflows that
+                // force it, may hold a pending measurement that must be flushed before the worker stops.
                 if (identifyLastObject && _objectFoundEventHandler != null || WorkflowInfo.ForceMeasurementEnd || _objectIdentification is { MeasurementStrategy: ByLengthMeasurementStrategy })
                 {
                     HandleMeasurementInfo(_objectIdentification.ForceMeasurementEnd());
