@@ -22,6 +22,7 @@ using Jallavia.Breeze.Api.Util.References;
 using static Jallavia.Breeze.Api.Util.Threads.ExceptionHandlingThread;
 using Jallavia.Breeze.Api.Util.Type;
 using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using Jallavia.Hardware.Device.Devices.Cameras;
 
 namespace Jallavia.Breeze.Api
 {
@@ -129,7 +130,7 @@ namespace Jallavia.Breeze.Api
 
             // The predictor converts as the workflow's <referenceConvertTo> says, as the measurement
             // path of WorkflowInfo takes it; a dynamic-calibration camera keeps its reflectance.
-            if (_camera is not Jallavia.Hardware.Device.Devices.Cameras.IDynCalInterface)
+            if (_camera is not IDynCalInterface)
             {
                 workflowInfo.ConvertTo = _workflow.ConvertTo;
             }
