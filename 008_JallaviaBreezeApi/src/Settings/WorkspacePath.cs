@@ -1,10 +1,10 @@
 using System.IO;
 using NLog;
-using Jallavia.Breeze.Api.ErrorHandling;
-using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Hardware.Device.Devices.Cameras;
 
@@ -13,6 +13,11 @@ namespace Jallavia.Breeze.Api.Settings;
 public class WorkspacePath : IWorkspace
 {
     protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+    private RuntimeSettings _runtimeSettings;
+    private MeasurementSettings _measurementSettings;
+    private MultiCameraSettings _cameraSettings;
+    private SampleMoverSettings _sampleMoverSettings;
 
     public string WsPath { get; }
     public string RuntimePath { get; }
@@ -23,6 +28,11 @@ public class WorkspacePath : IWorkspace
     public string TelopsPath { get; }
     public string TelopsCalibrationPath { get; }
     public string TelopsReferencesPath { get; }
+
+    public RuntimeSettings RuntimeSettings => _runtimeSettings ??= new RuntimeSettings(PropertiesFilePath);
+    public MeasurementSettings MeasurementSettings => _measurementSettings ??= new MeasurementSettings(PropertiesFilePath);
+    public MultiCameraSettings CameraSettings => _cameraSettings ??= new MultiCameraSettings(PropertiesFilePath, WsPath);
+    public SampleMoverSettings SampleMoverSettings => _sampleMoverSettings ??= new SampleMoverSettings(PropertiesFilePath, WsPath);
 
     /// <summary>
     /// Only builds paths and creates the base, runtime, temp and recycled folders; the references
@@ -68,16 +78,6 @@ public class WorkspacePath : IWorkspace
         if (!File.Exists(Path.Combine(WsPath, "BreezeProperties.xml")))
             throw new CodedException("Invalid workspace, " + WsPath + "/BreezeProperties.xml not found");
     }
-
-    private RuntimeSettings _runtimeSettings;
-    private MeasurementSettings _measurementSettings;
-    private MultiCameraSettings _cameraSettings;
-    private SampleMoverSettings _sampleMoverSettings;
-
-    public RuntimeSettings RuntimeSettings => _runtimeSettings ??= new RuntimeSettings(PropertiesFilePath);
-    public MeasurementSettings MeasurementSettings => _measurementSettings ??= new MeasurementSettings(PropertiesFilePath);
-    public MultiCameraSettings CameraSettings => _cameraSettings ??= new MultiCameraSettings(PropertiesFilePath, WsPath);
-    public SampleMoverSettings SampleMoverSettings => _sampleMoverSettings ??= new SampleMoverSettings(PropertiesFilePath, WsPath);
 
     /// <summary>
     /// The settings are read again from the properties file when next asked for.
