@@ -47,8 +47,6 @@ public sealed class CameraLiftSimulator : IDisposable
     /// <summary>Revolutions above the bottom end of the travel.</summary>
     public double Position { get { lock (_lock) { Advance(); return _position; } } }
 
-    public bool IsRunning { get { lock (_lock) { Advance(); return _running; } } }
-
     public void Dispose()
     {
         _disposed = true;
