@@ -1,4 +1,5 @@
 using System.Globalization;
+using Jallavia.Breeze.Api;
 using Jallavia.Hardware.Basler;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -90,7 +91,7 @@ public class BaslerCameraTests
         }));
         camera.IntegrationTime = 2000;
 
-        var frame = new global::Jallavia.Breeze.Api.CameraReader().CaptureFrames(camera, 1)[0];
+        var frame = new CameraReader().CaptureFrames(camera, 1)[0];
 
         var number = frame.PixelLine.FrameNumber;
         Assert.Equal((256, 640), (frame.Rows.Value, frame.Columns.Value));
