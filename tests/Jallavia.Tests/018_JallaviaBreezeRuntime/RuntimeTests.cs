@@ -21,7 +21,7 @@ namespace Jallavia.Tests.Runtime;
 [Collection("BreezeWorkflow")]
 public partial class RuntimeTests
 {
-    private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
+    internal const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
 
     /// <summary>
     /// The runtime started on a new workspace with the cameras elements given; the driver tests

@@ -2,10 +2,10 @@ using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.MultiCamera.PostProcessing;
-using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Runtime;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -17,19 +17,8 @@ namespace Jallavia.Tests.BreezeApi.Jobs;
 [Collection("BreezeWorkflow")]
 public class MultiCameraTests
 {
-    private const string Basler = """<Basler><type>Basler Emulation - 21000001</type><fieldOfView>100</fieldOfView><rgbBands>30;20;10</rgbBands><binningSpatial>4</binningSpatial><binningSpectral>16</binningSpectral></Basler>""";
-
-    private static BreezeRuntime Runtime(string mode, string basler2 = Basler)
-    {
-        var folder = Directory.CreateTempSubdirectory("breeze-ws").FullName;
-        File.WriteAllText(Path.Combine(folder, "BreezeProperties.xml"), $"""
-            <root>
-              <server><commandPort>0</commandPort><eventPort>0</eventPort></server>
-              <cameras selected="Basler" mode="{mode}">{Basler}</cameras><cameras2 selected="Basler">{basler2}</cameras2>
-            </root>
-            """);
-        return new BreezeRuntime(new WorkspacePath(folder));
-    }
+    private static BreezeRuntime Runtime(string mode, string basler2 = RuntimeTests.Basler) =>
+        RuntimeTests.StartRuntime($"""<cameras selected="Basler" mode="{mode}">{RuntimeTests.Basler}</cameras><cameras2 selected="Basler">{basler2}</cameras2>""");
 
     [Fact]
     public void ParallelCamerasAreMergedSideBySideAndTheMergedCubeRotates()
@@ -69,7 +58,7 @@ public class MultiCameraTests
     [Fact]
     public void ScaledCamerasAreStackedBandWiseAtTheWidestWidth()
     {
-        using var runtime = Runtime("ScaleUp", Basler.Replace("<binningSpatial>4</binningSpatial>", "<binningSpatial>2</binningSpatial>"));
+        using var runtime = Runtime("ScaleUp", RuntimeTests.Basler.Replace("<binningSpatial>4</binningSpatial>", "<binningSpatial>2</binningSpatial>"));
         runtime.GetCamera(0).IntegrationTime = 1000;
         runtime.GetCamera(1).IntegrationTime = 2000;
         var camera = Assert.IsAssignableFrom<MultiCamera>(runtime.GetCamera(null));
