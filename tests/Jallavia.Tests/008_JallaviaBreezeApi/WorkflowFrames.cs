@@ -14,6 +14,16 @@ namespace Jallavia.Tests.BreezeApi;
 /// </summary>
 internal static class WorkflowFrames
 {
+    /// <summary>
+    /// The raw levels of the dark and white references the tests set.
+    /// </summary>
+    public const short Dark = 100, White = 1100;
+
+    /// <summary>
+    /// The raw value of a reflectance between the Dark and White levels.
+    /// </summary>
+    public static short Value(double reflectance) => (short)Math.Round(Dark + reflectance * (White - Dark));
+
     public static ShortFrame Frame(int bands, int width, long frameNumber, Func<int, int, short> valueOfBandAndPixel)
     {
         var frame = new ShortFrame(new BandCount(bands), new LineWidth(width), BandNames.FromIndex(bands))

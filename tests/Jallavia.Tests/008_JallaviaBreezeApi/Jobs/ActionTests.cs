@@ -20,8 +20,6 @@ public class ActionWorkflowTests : IDisposable
 {
     private const int Width = 8;
     private const int Bands = 4;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("apif-action-").FullName;
 
@@ -66,8 +64,8 @@ public class ActionWorkflowTests : IDisposable
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, Workflow.Replace("ACTION", action).Replace("</breezeapi>", analyse + "</breezeapi>"));
         var (api, _, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
         // Objects on lines 0-5 and 9-14.
         for (var n = 0; n < 16; n++)
             api.PredictFrame(Frame(n, 600));

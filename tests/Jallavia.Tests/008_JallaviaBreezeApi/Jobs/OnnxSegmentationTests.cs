@@ -16,8 +16,6 @@ public class OnnxSegmentationTests : IDisposable
 {
     private const int Width = 16;
     private const int Bands = 3;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("onnx-").FullName;
 
@@ -113,15 +111,14 @@ public class OnnxSegmentationTests : IDisposable
         // As the camera's WorkflowInfo sets it: the images of reflectance are scaled to its maximum.
         var (api, json, errors) = WorkflowFrames.Load(workflow, Bands, Width, objectsOf: evaluation => evaluation.RootSample.ChildList.SelectMany(area => area.ChildList),
             configure: info => info.MaxValueForVisualization = new MaxValueForVisualization(true, info.ReferenceType, info.MaxSignal));
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // Two areas of 16 lines: the first has a bright patch, the second is dark all over.
-        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
         for (var n = 0; n < 2 * Width; n++)
         {
             var line = n;
-            api.PredictFrame(Frame(n, p => line < Width && p is >= 4 and <= 9 && line is >= 4 and <= 9 ? Value(0.9) : Value(0.1)));
+            api.PredictFrame(Frame(n, p => line < Width && p is >= 4 and <= 9 && line is >= 4 and <= 9 ? WorkflowFrames.Value(0.9) : WorkflowFrames.Value(0.1)));
         }
         api.StopAndWaitUntilFinished();
 

@@ -13,8 +13,6 @@ public class PythonSegmentationTests : IDisposable
 {
     private const int Width = 16;
     private const int Bands = 3;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("python-").FullName;
 
@@ -64,15 +62,14 @@ public class PythonSegmentationTests : IDisposable
         var workflow = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(workflow, Workflow(script));
         var (api, json, errors) = WorkflowFrames.Load(workflow, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // Reflectance 0.8 on columns 4-9 of lines 2-5, 0.1 elsewhere.
-        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
         for (var n = 0; n < 10; n++)
         {
             var line = n;
-            api.PredictFrame(Frame(n, p => p is >= 4 and <= 9 && line is >= 2 and <= 5 ? Value(0.8) : Value(0.1)));
+            api.PredictFrame(Frame(n, p => p is >= 4 and <= 9 && line is >= 2 and <= 5 ? WorkflowFrames.Value(0.8) : WorkflowFrames.Value(0.1)));
         }
         api.StopAndWaitUntilFinished();
 

@@ -13,8 +13,6 @@ public class UnmixingTests : IDisposable
 {
     private const int Width = 8;
     private const int Bands = 4;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("apif-unmix-").FullName;
 
@@ -71,14 +69,14 @@ public class UnmixingTests : IDisposable
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, Workflow);
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // Every pixel is 0.3 A + 0.7 B = (0.38, 0.39, 0.47, 0.69) in reflectance.
         float[] a = [0.8f, 0.6f, 0.4f, 0.2f];
         float[] b = [0.2f, 0.3f, 0.5f, 0.9f];
         for (var n = 0; n < 8; n++)
-            api.PredictFrame(Frame(n, band => (short)Math.Round(Dark + (0.3 * a[band] + 0.7 * b[band]) * (White - Dark))));
+            api.PredictFrame(Frame(n, band => WorkflowFrames.Value(0.3 * a[band] + 0.7 * b[band])));
         api.StopAndWaitUntilFinished();
 
         Assert.Empty(errors);

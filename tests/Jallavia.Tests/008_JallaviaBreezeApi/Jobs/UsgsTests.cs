@@ -14,8 +14,6 @@ public class UsgsTests : IDisposable
 {
     private const int Width = 8;
     private const int Bands = 12;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("apif-usgs-").FullName;
 
@@ -84,13 +82,13 @@ public class UsgsTests : IDisposable
         File.WriteAllText(path, Workflow.Replace("ENDMEMBER1", EndMember(1, "A", 3, "1,2", "5,6"))
             .Replace("ENDMEMBER2", EndMember(2, "B", 8, "6,7", "10,11")));
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // The object is B's spectrum at 90 %.
         var b = Spectrum(8);
         for (var n = 0; n < 8; n++)
-            api.PredictFrame(Frame(n, band => (short)Math.Round(Dark + 0.9 * b[band] * (White - Dark))));
+            api.PredictFrame(Frame(n, band => WorkflowFrames.Value(0.9 * b[band])));
         api.StopAndWaitUntilFinished();
 
         Assert.Empty(errors);

@@ -18,8 +18,6 @@ public class BreezeApiPredictionTests : IDisposable
 {
     private const int Width = 16;
     private const int Bands = 4;
-    private const short Dark = 100;
-    private const short White = 1100;
     private const short Sample = 600; // reflectance (600 - 100) / (1100 - 100) = 0.5
 
     private readonly string _folder = Directory.CreateTempSubdirectory("apib-").FullName;
@@ -66,8 +64,8 @@ public class BreezeApiPredictionTests : IDisposable
     public void PredictsObjectsWithLinesAndDescriptors()
     {
         var (api, json, errors) = Load();
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         for (var n = 0; n < 36; n++)
         {
@@ -137,19 +135,18 @@ public class BreezeApiPredictionTests : IDisposable
     public void IntensitySegmentationFindsObjectsWithSizeAndBandAverage()
     {
         var (api, json, errors) = Load(IntensityWorkflow);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // Background reflectance 0.1; object A: columns 2-4, lines 2-5, reflectance 0.8; object B:
         // columns 9-12, lines 3-4, band 1 at 0.8 and band 2 at 0.6.
-        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
         for (var n = 0; n < 10; n++)
         {
             var line = n;
             api.PredictFrame(Frame(n, (b, p) =>
-                p is >= 2 and <= 4 && line is >= 2 and <= 5 ? Value(0.8)
-                : p is >= 9 and <= 12 && line is >= 3 and <= 4 ? Value(b == 1 ? 0.6 : 0.8)
-                : Value(0.1)));
+                p is >= 2 and <= 4 && line is >= 2 and <= 5 ? WorkflowFrames.Value(0.8)
+                : p is >= 9 and <= 12 && line is >= 3 and <= 4 ? WorkflowFrames.Value(b == 1 ? 0.6 : 0.8)
+                : WorkflowFrames.Value(0.1)));
         }
         api.StopAndWaitUntilFinished();
 
@@ -188,14 +185,14 @@ public class BreezeApiPredictionTests : IDisposable
     public void AbsorbanceAndSnvModulesGiveKnownNumbers()
     {
         var (api, json, errors) = Load(ModuleWorkflow);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         double[] reflectance = [0.8, 0.4, 0.2, 0.1];
         var absorbance = reflectance.Select(r => -Math.Log10(r)).ToArray();
         for (var n = 0; n < 8; n++)
         {
-            var stack = api.PredictFrame(Frame(n, (b, _) => (short)(Dark + reflectance[b] * (White - Dark))));
+            var stack = api.PredictFrame(Frame(n, (b, _) => WorkflowFrames.Value(reflectance[b])));
             if (n == 2)
                 Assert.Equal((float)absorbance[1], stack.AbsorbanceFrame[1, 7], 3);
         }
@@ -219,16 +216,15 @@ public class BreezeApiPredictionTests : IDisposable
         var workflow = IntensityWorkflow
             .Replace("<settings>", "<settings><parallelMeasurementSegmentation>true</parallelMeasurementSegmentation>");
         var (api, json, errors) = Load(workflow);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
 
         // A: columns 1-3, lines 1-6; B: columns 8-10, lines 3-4 (ends first).
-        short Value(double reflectance) => (short)(Dark + reflectance * (White - Dark));
         for (var n = 0; n < 10; n++)
         {
             var line = n;
             api.PredictFrame(Frame(n, (_, p) =>
-                p is >= 1 and <= 3 && line is >= 1 and <= 6 || p is >= 8 and <= 10 && line is >= 3 and <= 4 ? Value(0.8) : Value(0.1)));
+                p is >= 1 and <= 3 && line is >= 1 and <= 6 || p is >= 8 and <= 10 && line is >= 3 and <= 4 ? WorkflowFrames.Value(0.8) : WorkflowFrames.Value(0.1)));
         }
         api.StopAndWaitUntilFinished();
 

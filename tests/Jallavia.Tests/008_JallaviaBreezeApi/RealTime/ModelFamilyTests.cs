@@ -15,14 +15,10 @@ public class ModelFamilyTests : IDisposable
 {
     private const int Width = 16;
     private const int Bands = 4;
-    private const short Dark = 100;
-    private const short White = 1100;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("apim-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, true);
-
-    private static short Value(double reflectance) => (short)Math.Round(Dark + reflectance * (White - Dark));
 
     private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, valueOfBandAndPixel);
@@ -39,12 +35,12 @@ public class ModelFamilyTests : IDisposable
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width, inspect: inspect);
-        api.SetDarkReference(WriteReference("dark", Dark));
-        api.SetWhiteReference(WriteReference("white", White));
+        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
+        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
         for (var n = 0; n < lines; n++)
         {
             var line = n;
-            api.PredictFrame(Frame(n, (b, p) => Value(spectrumAt(line, p)[b])));
+            api.PredictFrame(Frame(n, (b, p) => WorkflowFrames.Value(spectrumAt(line, p)[b])));
         }
         api.StopAndWaitUntilFinished();
 
