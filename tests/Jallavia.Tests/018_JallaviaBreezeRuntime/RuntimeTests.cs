@@ -63,6 +63,18 @@ public partial class RuntimeTests
     }
 
     /// <summary>
+    /// A port on the loopback address that nothing listens on now.
+    /// </summary>
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
     /// Loads the workflow for the camera behind the licence check, as the desktop's own workflows are.
     /// </summary>
     private static string Load(BreezeRuntime runtime, ICamera camera, LoadWorkflowCommand command = null, string file = "workflow.xml") =>
@@ -245,10 +257,7 @@ public partial class RuntimeTests
     [Fact]
     public void Program_StartsTheRuntimeOnAnAbsoluteWorkspacePath()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var stop = new CancellationTokenSource();
         var main = Task.Run(() => Program.Main([Workspace(commandPort: port), "/SERVICE"], stop.Token));
 

@@ -1,11 +1,11 @@
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
+using Jallavia.Tests.Runtime;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -94,10 +94,7 @@ public class ActionWorkflowTests : IDisposable
     [Fact]
     public async Task WebserviceActionPostsTheFoundObjectAsJsonWithBasicAuthentication()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = RuntimeTests.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
