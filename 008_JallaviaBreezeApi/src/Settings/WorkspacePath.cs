@@ -1,10 +1,10 @@
 using System.IO;
 using NLog;
-using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.Util.Measure;
+using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Hardware.Device.Devices.Cameras;
 
