@@ -37,12 +37,17 @@ internal static class WorkflowFrames
     }
 
     /// <summary>
-    /// Writes five frames of one value as a raw reference file in the folder and returns its path.
+    /// Sets the api's dark and white references from raw files in the folder of five frames of Dark and of White.
     /// </summary>
-    public static string WriteReference(string folder, int bands, int width, string name, short value)
+    public static void SetReferences(global::Jallavia.Breeze.Api.BreezeApi api, string folder, int bands, int width)
     {
-        WriteRaw(folder, name, Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(bands, width, i, (_, _) => value)).ToList());
-        return Directory.GetFiles(folder, name + "*.raw").Single();
+        string WriteReference(string name, short value)
+        {
+            WriteRaw(folder, name, Enumerable.Range(0, 5).Select(i => (RawFrame)Frame(bands, width, i, (_, _) => value)).ToList());
+            return Directory.GetFiles(folder, name + "*.raw").Single();
+        }
+        api.SetDarkReference(WriteReference("dark", Dark));
+        api.SetWhiteReference(WriteReference("white", White));
     }
 
     /// <summary>

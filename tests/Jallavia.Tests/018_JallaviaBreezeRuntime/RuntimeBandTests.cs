@@ -50,14 +50,15 @@ public partial class RuntimeTests
             return found;
         }
 
-        var reflectance = Predict("Reflectance", """<function type="Function" id="b2"><param name="expression">B2</param></function>""")[2];
+        const string b2 = """<function type="Function" id="b2"><param name="expression">B2</param></function>""";
+        var reflectance = Predict("Reflectance", b2)[2];
         Assert.Equal(Profile(reflectance, r => r)[1], (float)reflectance["Descriptors"][0], 5);
 
-        var absorbance = Predict("Absorbance", """<function type="Function" id="b2"><param name="expression">B2</param></function>""")[2];
+        var absorbance = Predict("Absorbance", b2)[2];
         Assert.Equal(Profile(absorbance, r => -Math.Log10(r))[1], (float)absorbance["Descriptors"][0], 3);
 
         // SNV over all 256 bands of the profile.
-        var snv = Predict("Reflectance", """<function type="Function" id="snv"><param name="expression">B2</param><param name="transformations">SNV</param></function>""")[2];
+        var snv = Predict("Reflectance", b2.Replace("</function>", """<param name="transformations">SNV</param></function>"""))[2];
         var profile = Profile(snv, r => r);
         var std = Math.Sqrt(profile.Sum(r => (r - profile.Average()) * (r - profile.Average())) / 255);
         Assert.Equal((profile[1] - profile.Average()) / std, (float)snv["Descriptors"][0], 3);

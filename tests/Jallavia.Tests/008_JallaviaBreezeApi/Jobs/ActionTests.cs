@@ -56,16 +56,13 @@ public class ActionWorkflowTests : IDisposable
     private static ShortFrame Frame(long frameNumber, short value) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, (_, _) => value);
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     /// <summary>Loads the workflow with the action, predicts two objects of reflectance 0.5 (index 1.5).</summary>
     private List<Exception> Run(string action, string analyse = "")
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, Workflow.Replace("ACTION", action).Replace("</breezeapi>", analyse + "</breezeapi>"));
         var (api, _, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
         // Objects on lines 0-5 and 9-14.
         for (var n = 0; n < 16; n++)
             api.PredictFrame(Frame(n, 600));

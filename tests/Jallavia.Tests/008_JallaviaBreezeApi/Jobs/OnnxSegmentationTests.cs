@@ -101,8 +101,6 @@ public class OnnxSegmentationTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfPixel) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, (_, p) => valueOfPixel(p));
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     [Fact]
     public void OnnxDetectorBoxesBecomeObjects()
     {
@@ -111,8 +109,7 @@ public class OnnxSegmentationTests : IDisposable
         // As the camera's WorkflowInfo sets it: the images of reflectance are scaled to its maximum.
         var (api, json, errors) = WorkflowFrames.Load(workflow, Bands, Width, objectsOf: evaluation => evaluation.RootSample.ChildList.SelectMany(area => area.ChildList),
             configure: info => info.MaxValueForVisualization = new MaxValueForVisualization(true, info.ReferenceType, info.MaxSignal));
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // Two areas of 16 lines: the first has a bright patch, the second is dark all over.
         for (var n = 0; n < 2 * Width; n++)

@@ -52,8 +52,6 @@ public class PythonSegmentationTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfPixel) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, (_, p) => valueOfPixel(p));
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     [Fact]
     public void PythonScriptLabelsThePixelsOfTheObjects()
     {
@@ -62,8 +60,7 @@ public class PythonSegmentationTests : IDisposable
         var workflow = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(workflow, Workflow(script));
         var (api, json, errors) = WorkflowFrames.Load(workflow, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // Reflectance 0.8 on columns 4-9 of lines 2-5, 0.1 elsewhere.
         for (var n = 0; n < 10; n++)

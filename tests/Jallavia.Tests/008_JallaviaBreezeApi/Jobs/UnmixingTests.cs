@@ -61,16 +61,13 @@ public class UnmixingTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfBand) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, (b, _) => valueOfBand(b));
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     [Fact]
     public void UnmixesAMixtureIntoItsEndMemberAmounts()
     {
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, Workflow);
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // Every pixel is 0.3 A + 0.7 B = (0.38, 0.39, 0.47, 0.69) in reflectance.
         float[] a = [0.8f, 0.6f, 0.4f, 0.2f];

@@ -73,8 +73,6 @@ public class UsgsTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, short> valueOfBand) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, (b, _) => valueOfBand(b));
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     [Fact]
     public void IdentifiesTheLibrarySpectrumThatTheObjectMatches()
     {
@@ -82,8 +80,7 @@ public class UsgsTests : IDisposable
         File.WriteAllText(path, Workflow.Replace("ENDMEMBER1", EndMember(1, "A", 3, "1,2", "5,6"))
             .Replace("ENDMEMBER2", EndMember(2, "B", 8, "6,7", "10,11")));
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // The object is B's spectrum at 90 %.
         var b = Spectrum(8);

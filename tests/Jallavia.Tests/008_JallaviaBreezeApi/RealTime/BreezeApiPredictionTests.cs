@@ -51,8 +51,6 @@ public class BreezeApiPredictionTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, valueOfBandAndPixel);
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     private (global::Jallavia.Breeze.Api.BreezeApi api, List<string> json, List<Exception> errors) Load(string workflow = Workflow)
     {
         var path = Path.Combine(_folder, "workflow.xml");
@@ -64,8 +62,7 @@ public class BreezeApiPredictionTests : IDisposable
     public void PredictsObjectsWithLinesAndDescriptors()
     {
         var (api, json, errors) = Load();
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         for (var n = 0; n < 36; n++)
         {
@@ -135,8 +132,7 @@ public class BreezeApiPredictionTests : IDisposable
     public void IntensitySegmentationFindsObjectsWithSizeAndBandAverage()
     {
         var (api, json, errors) = Load(IntensityWorkflow);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // Background reflectance 0.1; object A: columns 2-4, lines 2-5, reflectance 0.8; object B:
         // columns 9-12, lines 3-4, band 1 at 0.8 and band 2 at 0.6.
@@ -185,8 +181,7 @@ public class BreezeApiPredictionTests : IDisposable
     public void AbsorbanceAndSnvModulesGiveKnownNumbers()
     {
         var (api, json, errors) = Load(ModuleWorkflow);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         double[] reflectance = [0.8, 0.4, 0.2, 0.1];
         var absorbance = reflectance.Select(r => -Math.Log10(r)).ToArray();
@@ -216,8 +211,7 @@ public class BreezeApiPredictionTests : IDisposable
         var workflow = IntensityWorkflow
             .Replace("<settings>", "<settings><parallelMeasurementSegmentation>true</parallelMeasurementSegmentation>");
         var (api, json, errors) = Load(workflow);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
 
         // A: columns 1-3, lines 1-6; B: columns 8-10, lines 3-4 (ends first).
         for (var n = 0; n < 10; n++)

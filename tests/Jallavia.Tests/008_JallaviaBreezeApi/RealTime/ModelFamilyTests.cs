@@ -23,8 +23,6 @@ public class ModelFamilyTests : IDisposable
     private static ShortFrame Frame(long frameNumber, Func<int, int, short> valueOfBandAndPixel) =>
         WorkflowFrames.Frame(Bands, Width, frameNumber, valueOfBandAndPixel);
 
-    private string WriteReference(string name, short value) => WorkflowFrames.WriteReference(_folder, Bands, Width, name, value);
-
     /// <summary>
     /// Loads the workflow, sets both references, predicts one frame per line from spectrumAt(line,
     /// pixel) (reflectance per band) and returns each object's descriptors.
@@ -35,8 +33,7 @@ public class ModelFamilyTests : IDisposable
         var path = Path.Combine(_folder, "workflow.xml");
         File.WriteAllText(path, workflow);
         var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width, inspect: inspect);
-        api.SetDarkReference(WriteReference("dark", WorkflowFrames.Dark));
-        api.SetWhiteReference(WriteReference("white", WorkflowFrames.White));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
         for (var n = 0; n < lines; n++)
         {
             var line = n;
