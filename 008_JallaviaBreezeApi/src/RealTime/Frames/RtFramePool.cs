@@ -13,6 +13,7 @@ public class RtFramePool : IFrameReleasePool
     private BandCount _bandCount;
     private readonly LineWidth _lineWidth;
     private BandNames _bandNames;
+    private int[] _bands;
 
     public RtFramePool(BandCount bandCount, LineWidth lineWidth, BandNames bandNames, int blocks, int initialSize = 300)
     {
@@ -36,7 +37,12 @@ public class RtFramePool : IFrameReleasePool
     {
         var frame = _pool.Dequeue();
         if (frame == null || frame.Rows.Value != _bandCount.Value)
-            return CreateFrame(_blockLayout, _bandCount, _lineWidth, _bandNames);
+        {
+            frame = CreateFrame(_blockLayout, _bandCount, _lineWidth, _bandNames);
+            // A frame of the optimized bands still reads a band by its camera index.
+            if (_bands != null) frame.Optimize(_bands);
+            return frame;
+        }
         frame.Pool = this;
         return frame;
     }
@@ -58,6 +64,7 @@ public class RtFramePool : IFrameReleasePool
     /// </summary>
     public void Optimize(int[] optimizedIncIdxArray)
     {
+        _bands = optimizedIncIdxArray;
         _bandCount = new BandCount(optimizedIncIdxArray.Length);
         _bandNames = _bandNames?.Count > optimizedIncIdxArray.DefaultIfEmpty(-1).Max() ? _bandNames.FromBands(optimizedIncIdxArray) : _bandNames;
         CleanUp();

@@ -45,6 +45,22 @@ public class ModelFamilyTests : IDisposable
         return json.Select(j => JsonDocument.Parse(j).RootElement.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray()).ToList();
     }
 
+    /// <summary>
+    /// A workflow converting to reflectance: an IntensitySegmentation on the expression (min area 4) with the steps
+    /// given under it, and the analyses.
+    /// </summary>
+    private static string Intensity(string expression, string steps, string analyses = "") => $"""
+        <breezeapi name="Intensity" id="wf-int-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation"><function type="None">
+            <function type="IntensitySegmentation" id="seg1"><param name="expression">{expression}</param><param name="minarea">4</param>
+              {steps}
+            </function>
+          </function></graph>
+          {analyses}
+        </breezeapi>
+        """;
+
     // Two orthonormal loadings p1 = (1, 1, 1, 1) / 2 and p2 = (1, 1, -1, -1) / 2 around the mean
     // 0.2. DmodX = sqrt(|residual|^2 / (K - A)) / S0[A - 1] = sqrt(|r|^2 / 2) / 0.05 must stay at
     // or below dcrit 1; Hotelling T2 = t1^2 / 0.04 + t2^2 / 0.01 at or below 10.
@@ -120,31 +136,21 @@ public class ModelFamilyTests : IDisposable
 
     // One single-component model per class (loading (1, 1, 1, 1) / 2 around the class mean):
     // DmodX = sqrt(|residual|^2 / 3) / 0.1, and a class accepts a spectrum at or below dcrit 1.
-    private static readonly string SimcaWorkflow = $"""
-        <breezeapi name="Simca" id="wf-simca-1" sourceversion="1.0.0">
-          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
-          <graph type="evaluation">
-            <function type="None">
-              <function type="IntensitySegmentation" id="seg1">
-                <param name="expression">B1 + B3 &gt; 0.5</param>
-                <param name="minarea">4</param>
-                <function type="PlsClassification" id="kind"><param name="analyse">simca1</param><param name="pixel">false</param></function>
-              </function>
-            </function>
-          </graph>
-          <analyse id="simca1" name="Kind" method="SimcaClassification">
-            <variables>
-              <qualitative name="Kind" id="kind">
-                <class name="-" color="#000000" noclass=""/><class name="A" color="#ff0000"/><class name="B" color="#0000ff"/>
-              </qualitative>
-            </variables>
-            <models variables="4" variableIndex="0,1,2,3">
-              {SimcaClassModel("A", "0.6,0.6,0.2,0.2")}
-              {SimcaClassModel("B", "0.2,0.2,0.6,0.6")}
-            </models>
-          </analyse>
-        </breezeapi>
-        """;
+    private static readonly string SimcaWorkflow = Intensity("B1 + B3 &gt; 0.5", """
+        <function type="PlsClassification" id="kind"><param name="analyse">simca1</param><param name="pixel">false</param></function>
+        """, $"""
+        <analyse id="simca1" name="Kind" method="SimcaClassification">
+          <variables>
+            <qualitative name="Kind" id="kind">
+              <class name="-" color="#000000" noclass=""/><class name="A" color="#ff0000"/><class name="B" color="#0000ff"/>
+            </qualitative>
+          </variables>
+          <models variables="4" variableIndex="0,1,2,3">
+            {SimcaClassModel("A", "0.6,0.6,0.2,0.2")}
+            {SimcaClassModel("B", "0.2,0.2,0.6,0.6")}
+          </models>
+        </analyse>
+        """);
 
     /// <summary>
     /// SIMCA family: each object's average spectrum goes to the class whose model accepts it with
@@ -166,21 +172,10 @@ public class ModelFamilyTests : IDisposable
         Assert.Equal([1f, 2f, 0f], objects.Select(d => d[0]));
     }
 
-    private const string ExpressionWorkflow = """
-        <breezeapi name="Expression" id="wf-expr-1" sourceversion="1.0.0">
-          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
-          <graph type="evaluation">
-            <function type="None">
-              <function type="IntensitySegmentation" id="seg1">
-                <param name="expression">B1 &gt; 0.5</param>
-                <param name="minarea">4</param>
-                <function type="Spatial" id="area" alias="Size"><param name="siunit">false</param></function>
-                <function type="Function" id="poly"><param name="expression">2 * (B1 + B2) - B3 / B4 ^ 2 + Size / 4 - AREA</param></function>
-              </function>
-            </function>
-          </graph>
-        </breezeapi>
-        """;
+    private static readonly string ExpressionWorkflow = Intensity("B1 &gt; 0.5", """
+        <function type="Spatial" id="area" alias="Size"><param name="siunit">false</param></function>
+        <function type="Function" id="poly"><param name="expression">2 * (B1 + B2) - B3 / B4 ^ 2 + Size / 4 - AREA</param></function>
+        """);
 
     /// <summary>
     /// Expression family: a Function descriptor's polynomial over the object's average bands, a
@@ -199,24 +194,14 @@ public class ModelFamilyTests : IDisposable
         Assert.Equal(-7.4f, descriptors[1], 3);
     }
 
-    private const string ClusterWorkflow = """
-        <breezeapi name="Cluster" id="wf-clu-1" sourceversion="1.0.0">
-          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
-          <graph type="evaluation">
-            <function type="None">
-              <function type="IntensitySegmentation" id="seg1">
-                <param name="expression">B1 &gt; 0.5</param>
-                <param name="minarea">4</param>
-                <function type="ClusterClassification" id="clusters"><param name="analyse">clu1</param><param name="cluster">2</param></function>
-              </function>
-            </function>
-          </graph>
-          <analyse id="clu1" name="Clusters" method="ClassificationCluster">
-            <variables><qualitative name="Cluster" id="cluster"><class name="C1" color="#ff0000"/><class name="C2" color="#0000ff"/></qualitative></variables>
-            <models variables="4" variableIndex="0,1,2,3"><model name="Cluster"/></models>
-          </analyse>
-        </breezeapi>
-        """;
+    private static readonly string ClusterWorkflow = Intensity("B1 &gt; 0.5", """
+        <function type="ClusterClassification" id="clusters"><param name="analyse">clu1</param><param name="cluster">2</param></function>
+        """, $"""
+        <analyse id="clu1" name="Clusters" method="ClassificationCluster">
+          <variables><qualitative name="Cluster" id="cluster"><class name="C1" color="#ff0000"/><class name="C2" color="#0000ff"/></qualitative></variables>
+          <models variables="4" variableIndex="0,1,2,3"><model name="Cluster"/></models>
+        </analyse>
+        """);
 
     /// <summary>
     /// Cluster descriptor: k-means over the object's pixel spectra writes each pixel's cluster into
@@ -241,24 +226,14 @@ public class ModelFamilyTests : IDisposable
         Assert.NotEqual(leftCluster, rightCluster);
     }
 
-    private const string PixelExpressionWorkflow = """
-        <breezeapi name="PixelExpression" id="wf-pexpr-1" sourceversion="1.0.0">
-          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
-          <graph type="evaluation">
-            <function type="None">
-              <function type="IntensitySegmentation" id="seg1">
-                <param name="expression">B1 &gt; 0.5</param>
-                <param name="minarea">4</param>
-                <function type="Function" id="expr"><param name="expression">B1 * B2 + 1</param><param name="type">Pixels</param><param name="analyse">expr1</param></function>
-              </function>
-            </function>
-          </graph>
-          <analyse id="expr1" name="Product" method="QuantificationExpression">
-            <variables><quantitative name="Product" id="product"/></variables>
-            <models variables="4" variableIndex="0,1,2,3"><model name="Expression"/></models>
-          </analyse>
-        </breezeapi>
-        """;
+    private static readonly string PixelExpressionWorkflow = Intensity("B1 &gt; 0.5", """
+        <function type="Function" id="expr"><param name="expression">B1 * B2 + 1</param><param name="type">Pixels</param><param name="analyse">expr1</param></function>
+        """, $"""
+        <analyse id="expr1" name="Product" method="QuantificationExpression">
+          <variables><quantitative name="Product" id="product"/></variables>
+          <models variables="4" variableIndex="0,1,2,3"><model name="Expression"/></models>
+        </analyse>
+        """);
 
     /// <summary>
     /// Expression model: with an analyse and type Pixels the Function expression also runs per
@@ -280,5 +255,28 @@ public class ModelFamilyTests : IDisposable
         Assert.Equal(1.175f, Assert.Single(objects)[0], 3); // 0.7 * 0.25 + 1 on the average
         Assert.Equal([1.32f], pixels[true]);
         Assert.Equal([1.06f], pixels[false]);
+    }
+
+    /// <summary>
+    /// ModelExpressionSegmentation: the pixels of a model class with a bright B4. The model (Inside: in the plane
+    /// (1, 1) around 0.2) reads bands 1 and 2, so the predictor keeps bands 1, 2 and 4.
+    /// </summary>
+    [Fact]
+    public void ModelExpressionSegmentationReadsItsBandOfTheFramesTheOptimizerCut()
+    {
+        var workflow = PcaWorkflow.Replace("""<function type="ModelSegmentation" id="seg1">""",
+                """<function type="ModelExpressionSegmentation" id="seg1"><param name="expression">class = Inside and B4 &gt; 0.5</param>""");
+        workflow = workflow[..workflow.IndexOf("<models")] + """
+            <models variables="4" variableIndex="0,1"><model name="Pca">
+              <module name="Center" type="forward"><parameter name="vector" type="vector">0.2,0.2</parameter></module>
+              <module name="DmodX" type="model"><parameter name="P" type="matrix">[2,1]0.70710678,0.70710678</parameter><parameter name="S0" type="matrix">[1,1]0.1</parameter></module>
+              <module name="Dcrit" type="model"><parameter name="dcrit" type="value">1</parameter></module>
+            </model></models></analyse></breezeapi>
+            """;
+        var objects = Predict(workflow, 10, (line, p) =>
+            line is < 1 or > 4 || p is 0 or > 7 ? [0.9, 0.1, 0.9, 0.9] // outside the model
+            : p <= 2 ? [0.3, 0.3, 0.1, 0.9] : [0.3, 0.3, 0.9, 0.1]);
+
+        Assert.Equal([8f], objects.Select(d => d[0]));
     }
 }

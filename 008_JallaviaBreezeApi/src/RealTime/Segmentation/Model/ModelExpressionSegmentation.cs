@@ -6,6 +6,7 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
@@ -318,7 +319,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Model
             {
                 foreach (BandNode bandNode in BandList)
                 {
-                    bandNode.Node.Num = rf[bandNode.Band, p];
+                    bandNode.Node.Num = rf.GetActualFrameValue(new WavelengthIndex(bandNode.Band), new PixelIndex(p));
                 }
                 // Model frame row i feeds PolyNodes[i]. The frame must not have more rows than
                 // PolyNodes has entries, or indexing throws.
