@@ -24,6 +24,21 @@ internal static class WorkflowFrames
     /// </summary>
     public static short Value(double reflectance) => (short)Math.Round(Dark + reflectance * (White - Dark));
 
+    /// <summary>
+    /// The analyse pls1: a PLS model of four bands predicting Index = B1 + 2 B2.
+    /// </summary>
+    public const string PlsAnalyse = """
+        <analyse id="pls1" name="Index" method="QuantificationPls">
+          <variables><quantitative name="Index" id="index"/></variables>
+          <models variables="4" variableIndex="0,1,2,3">
+            <model name="Pls"><module name="Pls" type="model">
+              <parameter name="Bprim" type="matrix">[1,4]1,2,0,0</parameter>
+              <parameter name="variables" type="sarray"><value>Index</value></parameter>
+            </module></model>
+          </models>
+        </analyse>
+        """;
+
     public static ShortFrame Frame(int bands, int width, long frameNumber, Func<int, int, short> valueOfBandAndPixel)
     {
         var frame = new ShortFrame(new BandCount(bands), new LineWidth(width), BandNames.FromIndex(bands))

@@ -18,9 +18,8 @@ public partial class RuntimeTests
         """;
 
     /// <summary>
-    /// The object's average of each of the 256 bands (binned by 4, the most the camera bins), of value(reflectance)
-    /// per pixel: the stand-in's ramp (line + 20 µs + 4 x + 4 band) over the white reference of lines 1 to 5, with a
-    /// dark of zeros.
+    /// The object's 256 bands (the camera bins rows by 4 at most), each the average of value(reflectance): the
+    /// stand-in's ramp (line + 20 µs + 4 x + 4 band) over the white reference of lines 1-5 and a dark of zeros.
     /// </summary>
     private static double[] Profile(JObject found, Func<double, double> value) => Enumerable.Range(0, 256).Select(band =>
         Enumerable.Range((int)(long)found["StartLine"], 5).SelectMany(line => Enumerable.Range(0, 320)

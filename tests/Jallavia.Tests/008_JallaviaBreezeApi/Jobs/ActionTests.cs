@@ -25,7 +25,7 @@ public class ActionWorkflowTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private const string Workflow = """
+    private const string Workflow = $"""
         <breezeapi name="Actions" id="wf-act-1" sourceversion="1.0.0">
           <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
           <graph type="evaluation">
@@ -39,17 +39,7 @@ public class ActionWorkflowTests : IDisposable
               </function>
             </function>
           </graph>
-          <analyse id="pls1" name="Index" method="QuantificationPls">
-            <variables><quantitative name="Index" id="index"/></variables>
-            <models variables="4" variableIndex="0,1,2,3">
-              <model name="Pls">
-                <module name="Pls" type="model">
-                  <parameter name="Bprim" type="matrix">[1,4]1,2,0,0</parameter>
-                  <parameter name="variables" type="sarray"><value>Index</value></parameter>
-                </module>
-              </model>
-            </models>
-          </analyse>
+          {WorkflowFrames.PlsAnalyse}
         </breezeapi>
         """;
 

@@ -94,7 +94,7 @@ public class BreezeApiPredictionTests : IDisposable
         api.StopAndWaitUntilFinished();
     }
 
-    private const string IntensityWorkflow = """
+    private const string IntensityWorkflow = $"""
         <breezeapi name="Intensity" id="wf-int-1" sourceversion="1.0.0">
           <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
           <graph type="evaluation">
@@ -109,17 +109,7 @@ public class BreezeApiPredictionTests : IDisposable
               </function>
             </function>
           </graph>
-          <analyse id="pls1" name="Index" method="QuantificationPls">
-            <variables><quantitative name="Index" id="index"/></variables>
-            <models variables="4" variableIndex="0,1,2,3">
-              <model name="Pls">
-                <module name="Pls" type="model">
-                  <parameter name="Bprim" type="matrix">[1,4]1,2,0,0</parameter>
-                  <parameter name="variables" type="sarray"><value>Index</value></parameter>
-                </module>
-              </model>
-            </models>
-          </analyse>
+          {WorkflowFrames.PlsAnalyse}
         </breezeapi>
         """;
 
