@@ -59,8 +59,9 @@ public partial class RuntimeTests
         // SNV over all 256 bands of the profile.
         var snv = Predict("Reflectance", b2.Replace("</function>", """<param name="transformations">SNV</param></function>"""))[2];
         var profile = Profile(snv, r => r);
-        var std = Math.Sqrt(profile.Sum(r => (r - profile.Average()) * (r - profile.Average())) / 255);
-        Assert.Equal((profile[1] - profile.Average()) / std, (float)snv["Descriptors"][0], 3);
+        var mean = profile.Average();
+        var std = Math.Sqrt(profile.Sum(r => (r - mean) * (r - mean)) / 255);
+        Assert.Equal((profile[1] - mean) / std, (float)snv["Descriptors"][0], 3);
 
         // The classification alone asks for the averages its rules read. B2 of the objects: 1, 1.015, 1.031.
         var classes = Predict("Reflectance", """
