@@ -103,9 +103,13 @@ public abstract class AlliedVisionCamera : Camera
         // ManualResetEvent and would otherwise stay signalled.
         _frameWaiter.WaitOne();
         _frameWaiter.Reset();
-        // An incomplete frame is not re-queued, so no further frames are delivered to this
-        // single-buffer loop after it.
-        if (_frame!.ReceiveStatus != AVT.VmbAPINET.VmbFrameStatusType.VmbFrameStatusComplete) return;
+        // An incomplete frame is re-queued and skipped, so this single-buffer loop keeps
+        // receiving frames after it.
+        if (_frame!.ReceiveStatus != AVT.VmbAPINET.VmbFrameStatusType.VmbFrameStatusComplete)
+        {
+            _vimbaCamera!.QueueFrame(_frame);
+            return;
+        }
 
         OnFrameCallback.OnFrame(_frameBuffer!, PrecisionTime.UtcTicks, FrameNumber, 0, 0f);
         // The one announced frame must go back to the queue after the callback has read the
