@@ -151,7 +151,7 @@ public class CameraFrameReader : IDisposable
     {
         Span<byte> buffer = stackalloc byte[2];
 
-        reader.Read(buffer);
+        ReadFully(reader, buffer);
 
         return BinaryPrimitives.ReadUInt16BigEndian(buffer);
     }
@@ -160,9 +160,22 @@ public class CameraFrameReader : IDisposable
     {
         Span<byte> buffer = stackalloc byte[4];
 
-        reader.Read(buffer);
+        ReadFully(reader, buffer);
 
         return BinaryPrimitives.ReadUInt32BigEndian(buffer);
+    }
+
+    private static void ReadFully(BinaryReader reader, Span<byte> buffer)
+    {
+        var totalBytesRead = 0;
+        while (totalBytesRead < buffer.Length)
+        {
+            var bytesRead = reader.Read(buffer[totalBytesRead..]);
+            if (bytesRead == 0)
+                throw new EndOfStreamException($"Unable to read the required {buffer.Length} bytes. Only read {totalBytesRead} bytes.");
+
+            totalBytesRead += bytesRead;
+        }
     }
 
     public void Dispose()
