@@ -167,8 +167,7 @@ public class ZennoriaAlliedVisionCamera(IRuntime runtime) : AlliedVisionCamera(r
     protected override void SetRgbBands()
     {
         // Falls back to fixed coefficients and the camera's current OffsetY when no calibration
-        // was read. These are stored only in _userData; _a, _b, _c and _yOffset are not updated
-        // from them here.
+        // was read. These are stored in _userData and also loaded into _a, _b, _c and _yOffset.
         if (_userData?.ContainsKey("Coeff A") != true)
         {
             Logger.Warn("Could not load camera specific setting, using default values");
@@ -179,7 +178,10 @@ public class ZennoriaAlliedVisionCamera(IRuntime runtime) : AlliedVisionCamera(r
                 { "Coeff C", "698.131" },
                 { "Y_offset", ConnectedCamera.GetFeatureLongValue("OffsetY").ToString() }
             };
-
+            _yOffset = int.Parse(_userData["Y_offset"]);
+            _a = double.Parse(_userData["Coeff A"], CultureInfo.InvariantCulture);
+            _b = double.Parse(_userData["Coeff B"], CultureInfo.InvariantCulture);
+            _c = double.Parse(_userData["Coeff C"], CultureInfo.InvariantCulture);
         }
 
         RgbBands = Jallavia.Breeze.Api.Util.Type.RgbBands.FromDefault(new BandCount(ImageHeight), BandNames.FromSemiColonSeparatedWavelengthList(Wavelengths))
