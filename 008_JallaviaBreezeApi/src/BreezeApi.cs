@@ -263,9 +263,15 @@ namespace Jallavia.Breeze.Api
                 try
                 {
                     var frameStackList = measurementEndInfo.FrameStackList;
-                    _objectFoundEventHandler(evaluation);
-                    _samplePool.Release(evaluation.RootSample);
-                    frameStackList.ReleaseFrameStacks(1);
+                    try
+                    {
+                        _objectFoundEventHandler(evaluation);
+                    }
+                    finally
+                    {
+                        _samplePool.Release(evaluation.RootSample);
+                        frameStackList.ReleaseFrameStacks(1);
+                    }
                 }
                 catch (Exception exc)
                 {
