@@ -44,6 +44,10 @@ namespace Jallavia.Breeze.Api
                 Logger.Error(exception);
                 _raisedException = exception;
                 errorEventHandler?.Invoke(exception);
+                if (!captureStarted.IsSet)
+                {
+                    captureStarted.Set();
+                }
             }, () =>
             {
                 _camera.Capture(onFrameAction, frameCount, captureStarted,
@@ -95,7 +99,7 @@ namespace Jallavia.Breeze.Api
                     // Keeps the fractional remainder across frames. With a ratio of 1.5, sums of
                     // 1.5 then 2.0 give 0 and then 1 extra emissions, averaging 1.5 per frame.
                     var ratio = (int)(frameRatioSum - 1);
-                    frameRatioSum -= ratio;
+                    frameRatioSum -= ratio + 1;
                     for (int i = 0; i < ratio; i++)
                     {
                         frameCapturedEventHandler(frame);
