@@ -391,6 +391,7 @@ namespace Jallavia.Breeze.Api.Entry.Analyses
         {
             // Uid must be set before Add, because Add keys the list's lookup map by Uid.
             Uid = UniqueUid.UniqueId;
+            _method = ModelMethod.ClassificationPlsDa;
             // Add assigns Index and Parent.
             parent.Add(this);
         }
