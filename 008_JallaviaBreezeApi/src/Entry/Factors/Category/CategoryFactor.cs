@@ -179,7 +179,7 @@ public sealed class CategoryFactor : Factor, IEnumerable<CatClass>
     }
 
     /// <summary>
-    /// True when there is no sample or value, when the value is not below ClassCount, when no class
+    /// True when there is no sample or value, when the value is not below MaxSize(), when no class
     /// matches it, or when the matching class is named "-".
     /// </summary>
     public bool IsMissing(Sample sample)
@@ -190,7 +190,7 @@ public sealed class CategoryFactor : Factor, IEnumerable<CatClass>
             if (sampleValue != null)
             {
                 var classValue = (int)sampleValue.Value;
-                if (classValue < ClassCount)
+                if (classValue < MaxSize())
                 {
                     var c = GetClassByValueIdx(classValue);
                     if (c != null)
