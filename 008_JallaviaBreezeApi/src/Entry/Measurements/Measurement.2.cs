@@ -391,11 +391,11 @@ namespace Jallavia.Breeze.Api.Entry.Measurements
         public string ThumbnailPngFile => Path.Combine(Folder, BaseName + ".png");
 
         /// <summary>
-        /// Uses the field directly, so it throws if RawFile has not been loaded yet.
+        /// Goes through RawFile, so the raw file is loaded first when it has not been read yet.
         /// </summary>
         public BadPixels GetBadPixels()
         {
-            return _rawFile.GetBadPixels();
+            return RawFile.GetBadPixels();
         }
 
         /// <summary>
