@@ -27,10 +27,9 @@ namespace Jallavia.Breeze.Api.Entry.Samples
                 writer.WriteStartObject();
                 writer.WriteString(PropName_Alias, value.Alias);
                 writer.WriteString(PropName_AliasOrNodeString, value.AliasOrNodeString);
-                writer.WritePropertyName(PropName_Parent);
-                    // Parent goes back through this same handler. A root node has a null Parent,
-                    // which the guard at the top writes as JSON null.
-                    this.FunctionTreeNodeSerializeHandler(writer, value.Parent);
+                // Parent is written as JSON null: the parent's child list already contains this
+                // node, so writing the parent object here would loop back to this node.
+                writer.WriteNull(PropName_Parent);
                 writer.WritePropertyName(PropName_ChildList);
                     // Child nodes are written as an array by the list handler, which hands each
                     // element back to this handler.
@@ -48,10 +47,9 @@ namespace Jallavia.Breeze.Api.Entry.Samples
                 writer.WriteString(PropName_FactorUid, value.FactorUid);
                 writer.WriteBoolean(PropName_HasResult, value.HasResult);
                 writer.WriteBoolean(PropName_HasSegmentation, value.HasSegmentation);
-                writer.WritePropertyName(PropName_Root);
-                    // Root also goes back through this handler, so a node whose Root is null gets
-                    // "Root": null rather than a missing property.
-                    this.FunctionTreeNodeSerializeHandler(writer, value.Root);
+                // Root is written as JSON null for the same reason as Parent: the root's children
+                // lead back to this node. The property is still present as "Root": null.
+                writer.WriteNull(PropName_Root);
                 // The cast reaches ChildCount through ObjectWithChildren<FunctionTreeNode>. If
                 // FunctionTreeNode stopped deriving from that type, this line would throw
                 // InvalidCastException at run time instead of failing to build.
