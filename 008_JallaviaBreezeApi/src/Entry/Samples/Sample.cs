@@ -634,15 +634,14 @@ return GetAverageProfiles()?[0];
 
 public RtFrame CreateRtFrameFromProfile()
 {
-// Needs profiles set or already parsed; this does not call GetAverageProfiles, so text that was
-// read but never parsed is not used here.
-BandNames bandNames = BandNames.FromIndex(_averageProfiles![0]!.Length);
+// Needs profiles set or stored as text; text that was read but never parsed is parsed here.
+BandNames bandNames = BandNames.FromIndex(GetAverageProfiles()![0]!.Length);
 return CreateRtFrameFromProfile(bandNames);
 }
 
 public RtFrame CreateRtFrameFromProfile(BandNames bandNames)
 {
-var profile = _averageProfiles![0]!;
+var profile = GetAverageProfiles()![0]!;
 RtFrame rtFrame = new RtFrame(new BlockLayout(new LineWidth(1), 1), new BandCount(profile.Length),
 new LineWidth(1), bandNames);
 for (int i = 0; i < profile.Length; i++)
