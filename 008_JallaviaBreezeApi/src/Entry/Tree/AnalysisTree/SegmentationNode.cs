@@ -85,7 +85,8 @@ public class SegmentationNode : FunctionTreeNodeWithId
         {
             //move model node to default port
             var defaultPort = GetDefaultPort();
-            ChildList = defaultPort.ChildList;
+            if (defaultPort != null)
+                ChildList = defaultPort.ChildList;
         }
         base.ReplaceWith(updateNode);
         
