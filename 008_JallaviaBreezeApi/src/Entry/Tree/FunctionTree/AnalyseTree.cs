@@ -163,7 +163,7 @@ public sealed class AnalyseTree(string name = null)
     {
         return new AnalyseTree(Name)
         {
-            Root = Root.Clone(keepUid)
+            Root = Root?.Clone(keepUid)
         };
     }
 
