@@ -51,8 +51,8 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
         public class GroupManager
         {
             /// <summary>
-            /// Keyed by the parent folder's name alone, so two groups in different places with the
-            /// same folder name share one entry.
+            /// Keyed by the parent folder's full path, so two groups in different places with the
+            /// same folder name keep separate entries.
             /// </summary>
             private readonly Dictionary<string, Group> _groups = new Dictionary<string, Group>();
 
@@ -62,14 +62,14 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
                 // no parent and fails on the next line.
                 var parent = new DirectoryInfo( measurement.Folder ).Parent;
                 string name = parent.Name;
-                _groups.TryGetValue( name, out var group );
+                _groups.TryGetValue( parent.FullName, out var group );
                 if ( group == null )
                 {
                     string groupXmlFile = Path.Combine( parent.FullName, "group.xml" );
                     // A folder without group.xml is not cached, so it is looked up on disk again
                     // on each call and returns null.
                     if ( File.Exists( groupXmlFile ) )
-                        _groups.Add( name, @group = new Group(groupXmlFile, parent.FullName, name) );
+                        _groups.Add( parent.FullName, @group = new Group(groupXmlFile, parent.FullName, name) );
                 }
                 return group;
             }
@@ -81,7 +81,7 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
                 {
                     var group = Get( measurement );
                     // Keeps first-seen order and drops measurements with no group; repeats are
-                    // found by reference, which the cache makes the same object per name.
+                    // found by reference, which the cache makes the same object per folder.
                     if ( group != null && !retVal.Contains( group ) )
                         retVal.Add( group );
                 }
