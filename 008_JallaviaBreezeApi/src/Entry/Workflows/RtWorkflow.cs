@@ -318,7 +318,8 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
 								NormalizeMin: XmlParserHelper.GetBoolAttribute(child, "normalizeMin", true),
 								StretchAll: XmlParserHelper.GetBoolAttribute(child, "strechAll", true),
 								Range: XmlParserHelper.GetAttribute(child, "range"),
-								Enable: XmlParserHelper.GetBoolAttribute(child, "enable", true));
+								Enable: XmlParserHelper.GetBoolAttribute(child, "enable", true),
+								MinNumberOfBands: XmlParserHelper.GetIntAttribute(child, "minBands", 10));
 						}
 						else if (child.Name.EqualsIgnoreCase("maxSignalForReferences"))
 						{
