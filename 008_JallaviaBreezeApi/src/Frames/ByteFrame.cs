@@ -39,7 +39,7 @@ public class ByteFrame : RawFrame {
                 // BIP input stores all bands of a pixel together; each value is moved to
                 // band*width+pixel. Other interleaves leave OrigLine unchanged.
                 for (var pixel = 0; pixel < Columns.Value; pixel++) {
-                    var startPix = pixel * Rows.Value;
+                    var startPix = buffer.DataStart + pixel * Rows.Value;
                     for (var band = 0; band < Rows.Value; band++) {
                         OrigLine[band * Columns.Value + pixel] = buffer.Data[startPix + band];
                     }
