@@ -50,8 +50,8 @@ public class ShortFrame : RawFrame
                 if (dataOrder == ByteOrder.LittleEndian)
                 {
                     // Little-endian BSQ matches the in-memory ushort layout on little-endian
-                    // hosts, so bytes are copied directly; it reads from DataStart while the
-                    // big-endian loop below starts at 0.
+                    // hosts, so bytes are copied directly; like the big-endian loop below, it
+                    // reads from DataStart.
                     Buffer.BlockCopy(bytes, buffer.DataStart, OrigLine, 0, OrigLine.Length * 2);
                     return;
                 }
@@ -60,7 +60,7 @@ public class ShortFrame : RawFrame
                 // DataSize must not exceed 2 * OrigLine.Length.
                 for (int i = 0, j = 0; i < dataSize; i += 2, j++)
                 {
-                    OrigLine[j] = (ushort)((bytes[i] << 8) | bytes[i + 1]);
+                    OrigLine[j] = (ushort)((bytes[buffer.DataStart + i] << 8) | bytes[buffer.DataStart + i + 1]);
                 }
 
                 break;
