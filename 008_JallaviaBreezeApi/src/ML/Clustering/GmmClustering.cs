@@ -33,7 +33,7 @@ public abstract class GmmClustering : IClustering {
         var algorithm = new GaussianMixtureModel(numberOfClusters) {
             ParallelOptions = new ParallelOptions {
                 CancellationToken = cancellationToken,
-                MaxDegreeOfParallelism = Environment.ProcessorCount / 2
+                MaxDegreeOfParallelism = System.Math.Max(1, Environment.ProcessorCount / 2)
             },
             Token = cancellationToken,
             Options = new NormalOptions { Shared = true },
