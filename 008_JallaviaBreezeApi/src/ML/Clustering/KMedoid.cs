@@ -27,11 +27,11 @@ public abstract class KMedoid : IClustering {
     public static void Compute(int numberOfClusters, in List<ClusterXYArray> xMatrix, in int[] yMatrix,
         CancellationToken cancellationToken) {
 
-        // Half the processors run in parallel; on a single-core machine this gives 0.
+        // Half the processors run in parallel, and at least one.
         var algorithm = new KMedoids(numberOfClusters) {
             ParallelOptions = new ParallelOptions {
                 CancellationToken = cancellationToken,
-                MaxDegreeOfParallelism = Environment.ProcessorCount / 2
+                MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2)
             },
             Token = cancellationToken,
             Tolerance = 0.2,
