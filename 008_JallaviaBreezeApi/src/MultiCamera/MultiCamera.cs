@@ -208,7 +208,7 @@ public abstract class MultiCamera : Camera
         }
         else
         {
-            Cameras.ForEach(c => Task.Run(() => c.SynchronizeWithMotor(Motor, motorPosition + c.Offset)));
+            Cameras.ForEach(c => Task.Run(() => c.SynchronizeWithMotor(motor, motorPosition + c.Offset)));
         }
     }
 
@@ -531,7 +531,7 @@ public abstract class MultiCamera : Camera
         {
             // The previously returned frame is held until the next call, so it goes back to the
             // pool here instead of in Return.
-            if (_lastFrame != null)
+            if (_lastFrame != null && _value < _factor)
             {
                 _reuseQueue.Add(_lastFrame);
             }
