@@ -36,6 +36,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                 var samples = measurement.RootSample.GetSamples(node.Id);
                 foreach (var sample in samples)
                 {
+                    bool[][] sampleMatrix = RectangularArrays.ReturnRectangularBoolArray(rawHeader.FrameCount.Value, rawHeader.LineWidth.Value);
                     var shapes = sample.SamplePath.Paths;
                     foreach (var shape in shapes)
                     {
@@ -43,7 +44,7 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                         var shapePixels = SamplePath.GetShapePixels(path);
                         foreach (var px in shapePixels)
                         {
-                            includedMatrix[px.Y][px.X] = true;
+                            sampleMatrix[px.Y][px.X] = true;
                         }
                     }
                     // further filter by segmentation
@@ -62,9 +63,9 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                             for (int i = 0; i < predictionFrames.Count; i++)
                             {
                                 var predictionFrame = predictionFrames[i];
-                                // Every included pixel of the frame is checked, not just this
-                                // sample's, so each later sample filters the whole matrix again.
-                                var row = includedMatrix[i];
+                                // Only this sample's pixels are checked; they are merged into the
+                                // shared matrix afterwards.
+                                var row = sampleMatrix[i];
                                 for (int j = 0; j < predictionFrame.Columns.Value; j++)
                                 {
                                     if (row[j] && (int)predictionFrame[new Frames.WavelengthIndex(band), new Frames.PixelIndex(j)] == bitValue)
@@ -72,6 +73,16 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                                         row[j] = false;
                                     }
                                 }
+                            }
+                        }
+                    }
+                    for (int f = 0; f < sampleMatrix.Length; f++)
+                    {
+                        for (int j = 0; j < sampleMatrix[f].Length; j++)
+                        {
+                            if (sampleMatrix[f][j])
+                            {
+                                includedMatrix[f][j] = true;
                             }
                         }
                     }
