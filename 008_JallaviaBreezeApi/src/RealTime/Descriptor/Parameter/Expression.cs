@@ -226,6 +226,10 @@ public abstract class Expression<T>
         // original; Root stays shared.
         Expression<T> obj = (Expression<T>)MemberwiseClone();
         obj.Parser = new RtPolynomialParser();
+        if (Root != null)
+        {
+            obj.Parser.Parse(GetExpression, obj.IdArray());
+        }
         obj.BandList = new List<BandNode>(BandList);
         return obj;
     }
