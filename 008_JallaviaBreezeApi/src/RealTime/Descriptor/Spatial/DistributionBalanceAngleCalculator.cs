@@ -69,8 +69,8 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial
         public virtual float[] Calculate(Sample parentSample, RtFrameStackList frameStackList, ISpatialObject spatialObject, int[] grid, DistType distType)
         {
             var boundingBox = spatialObject.BoundingBox;
-            // The grid is read as {cols, rows}, but CreateGridBuckets takes (rows, columns), so
-            // grid[0] ends up splitting the height.
+            // The grid is read as {cols, rows}, and CreateGridBuckets takes (rows, columns), so
+            // grid[0] splits the width.
             var cols = grid[0];
             var rows = grid[1];
             var massCenter = new float[2];
@@ -80,7 +80,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial
             Prepare(parentSample, frameStackList, spatialObject);
             var centerPoint = new RtPixelFloat(spatialObject.CenterPoint.X - boundingBox.X, spatialObject.CenterPoint.Y - boundingBox.Y);
             var maxDistSquare = 0.0;
-            var buckets = CreateGridBuckets(boundingBox, cols, rows);
+            var buckets = CreateGridBuckets(boundingBox, rows, cols);
             spatialObject.ForEveryPixel((x, y) =>
             {
                 foreach (var bucket in buckets)
