@@ -56,7 +56,7 @@ public sealed class SpatialDescriptor : AbstractDescriptor
     /// </summary>
     public static double GetSiFactor(string unit, int version = 1)
     {
-        if (unit.Equals("cm") || unit.Equals("cm")) return 0.1;
+        if (unit.Equals("cm") || unit.Equals("centimeter")) return 0.1;
         if (unit.Equals("m") || unit.Equals("meter")) return 0.001;
         if (unit.Equals("ft") || unit.Equals("feet"))
         {
