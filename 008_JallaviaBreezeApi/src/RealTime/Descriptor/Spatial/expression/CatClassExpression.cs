@@ -68,11 +68,13 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial.expression
 
         public override Expression<Sample> Clone(FunctionParameter parameter)
         {
-            // The parameter is set on this instance before the base copy, so the clone carries the
-            // new parameter; every per-run list is then replaced so the clone shares no state with
-            // this instance.
+            // The parameter is set on this instance for the base copy and restored after it, so the
+            // clone carries the new parameter; every per-run list is then replaced so the clone
+            // shares no state with this instance.
+            CategoryExpressionParameter ownParameter = Parameter;
             Parameter = (CategoryExpressionParameter)parameter;
             CatClassExpression expression = (CatClassExpression)base.Clone(parameter);
+            Parameter = ownParameter;
             expression._descriptorNodeList = new();
             expression._percentList = new();
             expression._numberList = new();
