@@ -38,7 +38,11 @@ public class CountSamplesDescriptor : AbstractDescriptor
             return sample.ChildCount == 0 ? 1 : sample.ChildCount;
         }
         
-        // A non-root sample with no children contributes 0.
+        // A non-root sample with no children counts as one.
+        if (sample.ChildCount == 0)
+        {
+            return 1;
+        }
         var count = 0;
         foreach (var s in sample.ChildList)
         {
