@@ -45,9 +45,12 @@ public class EvaluateWorker : IDisposable
                     job.DoJob(resolution, workflowInfo);
 
                     oLogger.OnFrame(_objectNumber++, _objectQueue.Count, stopWatch.Elapsed.Ticks); 
-                    // Set after every job, so a waiter can wake while later jobs are still queued
-                    // if the worker had drained the queue at that moment.
-                    _waitFinished.Set();
+                    // Set only once the queue is empty, so a waiter does not wake while later jobs
+                    // are still queued.
+                    if (_objectQueue.Count == 0)
+                    {
+                        _waitFinished.Set();
+                    }
                 }
             }
             catch (InvalidOperationException)
@@ -79,7 +82,10 @@ public class EvaluateWorker : IDisposable
 
             for (var i = 0; i < overflow; ++i)
             {
-                var obj = _objectQueue.Take();
+                if (!_objectQueue.TryTake(out var obj))
+                {
+                    break;
+                }
                 obj.CleanUp();
             }
         }
