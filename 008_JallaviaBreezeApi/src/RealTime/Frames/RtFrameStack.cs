@@ -25,6 +25,7 @@ public class RtFrameStack
     private readonly Dictionary<string, RtFrame> _frameHashMap = [];
 
     private int _usage = 1;
+    private readonly object _releaseLock = new();
 
     public RtFrameStack(RtFrame rawValuesFrame = null)
     {
@@ -201,6 +202,7 @@ public class RtFrameStack
     /// </summary>
     private void ReleaseFramesNoUsage()
     {
+        lock (_releaseLock)
         if (!Locked)
         {
             ReuseCameraFrame();
@@ -233,12 +235,14 @@ public class RtFrameStack
                 _modelFrames.Clear();
             }
 
-            // Entries stay in _frameHashMap after release, so GetFrame(id) still returns frames
-            // that are back in their pool.
+            // Entries are removed from _frameHashMap after release, so GetFrame(id) no longer
+            // returns frames that are back in their pool.
             foreach (var frame in _frameHashMap)
             {
                 frame.Value.ReleaseIntoPool();
             }
+
+            _frameHashMap.Clear();
 
             PredictionFrame = null;
         }
@@ -495,9 +499,8 @@ public class RtFrameStackList : List<RtFrameStack>
         double[] averageVector = null)
     {
         var frames = frameStackList.ReferenceOrRawFrameList();
-        // BandCount is read before the empty check, so an empty frame list throws here instead of
-        // returning zeros.
-        int bands = frames.BandCount.Value;
+        // An empty frame list has no band count, so it yields a single empty row.
+        int bands = frames.Count > 0 ? frames.BandCount.Value : 0;
 
         if (frames.Count <= 0)
             return [new float[bands]];
@@ -616,6 +619,7 @@ public class RtFrameStackList : List<RtFrameStack>
             {
                 spatialObject.ForEveryPixel((x, y) =>
                 {
+                    if (y >= Count) return;
                     var frame = this[y];
                     var blockLayout = frame.GetBlockLayout();
 
