@@ -29,6 +29,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
             private readonly LineWidth _frameColumns;
             private readonly int _blocks;
             private float _temperature;
+            private RefFrame? _appliedRefFrame;
 
             public TemperatureAdjustment(float[,] adjustment, float maxDiff, LineWidth frameColumns, int blocks)
             {
@@ -68,10 +69,11 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
                     return;
 
                 var cameraTemperature = pixelLine.Temperature;
-                // The factor is recomputed only after the temperature moves by more than _maxDiff
-                // from the last applied value. Because _temperature starts at 0, the first check
-                // usually fires. A NaN difference never fires.
-                if (!(System.MathF.Abs(cameraTemperature - _temperature) > _maxDiff))
+                // The factor is recomputed when a new reference frame is attached, or after the
+                // temperature moves by more than _maxDiff from the last applied value. Because
+                // _temperature starts at 0, the first check usually fires. A NaN difference never
+                // fires on its own.
+                if (ReferenceEquals(RefFrame, _appliedRefFrame) && !(System.MathF.Abs(cameraTemperature - _temperature) > _maxDiff))
                     return;
 
                 Logger.Info($"Updating temperature adjustment: white ref = {RefFrame.WhiteTemperature}, camera = {cameraTemperature}");
@@ -99,6 +101,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
                 }
 
                 _temperature = cameraTemperature;
+                _appliedRefFrame = RefFrame;
             }
         }
 
