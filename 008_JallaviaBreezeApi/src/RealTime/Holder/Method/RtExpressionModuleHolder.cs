@@ -73,8 +73,9 @@ public class RtExpressionModuleHolder : RtModelModuleHolder
                 functionExpression.SetFrameStack(blockInfo.FrameStack, block);
                 for (int i = 0; i < x.ColumnCount; i++)
                 {
-                    // Pixels outside the sample keep whatever value the pooled frame already held.
+                    // Pixels outside the sample are set to zero.
                     if (segmentationBlock.WithinArray[i]) result[i] = functionExpression.Evaluate(x, i);
+                    else result[i] = 0f;
                 }
             }
         }
