@@ -119,6 +119,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
             base.CleanUp();
             _plsRtModule.CleanUp();
             _plsDaRtModule.CleanUp();
+            _outlierRtModule.CleanUp();
         }
     }
 }
