@@ -146,8 +146,8 @@ public class RtSpectralAngleMapperModuleHolder : RtClassificationModelModuleHold
     for (int w = 0; w < width; w++)
     {
       int bestIndex = -1;
-      // Any finite angle (at most pi) is below this start value, so the first valid reference
-      // always sets bestAngle.
+      // Any finite angle (at most pi) is below this start value, so the first reference within
+      // its threshold always sets bestAngle.
       float bestAngle = int.MaxValue;
       // The storage is column-major, so pixel w's spectrum is the contiguous run of height values
       // starting at w * height.
@@ -184,14 +184,11 @@ public class RtSpectralAngleMapperModuleHolder : RtClassificationModelModuleHold
         // A zero spectrum or zero reference makes the denominator zero and the angle NaN; NaN
         // fails the comparison below, so that reference is never chosen.
         float currentAngle = (float)Math.Acos(num / Math.Sqrt(den1 * den2));
-        // The best angle is tracked even when it is above its own threshold; a later, closer
-        // reference that is within its threshold can still win.
-        if (currentAngle < bestAngle)
+        // Only references within their own threshold are compared, so the closest of those wins
+        // whatever the reference order.
+        if (currentAngle <= threshold && currentAngle < bestAngle)
         {
-          if (currentAngle <= threshold)
-          {
-            bestIndex = i;
-          }
+          bestIndex = i;
           bestAngle = currentAngle;
         }
         if (storeRuleImage)
@@ -202,7 +199,7 @@ public class RtSpectralAngleMapperModuleHolder : RtClassificationModelModuleHold
 
       if (bestIndex < 0)
       {
-        // Class 0 means no reference was both closest so far and within its threshold; the
+        // Class 0 means no reference was within its threshold; the
         // closest-angle row then holds -1.
         f[0, w] = 0;
         if (_storeClosestRuleImage)
