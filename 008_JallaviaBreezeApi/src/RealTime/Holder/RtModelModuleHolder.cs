@@ -170,9 +170,10 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
             // A private frame stack with one chunk is built so the holder can run without its
             // parent hierarchy.
             PoolNewFrame(frameStack, 0, Blocks);
-            frame.ReleaseIntoPool();
             // The whole frame is processed as block 0 of chunk 0.
-            return Apply(frameStack, frame, new BlockInfo(frameStack, 0, 0, 0, 1));
+            var result = Apply(frameStack, frame, new BlockInfo(frameStack, 0, 0, 0, 1));
+            frame.ReleaseIntoPool();
+            return result;
         }
 
         public override void Optimize(int[] optimizedIncIdxArray)
