@@ -86,6 +86,8 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
                 }
             }
 
+            _badPixelsRtModule.Apply(rawFrameBlock, blockInfo.Block);
+
             // Pre-processing changes the raw block in place before any child holder sees it.
             _preProcessModule?.Apply(rawFrameBlock, blockInfo.Block);
 
