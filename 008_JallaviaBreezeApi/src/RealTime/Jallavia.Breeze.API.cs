@@ -111,9 +111,8 @@ namespace Jallavia.Breeze.Api.RealTime {
             if (VariableNames != null && bandNames.AllNumbers()) {
                 int[] newVariableIndex = bandNames.ClosestVariableIndex(VariableNames);
                 if (newVariableIndex != null) {
-                    // HasSameIndex reads VariableIndex.Length, so this comparison needs a stored
-                    // index whenever names produce a match.
-                    if (!HasSameIndex(newVariableIndex, VariableIndex)) {
+                    // With no stored index, the closest index always counts as a different one.
+                    if (VariableIndex == null || !HasSameIndex(newVariableIndex, VariableIndex)) {
                         Logger.Info("Using closest variable index for this model");
                     }
                     return newVariableIndex;
@@ -148,13 +147,11 @@ namespace Jallavia.Breeze.Api.RealTime {
             for (int i = 0; i < newVariableIndex.Length; i++) {
                 newVariableIndex[i] = VariableIndex[i * reduce] / reduce;
             }
-            // The index must be replaced before the names are rebuilt, because the new names are
-            // looked up through the new, already divided index values.
             VariableIndex = newVariableIndex;
             if (VariableNames != null) {
                 string[] newVariableNames = new string[newVariableIndex.Length];
                 for (int i = 0; i < newVariableIndex.Length; i++) {
-                    newVariableNames[i] = VariableNames[newVariableIndex[i]];
+                    newVariableNames[i] = VariableNames[i * reduce];
                 }
                 VariableNames = newVariableNames;
             }
