@@ -10,6 +10,8 @@ namespace Jallavia.Breeze.Api.RealTime.Module
     {
         public void Apply(FloatMatrix xMatrix, int block)
         {
+            if (refToAbs.Mlog10Table == null)
+                refToAbs.Mlog10Table = new ReflectanceToAbsorbance().Mlog10Table;
             refToAbs.Apply(xMatrix, block);
         }
 
@@ -20,8 +22,8 @@ namespace Jallavia.Breeze.Api.RealTime.Module
 
         public void CleanUp()
         {
-            // The table is shared through a static instance. After CleanUp, any Apply on any
-            // module fails until the table is rebuilt.
+            // The table is shared through a static instance. After CleanUp, the next Apply on any
+            // module rebuilds the table.
             refToAbs.Mlog10Table = null;
         }
 
@@ -54,16 +56,21 @@ namespace Jallavia.Breeze.Api.RealTime.Module
             public unsafe void Apply(FloatMatrix xMatrix, int block)
             {
                 // Scales the data in place, so the input values are overwritten with absorbance.
-                // Values below 0 or at 10 and above fall outside the table and throw.
+                // Values a table step or more below 0, NaN, or at 10 and above fall outside the
+                // table and throw.
                 xMatrix.Matrix.Multiply(Resolution, xMatrix.Matrix);
                 var xLength = xMatrix.Length;
+                var tableLength = Mlog10Table.Length;
 
                 fixed (float* p = &(xMatrix.Data[0]), logT = &(Mlog10Table[0]))
                 {
                     var t = p;
                     for (int i = 0; i < xLength; i++)
                     {
-                        *t = logT[(int)*t];
+                        var v = *t;
+                        if (!(v > -1f && v < tableLength))
+                            throw new IndexOutOfRangeException();
+                        *t = logT[(int)v];
                         t++;
                     }
                 }
