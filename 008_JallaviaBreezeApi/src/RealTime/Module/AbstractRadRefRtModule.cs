@@ -222,8 +222,9 @@ public class AbstractRadRefRtModule : IRtModule
   public RefFrame SetLatestReferences(RtReference references, int blocks, int[] incIdxArray, int cameraId = 0,
     IntegrationTimes integrationTimes = null)
   {
-    // The frame count is captured now but stored only when the references have changed.
+    // The frame count is stored on every call, even when the references have not changed.
     FrameCount totalWeight = references.MeasurementFrameCount;
+    _frameCount = totalWeight != null ? totalWeight.Value : 0;
 
     WhiteReference latestWhiteReference = references.WhiteReference[cameraId];
     DarkReference latestDarkReference = references.DarkReference[cameraId];
@@ -238,7 +239,6 @@ public class AbstractRadRefRtModule : IRtModule
 
     _latestWhiteReference = latestWhiteReference;
     _latestDarkReference = latestDarkReference;
-    _frameCount = totalWeight != null ? totalWeight.Value : 0;
     return _refFrame;
   }
 
