@@ -164,10 +164,10 @@ public class SavitzkyGolayRtModule : IRtModule
 							hAdd2 = Avx.HorizontalAdd(hAdd2, hAdd2);
 
 							// The two hadds leave each 128-bit lane's sum repeated in that lane;
-							// element 0 gives the lower lane's sum and element 1 gives the next
-							// pair's value. Summation order therefore differs from the scalar
+							// element 0 gives the lower lane's sum and element 4 gives the upper
+							// lane's sum. Summation order therefore differs from the scalar
 							// path, so results may differ in the last bits.
-							sum += hAdd1.GetElement(0) + hAdd1.GetElement(1) + hAdd2.GetElement(0) + hAdd2.GetElement(1);
+							sum += hAdd1.GetElement(0) + hAdd1.GetElement(4) + hAdd2.GetElement(0) + hAdd2.GetElement(4);
 						}
 					}
 					else if (Avx2.IsSupported)
@@ -183,7 +183,7 @@ public class SavitzkyGolayRtModule : IRtModule
 							var hAdd = Avx.HorizontalAdd(vProd, vProd);
 							hAdd = Avx.HorizontalAdd(hAdd, hAdd);
 
-							sum += hAdd.GetElement(0) + hAdd.GetElement(1);
+							sum += hAdd.GetElement(0) + hAdd.GetElement(4);
 						}
 					}
 
