@@ -133,7 +133,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                                 {
                                     maskMatrixDataPtr[index] = 1;
                                 }
-                                else if (absDiff > tValue)
+                                else if (absDiff > tValue * rowStdevsPtr[row])
                                 {
                                     float stdValue = stdevMatrixDataPtr[index];
                                     if (stdValue == 0 || stderrValue > tValue)
