@@ -259,6 +259,7 @@ public class RtFramePredictor : IDisposable
         // references.
         SetLatestReferences(references);
         _predictWork.Clear();
+        var stackIndex = Enumerable.Repeat(-1, frames.Count).ToArray();
 
         for (var i = 0; i < frames.Count; i++)
         {
@@ -274,6 +275,7 @@ public class RtFramePredictor : IDisposable
                     References = references
                 };
                 RawHolder.PopulateFrameStackAccordingToHolderStructure(stack, i, Blocks);
+                stackIndex[i] = _predictWork.FrameStacks.Count;
                 _predictWork.Add(stack);
             }
         }
@@ -283,9 +285,10 @@ public class RtFramePredictor : IDisposable
             var predictionFrames = predictionFrameIterator.NextChunks();
             for (int i = 0; i < predictionFrames.Count; i++)
             {
-                // Prediction frames are matched to stacks by position. A null input frame shifts
-                // the alignment, and more prediction frames than stacks would overrun the list.
-                _predictWork.FrameStacks[i].PredictionFrame = (FloatFrame)(object)predictionFrames[i];
+                // Prediction frames are matched to the stack built from the frame at the same
+                // position; positions without a stack are skipped.
+                var s = i < stackIndex.Length ? stackIndex[i] : -1;
+                if (s >= 0) _predictWork.FrameStacks[s].PredictionFrame = (FloatFrame)(object)predictionFrames[i];
             }
         }
 
@@ -363,8 +366,8 @@ public class RtFramePredictor : IDisposable
         if (!HasModels) return;
         
         var resultLog = measurement.PredictionRawFile;
-        // Reuse needs the raw file to match the stored results; if it does not, ReuseBlock values
-        // from earlier calls are left unchanged.
+        // Reuse needs the raw file to match the stored results; if it does not, reuse from earlier
+        // calls is cleared.
         if (resultLog.CanResuse(measurement.RawFile))
         {
             var analyseVersions = resultLog.GetAnalyseVersions();
@@ -396,7 +399,19 @@ public class RtFramePredictor : IDisposable
                     {
                         // Clears reuse left over from an earlier measurement.
                         modelHolder.ReuseBlock = null;
+                        if (analyse != null) analyse.Reuse = false;
                     }
+                }
+            }
+        }
+        else
+        {
+            foreach (var h in _holderList)
+            {
+                if (h is RtModelModuleHolder modelHolder)
+                {
+                    modelHolder.ReuseBlock = null;
+                    if (h.Analyse != null) h.Analyse.Reuse = false;
                 }
             }
         }
