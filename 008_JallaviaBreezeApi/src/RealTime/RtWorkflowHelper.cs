@@ -365,7 +365,11 @@ namespace Jallavia.Breeze.Api.RealTime
                 predictor.BandCount, predictor.BandNames,
                 applyTo, segmentations, predictor.WorkflowInfo, predictor.Chunks, predictor.Threads,
                 predictor.Blocks);
-            ValidateInputAnalysesInRtList(workflow, holder, rtList);
+            if (holder != null)
+            {
+                ValidateInputAnalysesInRtList(workflow, holder, rtList);
+            }
+
             return holder;
         }
 
