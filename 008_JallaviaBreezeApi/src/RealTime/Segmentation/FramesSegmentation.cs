@@ -83,11 +83,12 @@ public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetection
             return true;
         }
 
-        // Lines at position 0 and at frames..total-1 in each period fall outside; with frames 10
-        // and gap 2, positions 1 to 9 pass and 0, 10 and 11 fail.
+        // Lines at frames..total-1 in each period fall outside; with frames 10
+        // and gap 2, positions 0 to 9 pass and 10 and 11 fail. With no gap, position 0 fails
+        // instead, so that the line between two blocks ends the first one.
         long pos = frameNumber % _total;
         // A zero period (frames and gap both 0) makes this modulo throw.
-        return pos > 0 && pos < _frames;
+        return (pos > 0 || _gap > 0) && pos < _frames;
     }
 
     public void PixelCountWithSampleInLine(RtFrameStack frameStack, SampleInLine line)
