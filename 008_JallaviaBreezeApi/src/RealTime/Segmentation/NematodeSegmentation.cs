@@ -183,7 +183,7 @@ public partial class NematodeSegmentation : AbstractHolderSegmentation
         int bbWidth = bb.Width;
         int bbHeight = bb.Height;
         
-        using (var matrix = new Mat(new []{bbWidth * bbHeight , bandCount}, MatType.CV_32FC1))
+        using (var matrix = new Mat(new []{bbWidth * bbHeight , bandCount}, MatType.CV_32FC1, Scalar.All(0)))
         {
             int matrixCols = matrix.Cols;
             new RtThreader((_, start, end) =>
@@ -245,7 +245,7 @@ public partial class NematodeSegmentation : AbstractHolderSegmentation
                                     // The ratio of the local average to the surrounding ring
                                     // average is taken in log10, so a pixel equal to its
                                     // surroundings maps to 0. Pixels outside the mask are left
-                                    // untouched in the matrix and keep whatever the new Mat held.
+                                    // untouched in the matrix and keep the zero it was filled with.
                                     var val = MathF.Log10(*scienceDataPtr / *backgroundDataPtr);
                                     *unfoldedImageDataPtr = ((val - _mean) * _oneDivStd) - mean;
                                 }
