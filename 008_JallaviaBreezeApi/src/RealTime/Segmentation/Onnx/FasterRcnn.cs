@@ -29,6 +29,8 @@ public class FasterRcnn : IModelProcessing
     private float _scaleHeight;
     private int _originalWidth;
     private int _originalHeight;
+    private int _paddingLeft;
+    private int _paddingTop;
     private readonly bool _isBatched;
 
     private readonly int _inputWidth;
@@ -57,7 +59,7 @@ public class FasterRcnn : IModelProcessing
     }
 
     /// <summary>
-    /// Boxes arrive as flat groups of four values, xmin, ymin, xmax, ymax, in resized-image pixels;
+    /// Boxes arrive as flat groups of four values, xmin, ymin, xmax, ymax, in padded-input pixels;
     /// classes and scores hold one entry per box.
     /// </summary>
     public IReadOnlyList<IModelProcessing.Prediction> PostProcess(DisposableNamedOnnxValue[] inferenceResults,
@@ -74,15 +76,16 @@ public class FasterRcnn : IModelProcessing
             var j = i / 4;
             if (scores[j] < minConfidence) continue;
             
-            // Dividing by the scale maps back to original pixels, for example 400 / 0.5 = 800,
+            // Taking off the centring padding and dividing by the scale maps back to original
+            // pixels, for example 400 / 0.5 = 800,
             // then clamps to the image bounds.
             imagePredictions.Add(
                 new IModelProcessing.Prediction(
                     new IModelProcessing.Box(
-                        Xmin: System.MathF.Max(pred_boxes[i] / _scaleWidth, 0),
-                        Ymin: System.MathF.Max(pred_boxes[i + 1] / _scaleHeight, 0),
-                        Xmax: System.MathF.Min(pred_boxes[i + 2] / _scaleWidth, _originalWidth),
-                        Ymax: System.MathF.Min(pred_boxes[i + 3] / _scaleHeight, _originalHeight)),
+                        Xmin: System.MathF.Max((pred_boxes[i] - _paddingLeft) / _scaleWidth, 0),
+                        Ymin: System.MathF.Max((pred_boxes[i + 1] - _paddingTop) / _scaleHeight, 0),
+                        Xmax: System.MathF.Min((pred_boxes[i + 2] - _paddingLeft) / _scaleWidth, _originalWidth),
+                        Ymax: System.MathF.Min((pred_boxes[i + 3] - _paddingTop) / _scaleHeight, _originalHeight)),
                     label: (int)pred_classes[j],
                     confidence: scores[j]));
         }
@@ -133,8 +136,8 @@ public class FasterRcnn : IModelProcessing
         // Padding and fully transparent pixels stay at zero.
         tensor.Fill(0f);
         // The resized image is centred in the padded tensor.
-        var paddingTop = (paddedHeight - image.Height) / 2;
-        var paddingLeft = (paddedWidth - image.Width) / 2;
+        var paddingTop = _paddingTop = (paddedHeight - image.Height) / 2;
+        var paddingLeft = _paddingLeft = (paddedWidth - image.Width) / 2;
         for (var y = 0; y < image.Height; y++)
         {
             for (var x = 0; x < image.Width; x++)
