@@ -28,12 +28,13 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.ONNX
             using var image = new Bitmap(ms);
 
             var imageData = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-            // This size assumes rows with no padding. The copy is taken from Scan0 with this
-            // length, so it only matches the bitmap when each row's stride is width*3.
+            // The buffer holds rows packed at width*3 bytes. Each row is copied from Scan0 at its
+            // stride offset, so any row padding is skipped.
             var rgbValues = new byte[imageData.Height * imageData.Width * 3];
 
 
-            Marshal.Copy(imageData.Scan0, rgbValues, 0, rgbValues.Length);
+            for (var y = 0; y < imageData.Height; y++)
+                Marshal.Copy(IntPtr.Add(imageData.Scan0, y * imageData.Stride), rgbValues, y * imageData.Width * 3, imageData.Width * 3);
 
             image.UnlockBits(imageData);
             return rgbValues;
