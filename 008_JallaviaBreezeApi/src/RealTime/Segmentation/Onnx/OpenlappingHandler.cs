@@ -73,10 +73,6 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.ONNX
                         analysedObjectList.RemoveAt(i);
                     }
                 }
-                else if (obj.BoundingBox.YMax < overlappingFrame)
-                {
-                    analysedObjectList.RemoveAt(i);
-                }
             }
 
             analysedObjectList.AddRange(noneOverlappingObjects);
