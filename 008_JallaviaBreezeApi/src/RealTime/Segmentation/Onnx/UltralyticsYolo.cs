@@ -236,12 +236,11 @@ public class UltralyticsYolo : IModelProcessing
     // and sum them in one pass, writing the result into maskSum.
     private unsafe float[,] CropMask(DenseTensor<float> fullMask, IModelProcessing.Box box, IReadOnlyList<float> maskWeights)
     {
-        // Box is mapped by dividing by the ratio and adding padding; with ratio 2 and padY 80,
-        // ymin 100 gives row 130.
-        var yi = (int)(box.Ymin / _ratio + _padY);
-        var yl = (int)(box.Ymax / _ratio + _padY);
-        var xi = (int)(box.Xmin / _ratio + _padX);
-        var xl = (int)(box.Xmax / _ratio + _padX);
+        // Box is already in model-input space, so its coordinates are used directly.
+        var yi = (int)box.Ymin;
+        var yl = (int)box.Ymax;
+        var xi = (int)box.Xmin;
+        var xl = (int)box.Xmax;
 
         // Inverted or degenerate boxes give an empty array, which ExtractPixels turns into no
         // pixels.
@@ -386,6 +385,7 @@ public class UltralyticsYolo : IModelProcessing
             _ratio = 1;
             _padX = 0;
             _padY = 0;
+            _tensor.Buffer.Span.Clear();
             return ImageToTensor(skBitmap);
         }
 
@@ -401,7 +401,7 @@ public class UltralyticsYolo : IModelProcessing
             Logger.Warn($"SKBitmap scaling failed. width: {scalingWidth}, height: {scalingHeight}");
 
         // Clears stale pixels from a previous frame in the padding bands. The early-return path
-        // above does not clear, so a smaller image after a larger one leaves old data around it.
+        // above clears as well before writing.
         _tensor.Buffer.Span.Clear();
 
         return ImageToTensor(scaled);
