@@ -33,8 +33,13 @@ public class RealtimeSampleDetectionList : IRealtimeSampleDetectionSegmentation
 
     public IRealtimeSampleDetectionSegmentation CreateCloneForThreadSafety(WorkflowInfo workflowInfo, Entry.Tree.FunctionTree.FunctionTreeNode node)
     {
-        // Returns the same instance, so every thread shares localLine and the member detectors.
-        return this;
+        // Returns a new instance with its own localLine and cloned member detectors.
+        var clones = new List<IRealtimeSampleDetectionSegmentation>(list.Count);
+        foreach (var segmentation in list)
+        {
+            clones.Add(segmentation.CreateCloneForThreadSafety(workflowInfo, node));
+        }
+        return new RealtimeSampleDetectionList(clones);
     }
 
     public void PixelCountWithSampleInLine(RtFrameStack frameStack, SampleInLine line)
