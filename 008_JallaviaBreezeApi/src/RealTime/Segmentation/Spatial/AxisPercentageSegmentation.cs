@@ -251,7 +251,7 @@ public class AxisPercentageSegmentation : AbstractSegmentation
         {
             /* Expand in both directions along the orthogonal vector */
             bool foundPositive = AddPixelIfPresent(centerX, centerY, -expansion, cosOrthogonal, sinOrthogonal, pixelPresence, segment, width, height);
-            bool foundNegative = AddPixelIfPresent(centerX, centerY, expansion, cosOrthogonal, sinOrthogonal, pixelPresence, segment, width, height);
+            bool foundNegative = expansion != 0 && AddPixelIfPresent(centerX, centerY, expansion, cosOrthogonal, sinOrthogonal, pixelPresence, segment, width, height);
 
             /* If neither direction found pixels, break to avoid infinite expansion. */
             if (!foundPositive && !foundNegative)
