@@ -21,6 +21,7 @@ public class DepthDescriptor: AbstractDescriptor
         AddOutput("start");
         AddOutput("end");
         AddOutput("length");
+        AddParameter(_keepIntervalParameter);
     }
 
     public override void Init(RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
