@@ -371,6 +371,13 @@ public class NonNegativeLeastSquares : IConstrainedSpectralUnmixerMethod
                 if (P[i] != 0)
                     linAlgIndices[linAlgCount++] = i;
 
+            // With no active component the restricted solution is all zeros.
+            if (linAlgCount == 0)
+            {
+                s.Clear();
+                return;
+            }
+
             // Extract subvector of zTrX for lin-alg
             var zTrXSub = TryGetVector(linAlgCount, "zTrXSub");
             for (var i = 0; i < linAlgCount; i++)
@@ -378,7 +385,7 @@ public class NonNegativeLeastSquares : IConstrainedSpectralUnmixerMethod
             
             var bitmask = ComputeBitmask(P);
             
-            // Throws if no component is active, as key 0 is never stored.
+            // At least one component is active here, so key 0 is never looked up.
             var zCrossInv = _zCrossInv[bitmask];
             var sNew = TryGetVector(linAlgCount, "sNew");
             zCrossInv.Multiply(zTrXSub, sNew);
