@@ -144,13 +144,13 @@ namespace Jallavia.Breeze.Api.RealTime.Usgs
                             {
                                 case UsgsReference.FeatureType.Absolute:
                                 {
-                                    rMatch1 = ApplyDepthConstraintsForNotFeature(depth, notFeature.AbsoluteDepthConstraint);
+                                    rMatch1 = ApplyDepthConstraintsForNotFeature(Math.Abs(depth), notFeature.AbsoluteDepthConstraint);
                                     break;
                                 }
                                 case UsgsReference.FeatureType.Relative:
                                     {
                                         var (ok, depthConstraint) = CalculateRelativeDepthThreshold(dataData, columnOffset, notFeature, usgsManager);
-                                        rMatch1 = ok && ApplyDepthConstraintsForNotFeature(depth, depthConstraint);
+                                        rMatch1 = ok && ApplyDepthConstraintsForNotFeature(Math.Abs(depth), Math.Abs(depthConstraint));
                                         break;
                                     }
                                 default:
