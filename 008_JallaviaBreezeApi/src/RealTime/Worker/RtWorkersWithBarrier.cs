@@ -132,8 +132,10 @@ namespace Jallavia.Breeze.Api.RealTime.Worker
             _work = work;
             // Both counters are set before WorkBlocks(0) reaches the barrier, so workers see the
             // new batch once released.
-            _blockIndex = blocks;
+            // The completion counter is set first: a worker still looping from the previous batch
+            // may claim a block as soon as _blockIndex is published.
             _counter = blocks;
+            Volatile.Write(ref _blockIndex, blocks);
 
             // We need no threads - just do all the blocks serially.
             if (_workers.Count == 0)
