@@ -35,11 +35,12 @@ public static class SettingsMigrate
             XmlParserHelper.ParseXmlNodeListFromFile(filePath),
             "measurement");
 
-        // Any() stops at the first "samples" node that yields a sample, so later "samples" nodes
-        // are never converted.
+        // Every "samples" node is converted before Any() checks whether one of them yielded a
+        // sample.
         var result = root.ChildNodes.OfType<XmlNode>()
             .Where(n => n.Name == "samples")
             .Select(n => AddSamplesToList(sampleData, n))
+            .ToList()
             .Any(x => x);
 
         // Nothing is written when no sample was found, and the call returns false.
