@@ -66,14 +66,14 @@ namespace Jallavia.Breeze.Api.Util
                 t = P.Multiply(matrix2);
                 var S1 = SVD.S;
                 var components = Math.Min(r, c);
-                // The singular values of the Gram matrix are squared again here, so each ratio is
-                // a share of the sum of squares over the first min(r, c) values; the shares add up
-                // to one.
-                var varSum = S1.Take(components).Sum(x => x * x);
+                // The singular values of the Gram matrix are already the squared singular values
+                // of the data, so each ratio is a share of their sum over the first min(r, c)
+                // values; the shares add up to one.
+                var varSum = S1.Take(components).Sum();
                 ExplainedVariance = new float[components];
                 for (var i = 0; i < components; i++)
                 {
-                    var varianza = S1[i] * S1[i];
+                    var varianza = S1[i];
                     ExplainedVariance[i] = varianza / varSum;
                 }
             }
@@ -281,7 +281,7 @@ namespace Jallavia.Breeze.Api.Util
         }
 
         /// <summary>
-        /// Projects the points after the first P.RowCount entries onto the loadings in batches of
+        /// Projects the points after the first t.ColumnCount entries onto the loadings in batches of
         /// at most maxPoints rows, calling the action with the scores, the start offset and the
         /// batch size.
         /// </summary>
@@ -290,9 +290,9 @@ namespace Jallavia.Breeze.Api.Util
             Action<Matrix<float>, int, int> action,
             int maxPoints = int.MaxValue)
         {
-            var nSel = P.RowCount;
-            // Points before the loadings' row count are skipped as training rows; this matches the
-            // training count only when that count equals P.RowCount.
+            var nSel = t.ColumnCount;
+            // Points before the score matrix's column count are skipped as training rows; that
+            // count is the number of training samples.
             var rest = Math.Min(points.Count - nSel, maxPoints);
             if (rest <= 0)
             {
@@ -305,8 +305,13 @@ namespace Jallavia.Breeze.Api.Util
 
             while (rest > 0)
             {
-                // The buffer is reused across batches, so a smaller final batch writes through the
-                // dense storage with a smaller row stride.
+                // The buffer is reused across batches of equal size; a batch of another size gets
+                // fresh matrices.
+                if (dense != null && dense.RowCount != rest)
+                {
+                    dense = null;
+                    result = null;
+                }
                 dense = CreateData(frameList, points, rest, offset, dense);
 
                 BreezePcaHelper.CenterMatrix(dense, CenterMeans);
