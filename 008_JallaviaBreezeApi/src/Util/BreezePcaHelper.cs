@@ -84,7 +84,7 @@ namespace Jallavia.Breeze.Api.Util
                     // length.
                     for (var i = 0; i < sample && counter < sample; i++)
                     {
-                        var mid = high + diff;
+                        var mid = i == sample - 1 ? list[list.Count - 1].Value : high + diff;
                         while (hi < list.Count && list[hi].Value < high)
                         {
                             ++hi;
