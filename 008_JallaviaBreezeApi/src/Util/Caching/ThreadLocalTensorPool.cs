@@ -29,8 +29,8 @@ public class ThreadLocalTensorPool<T> : IDisposable
         // list through Values.
         _lruCache = new ThreadLocal<LinkedList<(DateTime, DenseTensor<T>)>>(() => new LinkedList<(DateTime, DenseTensor<T>)>(), true);
 
-        // The timer runs on a thread-pool thread and walks other threads' lists, which are plain
-        // LinkedLists with no lock around them.
+        // The timer runs on a thread-pool thread and walks other threads' lists, so each list is
+        // locked while it is read or changed.
         _cleanupTimer = new Timer(state =>
         {
             if (state is ThreadLocalTensorPool<T> pool)
@@ -50,6 +50,7 @@ public class ThreadLocalTensorPool<T> : IDisposable
 
         // Most recent returns are at the front, so the newest tensor of a matching shape is reused
         // first.
+        lock (lru)
         for (var node = lru.First; node is not null; node = node.Next)
         {
             var tensor = node.Value.tensor;
@@ -73,22 +74,28 @@ public class ThreadLocalTensorPool<T> : IDisposable
         tensor.Fill(default!);
         // The return time is stamped here; the cleanup timer drops the tensor once it has been
         // unused for longer than the expiry time.
-        _lruCache.Value!.AddFirst((DateTime.UtcNow, tensor));
+        var lru = _lruCache.Value!;
+        lock (lru)
+            lru.AddFirst((DateTime.UtcNow, tensor));
     }
 
     private void CleanupAllExpiredTensors()
     {
-        // The disposed flag is read without the lock, so a tick can still overlap Dispose.
-        if (_disposed)
-            return;
-        // Cleanup for all thread-local LRU caches
-        foreach (var lru in _lruCache.Values)
-            CleanupExpiredTensors(lru!);
+        // The disposed flag is read under the dispose lock, so a tick cannot overlap Dispose.
+        using (_disposeLock.EnterScope())
+        {
+            if (_disposed)
+                return;
+            // Cleanup for all thread-local LRU caches
+            foreach (var lru in _lruCache.Values)
+                CleanupExpiredTensors(lru!);
+        }
     }
 
     private void CleanupExpiredTensors(LinkedList<(DateTime lastUsed, DenseTensor<T> tensor)> lru)
     {
         var now = DateTime.UtcNow;
+        lock (lru)
         for (var node = lru.First; node is not null;)
         {
             // Next is read before removal, since a removed node's links are cleared.
@@ -106,7 +113,8 @@ public class ThreadLocalTensorPool<T> : IDisposable
     {
         // Check for a matching tensor across all thread-local LRU caches
         foreach (var lru in _lruCache.Values)
-        foreach (var (_, tensor) in lru!)
+        lock (lru!)
+        foreach (var (_, tensor) in lru)
             if (tensor.Dimensions.SequenceEqual(dims))
                 return true;
 
