@@ -92,6 +92,9 @@ namespace Jallavia.Breeze.Api.Util
 			// Determine sampling rate to respect maxFrames
 
 			int totalFramesInFile = header.FrameCount.Value;
+			// The accumulator holds every sampled value in one array, so the frame count is kept
+			// within what an int-indexed buffer can address.
+			maxFrames = Math.Min(maxFrames, Math.Max(1, Array.MaxLength / Math.Max(1, totalDataPoints)));
 			// Sampling stride: with 1000 frames in the file and maxFrames 25 the step is 40, so
 			// frames 0, 40, 80 and so on are used. Fewer frames than maxFrames gives a step of 1.
 			int step = Math.Max(1, totalFramesInFile / maxFrames);
