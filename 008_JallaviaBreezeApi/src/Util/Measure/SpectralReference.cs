@@ -99,10 +99,10 @@ public abstract class SpectralReference : IRawFile {
     /// </summary>
     public bool Exists() => RawFile != null && Path.Exists(File);
     /// <summary>
-    /// The reuseFrames argument is not forwarded; frames are always read with reuse enabled.
+    /// The reuseFrames argument is forwarded to the underlying raw file.
     /// </summary>
-    public IEnumerable<List<RawFrame>> ReadFramesIterator(int chunks = 1, int[] bands = null, long frameOffset = 0, bool reuseFrames = true) => RawFile.ReadFramesIterator(chunks, bands, frameOffset, true);
-    public IEnumerable<RawFrame> ReadSingleFrameIterator(int[] bands = null, long frameOffset = 0, bool reuseFrames = true) => RawFile.ReadSingleFrameIterator(bands, frameOffset, true);
+    public IEnumerable<List<RawFrame>> ReadFramesIterator(int chunks = 1, int[] bands = null, long frameOffset = 0, bool reuseFrames = true) => RawFile.ReadFramesIterator(chunks, bands, frameOffset, reuseFrames);
+    public IEnumerable<RawFrame> ReadSingleFrameIterator(int[] bands = null, long frameOffset = 0, bool reuseFrames = true) => RawFile.ReadSingleFrameIterator(bands, frameOffset, reuseFrames);
     public RtReferenceTarget ReferenceTarget {
         get => ReadHeader().ReferenceTarget;
         set => ReadHeader().ReferenceTarget = value;
