@@ -35,6 +35,7 @@ namespace Jallavia.Breeze.Api.Util {
 				_max = otherMinMax._max;
 				return;
 			}
+			if (otherMinMax._min is null) return;
 			_min = Math.Min(_min.Value, otherMinMax.MinOrDefault());
 			_max = Math.Max(_max.GetValueOrDefault(), otherMinMax.MaxOrDefault());
 		}
