@@ -397,7 +397,7 @@ public class RtPolynomialParser : IRtPolynomialInterface
 					}
 					return node.Num;
 				case 124:
-					return RecExecute(node.Left) <= 0.0 && RecExecute(node.Right) <= 0.0 ? 0.0f : 1f;
+					return RecExecute(node.Left) > 0.0 || RecExecute(node.Right) > 0.0 ? 1f : 0.0f;
 			}
 		}
 		// A null node, such as a missing child, and any unknown type evaluate to 0.
