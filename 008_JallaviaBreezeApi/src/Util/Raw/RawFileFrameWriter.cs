@@ -162,15 +162,16 @@ namespace Jallavia.Breeze.Api.Util.Raw
             }
 
             /// <summary>
-            /// The header is written before Close, while the queue may still be draining, so it
-            /// overwrites the start of the file and later frame writes continue from the position
-            /// after the header.
+            /// The header is written after the queue has drained and before the writer is
+            /// disposed, so it overwrites the start of the file.
             /// </summary>
             public FrameCount Finish(ZalneTiaHeader header)
             {
+                _rawFrames.CompleteAdding();
+                _worker.Wait();
                 if (header != null)
                     _writer.WriteRawHeader(header.CreateHeader());
-                Close();
+                _writer.Dispose();
                 return _writer.LineCount;
             }
         }
