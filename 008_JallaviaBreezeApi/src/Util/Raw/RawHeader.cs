@@ -281,7 +281,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
         {
             if (binaryHeader != null)
             {
-                RtWorkflow.ReferenceConvertTo df = RtWorkflow.ParseConvertTo(binaryHeader.DataFormat(), RtWorkflow.ReferenceConvertTo.Absorbance);
+                RtWorkflow.ReferenceConvertTo df = RtWorkflow.ParseConvertTo(binaryHeader.DataFormat(), RtWorkflow.ReferenceConvertTo.None);
                 if (df != RtWorkflow.ReferenceConvertTo.None)
                 {
                     return df;
