@@ -79,10 +79,10 @@ public sealed class RefFrame
 		{
 			// S2 Skip first as that's already available above
 			for (var idx = 1; idx < references.DarkReference.Length; idx++) {
-				if (references.DarkReference[idx] != null) whiteAveList.Add(references.DarkReference[idx].Average());
-			    if (references.DarkReferenceWr != null
+				whiteAveList.Add(references.DarkReference[idx]?.Average() ?? whiteAve);
+			    minAveWrList.Add(references.DarkReferenceWr != null
 				        && references.DarkReferenceWr.Length > idx
-				        && references.DarkReferenceWr[idx] != null) minAveWrList.Add(references.DarkReferenceWr[idx].Average());
+				        && references.DarkReferenceWr[idx] != null ? references.DarkReferenceWr[idx].Average() : null);
 			}
 		}
 
@@ -108,9 +108,10 @@ public sealed class RefFrame
 		var temperature = 0.0f;
 		if (white != null)
 		{
-			// Only the first integration time applies to the selected camera, even when cameraId
-			// is not 0.
-			var maxAveMatrix = CreateMaxRef(white, whiteAve, minAveWr, strayLight, integrationTimes?[0], incIdxArray);
+			// The integration time of the selected camera applies, indexed by cameraId; a single
+			// time given for all cameras applies to any of them.
+			var selectedIntTime = integrationTimes != null && cameraId < integrationTimes.Length ? integrationTimes[cameraId] : integrationTimes?[0];
+			var maxAveMatrix = CreateMaxRef(white, whiteAve, minAveWr, strayLight, selectedIntTime, incIdxArray);
 			maxAveList.Add(maxAveMatrix);   // S2 mode needs access to ReferenceFrame derivatives (like 1/abs) so adding S1 MaxRef here also
 			maxAve = maxAveMatrix;
 
