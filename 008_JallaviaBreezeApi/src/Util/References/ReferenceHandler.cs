@@ -128,7 +128,7 @@ namespace Jallavia.Breeze.Api.Util.References
             foreach (var type in new[] { SpectralReference.ReferenceType.Dark, SpectralReference.ReferenceType.DarkAfter, SpectralReference.ReferenceType.DarkWr })
             {
                 var darkReference = SpectralReference.GetZeroDarkFrame(type, camera);
-                SetDarkReference(darkReference, camera.CameraId);
+                SetDarkReference(darkReference, type, camera.CameraId);
                 WriteReference(camera, darkReference);
             }
 
