@@ -22,13 +22,12 @@ public class Path2D : Shape
                 skPath.LineTo(points[i].Item1, points[i].Item2);
             }
 
-            // Both coordinates must differ. An endpoint sharing an x or y value with the start is
-            // left as it is.
-            if (points[0].Item1 != points[points.Length - 1].Item1 && points[0].Item2 != points[points.Length - 1].Item2)
+            // Either coordinate differing means the endpoint is not the start, so the outline is
+            // still open.
+            if (points[0].Item1 != points[points.Length - 1].Item1 || points[0].Item2 != points[points.Length - 1].Item2)
             {
-                // This line goes to the last point, which is already the current point, so it does
-                // not reach back to the start.
-                skPath.LineTo(points[points.Length - 1].Item1, points[points.Length - 1].Item2);
+                // This line goes from the last point back to the start, closing the outline.
+                skPath.LineTo(points[0].Item1, points[0].Item2);
             }
         }
 
