@@ -13,8 +13,8 @@ public class MaxValueForVisualization
 
     /// <summary>
     /// The reference branch runs after the x-ray branch and overwrites its 65535 when references
-    /// apply. Without references, the maximum signal also overwrites it, so the x-ray value never
-    /// survives the constructor.
+    /// apply. Without references, the x-ray value is kept and the maximum signal is used only for
+    /// non-x-ray input.
     /// </summary>
     public MaxValueForVisualization(bool hasReferences, RtFramePredictor.ReferenceTypeEnum referenceType,
         MaxSignal maxSignal, bool isXray = false, RtWorkflow.ReferenceConvertTo convertTo =
@@ -33,7 +33,7 @@ public class MaxValueForVisualization
             _maxValueDisabled = 1;
             UsingReferences = true;
         }
-        else
+        else if (!isXray)
         {
             _maxValue = maxSignal.Value;
         }
