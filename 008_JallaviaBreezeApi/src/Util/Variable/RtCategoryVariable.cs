@@ -24,9 +24,9 @@ namespace Jallavia.Breeze.Api.Util.Variable
         public override byte[]? GetValue(Matrix<float> matrix, int i, byte[][] colorIndex, byte intensity, BlockInfo blockInfo)
         {
             // The category index is truncated from the float. Negative values fail the bounds
-            // check and throw.
+            // check and get no colour.
             short categoryIndex = (short) matrix[0, i];
-            if (categoryIndex < classColorIndex[intensity].Length)
+            if (categoryIndex >= 0 && categoryIndex < classColorIndex[intensity].Length)
                 return classColorIndex[intensity][categoryIndex];
             // Out-of-range categories get a four-byte all-zero colour.
             return noColor;
