@@ -162,6 +162,8 @@ namespace Jallavia.Breeze.Api.Util.XmlProperties
                 }
                 if (pos - 1 < strvalue.Length && strvalue[pos - 1] == 'E')
                 {
+                    if (pos < strvalue.Length && strvalue[pos] == '+')
+                        pos++;
                     int exp = nextInt();
                     retVal = retVal * MathF.Pow(10f, exp);
                 }
