@@ -9,6 +9,7 @@ public class Coordinator
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     private readonly ConcurrentHashSet<int> _participants = new();
+    private readonly ConcurrentHashSet<int> _slaves = new();
     private readonly ManualResetEventSlim _masterToggle = new(false);
     private readonly ManualResetEventSlim _slavesToggle = new(true);
 
@@ -38,6 +39,7 @@ public class Coordinator
         else
         {
             // A duplicate id is not counted again, so the latch matches distinct slaves.
+            _slaves.Add(id);
             Interlocked.Increment(ref _slaveCount);
         }
 
@@ -48,11 +50,15 @@ public class Coordinator
     public void UnregisterParticipant(int id)
     {
         _participants.Remove(id);
+        if (_slaves.Remove(id))
+        {
+            Interlocked.Decrement(ref _slaveCount);
+        }
         if (_participants.Count == 0)
         {
             IsActive = false;
-            // Slave count resets only when the last participant leaves; removing one slave alone
-            // leaves the count unchanged.
+            // Removing a slave lowers the count; it is also reset when the last participant
+            // leaves.
             _slaveCount = 0;
         }
     }
