@@ -41,9 +41,9 @@ public class FTIRCameraManagerHolder
             if (settingsFile == _settingsFile)
                 return _cameraManager;
             
-            // The file name is stored before reading, so a failed read is not retried for the same
-            // name on later calls.
-            if (!_cameraManager.readCameraConfigFile(_settingsFile = settingsFile))
+            // The file name is stored after reading and detection, whatever their result, so a
+            // failed read is not retried for the same name on later calls.
+            if (!_cameraManager.readCameraConfigFile(settingsFile))
             {
                 Logger.Warn($"Failed to read camera config file: {settingsFile}");
             }
@@ -53,6 +53,8 @@ public class FTIRCameraManagerHolder
             {
                 Logger.Warn("Failed to detect cameras");
             }
+
+            _settingsFile = settingsFile;
         }
 
         return _cameraManager;
