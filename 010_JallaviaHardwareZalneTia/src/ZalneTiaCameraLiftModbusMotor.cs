@@ -53,7 +53,7 @@ public sealed class ZalneTiaCameraLiftModbusMotor : MotorDriver
         // wait until started
         ThreadUtil.AwaitAndReturn(() => IsRunning, new Time.Seconds(1), new Time.Seconds(3));
         // wait until stopped
-        ThreadUtil.AwaitAndReturn(() => !IsRunning, new Time.Seconds(1), new Time.Minutes(1));
+        ThreadUtil.AwaitAndReturn(() => !IsRunning, new Time.Seconds(1), timeout);
     }
 
     public override bool IsRunning
