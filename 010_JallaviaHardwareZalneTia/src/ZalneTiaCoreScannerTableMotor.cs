@@ -670,6 +670,7 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
                 return;
             }
 
+            var moveToken = linkedCts.Token;
             Task.Run(() =>
             {
                 // Moves on the negative side of zero always run at speedAtNegativePosition,
@@ -679,6 +680,7 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
                 if (destination < 0F && Position > 0F)
                 {
                     base.Move(0, driveMode, direction, speed, timeout);
+                    if (moveToken.IsCancellationRequested) return;
                     base.Move(destination, driveMode, direction, speedAtNegativePosition, timeout);
                     return;
                 }
@@ -686,6 +688,7 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
                 if (Position < 0F && destination >= 0F)
                 {
                     base.Move(0, driveMode, direction, speedAtNegativePosition, timeout);
+                    if (moveToken.IsCancellationRequested) return;
                     base.Move(destination, driveMode, direction, speed, timeout);
                     return;
                 }
