@@ -134,6 +134,7 @@ namespace Jallavia.Hardware.ZalneTia
             if (!_writer.open(ProfileBinPath))
             {
                 Logger.Warn("Failed to open profile writer");
+                throw new IOException("Failed to open profile writer: " + ProfileBinPath);
             }
 
 
@@ -152,6 +153,7 @@ namespace Jallavia.Hardware.ZalneTia
             if (ret != zalnetia.ReturnCode.OK)
             {
                 Logger.Error("Failed to start profiler: " + ret);
+                throw new InvalidOperationException("Failed to start profiler: " + ret);
             }
 
             // Reset last so numbering starts at zero for every capture.
