@@ -164,8 +164,14 @@ namespace Jallavia.Hardware.ZalneTia
         {
             if (disposing)
             {
+                var wasCounted = StageWrapper != null;
                 StageWrapper?.Dispose();
                 StageWrapper = null;
+
+                if (!wasCounted)
+                {
+                    return;
+                }
 
                 // The count is lowered under the same lock as Initialize, so a driver starting up
                 // cannot bind to a manager that is being torn down.
