@@ -134,6 +134,7 @@ public abstract class Smci : MotorDriver
             throw CreateMotorException("Set steps returned false");
          }
 
+         _resetEvent.Reset();
          if (!Motor.StartTravelProfile())
          {
             throw new Exception("Could not start travel profile");
@@ -142,9 +143,9 @@ public abstract class Smci : MotorDriver
          // Direction and IsRunning are only set after every driver command succeeded.
          Direction = direction;
          IsRunning = true;
-
-         DetectRunFinished();
       }
+
+      DetectRunFinished();
    }
 
    /// <summary>
