@@ -356,10 +356,11 @@ public class CommandArgs
     /// <returns>The integer value associated with the specified key if found; otherwise, the specified fallback value.</returns>
     public int GetValueInt(string key, int fallbackValue)
     {
-        // ?? binds tighter than ?:, so this reads (contains ?? false) ? parse : fallback. Once the
-        // key exists the fallback is never used, even if the text does not parse. The number is
+        // ?? binds tighter than ?:, so this reads (contains ?? false) ? parse : NaN. Text that does
+        // not parse also gives the fallback. The number is
         // truncated toward zero, so "7,9" gives 7.
-        return _arguments?.ContainsKey(key) ?? false ? (int)ToNumber(GetValueOrDefault<string>(key)!) : fallbackValue;
+        var number = _arguments?.ContainsKey(key) ?? false ? ToNumber(GetValueOrDefault<string>(key)!) : double.NaN;
+        return double.IsNaN(number) ? fallbackValue : (int)number;
     }
 
     /// <summary>
