@@ -148,8 +148,17 @@ public sealed class CameraLiveMonitor : IDisposable
         _channel.Writer.TryWrite(new PropertyEventPayload(CameraRuntimeEvent.TelopsCameraCalibrationStatus, FormatToMessage(lastCalibrationStatus)));
         return () =>
         {
-            // An exception here is not caught, so it ends the monitor loop.
-            var calibrationStatus = _camera.TelopsCameraCalibrationStatus;
+            // A read failure is logged and counts as a failed poll.
+            string calibrationStatus;
+            try
+            {
+                calibrationStatus = _camera.TelopsCameraCalibrationStatus;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Error getting camera calibration status.");
+                return false;
+            }
             if (calibrationStatus != lastCalibrationStatus)
             {
                 lastCalibrationStatus = calibrationStatus;
