@@ -124,13 +124,12 @@ public class DataBuffer
         // 10, bytes 6 to 15 are copied.
         Buffer.BlockCopy(Data, DataStart + offset, newData, 0, length);
 
-        // DataSize is inherited even though the new array holds only length bytes, so DataEnd can
-        // exceed MaxLength.
+        // DataSize is inherited but capped at length, so DataEnd never exceeds MaxLength.
         return new DataBuffer(newData)
         {
             DataStart = 0,
             Length = length,
-            DataSize = DataSize
+            DataSize = Math.Min(DataSize, length)
         };
     }
 
