@@ -44,7 +44,7 @@ namespace Jallavia.Hardware.Device.Devices.Motors
 					// divides to infinity or NaN.
 					int millisecondsDelay = (int)(1000*Math.Abs(destination)/speed);
 					if (millisecondsDelay > 0) { ThreadUtil.Sleep(millisecondsDelay); }
-					Stop(true);
+					Stop(false);
 				}
 			}
 			catch
