@@ -19,7 +19,7 @@ namespace Jallavia.Hardware.Device.Util
         }
         public void Add(string key, int value)
         {
-            _dictionary[key] = value.ToString();
+            _dictionary[key] = value.ToString(CultureInfo.InvariantCulture);
         }
         public void Add(string key, bool value)
         {
