@@ -84,17 +84,9 @@ public sealed class DeviceManagerHolder : IDisposable
     /// <returns></returns>
     public static DeviceManagerHolder GetInstance()
     {
-        // If we have an existing instance:
-        // Increment usage counter and return instance
-        if (_instance != null)
-        {
-            // The fast path skips the lock once an instance exists and only bumps the usage count.
-            Interlocked.Increment(ref _instance._instanceCount);
-            return _instance;
-        }
-        
         // The lock ensures that only one caller runs the constructor, which initializes the
-        // library and loads the producer libraries.
+        // library and loads the producer libraries, and that the count is bumped under the lock
+        // so that it cannot race a teardown of the last reference.
         using (LockObject.EnterScope())
         {
             // Initialize Device manager
@@ -139,8 +131,8 @@ public sealed class DeviceManagerHolder : IDisposable
         // mid-shutdown.
         using (LockObject.EnterScope())
         {
-            // instance already dispoed or has never been set
-            if (_instance == null)
+            // instance already dispoed, has never been set, or was taken again meanwhile
+            if (_instance == null || Interlocked.CompareExchange(ref _instanceCount, 0, 0) > 0)
                 return;
             
             // Close device manager
