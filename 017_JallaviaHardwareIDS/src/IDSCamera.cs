@@ -301,8 +301,10 @@ public class IDSCamera : Camera, ICameraDevice
 
             Logger.Debug($"Setting Spatial X ROI to {value} offsetX:{beginning} width:{width}");
 
-            // Width is written before the offset. The device bounds the offset by WidthMax minus
-            // the current Width, so that limit comes from the new width.
+            // The offset is reset to 0 first, so the new width fits below WidthMax, then Width is
+            // written before the offset. The device bounds the offset by WidthMax minus the
+            // current Width, so that limit comes from the new width.
+            _nodeMapService.SetValue("OffsetX", 0);
             _nodeMapService.SetValue("Width", width);
             _nodeMapService.SetValue("OffsetX", beginning);
         }
@@ -355,6 +357,7 @@ public class IDSCamera : Camera, ICameraDevice
 
             // Height is written before OffsetY for the same reason as X: the offset limit depends
             // on the current height.
+            _nodeMapService.SetValue("OffsetY", 0);
             _nodeMapService.SetValue("Height", height);
             _nodeMapService.SetValue("OffsetY", beginning);
         }
@@ -826,7 +829,10 @@ public class IDSCamera : Camera, ICameraDevice
         else
         {
             // Sets the resultFrameDataBuffer
-            ProcessBayerToRgbLinescan(bufferFilled.BasePtr());
+            if (State == StateType.OpenShutter)
+            {
+                ProcessBayerToRgbLinescan(bufferFilled.BasePtr());
+            }
 
             OnFrameCallback.OnFrame(_resultFrameDataBuffer, PrecisionTime.UtcTicks, FrameNumber++, 0, 0);
         }
