@@ -62,7 +62,7 @@ public class NodeMapService : INodeMapService
 		// value itself is the modulus and is only clamped. The cast to int truncates any fraction.
 		var inc = node is not null && node.IncrementType() == NodeIncrementType.FixedIncrement ? node.Increment() : value;
 
-		node?.SetValue((int)Math.Max(Math.Min(value - value % inc, node.Maximum()), node.Minimum()));
+		node?.SetValue((int)Math.Max(Math.Min(inc == 0 ? value : value - value % inc, node.Maximum()), node.Minimum()));
 	}
 
 	/// <summary>
