@@ -120,7 +120,7 @@ public class CameraFrameReader : IDisposable
         if (frameHeaderMarker != FrameMarker)
             throw new InvalidDataException("Invalid frame header marker");
 
-        _streamReader.Read(stackalloc byte[2]); // Skip 2 unused header bytes
+        ReadFully(_streamReader, stackalloc byte[2]); // Skip 2 unused header bytes
 
         var frameNumber = ReadUInt32BigEndian(_streamReader);
 
