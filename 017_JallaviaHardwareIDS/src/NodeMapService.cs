@@ -49,7 +49,7 @@ public class NodeMapService : INodeMapService
 			// Maximum]. Example: value 10.7, increment 0.5, range 1..8 gives 10.5, clamped to 8.
 			// Without a fixed increment, value % value is zero when value is nonzero, so the value
 			// is only clamped.
-			node?.SetValue(Math.Max(Math.Min(value - value % incrementValue, node.Maximum()), node.Minimum()));
+			node?.SetValue(Math.Max(Math.Min(incrementValue == 0 ? value : value - value % incrementValue, node.Maximum()), node.Minimum()));
 		}
 	}
 
