@@ -67,6 +67,31 @@ public class IdsCameraTests
     }
 
     [Fact]
+    public void Snapshot_MovesTheRoiFromAHighOffsetToAWiderRangeStartingLower()
+    {
+        using var camera = Open(("CaptureType", "TopView"), ("SpatialROIX", "1800-1896"), ("SpatialROIY", "1100-1132"));
+
+        camera.SpatialROI = "0-1000";
+        camera.SpatialROIY = "0-600";
+
+        Assert.Equal("0-1000", camera.SpatialROI);
+        Assert.Equal("0-600", camera.SpatialROIY);
+    }
+
+    [Fact]
+    public void LineScan_ReferencesAreFullScaleForWhiteAndZeroForDark()
+    {
+        using var camera = Open(("CaptureType", "Linescan"), ("SpatialROIX", "0-32"));
+
+        camera.OnTakeWhiteReference();
+        foreach (var frame in Capture(camera, 3))
+            Assert.All(Enumerable.Range(0, 3), band => Assert.All(Plane(frame, band, 32), b => Assert.Equal(255, b)));
+
+        camera.CloseShutter();
+        Assert.All(Capture(camera, 3), frame => Assert.All(frame, b => Assert.Equal(0, b)));
+    }
+
+    [Fact]
     public void LineScan_DeliversOneDemosaicedLinePerTwoRowBuffer()
     {
         using var camera = Open(("CaptureType", "Linescan"), ("OffsetY", 700), ("SpatialROIX", "0-32"));
