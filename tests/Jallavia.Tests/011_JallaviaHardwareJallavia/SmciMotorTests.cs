@@ -48,6 +48,11 @@ public class SmciMotorTests
         Thread.Sleep(200);
         Assert.Equal(stoppedAt, motor.Position);
         Assert.False(motor.IsRunning);
+
+        // A Stop while no move runs leaves nothing behind: the next Move still runs to its end.
+        Assert.True(motor.Stop());
+        motor.Move(1f, MotorDriveMode.Relative, MotorDirection.Right, motor.Speed, timeout);
+        Assert.Equal(stoppedAt + 1f, motor.Position, 3);
     }
 
     [Fact]
