@@ -152,6 +152,22 @@ public class ZalneTiaDriverTests
         Assert.Empty(started);
     }
 
+    [Fact]
+    public void Coordinator_WaitsOnlyForTheSlavesStillRegistered()
+    {
+        var coordinator = new Coordinator();
+        coordinator.RegisterMaster(1);
+        coordinator.RegisterSlave(2);
+        coordinator.RegisterSlave(3);
+        coordinator.UnregisterParticipant(3);
+
+        coordinator.PrepareSequence();
+        coordinator.SignalSlaveStart();
+
+        Assert.Equal(1, coordinator.SlaveCount);
+        Assert.True(Task.Run(coordinator.WaitForSlaves).Wait(TimeSpan.FromSeconds(5)));
+    }
+
     // The drivers started by the runtime from a workspace, frames read through CameraReader.
 
     [Fact]
