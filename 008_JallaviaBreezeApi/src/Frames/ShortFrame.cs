@@ -74,7 +74,7 @@ public class ShortFrame : RawFrame
                     int index = i * Rows.Value;
                     for (int j = 0; j < Rows.Value; j++)
                     {
-                        int index2 = 2 * (index + j);
+                        int index2 = buffer.DataStart + 2 * (index + j);
                         OrigLine[j * Columns.Value + i] = dataOrder == ByteOrder.LittleEndian
                             ? (ushort)((bytes[index2 + 1] << 8) | bytes[index2])
                             : (ushort)((bytes[index2] << 8) | bytes[index2 + 1]);
