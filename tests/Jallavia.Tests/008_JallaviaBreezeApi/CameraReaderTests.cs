@@ -2,6 +2,7 @@ using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.InnoSpec;
 using Xunit;
 
@@ -42,5 +43,23 @@ public class CameraReaderTests
         Assert.Equal(RedEye(1, 7, 30), readBack[1][(WavelengthIndex)7, (PixelIndex)30]);
         // The average that CaptureFramesToDisk forms while writing is the mean of the two frames.
         Assert.Equal((RedEye(0, 7, 30) + RedEye(1, 7, 30)) / 2, rawFile.Average()[(WavelengthIndex)7, (PixelIndex)30], 3);
+    }
+
+    /// <summary>A camera that fails before its capture has started, as when it is unplugged.</summary>
+    private sealed class UnpluggedCamera() : InnoSpecCamera(null)
+    {
+        public override void Capture(Action<PixelLineWithTimestamp> action, int frameCount, ManualResetEventSlim captureStarted,
+            bool ignoreFrames = false, bool isReferenceCapture = false) => throw new IOException("unplugged");
+    }
+
+    [Fact]
+    public void CameraReader_ReportsACaptureThatFailsBeforeItStarts()
+    {
+        Exception error = null;
+        // StartNew keeps the returned capture task unwrapped: only the call itself is awaited here.
+        var capture = Task.Factory.StartNew(() => new CameraReader().CaptureLines(new UnpluggedCamera(), 1, _ => { }, errorEventHandler: e => error = e));
+
+        Assert.True(capture.Wait(TimeSpan.FromSeconds(10)), "CaptureLines still waits for the start");
+        Assert.IsType<IOException>(error);
     }
 }
