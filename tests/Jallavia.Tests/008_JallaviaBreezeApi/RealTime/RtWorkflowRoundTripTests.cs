@@ -69,10 +69,13 @@ public class RtWorkflowRoundTripTests : IDisposable
 
         var before = Dump(workflow.ToWorkflow().AnalyseTree);
         var saved = Path.Combine(_folder, "out", "saved.xml");
+        // The histogram's minimum band count is a setting that the file keeps too.
+        workflow.Histogram = workflow.Histogram with { MinNumberOfBands = 4 };
         workflow.Save(saved);
         var reloaded = new RtWorkflow(saved, 16);
 
         Assert.Equal(before, Dump(reloaded.ToWorkflow().AnalyseTree));
+        Assert.Equal(4, reloaded.Histogram.MinNumberOfBands);
         Assert.Contains("frames=5", before);
         // Ports are not written: the file holds only the functions.
         var doc = new XmlDocument();
