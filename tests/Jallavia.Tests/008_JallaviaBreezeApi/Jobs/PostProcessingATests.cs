@@ -196,6 +196,45 @@ public class PostProcessingATests : IDisposable
         Assert.Equal([[101f, 0f, 0f], [111f, 112f, 0f], [0f, 0f, 0f]], Band(1));
     }
 
+    /// <summary>Each segment's prediction band filters only that segment's shapes, not those of the segments before it.</summary>
+    [Fact]
+    public void MaskPixelsFiltersEachSegmentByItsOwnPrediction()
+    {
+        var workflow = Path.Combine(_dir, "segmentations.xml");
+        File.WriteAllText(workflow, """
+            <breezeapi name="S" id="w3" sourceversion="1.0.0">
+              <graph type="evaluation">
+                <function type="None">
+                  <function type="IntensitySegmentation" id="seg1"><param name="expression">B1 &gt; 0.5</param><param name="analyse">segmodel</param></function>
+                  <function type="IntensitySegmentation" id="seg2"><param name="expression">B1 &gt; 0.5</param><param name="analyse">segmodel2</param></function>
+                </function>
+              </graph>
+              <analyse id="segmodel" name="Seg" method="ClassificationExpression">
+                <variables><qualitative name="Type" id="type"><class name="Background"/><class name="Sample"/></qualitative></variables>
+              </analyse>
+              <analyse id="segmodel2" name="Seg2" method="ClassificationExpression">
+                <variables><qualitative name="Kind" id="kind"><class name="Background"/><class name="Sample"/></qualitative></variables>
+              </analyse>
+            </breezeapi>
+            """);
+        var measurement = Measurement(["0"], 2, (l, _, p) => 1 + 10 * l + p, _ => 0, _ => 1);
+        // seg1 covers pixels 0-1 and seg2 pixel 2; seg1's band is 0 at line 0, pixel 1, seg2's outside pixel 2.
+        var first = new Sample("seg1");
+        first.SamplePath.SetSelectionPath([[0, 0], [2, 0], [2, 2], [0, 2]]);
+        measurement.RootSample.AddChild(first);
+        var second = new Sample("seg2");
+        second.SamplePath.SetSelectionPath([[2, 0], [3, 0], [3, 2], [2, 2]]);
+        measurement.RootSample.AddChild(second);
+        Write(measurement.Folder, "measurement_prediction", ["segmodel_type", "segmodel2_kind"], 2,
+            (l, b, p) => b == 0 ? (l == 0 && p == 1 ? 0 : 1) : (p == 2 ? 1 : 0));
+
+        TransformMaskPixels.TransformImages(Progress, measurement,
+            new CommandArgs(new Dictionary<string, string> { ["XmlFile"] = workflow, ["SegIds"] = "seg1;seg2" }));
+
+        var frames = Frames(Path.Combine(measurement.Folder, "measurement.raw"));
+        Assert.Equal([[1f, 0f, 3f], [11f, 12f, 13f]], frames.Select(f => Enumerable.Range(0, Width).Select(p => f[(WavelengthIndex)0, (PixelIndex)p]).ToArray()));
+    }
+
     [Fact]
     public void ConvertToWritesTheWorkflowsReflectanceOfEveryFrame()
     {
