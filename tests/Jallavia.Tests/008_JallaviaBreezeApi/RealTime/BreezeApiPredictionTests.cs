@@ -148,6 +148,46 @@ public class BreezeApiPredictionTests : IDisposable
         Assert.Equal(2.0f, descriptors[1][3], 3);
     }
 
+    private const string SummaryWorkflow = """
+        <breezeapi name="Summary" id="wf-sum-1" sourceversion="1.0.0">
+          <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+          <graph type="evaluation">
+            <function type="None">
+              <function type="IntensitySegmentation" id="seg1">
+                <param name="expression">B1 &gt; 0.5</param>
+                <param name="minarea">4</param>
+                <function type="CountSamples" id="count"/>
+                <function type="Spatial" id="area"><param name="sitype">centimeter</param></function>
+              </function>
+            </function>
+          </graph>
+        </breezeapi>
+        """;
+
+    /// <summary>
+    /// An object without sub-objects counts as one sample, and the spelled-out unit "centimeter"
+    /// scales like "cm" (one pixel of 1 mm gives 0.01 cm²).
+    /// </summary>
+    [Fact]
+    public void ObjectCountsAsOneSampleAndSpatialTakesCentimeter()
+    {
+        var (api, json, errors) = Load(SummaryWorkflow);
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
+
+        // One object: columns 2-4, lines 2-5 (12 pixels).
+        for (var n = 0; n < 8; n++)
+        {
+            var line = n;
+            api.PredictFrame(Frame(n, (_, p) => WorkflowFrames.Value(p is >= 2 and <= 4 && line is >= 2 and <= 5 ? 0.8 : 0.1)));
+        }
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var descriptors = JsonDocument.Parse(Assert.Single(json)).RootElement.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray();
+        Assert.Equal(1f, descriptors[0]);
+        Assert.Equal(0.12f, descriptors[1], 3);
+    }
+
     private const string ModuleWorkflow = """
         <breezeapi name="Modules" id="wf-mod-1" sourceversion="1.0.0">
           <settings><referenceConvertTo maxSaturatedBand="0">Absorbance</referenceConvertTo></settings>
