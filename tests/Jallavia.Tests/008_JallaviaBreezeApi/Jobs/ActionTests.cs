@@ -53,7 +53,7 @@ public class ActionWorkflowTests : IDisposable
         File.WriteAllText(path, Workflow.Replace("ACTION", action).Replace("</breezeapi>", analyse + "</breezeapi>"));
         var (api, _, errors) = WorkflowFrames.Load(path, Bands, Width);
         WorkflowFrames.SetReferences(api, _folder, Bands, Width);
-        // Objects on lines 0-5 and 9-14.
+        // Objects on lines 0-5 and 8-13.
         for (var n = 0; n < 16; n++)
             api.PredictFrame(Frame(n, 600));
         api.StopAndWaitUntilFinished();
@@ -71,7 +71,7 @@ public class ActionWorkflowTests : IDisposable
         Assert.Equal("Timestamp;Start;Index", lines[0]);
         Assert.Equal(3, lines.Length);
         Assert.Equal(["0", "1.5"], lines[1].Split(';')[1..].Select(v => float.Parse(v, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)));
-        Assert.Equal("9", lines[2].Split(';')[1]);
+        Assert.Equal("8", lines[2].Split(';')[1]);
     }
 
     /// <summary>
@@ -115,9 +115,9 @@ public class ActionWorkflowTests : IDisposable
         using var body = await JsonDocument.ParseAsync(context.Request.InputStream);
         var json = body.RootElement;
         Assert.Equal(1, json.GetProperty("class").GetInt32());
-        // The posts are not awaited, so either object's may come first: lines 0-5 or 9-14.
+        // The posts are not awaited, so either object's may come first: lines 0-5 or 8-13.
         var start = json.GetProperty("startFrameNumber").GetInt64();
-        Assert.Contains(start, new[] { 0L, 9L });
+        Assert.Contains(start, new[] { 0L, 8L });
         Assert.Equal(start + 6, json.GetProperty("endFrameNumber").GetInt64());
         Assert.Equal(Width, json.GetProperty("boundWidth").GetInt32());
         Assert.Equal(6, json.GetProperty("boundHeight").GetInt32());

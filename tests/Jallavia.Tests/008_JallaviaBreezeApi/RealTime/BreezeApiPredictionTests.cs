@@ -66,7 +66,7 @@ public class BreezeApiPredictionTests : IDisposable
 
         for (var n = 0; n < 36; n++)
         {
-            // Lines 0-9, 13-21 and 25-33 are sample lines of FramesSegmentation (frames 10, gap 2).
+            // Lines 0-9, 12-21 and 24-33 are sample lines of FramesSegmentation (frames 10, gap 2).
             var stack = api.PredictFrame(Frame(Sample, n));
             if (n == 3)
                 Assert.Equal(0.5f, stack.ReflectanceFrame[2, 5], 3);
@@ -76,11 +76,11 @@ public class BreezeApiPredictionTests : IDisposable
         Assert.Empty(errors);
         var objects = json.Select(j => JsonDocument.Parse(j).RootElement).ToList();
         Assert.Equal(3, objects.Count);
-        Assert.Equal([0L, 13L, 25L], objects.Select(o => o.GetProperty("StartLine").GetInt64()));
-        Assert.Equal([10L, 23L, 35L], objects.Select(o => o.GetProperty("EndLine").GetInt64()));
+        Assert.Equal([0L, 12L, 24L], objects.Select(o => o.GetProperty("StartLine").GetInt64()));
+        Assert.Equal([10L, 22L, 34L], objects.Select(o => o.GetProperty("EndLine").GetInt64()));
         // Descriptors in node order: Start (Object output 0) and End (output 1).
         Assert.Equal([0f, 10f], objects[0].GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()));
-        Assert.Equal([13f, 23f], objects[1].GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()));
+        Assert.Equal([12f, 22f], objects[1].GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()));
     }
 
     [Fact]
