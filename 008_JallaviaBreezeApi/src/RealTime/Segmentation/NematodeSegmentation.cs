@@ -275,7 +275,7 @@ public partial class NematodeSegmentation : AbstractHolderSegmentation
         int bbWidth = bb.Width;
         int bbHeight = bb.Height;
 
-        using (var matrix = new Mat(new []{bbWidth * bbHeight , bandCount}, MatType.CV_32FC1))
+        using (var matrix = new Mat(new []{bbWidth * bbHeight , bandCount}, MatType.CV_32FC1, Scalar.All(0)))
         {
             int matrixCols = matrix.Cols;
             new RtThreader((_, start, end) =>
