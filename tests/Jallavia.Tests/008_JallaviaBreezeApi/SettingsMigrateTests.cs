@@ -46,6 +46,19 @@ public class SettingsMigrateTests
     }
 
     [Fact]
+    public void MeasurementXml_WithTwoSamplesNodes_ConvertsBoth()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var xml = Path.Combine(folder, "measurement.xml");
+        File.WriteAllText(xml, """<measurement><samples><sample segmentation="1"/></samples><samples><sample segmentation="2"/></samples></measurement>""");
+
+        Assert.True(SettingsMigrate.MigrateXmlToProto(xml));
+
+        var root = Sample.Parser.ParseFrom(File.ReadAllBytes(Path.Combine(folder, "measurement.dat")));
+        Assert.Equal([1, 2], root.Samples.Select(s => s.Segmentation));
+    }
+
+    [Fact]
     public void MeasurementXml_WithoutSamples_WritesNothing()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
