@@ -1,8 +1,11 @@
 using System.Text.Json;
 using Google.Protobuf;
 using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.RealTime.Segmentation.ONNX;
 using Jallavia.Breeze.Api.Util.Type;
+using Microsoft.ML.OnnxRuntime;
 using Onnx;
+using SkiaSharp;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -124,5 +127,33 @@ public class OnnxSegmentationTests : IDisposable
         var found = Assert.Single(objects);
         Assert.Equal(3L, found.GetProperty("StartLine").GetInt64());
         Assert.Equal(8 * 9f, found.GetProperty("Descriptors")[1].GetSingle());
+    }
+
+    /// <summary>
+    /// A YOLO input of 8 x 8: an image smaller than the input after a larger one leaves no pixel of the larger one.
+    /// </summary>
+    [Fact]
+    public void YoloInputOfASmallImageHoldsNothingOfTheImageBefore()
+    {
+        var graph = new GraphProto
+        {
+            Name = "yolo",
+            Input = { Value("images", TensorProto.Types.DataType.Float, 1, 3, 8, 8) },
+            Output = { Value("output0", TensorProto.Types.DataType.Float, 1, 5, 1) },
+            Node = { Constant("output0", new TensorProto { DataType = (int)TensorProto.Types.DataType.Float, Dims = { 1, 5, 1 }, FloatData = { 0, 0, 0, 0, 0 } }) }
+        };
+        var path = Path.Combine(_folder, "yolo.onnx");
+        File.WriteAllBytes(path, new ModelProto { IrVersion = 8, Graph = graph, OpsetImport = { new OperatorSetIdProto { Version = 13 } } }.ToByteArray());
+        using var session = new InferenceSession(path);
+        var yolo = new UltralyticsYolo(session.InputMetadata, session.OutputMetadata, 0.5f, 0);
+        using var large = new SKBitmap(8, 8);
+        large.Erase(SKColors.White);
+        using var small = new SKBitmap(4, 4);
+        small.Erase(SKColors.Black);
+
+        yolo.PreProcess(large);
+        var tensor = yolo.PreProcess(small);
+
+        Assert.Equal(0f, tensor[0, 0, 7, 7]);
     }
 }
