@@ -160,6 +160,7 @@ public class ThreadLocalTensorPool<T> : IDisposable
            };
 
            foreach (var lru in _lruCache.Values)
+           lock (lru)
            {
                log.Add($"  LRU Cache Count: {lru.Count}");
                foreach (var (lastUsed, tensor) in lru)
