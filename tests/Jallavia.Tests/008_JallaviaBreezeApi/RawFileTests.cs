@@ -94,4 +94,39 @@ public class RawFileTests
         foreach (var (band, pixel) in new[] { (0, 3), (2, 1) })
             Assert.Equal(100 + 10 * band + pixel, frames[1][band, pixel]);
     }
+
+    /// <summary>
+    /// The live writer puts the binary header first and the queued frames after it. Finishing
+    /// right after queueing writes the header again and leaves every frame in its own place.
+    /// </summary>
+    [Fact]
+    public void LiveWriter_FinishedWithAHeader_KeepsEveryQueuedFrameAfterTheHeader()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "live.raw");
+        var bands = new BandCount(50);
+        var width = new LineWidth(1000);
+        var header = new ZalneTiaHeader((uint)bands.Value, (uint)width.Value);
+        var headerLength = header.CreateHeader().Length;
+        var lineLength = bands.Value * width.Value * (int)DataSize.Short;
+        var frames = Enumerable.Range(0, 500).Select(line =>
+        {
+            var frame = new ShortFrame(bands, width, BandNames.FromIndex(bands.Value));
+            for (var i = 0; i < frame.FrameSize; i++)
+                frame[i] = line;
+            return frame;
+        }).ToList();
+
+        var writer = new RawFileFrameWriter.Live(file, bands, width, DataSize.Short, header);
+        writer.AddFrameToQueue(frames[0]);
+        // The first frame is on disk before the others are queued and the writer is finished.
+        Thread.Sleep(200);
+        frames.Skip(1).ToList().ForEach(writer.AddFrameToQueue);
+        Assert.Equal(frames.Count, writer.Finish(header).Value);
+
+        var bytes = File.ReadAllBytes(file);
+        Assert.Equal(headerLength + frames.Count * lineLength, bytes.Length);
+        for (var line = 0; line < frames.Count; line++)
+            Assert.Equal(line, BitConverter.ToInt16(bytes, headerLength + line * lineLength));
+        Directory.Delete(Path.GetDirectoryName(file)!, true);
+    }
 }
