@@ -2,6 +2,7 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Util.XmlProperties;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi;
@@ -44,5 +45,20 @@ public class MeasurementTests
         Assert.Equal(12.5f, loadedSample.SampleValues.GetValue(moisture));
         Assert.Equal("Bad", grade.GetClass(loadedSample).Name);
         Assert.Equal("12.5", moisture.GetStringValue(loadedSample, 3));
+    }
+
+    /// <summary>
+    /// A sample's average profile is stored as an array string; a large value is written with an
+    /// exponent such as "1E+20" and reads back unchanged, as does the value after it.
+    /// </summary>
+    [Fact]
+    public void AverageProfileArrayString_ReadsBackLargeValues()
+    {
+        var text = XmlPropertiesHelper.CreateArrayString(new[] { new[] { 1e20f, 2f } });
+
+        var parsed = XmlPropertiesHelper.ParseFloatArray(text)!;
+
+        Assert.Equal(1e20f, parsed[0][0], 1e14f);
+        Assert.Equal(2f, parsed[0][1]);
     }
 }
