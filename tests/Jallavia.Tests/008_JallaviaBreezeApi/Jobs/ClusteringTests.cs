@@ -1,5 +1,7 @@
 using Jallavia.Breeze.Api.ML.Clustering;
 using Jallavia.Breeze.Api.ML.Clustering.Utils;
+using Jallavia.Breeze.Api.Util;
+using MathNet.Numerics.LinearAlgebra;
 using Xunit;
 
 namespace Jallavia.Tests.BreezeApi.Jobs;
@@ -44,5 +46,36 @@ public class ClusteringTests
         AssertFindsClusters<KMeans>();
         AssertFindsClusters<GmmClustering>();
         AssertFindsClusters<KMedoid>();
+    }
+
+    /// <summary>
+    /// Centred samples spread 2 along the first band and 1 along the second: the squared singular
+    /// values are 8 and 2, so the components explain 0.8 and 0.2 of the variance.
+    /// </summary>
+    [Fact]
+    public void BreezePcaExplainsTheVarianceShareOfEachComponent()
+    {
+        var matrix = CreateMatrix.DenseOfRowArrays(new[] { 2f, 0f }, new[] { -2f, 0f }, new[] { 0f, 1f }, new[] { 0f, -1f });
+
+        var pca = new BreezePca(matrix);
+
+        Assert.Equal(0.8f, pca.ExplainedVariance[0], 4);
+        Assert.Equal(0.2f, pca.ExplainedVariance[1], 4);
+    }
+
+    /// <summary>
+    /// Asking for as many training points as there are, with values 0 to 12 whose summed bin
+    /// edges end just below 12, marks every point and returns.
+    /// </summary>
+    [Fact]
+    public void MarkTrainTestMarksEveryPointWhenAllAreAskedFor()
+    {
+        var points = Enumerable.Range(0, 13).Select(i => new BreezePca.PointValue(i, 0, i)).ToList();
+
+        var marking = Task.Run(() => BreezePcaHelper.MarkTrainTest(points, points.Count));
+
+        Assert.True(marking.Wait(TimeSpan.FromSeconds(10)), "MarkTrainTest did not return");
+        Assert.Equal(13, marking.Result);
+        Assert.All(points, p => Assert.True(p.Train));
     }
 }
