@@ -48,9 +48,9 @@ public class ZennoriaBaslerCamera(IRuntime runtime) : BaslerCamera(runtime), ICa
     private float GetWavelengthForChannel(int bandNumber, int yBinning)
     {
         // Same centre-row formula as the Allied camera, computed in float without rounding.
-        var yo = _yOffset + bandNumber*yBinning + yBinning / 2f - 0.5f;
+        var centreRow = _yOffset + bandNumber*yBinning + yBinning / 2f - 0.5f;
 
-        return _a*float.Pow(yo, 2) + _b*yo + _c;
+        return _a*float.Pow(centreRow, 2) + _b*centreRow + _c;
     }
 
     public static new CameraTypeItem[] GetAvailableDevices(CommandArgs args) 
@@ -82,9 +82,9 @@ public class ZennoriaBaslerCamera(IRuntime runtime) : BaslerCamera(runtime), ICa
 
         // Value 5 packs two 16-bit offsets: Y in bytes 0-1 and X in bytes 2-3, in machine byte
         // order.
-        byte[] wo = BitConverter.GetBytes(GetUserDefinedValue(5));
-        ushort xOffsetUint = BitConverter.ToUInt16(wo.AsSpan().Slice(2));
-        ushort yOffsetUint = BitConverter.ToUInt16(wo.AsSpan().Slice(0, 2));
+        byte[] offsetBytes = BitConverter.GetBytes(GetUserDefinedValue(5));
+        ushort xOffsetUint = BitConverter.ToUInt16(offsetBytes.AsSpan().Slice(2));
+        ushort yOffsetUint = BitConverter.ToUInt16(offsetBytes.AsSpan().Slice(0, 2));
 
         Logger.Info("Setting Zennoria Camera Configuration: " +
                     $"Width={_imagerData.RoiWidth} " +

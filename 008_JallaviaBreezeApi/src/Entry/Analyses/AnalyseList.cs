@@ -111,9 +111,9 @@ namespace Jallavia.Breeze.Api.Entry.Analyses
         public void SyncCategoryFactors(List<CategoryFactor> extraFactors)
         {
             var catFactorsMap = new Dictionary<string, List<CategoryFactor>>();
-            foreach (var aa in _hashMap.Values)
+            foreach (var analyse in _hashMap.Values)
             {
-                var categoryFactor = aa.CategoryFactor;
+                var categoryFactor = analyse.CategoryFactor;
                 if (categoryFactor != null)
                 {
                     // Earlier added classes are dropped first, so repeated calls do not pile up

@@ -10,14 +10,14 @@ namespace Jallavia.Breeze.Api.RealTime.Evaluate;
 /// </summary>
 public class EvaluateJob
 {
-    private long wy;
+    private long _frameNumber;
     private RtFramesAndRefs _framesAndRefs;
     private ISpatialObject _baseArea;
     private Action<WorkflowEvaluation> _onMeasurementAnalysedCb;
 
     public EvaluateJob(RtFramesAndRefs framesAndRefs, ISpatialObject baseArea, long frameNumber, Action<WorkflowEvaluation> onMeasurementAnalysedCb)
     {
-        wy = frameNumber;
+        _frameNumber = frameNumber;
         _framesAndRefs = framesAndRefs;
         _baseArea = baseArea;
         _onMeasurementAnalysedCb = onMeasurementAnalysedCb;
@@ -31,7 +31,7 @@ public class EvaluateJob
     {
         var workflowEvaluation = new WorkflowEvaluation(workflowInfo.AnalyseTree.Root, resolution, workflowInfo);
 
-        workflowEvaluation.Analyse(_framesAndRefs, wy, _baseArea);
+        workflowEvaluation.Analyse(_framesAndRefs, _frameNumber, _baseArea);
         _onMeasurementAnalysedCb(workflowEvaluation);
 
         CleanUp();

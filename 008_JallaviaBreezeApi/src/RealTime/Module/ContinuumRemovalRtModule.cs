@@ -13,13 +13,13 @@ namespace Jallavia.Breeze.Api.RealTime.Module;
 /// </summary>
 public class ContinuumRemovalRtModule : IRtModule
 {
-  private int wr;
-  private int ws;
+  private int _leftOffset;
+  private int _rightOffset;
 
   public ContinuumRemovalRtModule(int leftOffset, int rightOffset)
   {
-    wr = leftOffset;
-    ws = rightOffset;
+    _leftOffset = leftOffset;
+    _rightOffset = rightOffset;
   }
 
   public ContinuumRemovalRtModule(RtModelParameters.RtModuleSetup setup) : this(setup.GetScalarInt("leftoffset", 0), setup.GetScalarInt("rightoffset", 0))
@@ -34,10 +34,10 @@ public class ContinuumRemovalRtModule : IRtModule
     }
 
     // Rows before the left offset and from endWL onward are left untouched.
-    int endWL = xMatrix.Rows - ws;
+    int endWL = xMatrix.Rows - _rightOffset;
 
     // Check that we segment [begin ... mid ... max]
-    if (((endWL) - wr) < 2)
+    if (((endWL) - _leftOffset) < 2)
     {
       return;
     }
@@ -45,8 +45,8 @@ public class ContinuumRemovalRtModule : IRtModule
     for (int c = 0; c < xMatrix.Columns; c++)
     {
       // Setup the row(WL) list for the computation of the convexhull
-      var row = new List<Point>(endWL - wr);
-      for (int r = wr; r < endWL; r++)
+      var row = new List<Point>(endWL - _leftOffset);
+      for (int r = _leftOffset; r < endWL; r++)
       {
         row.Add(new Point(r, xMatrix[r, c]));
       }

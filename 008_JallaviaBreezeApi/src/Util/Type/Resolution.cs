@@ -7,14 +7,14 @@ namespace Jallavia.Breeze.Api.Util.Type
     /// </summary>
     public readonly struct Resolution
     {
-        private readonly float vm;
+        private readonly float _value;
 
         public Resolution(float value)
         {
-            vm = value;
+            _value = value;
         }
 
-        public float Value => vm;
+        public float Value => _value;
 
         public Resolution(FieldOfView fov, LineWidth lineWidth) : this(fov.Value / lineWidth.Value)
         {
@@ -33,9 +33,9 @@ namespace Jallavia.Breeze.Api.Util.Type
             return false;
         }
 
-        public override int GetHashCode() => vm.GetHashCode();
+        public override int GetHashCode() => _value.GetHashCode();
 
-        public override String ToString() => RtDataFormat.ToString(vm);
+        public override String ToString() => RtDataFormat.ToString(_value);
 
         public static bool operator ==(Resolution left, Resolution right)
         {

@@ -22,7 +22,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
         private readonly RtFrame _reMatrixInversed;
         private readonly RtFrame _minMatrix;
         
-        private readonly PropertyFactor vf;
+        private readonly PropertyFactor _factor;
         
         public RtSaturationVariable(RtModuleHolder holder, MaxSignal maxSignal, RtFrame reMatrixInversed, RtFrame minMatrix, string name, bool bandPercent = false) : base(holder, name, new [] { 0.0f, 1.0f })
         {
@@ -32,7 +32,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
             _reMatrixInversed = reMatrixInversed;
             _minMatrix = minMatrix;
             
-            vf = new PropertyFactor(name, null, "%");
+            _factor = new PropertyFactor(name, null, "%");
             // A grey colour per intensity, with R=G=B=i, used for unsaturated pixels in
             // band-percent mode.
             for (int i = 0; i < intensityArray.Length; ++i)
@@ -48,8 +48,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
                 if (saturation > 0)
                 {
                     // Colour by fraction of saturated bands; e.g. 3 of 12 rows gives 0.25.
-                    var vvv = colorIndex[BreezeColor.ToRGB((float) saturation / matrix.RowCount)];
-                    return vvv;
+                    return colorIndex[BreezeColor.ToRGB((float) saturation / matrix.RowCount)];
                 }
                 return intensityArray[intensity];
             }
@@ -62,7 +61,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
             return colorIndex[BreezeColor.ToRGB(sc)];
         }
 
-        public override PropertyFactor Factor => vf;
+        public override PropertyFactor Factor => _factor;
 
         public override bool Model => true;
 

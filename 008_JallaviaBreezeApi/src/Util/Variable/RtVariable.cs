@@ -8,7 +8,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
 {
     public class RtVariable : RtBasicVariable
     {
-        private readonly PropertyFactor vg;
+        private readonly PropertyFactor _factor;
         protected readonly int index;
         protected float invAbs;
         protected float min;
@@ -19,7 +19,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
         
         public RtVariable(RtModuleHolder holder, PropertyFactor factor, string name, int index, float min, float max) : base(holder, name, new[] {min, max})
         {
-            vg = factor;
+            _factor = factor;
             this.index = index;
             UpdateMinMax(min, max);
         }
@@ -40,7 +40,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
             return colorIndex[BreezeColor.ToRGB((matrix[index,i] - min) * invAbs)];
         }
 
-        public override PropertyFactor Factor => vg;
+        public override PropertyFactor Factor => _factor;
         public override bool Model => true;
     }
 }

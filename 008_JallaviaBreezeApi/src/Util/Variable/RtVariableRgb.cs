@@ -8,7 +8,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
 {
     public class RtVariableRgb : RtBasicVariable
     {
-        private readonly PropertyFactor vh;
+        private readonly PropertyFactor _factor;
         /// <summary>
         /// A shared buffer is overwritten on each call, so callers must copy it before the next
         /// call.
@@ -17,7 +17,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
         
         public RtVariableRgb(RtModuleHolder holder, PropertyFactor factor) : base(holder, factor.Name, new [] { 0.0f, 255.0f })
         {
-            vh = factor;
+            _factor = factor;
         }
 
         public override byte[]? GetValue(Matrix<float> matrix, int i, byte[][] colorIndex, byte intensity, BlockInfo blockInfo)
@@ -32,7 +32,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
             return rgb;
         }
 
-        public override PropertyFactor Factor => vh;
+        public override PropertyFactor Factor => _factor;
         public override bool Model => true;
     }
 }
