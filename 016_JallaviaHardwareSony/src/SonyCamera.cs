@@ -298,16 +298,14 @@ public class SonyCamera : Camera, ICameraDevice
             CrDevicePropertyCode.CrDeviceProperty_SecondBatteryRemain,
             CrDevicePropertyCode.CrDeviceProperty_TotalBatteryLevel,
             CrDevicePropertyCode.CrDeviceProperty_TotalBatteryRemain];
-        var props = _sonyLibraryHandle.Lib.GetDeviceProperties(this._cameraConnection.Handle.Get(), batteryRemainToQuery);
-        return props;
+        return _sonyLibraryHandle.Lib.GetDeviceProperties(this._cameraConnection.Handle.Get(), batteryRemainToQuery);
     }
 
     public DeviceProperty GetDriveMode()
     {
         CrDevicePropertyCode[] modeToQuery = [CrDevicePropertyCode.CrDeviceProperty_DriveMode];
         var props = _sonyLibraryHandle.Lib.GetDeviceProperties(this._cameraConnection.Handle.Get(), modeToQuery);
-        var prop = props.First();
-        return prop;
+        return props.First();
     }
 
     public void SetDriveMode(CrDriveMode mode)

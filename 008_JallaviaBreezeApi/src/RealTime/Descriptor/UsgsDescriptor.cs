@@ -80,8 +80,7 @@ public class UsgsDescriptor : AbstractDescriptor, RtOptimizer.IModelHolderDescri
         var statValues = ModelHolder.ApplyAndReturnOutsideOfHolderHierarchy(frame);
         var (cls, rules) = _pixelClassification.AnalyseAndGetMedianValues(_ruleOutputIndicies, framesAndRefs, spatialObject, _group);
         // Result layout: [class, depth, rule1, rule2, ...], in the order the outputs are numbered.
-        var arr = new[]{cls}.Concat([statValues.Get(1, 0)]).Concat(rules).ToArray();
-        return arr;
+        return new[]{cls}.Concat([statValues.Get(1, 0)]).Concat(rules).ToArray();
     }
     
     public override void AddObjectModes(ISet<ObjectMode> modes, int index) => modes.Add(ObjectMode.Averages);

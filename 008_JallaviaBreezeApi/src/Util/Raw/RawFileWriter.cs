@@ -159,8 +159,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
                 sb.Append(extra);
                 sb.Append('\n');
             }
-            string expectedDescription = sb.ToString();
-            return expectedDescription;
+            return sb.ToString();
         }
     }
 }

@@ -837,8 +837,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             {
                 try
                 {
-                    var header = new ZalneTiaHeader(binaryHeader);
-                    return header;
+                    return new ZalneTiaHeader(binaryHeader);
                 }
                 catch
                 {

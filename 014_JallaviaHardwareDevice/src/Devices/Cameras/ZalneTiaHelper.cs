@@ -153,11 +153,9 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
                 var bp = new BadPixel { X = (badPixels[i] - 1) % spatialSize, Y = (badPixels[i] - 1) / spatialSize };
                 if (bp.X < spatialSize && bp.Y < spectralSize)
                 {
-                    var x = bp.X;
-                    var id = x;
                     bp.YUp = -1;
                     for (var y = bp.Y - 1; y >= 0; y--)
-                        if (findLinearIndexFast[y * spatialSize + id] == 0)
+                        if (findLinearIndexFast[y * spatialSize + bp.X] == 0)
                         {
                             bp.YUp = y;
                             break;
@@ -165,16 +163,15 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
 
                     bp.YDown = -1;
                     for (var y = bp.Y + 1; y < spectralSize; y++)
-                        if (findLinearIndexFast[y * spatialSize + id] == 0)
+                        if (findLinearIndexFast[y * spatialSize + bp.X] == 0)
                         {
                             bp.YDown = y;
                             break;
                         }
 
-                    var y2 = bp.Y;
                     bp.XLeft = -1;
                     for (var x2 = bp.X - 1; x2 >= 0; x2--)
-                        if (findLinearIndexFast[y2 * spatialSize + x2] == 0)
+                        if (findLinearIndexFast[bp.Y * spatialSize + x2] == 0)
                         {
                             bp.XLeft = x2;
                             break;
@@ -182,7 +179,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
 
                     bp.XRight = -1;
                     for (var x2 = bp.X + 1; x2 < spatialSize; x2++)
-                        if (findLinearIndexFast[y2 * spatialSize + x2] == 0)
+                        if (findLinearIndexFast[bp.Y * spatialSize + x2] == 0)
                         {
                             bp.XRight = x2;
                             break;

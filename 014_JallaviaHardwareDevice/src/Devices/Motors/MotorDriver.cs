@@ -95,8 +95,7 @@ public abstract class MotorDriver : IDisposable
 
     public virtual string GetName()
     {
-        var name = GetType().Name;
-        return name;
+        return GetType().Name;
     }
 
     public virtual bool SupportVerticalMovement { get; }

@@ -108,8 +108,7 @@ public class PropertyList : IFactorList
         XmlNode namedItem = node.Attributes.GetNamedItem("unit");
         if (namedItem != null)
         {
-            string value = namedItem.Value;
-            propertyFactor.Unit = value;
+            propertyFactor.Unit = namedItem.Value;
         }
         XmlNodeList childNodes = node.ChildNodes;
         var childNodes2 = node.ChildNodes;

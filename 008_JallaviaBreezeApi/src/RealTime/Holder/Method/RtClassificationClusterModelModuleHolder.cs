@@ -33,8 +33,7 @@ public class RtClassificationClusterModelModuleHolder : RtModelModuleHolder
     /// </summary>
     protected override RtFrame PreProcessingFrame(RtFrameStack frameStack)
     {
-        RtFrame frame = frameStack.GetFrame(Analyse.Uid);
-        return frame;
+        return frameStack.GetFrame(Analyse.Uid);
     }
 
     protected internal override sealed void ApplyLocal(RtFrame preProcessingFrame, RtModelFrame resultFrame, BlockInfo blockInfo)
