@@ -45,8 +45,8 @@ namespace Jallavia.Breeze.Api.Util
         /// <summary>
         /// Both tables are 900 entries long, matching Maxindx.
         /// </summary>
-        internal static float[] PerfectIndex = new float[900];
-        internal static char[][] Rainbow = RectangularArrays.ReturnRectangularCharArray(900, 3);
+        internal static float[] PerfectIndex = new float[Maxindx];
+        internal static char[][] Rainbow = RectangularArrays.ReturnRectangularCharArray(Maxindx, 3);
 
         /// <summary>
         /// Index values past the fixed scheme wrap modulo 900 through PerfectIndex into Rainbow;
