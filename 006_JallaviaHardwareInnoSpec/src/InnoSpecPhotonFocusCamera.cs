@@ -150,7 +150,7 @@ public class InnoSpecPhotonFocusCamera : PhotonFocusCamera, ICameraDevice
 
         // "image.spectral_range" must read "low-high", such as "950-1700"; a negative value would
         // break the split on '-'.
-        var spectralRange = ((object)((TomlTable)model["image"])["spectral_range"]).ToString();
+        var spectralRange = ((TomlTable)model["image"])["spectral_range"].ToString();
         _spectralLow = spectralRange.Split("-")[0].ToNumberFloat();
         _spectralHigh = spectralRange.Split("-")[1].ToNumberFloat();
     }

@@ -103,7 +103,7 @@ public sealed class SchneiderMotorSimulator : IDisposable
             {
                 var n = _terminal.Write(bytes[at..], Math.Min(4, bytes.Length - at));
                 if (n <= 0) return;
-                at += (int)n;
+                at += n;
                 Thread.Sleep(3);
             }
     }

@@ -115,7 +115,7 @@ namespace Jallavia.Hardware.Device.Diagnostic {
           this.TimeInfos.Add(new TimeInfo { FrameNumber = pixelLine.FrameNumber, In = inTime, CameraProcessTime = pixelLine.CameraProcessTime, CameraDeltaToPreviousFrame=pixelLine.CameraDeltaToPreviousFrame,  InDiff = (int)inDiff, OutDiff = (int)realDiff, Delta = (int)outDiff, TransferTime = (int)transferTime});
         }
       } else if (_diagnosticManager.DiagnosticsIsRunning) {
-        this.TimeInfos.Add(new TimeInfo { FrameNumber = pixelLine.FrameNumber, In = inTime, CameraProcessTime = pixelLine.CameraProcessTime, CameraDeltaToPreviousFrame=pixelLine.CameraDeltaToPreviousFrame,  InDiff = (int)0, OutDiff = (int)0, Delta = (int)outDiff, TransferTime = (int)transferTime});
+        this.TimeInfos.Add(new TimeInfo { FrameNumber = pixelLine.FrameNumber, In = inTime, CameraProcessTime = pixelLine.CameraProcessTime, CameraDeltaToPreviousFrame=pixelLine.CameraDeltaToPreviousFrame,  InDiff = 0, OutDiff = 0, Delta = (int)outDiff, TransferTime = (int)transferTime});
       }
       if (Fps.ElapsedMs > PrintIntervalMs) {
         _sb.Clear();

@@ -47,7 +47,7 @@ namespace Jallavia.Hardware.Device.Util
         public static byte[] ToBytesShortBigEndian(Int16 value)
         {
             var data = new byte[2];
-            ToBytesShortBigEndian(data, 0, (Int16)value);
+            ToBytesShortBigEndian(data, 0, value);
             return data;
         }
 

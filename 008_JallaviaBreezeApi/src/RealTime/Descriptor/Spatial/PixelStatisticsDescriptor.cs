@@ -44,7 +44,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial
             base.Init(workflow, workflowInfo, node, holder);
             // The band is read once in Init. Changing the parameter later has no effect until the
             // next Init.
-            _index = (int)_bandParameter.GetValueInt();
+            _index = _bandParameter.GetValueInt();
         }
 
         public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)

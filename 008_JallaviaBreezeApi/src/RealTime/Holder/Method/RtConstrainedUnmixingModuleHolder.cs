@@ -157,7 +157,7 @@ public class RtConstrainedUnmixingModuleHolder : RtModelModuleHolder
     {
         var bandNames = new List<string>();
         RtModelParameters.RtModuleSetup setup = modelParameter.Model.GetModule("Base");
-        int type = setup.HasParameter("type") ? (int) setup.GetScalarInt("type", 0) : 0;
+        int type = setup.HasParameter("type") ? setup.GetScalarInt("type", 0) : 0;
         if (type == 0)
         {
             foreach (PropertyFactor propertyFactor in analyse.PropertyFactors)
