@@ -57,7 +57,7 @@ public class RtLexikator : IRtPolynomialInterface
 			while (true)
 			{
 				if (_pos >= _size)
-					return 0;
+					return RtPolynomialInterfaceFields.Done;
 				ch = _polynom[_pos];
 				if (ch != '\n' && ch != '\r' && ch != ' ' && ch != '\t')
 					break;
@@ -91,7 +91,7 @@ public class RtLexikator : IRtPolynomialInterface
 					ch = NextCharOrigCase();
 				}
 				_pos += 2;
-				return 1001;
+				return RtPolynomialInterfaceFields.Comment;
 			}
 			// A string may be quoted with either quote kind and ends only at the same kind;
 			// without a closing quote the result is 1 (syntax error).
@@ -101,9 +101,9 @@ public class RtLexikator : IRtPolynomialInterface
 				for (ch = NextCharOrigCase(); _pos <= _size && ch != ch1; ch = NextCharOrigCase())
 					CurToken.Append(ch);
 				if (ch != ch1)
-					return 1;
+					return RtPolynomialInterfaceFields.SynError;
 				++_pos;
-				return 1002;
+				return RtPolynomialInterfaceFields.String;
 			}
 			if (char.IsDigit(ch))
 			{
@@ -114,13 +114,13 @@ public class RtLexikator : IRtPolynomialInterface
 					if (IsDot(ch))
 					{
 						if (isFloat)
-							return 1;
+							return RtPolynomialInterfaceFields.SynError;
 						isFloat = true;
 					}
 					CurToken.Append(ch);
 					ch = NextChar();
 				}
-				return !IsDot(_polynom[_pos - 1]) ? 3 : 2;
+				return !IsDot(_polynom[_pos - 1]) ? RtPolynomialInterfaceFields.Num : RtPolynomialInterfaceFields.Error;
 			}
 			// Identifiers may contain '.', and ':' marks a range, e.g. "A1:B3" becomes RANGE.
 			if (char.IsLetter(ch) || ch == '$' || ch == '_')

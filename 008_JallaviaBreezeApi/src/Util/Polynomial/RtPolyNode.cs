@@ -59,7 +59,7 @@ public class RtPolyNode : ICloneable
 	/// <summary> constructor
 	/// </summary>
 	public RtPolyNode(string variable, float num = float.NaN)
-		: this(null, 6, null)
+		: this(null, RtPolynomialInterfaceFields.Id, null)
 	{
 		Variable = variable;
 		Num = num;
@@ -163,7 +163,7 @@ public class RtPolyNode : ICloneable
 	/// </summary>
 	public override string ToString()
 	{
-		if (Type == 6)
+		if (Type == RtPolynomialInterfaceFields.Id)
 			return "PolyNode: " + Variable + "=" + Num;
 		return base.ToString();
 	}
@@ -173,9 +173,9 @@ public class RtPolyNode : ICloneable
 	/// </summary>
 	public string Format()
 	{
-		if (Type == 6)
+		if (Type == RtPolynomialInterfaceFields.Id)
 			return Variable;
-		if (Type == 3)
+		if (Type == RtPolynomialInterfaceFields.Num)
 			return FormatNum;
 		return FormatType();
 	}
