@@ -58,9 +58,9 @@ public class ZennoriaAlliedVisionCamera(IRuntime runtime) : AlliedVisionCamera(r
     {
         // Centre row of a binned band on the sensor: the binned band's first row plus half the bin
         // minus half a row. With offset 100, band 3, binning 2: 100 + 6 + 0.5 = 106.5.
-        var yo = _yOffset + (bandNumber * binningSpectral) + (binningSpectral / 2d - 0.5);
+        var centreRow = _yOffset + (bandNumber * binningSpectral) + (binningSpectral / 2d - 0.5);
         // Quadratic calibration polynomial in sensor row, rounded to two decimals.
-        return Math.Round((_a * Math.Pow(yo, 2)) + (_b * yo) + _c, 2);
+        return Math.Round((_a * Math.Pow(centreRow, 2)) + (_b * centreRow) + _c, 2);
     }
 
     public override void Initialize(CommandArgs arguments)

@@ -52,7 +52,7 @@ public class SavitzkyGolayRtModule : IRtModule
 		}
 
 		var rows = xMatrix.Rows; 
-		var t1 = rows * sizeof(float); 
+		var byteCount = rows * sizeof(float); 
 		var columns = xMatrix.Columns;
 		var localLeft = Left;
 		var localRight = Right;
@@ -69,7 +69,7 @@ public class SavitzkyGolayRtModule : IRtModule
 
 		for (var col = 0; col < columns; col++)
 		{
-			Buffer.BlockCopy(data, rowCounter * sizeof(float), tempArray, localLeft * sizeof(float), t1); 
+			Buffer.BlockCopy(data, rowCounter * sizeof(float), tempArray, localLeft * sizeof(float), byteCount); 
 
 			// Edge padding repeats the end values, for example left=2 on [a,b,…,z] gives
 			// [a,a,a,b,…,z].
@@ -114,7 +114,7 @@ public class SavitzkyGolayRtModule : IRtModule
 		}
 
 		var rows = xMatrix.Rows;
-		var t1 = rows * sizeof(float);
+		var byteCount = rows * sizeof(float);
 		var columns = xMatrix.Columns;
 		var localLeft = Left;
 		var localRight = Right;
@@ -130,7 +130,7 @@ public class SavitzkyGolayRtModule : IRtModule
 
 		for (var col = 0; col < columns; col++)
 		{
-			Buffer.BlockCopy(data, rowCounter * sizeof(float), tempArray, localLeft * sizeof(float), t1);
+			Buffer.BlockCopy(data, rowCounter * sizeof(float), tempArray, localLeft * sizeof(float), byteCount);
 
 			Array.Fill(tempArray, data[rowCounter], 0, localLeft);
 			Array.Fill(tempArray, data[rowCounter + rows - 1], copyStartIndex, localRight);
@@ -207,7 +207,7 @@ public class SavitzkyGolayRtModule : IRtModule
 	public void ApplyWithZeros(FloatMatrix xMatrix, int block)
 	{
 		var nrows = xMatrix.Rows; 
-		var t1 = nrows * sizeof(float);
+		var byteCount = nrows * sizeof(float);
 		var ncols = xMatrix.Columns;
 		var rowsMinusRight = nrows - Right;
 		var left = Left;
@@ -223,7 +223,7 @@ public class SavitzkyGolayRtModule : IRtModule
 
 		for (var colIndex = 0; colIndex < ncols; colIndex++)
 		{
-			Buffer.BlockCopy(values, baseIndex * sizeof(float), row_values, 0, t1);
+			Buffer.BlockCopy(values, baseIndex * sizeof(float), row_values, 0, byteCount);
 
 			// The first left and last right bands cannot take a full window, so they are set to 0.
 			Array.Fill(values, 0, baseIndex, left);

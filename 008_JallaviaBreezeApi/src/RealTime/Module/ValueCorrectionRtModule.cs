@@ -16,7 +16,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
     public class ValueCorrectionRtModule : IRtModule
     {
         private readonly ValueCorrectionPixels _valueCorrectionPixels;
-        private MaxSignal wt;
+        private MaxSignal _maxSignal;
         public const int W = 0;
         public const int P = 1;
         public const double SpikeStdevTvalue = 4.891638482613603;
@@ -182,7 +182,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
 
         public ValueCorrectionRtModule(ValueCorrectionPixels valueCorrectionPixels, MaxSignal maxSignal)
         {
-            wt = maxSignal;
+            _maxSignal = maxSignal;
             _valueCorrectionPixels = valueCorrectionPixels;
         }
 
@@ -203,7 +203,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
 
             if (darkReference != null)
             {
-                FloatMatrix maskMatrix = PixelMaskCalculator.CalculatePixelMaskMatrix(darkReference, wt);
+                FloatMatrix maskMatrix = PixelMaskCalculator.CalculatePixelMaskMatrix(darkReference, _maxSignal);
                 RtFrame pixelFrame = new(maskMatrix, blocks);
                 _valueCorrectionPixels.AddFromFrame(pixelFrame);
             }

@@ -10,13 +10,13 @@ namespace Jallavia.Breeze.Api.Util.Variable
         private readonly double offset;
         private readonly byte[][][] classColorIndex;
         
-        private readonly CategoryFactor ve;
+        private readonly CategoryFactor _factor;
         private readonly bool useblending = true;
         private readonly byte[] noColor = new byte[4]; 
         
         public RtCategoryVariable(RtModuleHolder holder, CategoryFactor factor) : base(holder, factor.Name, new [] { 0.0f, 1.0f })
         {
-            ve = factor;
+            _factor = factor;
             // offset is never assigned, so it is always 0 here.
             classColorIndex = factor.CreateClassColorIndexFromClassTypes(useblending, offset);
         }
@@ -32,7 +32,7 @@ namespace Jallavia.Breeze.Api.Util.Variable
             return noColor;
         }
 
-        public override CategoryFactor Factor => ve;
+        public override CategoryFactor Factor => _factor;
 
         public override bool Model => true;
     }
