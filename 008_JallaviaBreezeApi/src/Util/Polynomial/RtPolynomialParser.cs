@@ -167,7 +167,7 @@ public class RtPolynomialParser : IRtPolynomialInterface
 		if (_curId == 45)
 		{
 			Match(45);
-			return new RtPolyNode(null!, 8, Unary());
+			return new RtPolyNode(null!, RtPolynomialInterfaceFields.UMinus, Unary());
 		}
 		return Power();
 	}
@@ -196,25 +196,25 @@ public class RtPolynomialParser : IRtPolynomialInterface
 		var tokenId = _curId;
 		switch (tokenId)
 		{
-			case 4:
-			case 5:
-			case 10:
-			case 12:
-			case 13:
-			case 14:
-			case 15:
-			case 18:
+			case RtPolynomialInterfaceFields.Sin:
+			case RtPolynomialInterfaceFields.Cos:
+			case RtPolynomialInterfaceFields.Log:
+			case RtPolynomialInterfaceFields.Sqrt:
+			case RtPolynomialInterfaceFields.Exp:
+			case RtPolynomialInterfaceFields.INTEGER:
+			case RtPolynomialInterfaceFields.ROUND:
+			case RtPolynomialInterfaceFields.Log10:
 				var type2 = Match(tokenId);
 				Match(40);
 				var right = Expression();
 				Match(41);
 				// A function keeps its argument in Right only, which RecExecute and Write rely on.
 				return new RtPolyNode(null!, type2, right);
-			case 11:
-				var rtPolyNode1 = new RtPolyNode(3, float.PositiveInfinity);
+			case RtPolynomialInterfaceFields.Inf:
+				var rtPolyNode1 = new RtPolyNode(RtPolynomialInterfaceFields.Num, float.PositiveInfinity);
 				Match(tokenId);
 				return rtPolyNode1;
-			case 16:
+			case RtPolynomialInterfaceFields.AVG:
 				Match(tokenId);
 				Match(40);
 				// The AVG node is named after the first token inside the parentheses; the parsed
@@ -224,14 +224,14 @@ public class RtPolynomialParser : IRtPolynomialInterface
 				idNode1.Included = true;
 				Match(41);
 				return idNode1;
-			case 17:
+			case RtPolynomialInterfaceFields.VAR:
 				Match(tokenId);
 				Match(40);
 				var variable = _lexikator.Variable;
-				Match(1002);
+				Match(RtPolynomialInterfaceFields.String);
 				Match(44);
 				var num1 = _lexikator.Double;
-				Match(3);
+				Match(RtPolynomialInterfaceFields.Num);
 				// VAR("name", n) becomes one identifier node named like "VARname_3" that holds n
 				// in Num; Write splits it again on '_'.
 				var str = "VAR" + StringHelper.RemoveSpecialCharacters(variable) + "_" + num1.ToString(CultureInfo.InvariantCulture);
@@ -243,26 +243,26 @@ public class RtPolynomialParser : IRtPolynomialInterface
 			case 40:
 				Match(40);
 				// Type 7 keeps explicit parentheses so Write can print them again.
-				var rtPolyNode2 = new RtPolyNode(null!, 7, Expression());
+				var rtPolyNode2 = new RtPolyNode(null!, RtPolynomialInterfaceFields.Parentheses, Expression());
 				Match(41);
 				return rtPolyNode2;
-			case 6:
+			case RtPolynomialInterfaceFields.Id:
 				var idNode3 = GetIdNode(_lexikator.Variable);
 				idNode3.Included = true;
 				Match(tokenId);
 				return idNode3;
-			case 19:
+			case RtPolynomialInterfaceFields.RANGE:
 				var idNode4 = GetIdNode(_lexikator.Variable);
 				idNode4.Included = true;
 				// A range reuses the shared identifier node and changes its type to 19 in place.
-				idNode4.Type = 19;
+				idNode4.Type = RtPolynomialInterfaceFields.RANGE;
 				Match(tokenId);
 				return idNode4;
-			case 1002:
+			case RtPolynomialInterfaceFields.String:
 				var stringNode = new RtPolyNode(_lexikator.Variable, float.NaN);
 				Match(tokenId);
 				return stringNode;
-			case 3:
+			case RtPolynomialInterfaceFields.Num:
 				var rtPolyNode3 = new RtPolyNode(tokenId, _lexikator.Double);
 				Match(tokenId);
 				return rtPolyNode3;
@@ -359,36 +359,36 @@ public class RtPolynomialParser : IRtPolynomialInterface
 					return RecExecute(node.Left) >= RecExecute(node.Right) ? 1f : 0.0f;
 				case 94:
 					return MathF.Pow(RecExecute(node.Left), RecExecute(node.Right));
-				case 3:
-				case 6:
+				case RtPolynomialInterfaceFields.Num:
+				case RtPolynomialInterfaceFields.Id:
 				// Identifier nodes return their bound Num, which is NaN until a value is set.
-				case 2002:
+				case RtPolynomialInterfaceFields.Variable:
 					return node.Num;
-				case 4:
+				case RtPolynomialInterfaceFields.Sin:
 					return MathF.Sin(RecExecute(node.Right));
-				case 5:
+				case RtPolynomialInterfaceFields.Cos:
 					return MathF.Cos(RecExecute(node.Right));
-				case 7:
+				case RtPolynomialInterfaceFields.Parentheses:
 					return RecExecute(node.Right);
-				case 8:
+				case RtPolynomialInterfaceFields.UMinus:
 					return -RecExecute(node.Right);
-				case 10:
+				case RtPolynomialInterfaceFields.Log:
 					var num1 = RecExecute(node.Right);
 					// Arguments that are zero or below give NaN, so log never returns -Infinity.
 					return float.IsNaN(num1) || num1 <= 0.0 ? float.NaN : MathF.Log(num1);
-				case 12:
+				case RtPolynomialInterfaceFields.Sqrt:
 					var f = RecExecute(node.Right);
 					return float.IsNaN(f) || f < 0.0 ? float.NaN : MathF.Sqrt(f);
-				case 13:
+				case RtPolynomialInterfaceFields.Exp:
 					return MathF.Exp(RecExecute(node.Right));
-				case 14:
+				case RtPolynomialInterfaceFields.INTEGER:
 					return (int)RecExecute(node.Right);
-				case 15:
+				case RtPolynomialInterfaceFields.ROUND:
 					return MathF.Round(RecExecute(node.Right));
-				case 18:
+				case RtPolynomialInterfaceFields.Log10:
 					var num2 = RecExecute(node.Right);
 					return float.IsNaN(num2) || num2 <= 0.0 ? float.NaN : MathF.Log10(num2);
-				case 19:
+				case RtPolynomialInterfaceFields.RANGE:
 					if (node.Left != null && node.Right != null)
 					{
 						var v = RecExecute(node.Right);
@@ -488,11 +488,11 @@ public class RtPolynomialParser : IRtPolynomialInterface
 		var flag = false;
 		if (node.Left != null)
 			Write(node.Left, sb);
-		if (node.Type == 3)
+		if (node.Type == RtPolynomialInterfaceFields.Num)
 		{
 			sb.Append(node.FormatNum);
 		}
-		else if (node.Type == 6)
+		else if (node.Type == RtPolynomialInterfaceFields.Id)
 		{
 			if (node.Variable.StartsWith("VAR", StringComparison.Ordinal))
 			{

@@ -148,7 +148,7 @@ public abstract class Expression<T>
     {
         idNode.Type = 19;
         idNode.Left = RecCreateSummaryEndNode(bandsToAverage);
-        idNode.Right = new RtPolyNode(3, (float)bandsToAverage.Count);
+        idNode.Right = new RtPolyNode(RtPolynomialInterfaceFields.Num, (float)bandsToAverage.Count);
     }
 
     /// <summary>
