@@ -155,8 +155,7 @@ namespace Jallavia.Hardware.Basler
             string driverType = cameraInfo[CameraInfoKey.UsbDriverTypeName];
             if(string.IsNullOrEmpty(driverType))
                 driverType = cameraInfo[CameraInfoKey.VendorName];
-            var x = $"{driverType} {cameraInfo[CameraInfoKey.ModelName]} - {cameraInfo[CameraInfoKey.SerialNumber]}";
-            return x;
+            return $"{driverType} {cameraInfo[CameraInfoKey.ModelName]} - {cameraInfo[CameraInfoKey.SerialNumber]}";
         }
         #endregion
 

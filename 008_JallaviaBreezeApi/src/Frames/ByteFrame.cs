@@ -118,8 +118,7 @@ public class ByteFrame : RawFrame {
     }
 
     public override RawFrame Copy() {
-        ByteFrame fc = new ByteFrame(this);
-        return fc;
+        return new ByteFrame(this);
     }
 
     public override PixelFirstEnumerable IterateByPixel(PixelIndex begin, PixelIndex end) {

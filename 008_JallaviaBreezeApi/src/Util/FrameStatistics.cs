@@ -60,7 +60,7 @@ namespace Jallavia.Breeze.Api.Util
 		/// <param name="maxPixelValue">Maximum value of a pixel (65535)</param>
 		/// <param name="maxFrames">Maximum number of frames to calculate saturated pixels in, by default it's int.MaxValue</param>
 		public FrameStatistics(SpectralReference reference, float maxPixelValue = 65535, int maxFrames = int.MaxValue)
-			: this(reference.RawFile.ReadHeader(), (FloatFrame)reference.Average(), reference.ReadSingleFrameIterator(), maxPixelValue, maxFrames)
+			: this(reference.RawFile.ReadHeader(), reference.Average(), reference.ReadSingleFrameIterator(), maxPixelValue, maxFrames)
 		{
 		}
 

@@ -163,8 +163,7 @@ namespace Jallavia.Hardware.Device.Util
       {
         var slope = (y2 - y1) / (x2 - x1);
         var crossing = y1;
-        var result = (slope*(x - x1)) + crossing;
-        return result;
+        return (slope*(x - x1)) + crossing;
       }
     }
 }

@@ -67,8 +67,7 @@ public class AxisPercentageSegmentation : AbstractSegmentation
 
         var (startPoint, endPoint) = CalculateAxisLineThroughCenter(massCenter, mcRad, width, height, pixelPresence);
 
-        var axisPercentages = new AxisPercentages(massCenter, mcRad, startPoint, endPoint);
-        return axisPercentages;
+        return new AxisPercentages(massCenter, mcRad, startPoint, endPoint);
     }
 
     public record AxisPercentages(PointF MC, double Rad, Point StartPoint, Point EndPoint);
