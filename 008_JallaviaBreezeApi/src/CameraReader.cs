@@ -44,10 +44,7 @@ namespace Jallavia.Breeze.Api
                 Logger.Error(exception);
                 _raisedException = exception;
                 errorEventHandler?.Invoke(exception);
-                if (!captureStarted.IsSet)
-                {
-                    captureStarted.Set();
-                }
+                captureStarted.Set();
             }, () =>
             {
                 _camera.Capture(onFrameAction, frameCount, captureStarted,
