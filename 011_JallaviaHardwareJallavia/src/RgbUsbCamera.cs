@@ -33,6 +33,7 @@ public class RgbUsbCamera : Camera, ICameraDevice
     private int _effectiveWidth;
     
     private CameraReader? _cameraReader;
+    private Task? _readerTask;
 
     private OnFrameCallback.PushTask? _pushTask = null;
 
@@ -311,6 +312,7 @@ public class RgbUsbCamera : Camera, ICameraDevice
             if (disposing)
             {
                 _cameraReader?.Stop();
+                _readerTask?.Wait();
                 _camera?.Dispose();
                 _camera = null;
             }
@@ -328,7 +330,7 @@ public class RgbUsbCamera : Camera, ICameraDevice
 
         RateKeeper.Reset();
         _cameraReader = new CameraReader(_camera);
-        Task.Run(_cameraReader.Run);
+        _readerTask = Task.Run(_cameraReader.Run);
         if (_captureType == CameraCaptureType.Line)
         {
             // The line index used in line mode is half the frame height.
