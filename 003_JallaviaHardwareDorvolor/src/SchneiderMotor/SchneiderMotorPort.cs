@@ -80,9 +80,13 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
           {
             Logger.Trace("Read line: " + line);
             // Callbacks run on the serial event thread. Every registered waiter sees every line.
-            foreach (var awaitLineCallback in awaitLineCallbackList)
+            // The list's own lock, which Add and Remove take, holds off changes during the loop.
+            lock (awaitLineCallbackList.SyncRoot)
             {
-              awaitLineCallback.HandleMessage(line);
+              foreach (var awaitLineCallback in awaitLineCallbackList)
+              {
+                awaitLineCallback.HandleMessage(line);
+              }
             }
           }
           // Any complete line counts as the echo that SendCommand waits for.
@@ -164,9 +168,12 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
 
     public void Stop()
     {
-      foreach (var awaitLineCallback in awaitLineCallbackList)
+      lock (awaitLineCallbackList.SyncRoot)
       {
-        awaitLineCallback.Stop();
+        foreach (var awaitLineCallback in awaitLineCallbackList)
+        {
+          awaitLineCallback.Stop();
+        }
       }
     }
 

@@ -37,4 +37,42 @@ public class SchneiderMotorTests
             motor.Disconnect();
         }
     }
+
+    /// <summary>
+    /// Two callers wait on the port for the FOCUS line. While the first waiter handles it, a third
+    /// caller registers its own waiter; the second waiter still sees the line.
+    /// </summary>
+    [Fact]
+    public void Port_EveryWaiterSeesALineWhileAnotherCallerRegisters()
+    {
+        // The focus move from -30 000 steps to FO=0 at V4=30 000 steps/s prints FOCUS after 1 s.
+        using var standIn = new SchneiderMotorSimulator(programmed: true, startPosition: -30_000);
+        var port = new SchneiderMotorPort(new ComPort(standIn.PortPath));
+        try
+        {
+            var firstRegistered = new ManualResetEventSlim();
+            var third = false;
+            Thread? register = null;
+            var first = Task.Run(() => port.SendAndAwaitLine("EX 750", line =>
+            {
+                firstRegistered.Set();
+                if (!line.Contains("FOCUS")) return false;
+                register = new Thread(() => third = port.SendAndAwaitLine("PR ER", _ => true, new Seconds(5)));
+                register.Start();
+                Thread.Sleep(300); // time for the third caller to register
+                return true;
+            }, new Seconds(5)));
+            Assert.True(firstRegistered.Wait(5000));
+            var second = Task.Run(() => port.SendAndAwaitLine("PR UM", line => line.Contains("FOCUS"), new Seconds(5)));
+
+            Assert.True(first.Result);
+            Assert.True(second.Result);
+            register!.Join();
+            Assert.True(third);
+        }
+        finally
+        {
+            port.Close();
+        }
+    }
 }
