@@ -368,7 +368,7 @@ public class RgbUsbCamera : Camera, ICameraDevice
                     TakePicture();
                 }
 
-                callback.OnFrame(DataFromMat(0), PrecisionTime.UtcTicks, FrameNumber++);
+                callback.OnFrame(DataFromMat(_startFrame), PrecisionTime.UtcTicks, FrameNumber++);
             }
             else
             {

@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Util;
 using Jallavia.Hardware.Jallavia;
 using OpenCvSharp;
 using Xunit;
@@ -40,6 +41,36 @@ public class RgbUsbCameraTests
             Assert.Equal(200 + 2 + i + 10, data.Data[16 + 2 * i]);
             Assert.Equal(0, data.Data[2 * i + 1]);
         }
+    }
+
+    /// <summary>
+    /// In line mode each frame is the middle row of the grabbed image, the row PreCaptureFrames
+    /// picks (half the frame height).
+    /// </summary>
+    [Fact]
+    public void CaptureNextFrame_InLineModeSendsTheMiddleRow()
+    {
+        var camera = (RgbUsbCamera)RuntimeHelpers.GetUninitializedObject(typeof(RgbUsbCamera));
+        using var frame = new Mat(4, 3, MatType.CV_8UC3);
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 3; x++)
+                frame.Set(y, x, new Vec3b((byte)(10 * y + x), (byte)(100 + 10 * y + x), (byte)(200 + 10 * y + x)));
+        Set(camera, "_dataFrame", frame);
+        camera.SpatialROI = "0-3";
+        Set(camera, "<RateKeeper>k__BackingField", new RateKeeper(1000, false, false));
+        Set(camera, "_captureType", CameraCaptureType.Line);
+        // As PreCaptureFrames sets them for a line capture.
+        Set(camera, "_dataWidth", 2 * camera.ImageWidth);
+        Set(camera, "_startFrame", frame.Rows / 2);
+        Set(camera, "_endIndex", 1);
+
+        byte[]? data = null;
+        var callback = new OnFrameCallback(line => data = line.PixelData.Data.ToArray(), 1, 0, 1, false, false);
+        typeof(RgbUsbCamera).GetMethod("CaptureNextFrame", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(camera, [callback]);
+
+        // Blue, green and red planes of row 2.
+        Assert.Equal([20, 0, 21, 0, 22, 0, 120, 0, 121, 0, 122, 0, 220, 0, 221, 0, 222, 0], data);
     }
 
     private static void Set(RgbUsbCamera camera, string field, object value) =>
