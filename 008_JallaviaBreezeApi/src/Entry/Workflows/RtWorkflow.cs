@@ -451,9 +451,13 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
 			XmlParserHelper.AddElement(settings, "segmentationLevel", SegmentationLevel);
 			XmlParserHelper.AddElement(settings, "studyId", ProjectId);
 			XmlParserHelper.AddElement(settings, "description", Description);
+			XmlParserHelper.AddElement(settings, "applyValueCorrection", ApplyValueCorrection.ToString());
+			XmlParserHelper.AddElement(settings, "readSampleAverageFromDisk", ReadSampleAverageFromDisk.ToString());
+			XmlParserHelper.AddElement(settings, "defaultUnit", DefaultUnit);
 			var colorScaleStringElement = XmlParserHelper.AddElement(settings, "colorScale", ColorScale.Name);
 			XmlParserHelper.SetAttribute(colorScaleStringElement, "reverse", ColorScale.Reverse.ToString().ToLower());
 			Histogram.Save(settings);
+			XmlParserHelper.AddElement(settings, "maxSignalForReferences", MaxSignalForReferences);
 			XmlParserHelper.AddElement(settings, "includeChildObjects", PredObjectEventSettings.IncludeChildObject.ToString());
 			var convertToElement = XmlParserHelper.AddElement(settings, "referenceConvertTo", ConvertTo.ToString());
 			XmlParserHelper.SetAttribute(convertToElement, "maxSaturatedBand", MaxSaturatedBand);
@@ -461,6 +465,7 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
 			{
 				XmlParserHelper.AddElement(settings, "thumbnail", Thumbnail);
 			}
+			XmlParserHelper.AddElement(settings, "compressReferences", UseCompressedReferences.ToString());
 			StrayLightManager?.Save(settings);
 
 			if (_fields.Count > 0)

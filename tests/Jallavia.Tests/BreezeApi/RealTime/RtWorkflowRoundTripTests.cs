@@ -83,4 +83,28 @@ public class RtWorkflowRoundTripTests : IDisposable
         Assert.Empty(doc.SelectNodes("//function[@type='DefaultSegmentationPort']")!.Cast<XmlNode>());
         Assert.Equal(5, doc.SelectNodes("//graph//function")!.Count);
     }
+
+    [Fact]
+    public void SavedWorkflowKeepsItsSettings()
+    {
+        var path = Path.Combine(_folder, "settings.xml");
+        File.WriteAllText(path, """
+            <breezeapi name="Settings" id="wf-settings-1" sourceversion="1.0.0">
+              <settings>
+                <maxSignalForReferences>2.5</maxSignalForReferences>
+                <applyValueCorrection>false</applyValueCorrection>
+                <readSampleAverageFromDisk>true</readSampleAverageFromDisk>
+                <defaultUnit>cm</defaultUnit>
+                <compressReferences>true</compressReferences>
+              </settings>
+              <graph type="evaluation"><function type="None"/></graph>
+            </breezeapi>
+            """);
+        var saved = Path.Combine(_folder, "settings-saved.xml");
+        new RtWorkflow(path, 16).Save(saved);
+        var reloaded = new RtWorkflow(saved, 16);
+
+        Assert.Equal((2.5f, false, true, "cm", true), (reloaded.MaxSignalForReferences, reloaded.ApplyValueCorrection,
+            reloaded.ReadSampleAverageFromDisk, reloaded.DefaultUnit, reloaded.UseCompressedReferences));
+    }
 }
