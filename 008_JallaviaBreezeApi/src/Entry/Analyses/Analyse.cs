@@ -456,6 +456,10 @@ namespace Jallavia.Breeze.Api.Entry.Analyses
             analyse.SetAttribute("name", Name);
             analyse.SetAttribute("id", Uid);
             analyse.SetAttribute("method", _method.ToString());
+            if (Version != null)
+                analyse.SetAttribute("version", Version);
+            if (ConvertTo != null)
+                analyse.SetAttribute("convertTo", ConvertTo.ToString());
             FactorHolder.AddVariableDef(analyse, false);
             // ModelParameters must be set, otherwise this throws NullReferenceException.
             ModelParameters.Save(analyse);

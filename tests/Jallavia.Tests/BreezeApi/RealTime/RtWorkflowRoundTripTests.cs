@@ -107,4 +107,22 @@ public class RtWorkflowRoundTripTests : IDisposable
         Assert.Equal((2.5f, false, true, "cm", true), (reloaded.MaxSignalForReferences, reloaded.ApplyValueCorrection,
             reloaded.ReadSampleAverageFromDisk, reloaded.DefaultUnit, reloaded.UseCompressedReferences));
     }
+
+    [Fact]
+    public void SavedWorkflowKeepsItsAnalyseVersionAndConversion()
+    {
+        var path = Path.Combine(_folder, "analyse.xml");
+        File.WriteAllText(path, $"""
+            <breezeapi name="Analyse" id="wf-analyse-1" sourceversion="1.0.0">
+              <graph type="evaluation"><function type="None"/></graph>
+              {WorkflowFrames.PlsAnalyse.Replace("method=\"QuantificationPls\"", "method=\"QuantificationPls\" version=\"7\" convertTo=\"Reflectance\"")}
+            </breezeapi>
+            """);
+        var saved = Path.Combine(_folder, "analyse-saved.xml");
+        new RtWorkflow(path, 16).Save(saved);
+        var analyse = Assert.Single(new RtWorkflow(saved, 16).AnalyseList);
+
+        Assert.Equal("7", analyse.Version);
+        Assert.Equal(RtWorkflow.ReferenceConvertTo.Reflectance, analyse.ConvertTo);
+    }
 }
