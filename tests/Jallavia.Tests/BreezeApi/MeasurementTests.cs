@@ -48,6 +48,32 @@ public class MeasurementTests
     }
 
     /// <summary>
+    /// The deepest end of the depth logs in a group's measurements, read with the workflow that gives their unit.
+    /// </summary>
+    [Fact]
+    public void MaxEndDepth_AddsTheAreaLengthsOfTheGroupsDepthLogs()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var workflowFile = Path.Combine(folder, "workflow.xml");
+        File.WriteAllText(workflowFile, """
+            <breezeapi name="W" id="w1" sourceversion="1.0.0">
+              <settings><defaultUnit>cm</defaultUnit></settings>
+              <graph type="evaluation"><function type="None"/></graph>
+            </breezeapi>
+            """);
+        var workflow = new RtWorkflow(workflowFile, 16);
+        var groupFolder = Path.Combine(folder, "group");
+        var line = new CoreReg.CoreLine(10);
+        line.Areas.AddRange([new CoreReg.CoreArea(CoreReg.DepthMode.Core, line, 0, 30), new CoreReg.CoreArea(CoreReg.DepthMode.Loss, line, 40, 45)]);
+        var coreReg = new CoreReg();
+        coreReg.Lines.Add(line);
+        new Measurement(workflow, Path.Combine(groupFolder, "m1")) { CoreReg = coreReg }.Save();
+        File.WriteAllText(Path.Combine(groupFolder, "group.xml"), """<group id="g1"/>""");
+
+        Assert.Equal(35, CoreReg.GetMaxEndDepth([new Group(Path.Combine(groupFolder, "group.xml"), groupFolder, "group")], workflow));
+    }
+
+    /// <summary>
     /// A sample's average profile is stored as an array string; a large value is written with an
     /// exponent such as "1E+20" and reads back unchanged, as does the value after it.
     /// </summary>

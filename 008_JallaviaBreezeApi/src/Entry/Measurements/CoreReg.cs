@@ -73,16 +73,17 @@ namespace Jallavia.Breeze.Api.Entry.Measurements
 
         /// <summary>
         /// Loads every measurement file of every group from disk, so the cost grows with the number
-        /// of files. Returns 0 when no file has a depth log, and depths never go below 0.
+        /// of files. Returns 0 when no file has a depth log, and depths never go below 0. The
+        /// workflow gives the measurements their default unit.
         /// </summary>
-        public static double GetMaxEndDepth(List<Group> groups)
+        public static double GetMaxEndDepth(List<Group> groups, RtWorkflow workflow)
         {
             var maxEndDepth = 0.0;
             foreach (var group in groups)
             {
                 foreach (var xmlFile in group.GetMeasurementXmlFiles())
                 {
-                    var depthMeasurement = new DepthMeasurement(xmlFile);
+                    var depthMeasurement = new DepthMeasurement(xmlFile) { Workflow = workflow };
                     if (depthMeasurement.CoreReg != null)
                     {
                         var unitSiFactor = SpatialDescriptor.GetSiFactor(depthMeasurement.Workflow.DefaultUnit, depthMeasurement.CoreReg.Version);
