@@ -57,9 +57,9 @@ public class SegmentationNode : FunctionTreeNodeWithId
                 AddChild(newPortNode);
             }
 
-            // With no classes, no port is created and the node is left with no children.
+            // With no classes, no port is created and the dependent steps move to this node itself.
             if (newPortNode == null)
-                return;
+                newPortNode = this;
             //Add all descriptors again (different number of children)
             foreach (var child in childList)
             {
