@@ -181,7 +181,9 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
         ScanState resultScanState = ScanState.Error;
         try
         {
-            return ExecuteSequence(scanDto);
+            var result = ExecuteSequence(scanDto);
+            resultScanState = ScanState.Finished;
+            return result;
         }
         catch (OperationCanceledException)
         {

@@ -137,6 +137,7 @@ public class ZalneTiaDriverTests
             new Time.Seconds(10), [0], runtime, StartCamera, BreezeProgressImpl.CreateEmpty(), [5]));
 
         Assert.Equal([0], started);
+        Assert.Equal(MotorDriver.ScanState.Finished, table.State);
         // The sweep runs from the profiler (100 mm) over the length plus the gap to the line
         // scanners (50 mm), plus the 20 mm it takes to stop from 200 mm/s at 1000 mm/s^2.
         Thread.Sleep(50);
