@@ -487,9 +487,9 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
 
         // The sweep always runs in the positive direction at scanSpeed. The scanners started above
         // record while the table moves.
-        Move(endPosition, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, scanSpeed, movementTimeout);
         try
         {
+            Move(endPosition, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, scanSpeed, movementTimeout);
             foreach (var r in runningLineScanners)
             {
                 // Each scanner gets the full movement timeout, counted after the sweep has ended.
@@ -708,6 +708,8 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaMotorDriverBase.ZalneTiaSte
         {
             Stop(true);
             Logger.Warn($"Move operation aborted: {(token.IsCancellationRequested ? "cancelled" : "timeout")}");
+            if (token.IsCancellationRequested) throw;
+            throw new CodedException(CodedMessage.ZalneTiaError, "Move to " + destination + " timed out");
         }
     }
 

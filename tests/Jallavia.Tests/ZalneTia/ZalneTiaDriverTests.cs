@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -150,6 +151,17 @@ public class ZalneTiaDriverTests
         started.Clear();
         Assert.Equal("", table.Scan(new MotorDriver.ScanDto("Normal", 0, 200, 200, 200, 400, 500, () => { }, () => { },
             new Time.Seconds(10), [3], runtime, StartCamera, BreezeProgressImpl.CreateEmpty(), [0])));
+        Assert.Empty(started);
+
+        // A move that outlasts its timeout fails, and a scan cancelled while the table drives to its
+        // start (at 10 mm/s) ends cancelled, without starting the profiler.
+        Assert.Throws<CodedException>(() => table.Move(900, MotorDriveMode.AbsolutePosition, MotorDirection.Positive, 10,
+            new Time.MilliSeconds(300)));
+        var progress = BreezeProgressImpl.CreateEmpty();
+        _ = Task.Delay(300).ContinueWith(_ => progress.Abort());
+        Assert.Equal("", table.Scan(new MotorDriver.ScanDto("Normal", 0, 200, 200, 200, 10, 500, () => { }, () => { },
+            new Time.Seconds(10), [0], runtime, StartCamera, progress, [5])));
+        Assert.Equal(MotorDriver.ScanState.Cancelled, table.State);
         Assert.Empty(started);
     }
 
