@@ -319,6 +319,9 @@ public class ZalneTiaTelopsCamera : Camera
             OnFrameCallback.OnFrame(frame.PixelLine.PixelData, PrecisionTime.UtcTicks, FrameNumber++, 0, temp);
         }
 
+        File.Delete(tmpFile);
+        File.Delete(RawHeader.FindHeaderFileByRaw(tmpFile));
+
         _logger.Trace($"CaptureFrame: done. FrameNumber: {FrameNumber}");
         // The motor is signalled only after all frames of the cube have been delivered.
         CurrentMotor?.SignalMovement();

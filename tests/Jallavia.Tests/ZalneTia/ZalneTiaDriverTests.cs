@@ -57,7 +57,14 @@ public class ZalneTiaDriverTests
             Assert.True(File.Exists(camera.GetAndUpdateReferences(target, CancellationToken.None)));
         }
 
-        var lines = Capture(camera, 3);
+        // The cube is converted into a temporary file, which goes once its lines are delivered.
+        var temp = Directory.CreateTempSubdirectory().FullName;
+        var oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        List<byte[]> lines;
+        try { lines = Capture(camera, 3); }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", oldTemp); }
+        Assert.Empty(Directory.GetFiles(temp, "tmp*"));
         Assert.Equal(3, lines.Count);
         // High1/High2 are the next two cubes n and n + 1, Low1/Low2 the two after, each averaged over
         // their lines (mean line 1); the capture is cube n + 4. Without correction maps the
