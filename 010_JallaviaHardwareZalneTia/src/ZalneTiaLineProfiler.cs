@@ -19,10 +19,10 @@ namespace Jallavia.Hardware.ZalneTia
     {
         public string ProfileBinPath { get; private set; } = "";
         /// <summary>
-        /// Shared by every instance; detection and Initialize both replace it, disposing the
-        /// previous one first.
+        /// Owned by this instance, as it owns the profiler; Initialize replaces it, disposing the
+        /// previous one first, and Dispose releases it. Detection uses a manager of its own.
         /// </summary>
-        static private zalnetia.ProfilerManager _manager;
+        private zalnetia.ProfilerManager _manager;
         private zalnetia.ProfileWriter _writer;
         private zalnetia.Profiler3D _profiler;
         private float _maxSignal = 1000;
@@ -39,13 +39,12 @@ namespace Jallavia.Hardware.ZalneTia
 
         public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
         {
-            _manager?.Dispose();
-            _manager = new zalnetia.ProfilerManager();
+            using var manager = new zalnetia.ProfilerManager();
 
             var settingsFile = arguments.GetValue("SettingsFile");
             // Exactly one profiler must be found; zero or several report no devices.
-            if (!_manager.readProfilerConfigFile(settingsFile) || !_manager.detectProfilers() ||
-                _manager.getProfilerCount() != 1)
+            if (!manager.readProfilerConfigFile(settingsFile) || !manager.detectProfilers() ||
+                manager.getProfilerCount() != 1)
             {
                 Logger.Warn("Unable to detect ZalneTia Line Profiler at: " + settingsFile);
                 return Array.Empty<CameraTypeItem>();
@@ -220,6 +219,7 @@ namespace Jallavia.Hardware.ZalneTia
         {
             base.Dispose(disposing);
             _zalnetiaLoggerCallback?.Dispose();
+            _manager?.Dispose();
         }
     }
 }
