@@ -55,11 +55,12 @@ public class MaxSignal(float maxSignal)
         {
             var header = reference.RawFile.ReadHeader();
             var widthValue = header.LineWidth.Value;
-            // Reference values are divided by the target values, then rounded up to the next
-            // common range.
+            // Reference values are divided by the target values of the selected bands, then
+            // rounded up to the next common range.
             return FromMaxValue(reference.RawFile.ReadSingleFrameIterator(bands), widthValue, referenceBands,
                 MaxSignalRounding.StandardCommon,
-                target: reference.ReferenceTarget);
+                target: reference.ReferenceTarget is { } target
+                    ? new RtReferenceTarget(Array.ConvertAll(bands, band => target.Values[band])) : null);
         }
         else
         {

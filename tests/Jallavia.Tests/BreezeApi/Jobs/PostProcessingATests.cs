@@ -235,6 +235,22 @@ public class PostProcessingATests : IDisposable
         Assert.Equal([[1f, 0f, 3f], [11f, 12f, 13f]], frames.Select(f => Enumerable.Range(0, Width).Select(p => f[(WavelengthIndex)0, (PixelIndex)p]).ToArray()));
     }
 
+    /// <summary>
+    /// Without a stored max signal it is estimated from the white reference of the RGB bands, each
+    /// divided by its own band's target: band 3 of 930 on a target of 0.5 peaks at 1860, which rounds to 4095.
+    /// </summary>
+    [Fact]
+    public void MaxSignalDividesTheWhiteOfEachRgbBandByThatBandsTarget()
+    {
+        var measurement = Measurement(["0", "1", "2", "3"], 2, (_, _, _) => 100, _ => 0, b => 900 + 10 * b);
+        RawFileWriter.WriteFramesAndHeader(measurement.Folder, "whiteref_measurement", Frames(Path.Combine(measurement.Folder, "whiteref_measurement.raw")),
+            BandNames.FromIndex(4), new RgbBands(0, 1, 2), referenceTarget: new RtReferenceTarget([1f, 1f, 1f, 0.5f]));
+
+        var maxSignal = ApplyChangesHandler.GetOrCalculateMaxSignal(measurement, new RgbBands(3, 2, 1), false);
+
+        Assert.Equal(4095f, maxSignal.Value);
+    }
+
     [Fact]
     public void ConvertToWritesTheWorkflowsReflectanceOfEveryFrame()
     {
