@@ -166,13 +166,13 @@ namespace Jallavia.Breeze.Api.RealTime.Action
                 var x = sample.DescriptorHolder[_descriptorTreeNode.Id];
                 if (x < _minInputValue)
                 {
-                    // Values below the input range are clamped to the device limits, not to the
-                    // specified output range. These can differ when '=' was used.
-                    value = _minOutputValue;
+                    // Values outside the input range are clamped to the output range, the one
+                    // given after '=' or else the device's.
+                    value = _specifiedMinOutputValue;
                 }
                 else if (x > _maxInputValue)
                 {
-                    value = _maxOutputValue;
+                    value = _specifiedMaxOutputValue;
                 }
                 else
                 {

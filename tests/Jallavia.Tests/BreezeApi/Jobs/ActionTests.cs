@@ -126,10 +126,13 @@ public class ActionWorkflowTests : IDisposable
 
     /// <summary>
     /// The index 1.5 on the input range 0-3 maps linearly onto the output range 2-8 V: 5 V on channel 1
-    /// of the analog module on the port.
+    /// of the analog module on the port. Above or below the input range it stays at the output range's bound.
     /// </summary>
-    [Fact]
-    public void LucidControlActionSetsTheAnalogOutputFromTheDescriptor()
+    [Theory]
+    [InlineData("0-3=2-8", 5f)]
+    [InlineData("0-1=2-8", 8f)]
+    [InlineData("2-3=2-8", 2f)]
+    public void LucidControlActionSetsTheAnalogOutputFromTheDescriptor(string groupings, float volts)
     {
         var port = "/dev/ttyTEST" + Guid.NewGuid().ToString("N")[..6];
         // The holder keeps one device per port and the action takes it from there; the workflow's
@@ -138,12 +141,12 @@ public class ActionWorkflowTests : IDisposable
         var errors = Run($"""
             <function type="LucidControlAction" id="lucid">
               <param name="comPort">{port}</param><param name="channel">1</param>
-              <param name="groupings">0-3=2-8</param><param name="nodeId">pls</param>
+              <param name="groupings">{groupings}</param><param name="nodeId">pls</param>
             </function>
             """);
 
         Assert.Empty(errors);
         var outputs = (float[])typeof(lucidio.LucidControlAO).GetField("_outputs", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(device)!;
-        Assert.Equal(5f, outputs[1], 3);
+        Assert.Equal(volts, outputs[1], 3);
     }
 }
