@@ -355,15 +355,15 @@ public class MultiCameraSettings
                         // The path is tried relative to the workspace first and then under its
                         // "Data" folder. If neither file exists, WavelengthFile stays unset. A
                         // rooted path is used as given, because Path.Combine drops the earlier
-                        // parts.
-                        var newLocation = System.IO.Path.Combine(_workspacePath, filePath);
+                        // parts. Without a workspace the working folder stands in for it.
+                        var newLocation = System.IO.Path.Combine(_workspacePath ?? "", filePath);
                         if (System.IO.File.Exists(newLocation))
                         {
                             WavelengthFile = newLocation;
                         }
                         else
                         {
-                            newLocation = System.IO.Path.Combine(_workspacePath, "Data", filePath);
+                            newLocation = System.IO.Path.Combine(_workspacePath ?? "", "Data", filePath);
                             if (System.IO.File.Exists(newLocation))
                             {
                                 WavelengthFile = newLocation;

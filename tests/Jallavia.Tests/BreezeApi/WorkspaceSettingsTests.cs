@@ -1,4 +1,5 @@
 using Jallavia.Breeze.Api.ErrorHandling;
+using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Client.Core;
@@ -61,5 +62,24 @@ public class WorkspaceSettingsTests
         Assert.Equal(TimeSpan.FromMinutes(30), measurementSettings.DarkReferenceValid);
         Assert.Null(measurementSettings.WhiteReferenceValid);
         Assert.Equal(40, measurementSettings.RealWhiteReferenceFrames(null).Value);
+    }
+
+    /// <summary>
+    /// Camera settings read without a workspace still take a camera's wavelength file.
+    /// </summary>
+    [Fact]
+    public void CameraSettings_WithoutAWorkspace_TakeTheWavelengthFile()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var wavelengths = Path.Combine(folder, "wavelengths.csv");
+        File.WriteAllText(wavelengths, "400;500;600");
+        var properties = Path.Combine(folder, "BreezeProperties.xml");
+        File.WriteAllText(properties, $"""
+            <root><cameras selected="Basler"><Basler><type>Basler Emulation - 21000001</type><wavelengthFile>{wavelengths}</wavelengthFile></Basler></cameras></root>
+            """);
+
+        var settings = new MultiCameraSettings(properties);
+
+        Assert.Equal(wavelengths, settings.Settings[0].SelectedCamera.WavelengthFile);
     }
 }
