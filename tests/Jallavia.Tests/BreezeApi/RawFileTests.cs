@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Raw;
@@ -64,6 +65,35 @@ public class RawFileTests
         // The average of the file is the mean over the lines, value by value.
         var average = rawFile.Average();
         Assert.Equal(200 + 2 * 10 + 3, average[(WavelengthIndex)2, (PixelIndex)3], 3);
+    }
+
+    /// <summary>
+    /// Frames read without reuse belong to the caller: they keep their bytes after the reading ends,
+    /// and one the caller drops is not held while the file streams on.
+    /// </summary>
+    [Fact]
+    public void FramesReadWithoutReuse_BelongToTheCaller()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var names = BandNames.FromIndex(3);
+        var raw = RawFileWriter.WriteFramesAndHeader(folder, "cube", CreateFrames(4, new BandCount(3), new LineWidth(5), names), names, null).File;
+
+        ByteArrayWriter.WriteFrames(Path.Combine(folder, "copy.raw"), new RawFile(raw).ReadFrames());
+        Assert.Equal(File.ReadAllBytes(raw), File.ReadAllBytes(Path.Combine(folder, "copy.raw")));
+
+        using var frames = FrameIterator.ReadSingleFramesIterator(raw, new RawFile(raw).ReadHeader(), reuseFrame: false).GetEnumerator();
+        var first = ReadDropped(frames);
+        frames.MoveNext();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(first.IsAlive);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference ReadDropped(IEnumerator<RawFrame> frames)
+    {
+        frames.MoveNext();
+        return new WeakReference(frames.Current);
     }
 
     [Fact]

@@ -77,8 +77,6 @@ public class FrameIterator : IDisposable
     private long _headerOffset;
     // BSQ byte offset of band i, frame 0
     private long[]? _bsqOffsets;
-    // Flat list of every RawFrame created in non-reuse mode, for cleanup in Dispose.
-    private readonly List<RawFrame> _allCreatedFrames = [];
 
     /// <summary>
     /// Provides iteration over frames in a raw image file.
@@ -308,7 +306,6 @@ public class FrameIterator : IDisposable
         {
             // No object reuse scenario: create new object for every frame.
             frame = RawHelper.CreateFrame(_dataSize, _bandCount!, new LineWidth(_subsetWidth), _bandNames);
-            _allCreatedFrames.Add(frame);
         }
 
         // The buffer is created lazily once per frame; reused frames keep it across reads, sized
@@ -440,12 +437,6 @@ public class FrameIterator : IDisposable
 
             _frames = null!;
         }
-
-        // Non-reuse frames were handed to callers, and clearing them here also clears data still
-        // held by the caller.
-        foreach (var f in _allCreatedFrames)
-            ClearFrameData(f);
-        _allCreatedFrames.Clear();
 
         _scalingFrames = null!;
     }
