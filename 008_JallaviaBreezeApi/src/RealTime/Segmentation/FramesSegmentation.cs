@@ -123,10 +123,9 @@ public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetection
             {
                 int rest = y - bb.Y;
                 int part = rest / _total;
-                // A pixel joins only the block it falls in by period; overlap lines that extend
-                // into the next period are not added to the earlier block, so overlap has effect
-                // only when it does not exceed the gap.
-                if (rest - (_total * part) < _framesOverlap)
+                // A pixel joins the block it falls in by period and, where the overlap reaches past
+                // the gap, each earlier block whose frames plus overlap lines cover it.
+                for (; part >= 0 && rest - (_total * part) < _framesOverlap; part--)
                 {
                     objects[part].Add(x, y);
                 }

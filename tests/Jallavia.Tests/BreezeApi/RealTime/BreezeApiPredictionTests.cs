@@ -188,6 +188,40 @@ public class BreezeApiPredictionTests : IDisposable
         Assert.Equal(0.12f, descriptors[1], 3);
     }
 
+    /// <summary>
+    /// A FramesSegmentation block of 10 lines cut again into blocks that start every 3 lines: each
+    /// takes its 3 frames and 2 overlap lines from the next, as far as the area reaches.
+    /// </summary>
+    [Fact]
+    public void FramesSegmentationBlocksTakeTheirOverlapLines()
+    {
+        var path = Path.Combine(_folder, "overlap.xml");
+        File.WriteAllText(path, """
+            <breezeapi name="Overlap" id="wf-ovl-1" sourceversion="1.0.0">
+              <settings><referenceConvertTo maxSaturatedBand="0">Reflectance</referenceConvertTo></settings>
+              <graph type="evaluation"><function type="None">
+                <function type="FramesSegmentation" id="seg1"><param name="frames">10</param><param name="gap">2</param>
+                  <function type="FramesSegmentation" id="seg2">
+                    <param name="frames">3</param><param name="gap">0</param><param name="overlap">2</param>
+                    <function type="Object" id="start" alias="Start"/>
+                    <function type="Object" id="end" alias="End" index="1"/>
+                  </function>
+                </function>
+              </function></graph>
+            </breezeapi>
+            """);
+        var (api, json, errors) = WorkflowFrames.Load(path, Bands, Width, e => e.RootSample.ChildList.SelectMany(o => o.ChildList));
+        WorkflowFrames.SetReferences(api, _folder, Bands, Width);
+
+        for (var n = 0; n < 12; n++)
+            api.PredictFrame(Frame(Sample, n));
+        api.StopAndWaitUntilFinished();
+
+        Assert.Empty(errors);
+        var blocks = json.Select(j => JsonDocument.Parse(j).RootElement.GetProperty("Descriptors").EnumerateArray().Select(e => e.GetSingle()).ToArray());
+        Assert.Equal([[0f, 5f], [3f, 8f], [6f, 10f], [9f, 10f]], blocks);
+    }
+
     private const string ModuleWorkflow = """
         <breezeapi name="Modules" id="wf-mod-1" sourceversion="1.0.0">
           <settings><referenceConvertTo maxSaturatedBand="0">Absorbance</referenceConvertTo></settings>
