@@ -94,6 +94,11 @@ public class RtPseudoRgbQuantificationModuleHolder : RtModelModuleHolder {
     frameStack.AddModelFrame(_framePool.Frame(chunk));
   }
 
+  public override void CleanUp() {
+    base.CleanUp();
+    _framePool.CleanUp();
+  }
+
   /// <summary>
   /// Parses the per-channel configuration (Analyse + Index + Min + Max for
   /// three channels) plus the module-level <c>PostApply</c> flag.
