@@ -176,6 +176,7 @@ public class RtConstrainedUnmixingModuleHolder : RtModelModuleHolder
     {
         base.CleanUp();
         _unmixer.CleanUp();
+        _framePool.CleanUp();
         tempFrame = null;
     }
 }

@@ -54,6 +54,12 @@ public class RtExpressionModuleHolder : RtModelModuleHolder
         frameStack.AddModelFrame(_framePool.Frame(chunk));
     }
 
+    public override void CleanUp()
+    {
+        base.CleanUp();
+        _framePool.CleanUp();
+    }
+
     protected internal override void ApplyLocal(RtFrame preProcessingFrame, RtModelFrame resultFrame, BlockInfo blockInfo)
     {
         int thread = blockInfo.Thread;

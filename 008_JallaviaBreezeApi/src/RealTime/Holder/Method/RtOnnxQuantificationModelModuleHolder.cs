@@ -60,6 +60,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
             // Disposes the session after base cleanup.
             base.CleanUp();
             _rtOnnxOperation.CleanUp();
+            _framePool.CleanUp();
         }
     }
 }

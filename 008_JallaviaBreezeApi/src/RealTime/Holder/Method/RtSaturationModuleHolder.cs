@@ -79,6 +79,12 @@ public class RtSaturationModuleHolder : RtModelModuleHolder, RtModuleHolder.IRef
         frameStack.AddModelFrame(_framePool.Frame(chunk));
     }
 
+    public override void CleanUp()
+    {
+        base.CleanUp();
+        _framePool.CleanUp();
+    }
+
     public void SetLatestReferences(RtReference references, int blocks, bool calculatePixelMask)
     {
         var darkReference = references.DarkReference[_cameraId];
