@@ -96,7 +96,7 @@ public partial class RuntimeTests
             _tcp = new TcpClient("127.0.0.1", port);
             _reader = new StreamReader(_tcp.GetStream());
             _writer = new StreamWriter(_tcp.GetStream()) { AutoFlush = true };
-            _tcp.ReceiveTimeout = 30000;
+            _tcp.ReceiveTimeout = 120000; // a training answers only when it is done, which takes over 30 s on a loaded machine
         }
 
         public JObject Send(string json)
