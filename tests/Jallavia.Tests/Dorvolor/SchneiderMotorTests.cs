@@ -45,15 +45,16 @@ public class SchneiderMotorTests
     [Fact]
     public void Port_EveryWaiterSeesALineWhileAnotherCallerRegisters()
     {
-        // The focus move from -30 000 steps to FO=0 at V4=30 000 steps/s prints FOCUS after 1 s.
-        using var standIn = new SchneiderMotorSimulator(programmed: true, startPosition: -30_000);
+        // The focus move from -90 000 steps to FO=0 at V4=30 000 steps/s prints FOCUS after 3 s.
+        using var standIn = new SchneiderMotorSimulator(programmed: true, startPosition: -90_000);
         var port = new SchneiderMotorPort(new ComPort(standIn.PortPath));
         try
         {
             var firstRegistered = new ManualResetEventSlim();
             var third = false;
             Thread? register = null;
-            var first = Task.Run(() => port.SendAndAwaitLine("EX 750", line =>
+            // Each caller runs on a thread of its own, so a busy thread pool cannot start one late.
+            var first = Task.Factory.StartNew(() => port.SendAndAwaitLine("EX 750", line =>
             {
                 firstRegistered.Set();
                 if (!line.Contains("FOCUS")) return false;
@@ -61,9 +62,9 @@ public class SchneiderMotorTests
                 register.Start();
                 Thread.Sleep(300); // time for the third caller to register
                 return true;
-            }, new Seconds(5)));
+            }, new Seconds(10)), TaskCreationOptions.LongRunning);
             Assert.True(firstRegistered.Wait(5000));
-            var second = Task.Run(() => port.SendAndAwaitLine("PR UM", line => line.Contains("FOCUS"), new Seconds(5)));
+            var second = Task.Factory.StartNew(() => port.SendAndAwaitLine("PR UM", line => line.Contains("FOCUS"), new Seconds(10)), TaskCreationOptions.LongRunning);
 
             Assert.True(first.Result);
             Assert.True(second.Result);
