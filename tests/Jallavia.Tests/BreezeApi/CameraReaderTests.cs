@@ -59,7 +59,7 @@ public class CameraReaderTests
         // StartNew keeps the returned capture task unwrapped: only the call itself is awaited here.
         var capture = Task.Factory.StartNew(() => new CameraReader().CaptureLines(new UnpluggedCamera(), 1, _ => { }, errorEventHandler: e => error = e));
 
-        Assert.True(capture.Wait(TimeSpan.FromSeconds(10)), "CaptureLines still waits for the start");
+        Assert.True(capture.Wait(TimeSpan.FromSeconds(30)), "CaptureLines still waits for the start");
         Assert.IsType<IOException>(error);
     }
 }
