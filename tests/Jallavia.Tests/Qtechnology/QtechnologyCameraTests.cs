@@ -11,7 +11,7 @@ namespace Jallavia.Tests.Qtechnology;
 
 /// <summary>
 /// The camera stand-in listens on the fixed ports 5000 and 12345, so every test that uses them
-/// belongs to this collection (xunit runs collections in parallel).
+/// belongs to this collection.
 /// </summary>
 [CollectionDefinition(Name)]
 public class QtechnologyStandIn : ICollectionFixture<QtechnologyStandIn>, IDisposable
