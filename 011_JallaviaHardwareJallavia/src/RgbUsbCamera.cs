@@ -251,12 +251,12 @@ public class RgbUsbCamera : Camera, ICameraDevice
             if (string.IsNullOrEmpty(value))
             {
                 _startOffset = 0;
-                _endOffset = Frame.Cols;
+                _endOffset = _dataFrame.Cols;
             }
             else
             {
                 _startOffset = Math.Max(0, int.Parse(value.Split("-")[0]));
-                _endOffset = Math.Min(Frame.Cols, int.Parse(value.Split("-")[1]));
+                _endOffset = Math.Min(_dataFrame.Cols, int.Parse(value.Split("-")[1]));
             }
 
             _effectiveWidth = _endOffset - _startOffset;

@@ -41,6 +41,12 @@ public class RgbUsbCameraTests
             Assert.Equal(200 + 2 + i + 10, data.Data[16 + 2 * i]);
             Assert.Equal(0, data.Data[2 * i + 1]);
         }
+
+        // With the shutter closed the served frame is the dark one, built at the ROI's width; the
+        // region still widens to the camera's.
+        camera.CloseShutter();
+        camera.SpatialROI = "0-8";
+        Assert.Equal(8, camera.ImageWidth);
     }
 
     /// <summary>
