@@ -207,6 +207,9 @@ public static class ZalneTiaMerge
 
         // wait gives the final result. A successful start does not mean the batch succeeded.
         returnCode = pp.wait();
+        // The converted Telops files are read by the batch alone, so their temporary folders go now.
+        foreach (var folder in merge.LwirFiles.Concat(merge.MwirFiles).Select(Path.GetDirectoryName).Distinct())
+            Directory.Delete(folder!, true);
 
         if (returnCode != ReturnCode_e.ZALNETIA_PPSDK_OK)
         {

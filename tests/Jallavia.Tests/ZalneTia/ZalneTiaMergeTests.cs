@@ -35,6 +35,18 @@ public class ZalneTiaMergeTests
         return measurement;
     }
 
+    /// <summary>Writes a Telops cube (.sc) of 6 lines of 2 bands x 4 pixels, all of one radiance.</summary>
+    private static void WriteCube(string file, float radiance)
+    {
+        using var writer = new BinaryWriter(File.Create(file));
+        writer.Write("ZTSC"u8);
+        writer.Write(1);
+        writer.Write(0L);
+        foreach (var size in new uint[] { 6, 4, 2 }) writer.Write(size);
+        foreach (var wavelength in new[] { 9000.0, 10000.0 }) writer.Write(wavelength);
+        for (var i = 0; i < 6 * 4 * 2; i++) writer.Write(radiance);
+    }
+
     [Fact]
     public void Merge_JoinsVnirAndSwirIntoOneReflectanceCubeOnTheSwirGrid()
     {
@@ -68,5 +80,25 @@ public class ZalneTiaMergeTests
         var swirOnly = Path.Combine(root, "swir-only");
         ZalneTiaMerge.Merge(BreezeProgressImpl.CreateEmpty(), workflow, [profiler, swir], swirOnly);
         Assert.Equal(["1200", "1800"], new Measurement(workflow, swirOnly).RawFile.ReadHeader().BandNames);
+
+        // An LWIR scan is converted to reflectance in a temporary folder, which goes once the merge is done.
+        var lwir = new Measurement(workflow, Directory.CreateDirectory(Path.Combine(root, "lwir")).FullName);
+        lwir.MetaDataProperties.Add("CameraName", "ZalneTia Telops");
+        lwir.MetaDataProperties.Add("Type", "Telops_LWIR");
+        // The recording itself; its bands place the LWIR thumbnail in the merged spectrum.
+        WriteEnvi(Path.Combine(lwir.Folder, "measurement.raw"), 4, 6, [9000, 10000], (l, b, p) => 1);
+        foreach (var (key, radiance) in new[] { ("SourceFile1", 150f), ("High1", 200f), ("High2", 200f), ("Low1", 100f), ("Low2", 100f) })
+        {
+            WriteCube(Path.Combine(lwir.Folder, key + ".sc"), radiance);
+            lwir.MetaDataProperties.Add(key, key + ".sc");
+        }
+        var temp = Directory.CreateTempSubdirectory().FullName;
+        var oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        var withLwir = Path.Combine(root, "with-lwir");
+        try { ZalneTiaMerge.Merge(BreezeProgressImpl.CreateEmpty(), workflow, [profiler, swir, lwir], withLwir); }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", oldTemp); }
+        Assert.Equal(["1200", "1800", "9000", "10000"], new Measurement(workflow, withLwir).RawFile.ReadHeader().BandNames);
+        Assert.Empty(Directory.GetFileSystemEntries(temp));
     }
 }
